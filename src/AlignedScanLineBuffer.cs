@@ -75,12 +75,12 @@ namespace Alrinor.Scanning.P20
 
 			{
 				handle = GCHandle.Alloc(fbuffer, GCHandleType.Pinned);
-				uint pIXAdr = (uint)(int)handle.AddrOfPinnedObject();					
+				long pIXAdr = handle.AddrOfPinnedObject().ToInt64();
 				
-				uint pXAdr = pIXAdr % 16 != 0 ? (pIXAdr + 15) & 0XFFFFFFF0 : pIXAdr;
+				long pXAdr = (pIXAdr + 15) & ~15L;
 				for (int i = 0; i < dimension; ++i)
 				{
-					bufferPtrs[i] = (IntPtr)(pXAdr + i * 4 * numFloatElements);
+					bufferPtrs[i] = new IntPtr(pXAdr + (long)i * 4 * numFloatElements);
 					bufferContentTypes[i] = BufferContentType.Free;
 				}
 			}

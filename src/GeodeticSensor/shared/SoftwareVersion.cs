@@ -1,5 +1,4 @@
 using System.CodeDom;
-using Alrinor.Scanning.SharedData;
 using Alrinor.Scanning.P20;
 using System.Resources;
 

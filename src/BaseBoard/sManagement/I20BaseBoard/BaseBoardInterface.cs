@@ -1,11 +1,8 @@
 using System;
 using System.IO.Ports;
 using System.Runtime.CompilerServices;
-using Alrinor.Scanning.Tools;
 using System.Net.Mime;
 using Alrinor.Scanning.Control;
-using Alrinor.Scanning.BaseTypes;
-using Alrinor.Scanning.SharedData;
 using Alrinor.Scanning.Measurement;
 
 namespace Alrinor.Scanning.P20

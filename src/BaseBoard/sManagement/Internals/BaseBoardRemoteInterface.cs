@@ -11,6 +11,8 @@ namespace Alrinor.Scanning.P20
         Sensorboard,
         Updater,
         Wfd,
-        WfdFl
+        WfdFl,
+        WfdMainboard = Wfd,
+        WfdMainboardFl = WfdFl
     }
 }

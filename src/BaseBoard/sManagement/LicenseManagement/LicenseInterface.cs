@@ -24,7 +24,8 @@ namespace Alrinor.Scanning.P20.LicenseManagement
     public enum InfoFlag
     {
         LOD_NO_FLAG                        = 0x0000,
-        LOD_PRODUCTION_FLAG                = 0x0001
+        LOD_PRODUCTION_FLAG                = 0x0001,
+        LOD_INVALID_FLAG                   = 0xFFFF
     }
 
     public enum SecurityKeyType : uint
@@ -43,7 +44,9 @@ namespace Alrinor.Scanning.P20.LicenseManagement
         LOD_EDM_UNDEFINED = 0x0000,
         LOD_EDM_OFFSET = 0x0001,
         LOD_EDM_MIN = 0x0046,
-        LOD_EDM_MAX = 0x0054
+        LOD_EDM_MAX = 0x0054,
+        LOD_EDM_1000M = 0x0001,
+        LOD_EDM_420M = 0x000F
     }
 
     public enum SensorType
@@ -66,7 +69,9 @@ namespace Alrinor.Scanning.P20.LicenseManagement
         ProfilerP02 = 3965,
         HDSP50 = 3966,
         RESERVED_HDS_END = 3999,
-        INVALID_SENSOR_TYPE = 4095
+        INVALID_SENSOR_TYPE = 4095,
+        LOD_PHI_MIN_SENSOR_TYPE = HDSPXX,
+        LOD_PHI_MAX_SENSOR_TYPE = RESERVED_HDS_END
     }
 
     #region OS specific

@@ -1,5 +1,4 @@
 using Alrinor.Scanning.Control;
-using Alrinor.Scanning.SharedData;
 
 namespace Alrinor.Scanning.P20
 {
