@@ -15,5 +15,5 @@ namespace Alrinor.Scanning.Measurement
         Battery1 = 1, Battery2 = 2, AcPower = 3, CablePacks = 4
     }
 
-    public enum PowerSourceType { Invalid = 0, PowerSupplyUnit = 1 }
+    public enum PowerSourceType { Invalid = 0, PowerSupplyUnit = 1, Battery = 2 }
 }

@@ -1,0 +1,80 @@
+// Stand-in for the host application that loads the plug-in: it creates the device stand-ins, the scanner's
+// folders and the plug-in, runs the one job named on its command line and prints the result.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Alrinor.Scanning.Devices;
+using Alrinor.Scanning.P20;
+
+namespace Alrinor.Scanning.Host
+{
+    internal partial class Program
+    {
+        private static readonly Dictionary<string, Action<string[]>> Jobs = new Dictionary<string, Action<string[]>>
+        {
+            { "beep", Beep },
+            { "plummet", Plummet },
+            { "accel", Accel },
+            { "baseboard", BaseBoardInfo },
+        };
+
+        private static string callerFolder;
+        private static BaseBoardDevice board;
+        private static P20SensorPlugin plugin;
+
+        private static int Main(string[] args)
+        {
+            CultureInfo.DefaultThreadCurrentCulture = CultureInfo.InvariantCulture;
+            Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
+            if (args.Length == 0 || !Jobs.ContainsKey(args[0]))
+            {
+                Console.Error.WriteLine("usage: p20host JOB [ARGS]; jobs: " + string.Join(", ", Jobs.Keys));
+                return 2;
+            }
+
+            // The scanner's folders and serial-port links live in .p20host below the caller's folder.
+            callerFolder = Environment.CurrentDirectory;
+            string home = Directory.CreateDirectory(Path.Combine(callerFolder, ".p20host")).FullName;
+            Environment.CurrentDirectory = home;
+            ScannerEnvironment.Initialize(home);
+            try
+            {
+                using (board = new BaseBoardDevice())
+                using (plugin = new P20SensorPlugin())
+                {
+                    int seen = board.Received.Count;
+                    try
+                    {
+                        Jobs[args[0]](args.Skip(1).ToArray());
+                    }
+                    finally
+                    {
+                        var frames = board.Received.Skip(seen).ToList();
+                        if (frames.Count > 0) Console.WriteLine("base board received: " + string.Join(" ", frames));
+                    }
+                }
+                return 0;
+            }
+            catch (Exception e)
+            {
+                Console.Error.WriteLine("{0}: {1}", args[0], e.Message);
+                return 1;
+            }
+        }
+
+        private static string Arg(string[] args, int index, string name)
+        {
+            if (index >= args.Length) throw new ArgumentException("missing " + name);
+            return args[index];
+        }
+
+        /// <summary>A file named on the command line, relative to where the host was started.</summary>
+        private static string CallerPath(string path)
+        {
+            return Path.Combine(callerFolder, path);
+        }
+    }
+}

@@ -1,0 +1,131 @@
+// Stand-in plumbing for the scanner's serial ports: a pseudo-terminal whose slave side is linked as ./COMn
+// in the working directory, where Mono's SerialPort("COMn") opens it. A device stand-in reads and writes
+// the master side; the slave's modem-line ioctls are served by ptyshim.so (LD_PRELOAD).
+using System;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Threading;
+
+namespace Alrinor.Scanning.Devices
+{
+    public sealed class PseudoTerminal : IDisposable
+    {
+        private const int O_RDWR = 2, O_NOCTTY = 0x100, POLLIN = 1;
+        private readonly int master, slave;
+        private readonly string link;
+
+        public PseudoTerminal(string portName)
+        {
+            master = posix_openpt(O_RDWR | O_NOCTTY);
+            if (master < 0 || grantpt(master) != 0 || unlockpt(master) != 0)
+                throw new IOException("No pseudo-terminal for " + portName);
+            SlavePath = Marshal.PtrToStringAnsi(ptsname(master));
+            slave = open(SlavePath, O_RDWR | O_NOCTTY);   // kept open: the master never sees a hang-up
+            link = Path.Combine(Directory.GetCurrentDirectory(), portName);
+            File.Delete(link);
+            if (symlink(SlavePath, link) != 0)
+                throw new IOException("Cannot link " + link);
+        }
+
+        public string SlavePath { get; private set; }
+
+        /// <summary>Reads what the port's user wrote; 0 when nothing came within the timeout.</summary>
+        public int Read(byte[] buffer, int timeoutMs)
+        {
+            var fds = new PollFd { fd = master, events = POLLIN };
+            if (poll(ref fds, 1, timeoutMs) <= 0 || (fds.revents & POLLIN) == 0)
+            {
+                if (fds.revents != 0) Thread.Sleep(timeoutMs);
+                return 0;
+            }
+            int n = (int)read(master, buffer, (IntPtr)buffer.Length);
+            return Math.Max(n, 0);
+        }
+
+        public void Write(string text)
+        {
+            var bytes = Encoding.ASCII.GetBytes(text);
+            lock (this) write(master, bytes, (IntPtr)bytes.Length);
+        }
+
+        public void Dispose()
+        {
+            File.Delete(link);
+            close(slave);
+            close(master);
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct PollFd { public int fd; public short events; public short revents; }
+
+        [DllImport("libc", SetLastError = true)] private static extern int posix_openpt(int flags);
+        [DllImport("libc")] private static extern int grantpt(int fd);
+        [DllImport("libc")] private static extern int unlockpt(int fd);
+        [DllImport("libc")] private static extern IntPtr ptsname(int fd);
+        [DllImport("libc")] private static extern int open(string path, int flags);
+        [DllImport("libc")] private static extern int close(int fd);
+        [DllImport("libc")] private static extern int symlink(string target, string linkPath);
+        [DllImport("libc")] private static extern int poll(ref PollFd fds, uint nfds, int timeout);
+        [DllImport("libc")] private static extern IntPtr read(int fd, byte[] buffer, IntPtr count);
+        [DllImport("libc")] private static extern IntPtr write(int fd, byte[] buffer, IntPtr count);
+    }
+
+    /// <summary>A device stand-in on a pseudo-terminal that reads lines ending in CR or LF and answers them.</summary>
+    public abstract class SerialDevice : IDisposable
+    {
+        private readonly Thread reader;
+        private volatile bool stopped;
+
+        protected SerialDevice(string portName)
+        {
+            Port = new PseudoTerminal(portName);
+            reader = new Thread(ReadLines) { IsBackground = true, Name = portName };
+            reader.Start();
+        }
+
+        protected PseudoTerminal Port { get; private set; }
+
+        /// <summary>Called on the reader thread for each line received (without its line end).</summary>
+        protected abstract void OnLine(string line);
+
+        /// <summary>Called for raw bytes; the default splits them into lines.</summary>
+        protected virtual void OnBytes(byte[] buffer, int count, StringBuilder pending)
+        {
+            for (int i = 0; i < count; i++)
+            {
+                char c = (char)buffer[i];
+                if (c != '\r' && c != '\n') { pending.Append(c); continue; }
+                if (pending.Length == 0) continue;
+                string line = pending.ToString();
+                pending.Clear();
+                OnLine(line);
+            }
+        }
+
+        private void ReadLines()
+        {
+            var buffer = new byte[4096];
+            var pending = new StringBuilder();
+            while (!stopped)
+            {
+                int n = Port.Read(buffer, 100);
+                try
+                {
+                    if (n > 0) OnBytes(buffer, n, pending);
+                }
+                catch (Exception e)
+                {
+                    Console.Error.WriteLine("{0} stand-in: {1}", reader.Name, e.Message);
+                }
+            }
+        }
+
+        public virtual void Dispose()
+        {
+            stopped = true;
+            reader.Join();
+            Port.Dispose();
+        }
+    }
+}

@@ -1,0 +1,60 @@
+using System;
+using Alrinor.Scanning.Devices;
+using Xunit;
+
+namespace Alrinor.Scanning.P20.Tests
+{
+    public class BaseBoardCommTests : IDisposable
+    {
+        /// <summary>A faulty board: answers each frame with what the test says.</summary>
+        private class ScriptedBoard : SerialDevice
+        {
+            public ScriptedBoard() : base("COM9") { }
+
+            public Func<string, string> Answer { get; set; }
+
+            protected override void OnLine(string line)
+            {
+                string answer = Answer(line);
+                if (answer != null) Port.Write(answer + "\r");
+            }
+        }
+
+        private readonly ScriptedBoard board = new ScriptedBoard();
+        private readonly P20BaseBoard baseBoard;
+
+        public BaseBoardCommTests()
+        {
+            board.Answer = line => "R" + line.Substring(1, 2) + "=1234";
+            baseBoard = new P20BaseBoard(9);
+        }
+
+        [Fact]
+        public void OnlyAReturnForTheRegisterSentIsAnAnswer()
+        {
+            bool okay;
+            Assert.Equal(0x1234, baseBoard.ReadRegister(0x4C, out okay));
+            Assert.True(okay);
+
+            board.Answer = line => "!005";              // error frame
+            baseBoard.ReadRegister(0x4C, out okay);
+            Assert.False(okay);
+
+            board.Answer = line => "R4D=0001";          // answer for another register
+            Assert.Equal(0, baseBoard.ReadRegister(0x4C, out okay));
+            Assert.False(okay);
+            Assert.Throws<BaseBoardCommException>(() => baseBoard.WriteRegister(0x4C, 1));
+
+            board.Answer = line => null;                // no answer in time
+            var started = DateTime.UtcNow;
+            Assert.Throws<BaseBoardCommException>(() => baseBoard.ReadRegister(0x4C));
+            Assert.True(DateTime.UtcNow - started >= TimeSpan.FromSeconds(1.9));
+        }
+
+        public void Dispose()
+        {
+            baseBoard.Dispose();
+            board.Dispose();
+        }
+    }
+}
