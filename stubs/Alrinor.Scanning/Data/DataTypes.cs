@@ -1,0 +1,67 @@
+// Stand-in for the framework's data types (Alrinor.Scanning.Data, and the image container of Alrinor.Scanning):
+// binary and image types, textures, scan-line and image containers.
+using System;
+
+namespace Alrinor.Scanning
+{
+    public interface IImageContainer
+    {
+        int ImageIndex { get; set; }
+    }
+}
+
+namespace Alrinor.Scanning.Data
+{
+    // The four scan types are the sensor's angle modes: Babbage/Jeffress carry angles, Sin/Cos trigonometric values.
+    public enum BinaryType
+    {
+        RawScan = 0, RawScanWithOriInterlaceElevation = 1, PreProcessedRangeScan = 2, ProfileScan = 3,
+        Babbage = RawScan, Jeffress = RawScanWithOriInterlaceElevation, Sin = PreProcessedRangeScan, Cos = ProfileScan,
+        Bitmap = 10, Jpeg = 11, Jpegsf = 12, Jpegsfi = 13, ClassificationMaps = 14,
+        CompressedBayer = 20, Compressed10BitBayer = 21, CompressedVcamSYUV = 22, Compressed10BitVcamSYUV = 23
+    }
+
+    // SDR/HDR are the grabber's names for the 8-bit and 12-bit images.
+    public enum ImageType
+    {
+        Uncompressed = 0, Compressed = 1, ImageUncompressed12Bit = 2, ImageCompressed12Bit = 3, ExtCam = 4,
+        SDR = Uncompressed, SDR_Compressed = Compressed, HDR = ImageUncompressed12Bit, HDR_Compressed = ImageCompressed12Bit
+    }
+
+    /// <summary>
+    /// An image in one byte array: PaddingBefore bytes (paddingLeft + paddingTop, e.g. room for a BMP header), the pixels
+    /// row after row, PaddingAfter bytes (none).
+    /// </summary>
+    public class Texture
+    {
+        public enum Format { U8 = 0, U12 = 1, RGB = 2, RGBA16 = 3, R16G16B16A16 = 4 }
+
+        private static readonly int[] BytesPerPixel = { 1, 2, 3, 8, 8 };
+
+        public Texture(Format format, int width, int height, int paddingLeft, int paddingTop)
+        {
+            Width = width;
+            Height = height;
+            PaddingBefore = paddingLeft + paddingTop;
+            PixelStorage = new byte[PaddingBefore + width * height * BytesPerPixel[(int)format] + PaddingAfter];
+        }
+
+        public byte[] PixelStorage { get; private set; }
+        public int PaddingBefore { get; private set; }
+        public int PaddingAfter { get { return 0; } }
+        public int Width { get; private set; }
+        public int Height { get; private set; }
+    }
+
+    public interface IScanLineContainer
+    {
+    }
+
+    public interface IImageContainerWithPinholeModel : IImageContainer
+    {
+    }
+
+    public interface IImageContainerWithFisheyeModel : IImageContainer
+    {
+    }
+}

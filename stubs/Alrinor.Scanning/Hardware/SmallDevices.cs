@@ -1,0 +1,35 @@
+// Stand-in for the framework's small-device contracts (Alrinor.Scanning.Hardware): time base, motors, display,
+// touch panel and PPS input.
+namespace Alrinor.Scanning.Hardware
+{
+    public interface ITimeBase
+    {
+        /// <summary>In 100 ns ticks.</summary>
+        long GetTimeStamp();
+    }
+
+    public interface IMotorControl
+    {
+    }
+
+    public interface IDisplayControl
+    {
+    }
+
+    public interface ITouchPanel
+    {
+    }
+
+    public enum Baudrate { Baudrate4800 = 0, Baudrate9600 = 1, Baudrate19200 = 2, Baudrate38400 = 3, Baudrate57600 = 4, Baudrate115200 = 5 }
+
+    public interface IPpsControl
+    {
+    }
+}
+
+namespace Alrinor.Scanning.Control
+{
+    public class TouchPoint
+    {
+    }
+}

@@ -1,0 +1,89 @@
+// Stand-in for the framework's scan-measurement types (Alrinor.Scanning.Measurement): quality and scan modes,
+// range filter, line positions and resolution. RangeScan, LinePosTransform and IQualityCalculations are
+// declared here; the sensor area's developer fills their behaviour.
+using System;
+
+namespace Alrinor.Scanning.Measurement
+{
+    // The Precise values are the WFD modes in the sensor's order; the named qualities alias the one they use.
+    public enum QualityType
+    {
+        PreciseI10, PreciseI40, PreciseI160, PreciseI20, PreciseS160, PreciseS640, PreciseS5120, PreciseS80, PreciseI20S, PreciseI80S,
+        PreciseS320, PreciseS2560, PreciseS10240, PreciseI10S, PreciseI160S, PreciseS40, PreciseF100ASC, PreciseI40HDR, PreciseI160S100,
+        PreciseI160S200, PreciseI160S125LSB, PreciseI160S200LSB, PreciseI160S250LSB, PreciseI160S400LSB, PreciseI160S300LS2, PreciseI80,
+        PreciseI40S, PreciseF1, PreciseF2, PreciseF200LS, PreciseF250LS, PreciseF160, PreciseF320, PreciseF640, PreciseF40, PreciseF80,
+        PreciseF100,
+        Highest_Resolution = PreciseI10, FirstAndLast_Strongest = PreciseI160S125LSB
+    }
+
+    // Point mode scans like the sensor's own nadir check (PR3); surface mode is the open-ended profile mode (PR4).
+    public enum ScanMode { ModePR1 = 1, ModePR2 = 2, ModePR3 = 3, ModePR4 = 4, PointMode = ModePR3, SurfaceMode = ModePR4 }
+
+    public enum RangeScanMode { Default = 0 }
+
+    public class RangeFilter
+    {
+        public RangeFilter(double minRange, double maxRange, bool applyRangeFilter)
+        {
+            MinRange = minRange;
+            MaxRange = maxRange;
+            ApplyRangeFilter = applyRangeFilter;
+        }
+
+        public double MinRange { get; private set; }
+        public double MaxRange { get; private set; }
+        public bool ApplyRangeFilter { get; private set; }
+    }
+
+    public static class RangeScan
+    {
+        /// <summary>Point spacing [m] at the range.</summary>
+        public static double GetResolution(double range, double deltaEl, int numEl)
+        {
+            throw new NotImplementedException(); // the sensor area's developer fills this
+        }
+    }
+
+    public interface IQualityCalculations
+    {
+        /// <summary>A Precise* quality for the tool length and resolution.</summary>
+        QualityType GetQualityType(double toolLength, AngularResolution resolution, RangeScanMode rangeScanMode);
+    }
+
+    public class OverlapValues
+    {
+        public OverlapValues(int numOfNonOverlappingFrontLines, int numOfNonOverlappingBackLines)
+        {
+            NumOfNonOverlappingFrontLines = numOfNonOverlappingFrontLines;
+            NumOfNonOverlappingBackLines = numOfNonOverlappingBackLines;
+        }
+
+        public int NumOfNonOverlappingFrontLines { get; private set; }
+        public int NumOfNonOverlappingBackLines { get; private set; }
+    }
+
+    public static class LinePosTransform
+    {
+        public static OverlapValues ApplyOverlapAngleAndExtraLines(double deltaAz, int numAz, int backScanLines)
+        {
+            throw new NotImplementedException(); // the sensor area's developer fills this
+        }
+
+        /// <summary>Whether the window is the whole circle (deltaAz at least 2 pi less the tolerance).</summary>
+        public static bool IsTargetAll(double deltaAz, double tolerance)
+        {
+            throw new NotImplementedException(); // the sensor area's developer fills this
+        }
+
+        /// <summary>The spatial index of a line in time order; onBack == 2 means the back face.</summary>
+        public static int LineTimeIndexToSpatialIndex(int lineTimeIndex, int totalLines, int numBackLines, bool firstPointStartsBackMove,
+            out bool front, out int onBack)
+        {
+            throw new NotImplementedException(); // the sensor area's developer fills this
+        }
+    }
+
+    public interface IDecompressedLine
+    {
+    }
+}
