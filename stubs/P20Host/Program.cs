@@ -19,10 +19,15 @@ namespace Alrinor.Scanning.Host
             { "plummet", Plummet },
             { "accel", Accel },
             { "baseboard", BaseBoardInfo },
+            { "licence", Licence },
+            { "features", Features },
+            { "identity", Identity },
+            { "firmware", Firmware },
         };
 
         private static string callerFolder;
         private static BaseBoardDevice board;
+        private static ProcManService procMan;
         private static P20SensorPlugin plugin;
 
         private static int Main(string[] args)
@@ -43,6 +48,7 @@ namespace Alrinor.Scanning.Host
             try
             {
                 using (board = new BaseBoardDevice())
+                using (procMan = new ProcManService())
                 using (plugin = new P20SensorPlugin())
                 {
                     int seen = board.Received.Count;
@@ -54,6 +60,7 @@ namespace Alrinor.Scanning.Host
                     {
                         var frames = board.Received.Skip(seen).ToList();
                         if (frames.Count > 0) Console.WriteLine("base board received: " + string.Join(" ", frames));
+                        if (procMan.Requests.Count > 0) Console.WriteLine("procman received: " + string.Join("; ", procMan.Requests));
                     }
                 }
                 return 0;

@@ -1,4 +1,6 @@
 using System;
+using System.ServiceModel;
+using Alrinor.Scanning.Hardware;
 using Alrinor.Scanning.Measurement;
 
 namespace Alrinor.Scanning.P20
@@ -10,6 +12,7 @@ namespace Alrinor.Scanning.P20
     public class P20SensorPlugin : IDisposable
     {
         private readonly Accelerometer accelerometer;
+        private readonly IProcMan procMan;
 
         public P20SensorPlugin()
         {
@@ -17,6 +20,11 @@ namespace Alrinor.Scanning.P20
             UserInterface = new UserInterface(BaseBoard);
             LaserPlummet = new LaserPlummet(BaseBoard);
             accelerometer = new Accelerometer(BaseBoard);
+            procMan = ProcmanFactory.Create();
+            Licensing = new LicenseManagement.LicenseManagement(BaseBoard, procMan);
+            var licence = new LicenseManagement.LicenseManagementThreadSafe(Licensing);
+            LicenseManager = licence;
+            FeatureManager = licence;
         }
 
         public IP20BaseBoard BaseBoard { get; private set; }
@@ -35,8 +43,17 @@ namespace Alrinor.Scanning.P20
             get { return accelerometer; }
         }
 
+        public ILicenseManager LicenseManager { get; private set; }
+
+        public IFeatureManager FeatureManager { get; private set; }
+
+        /// <summary>The licence manager itself, for the key clearing the interfaces do not offer.</summary>
+        public LicenseManagement.LicenseManagement Licensing { get; private set; }
+
         public void Dispose()
         {
+            var channel = procMan as ICommunicationObject;
+            if (channel != null) channel.Abort();
             accelerometer.Dispose();
             BaseBoard.Dispose();
         }

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using Alrinor.Scanning.P20;
-using Alrinor.Scanning.Logging;
 
 namespace Alrinor.Scanning.P20
 {

@@ -175,7 +175,7 @@ namespace Alrinor.Scanning.P20.LicenseManagement
                             SetSensorinformation(m_decoder.SensorType, m_decoder.SerialNumber, m_decoder.InfoFlag);
                             if(m_decoder.InfoFlag == InfoFlag.LOD_PRODUCTION_FLAG)
                             {
-                                m_procMan.CommitPersistentData();
+                                m_procMan.CommitPersistentData(false);
                             }
                             else
                             {
@@ -217,7 +217,7 @@ namespace Alrinor.Scanning.P20.LicenseManagement
                         case SecurityKeyType.LOD_DELETE_ALL_KEYS_KEY:
                             Persistency.Persistency.Instance.data.maintenanceLicenseKey = string.Empty;
                             Persistency.Persistency.Instance.data.sensorDemoKey = string.Empty;
-                            Persistency.Persistency.Instance.data.infoFlag = InfoFlag.LOD_INVALID_FLAG;
+                            Persistency.Persistency.Instance.data.infoFlag = (int)InfoFlag.LOD_INVALID_FLAG;
                             ClearAllOptionKeys();
                             break;
 
