@@ -23,6 +23,7 @@ namespace Alrinor.Scanning.Host
             { "features", Features },
             { "identity", Identity },
             { "firmware", Firmware },
+            { "power", Power },
         };
 
         private static string callerFolder;
@@ -51,6 +52,7 @@ namespace Alrinor.Scanning.Host
                 using (procMan = new ProcManService())
                 using (plugin = new P20SensorPlugin())
                 {
+                    WaitQuiet();   // the start's power-source reads are over before the job runs
                     int seen = board.Received.Count;
                     try
                     {
@@ -70,6 +72,13 @@ namespace Alrinor.Scanning.Host
                 Console.Error.WriteLine("{0}: {1}", args[0], e.Message);
                 return 1;
             }
+        }
+
+        /// <summary>Waits until the base board has received nothing for 700 ms (at most 10 s).</summary>
+        private static void WaitQuiet()
+        {
+            var end = DateTime.UtcNow.AddSeconds(10);
+            for (int count = -1; count != board.Received.Count && DateTime.UtcNow < end; Thread.Sleep(700)) count = board.Received.Count;
         }
 
         private static string Arg(string[] args, int index, string name)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Alrinor.Scanning.Devices;
 using Alrinor.Scanning.Measurement;
 using Xunit;
@@ -15,7 +16,7 @@ namespace Alrinor.Scanning.P20.Tests
             Assert.Equal(0x0A01, Board[BaseBoardDevice.RegBeep]);
             Plugin.UserInterface.ShutdownBeep();
             Assert.Equal(0x190A, Board[BaseBoardDevice.RegBeep]);
-            Assert.Equal(new[] { "S1C=0A01", "S1C=190A" }, Board.Received);
+            Assert.Equal(new[] { "S1C=0A01", "S1C=190A" }, Board.Received.Where(frame => frame.StartsWith("S1C")));
         }
 
         [Fact]

@@ -28,7 +28,10 @@ namespace Alrinor.Scanning.P20.Tests
         public void Restart()
         {
             Plugin.Dispose();
-            // started off xunit's synchronization context, which would wait for the ProcMan channel's open operation
+            // on Mono the closed port's reader still waits for a line: a dummy note ends it before the new port opens
+            Board.SendNote(0);
+            Thread.Sleep(200);
+            // started off xunit's synchronization context: the test would wait for the base board's background workers
             Plugin = Task.Run(() => new P20SensorPlugin()).Result;
         }
 

@@ -13,6 +13,7 @@ namespace Alrinor.Scanning.P20
     {
         private readonly Accelerometer accelerometer;
         private readonly IProcMan procMan;
+        private readonly PowerManagementBase powerManagement;
 
         public P20SensorPlugin()
         {
@@ -25,6 +26,10 @@ namespace Alrinor.Scanning.P20
             var licence = new LicenseManagement.LicenseManagementThreadSafe(Licensing);
             LicenseManager = licence;
             FeatureManager = licence;
+            // the P30 family: the scanner types of HDSP30, HDSP40 and HDSP50 licences
+            var scannerType = LicenseManager.ScannerType;
+            powerManagement = scannerType == ScannerType.HDS7000 || scannerType == ScannerType.HDS7100 || scannerType == ScannerType.HDS7000FA
+                ? (PowerManagementBase)new P30PowerManagement(BaseBoard) : new P20PowerManagement(BaseBoard);
         }
 
         public IP20BaseBoard BaseBoard { get; private set; }
@@ -50,12 +55,17 @@ namespace Alrinor.Scanning.P20
         /// <summary>The licence manager itself, for the key clearing the interfaces do not offer.</summary>
         public LicenseManagement.LicenseManagement Licensing { get; private set; }
 
+        public IPowerManagement PowerManagement
+        {
+            get { return powerManagement; }
+        }
+
         public void Dispose()
         {
             var channel = procMan as ICommunicationObject;
             if (channel != null) channel.Abort();
             accelerometer.Dispose();
-            BaseBoard.Dispose();
+            powerManagement.Dispose();   // and with it the base board
         }
     }
 }

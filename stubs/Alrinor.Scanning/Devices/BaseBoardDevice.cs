@@ -1,6 +1,7 @@
 // Stand-in for the scanner's base board (a microcontroller on COM1): it answers the ASCII register protocol
 // (G<aa> / S<aa>=<dddd> -> R<aa>=<dddd>, errors !<nnn>, notes N<nnn>) from its own register table.
-// The register numbers are those of the product's P20BaseBoard.
+// The register numbers are those of the product's P20BaseBoard. It carries two smart batteries (1-wire gauge) and
+// a DC input that can be put in, taken out and changed, and powers the system from the sources it is told to select.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -21,6 +22,10 @@ namespace Alrinor.Scanning.Devices
         public const int RegAccelerationX = 0x4C, RegAccelerationY = 0x4D, RegAccelerationZ = 0x4E, RegOneWireBlock = 0x60;
 
         public const int ErrorUnknownRegister = 0x002;
+        public const int NotePowerButtonPressed = 1, NotePowerButtonReleased = 2, NotePowerSourceStatusChanged = 5;
+
+        // A battery is empty at 12.8 V and full at 15.6 V; below 12 V the board flags any source's voltage as low.
+        private const double EmptyVolts = 12.8, FullVolts = 15.6, LowVolts = 12.0;
 
         private readonly Dictionary<int, int> registers = new Dictionary<int, int>();
         private readonly Dictionary<int, string> hardwareInfo = new Dictionary<int, string>();
@@ -42,7 +47,8 @@ namespace Alrinor.Scanning.Devices
                 { RegHardwareInfoSelect, 0 },
             };
             foreach (var pair in initial) registers[pair.Key] = pair.Value;
-            for (int i = 0; i < 3; i++) registers[RegSourceVoltage + i] = 0;
+            double[] volts = { 15.0, 0, 0 };    // battery 1 in, no battery 2, no DC supply
+            for (int i = 0; i < 3; i++) FitPowerSource(i, volts[i], 20);
             string[] board = { "BB-P20-3", "6005123", "V1", "T1804-0211", "2018-04-11" };
             string[] panel = { "UP-P20", "6005140", "A", "T1804-0317", "2018-04-17" };
             for (int field = 0; field < 5; field++)
@@ -76,6 +82,48 @@ namespace Alrinor.Scanning.Devices
         public void SendNote(int noteId)
         {
             Port.Write(string.Format("N{0:X3}\r", noteId));
+        }
+
+        /// <summary>
+        /// Puts a power source in (volts above 0) or takes it out (0) – 0 battery 1, 1 battery 2, 2 the DC input –
+        /// and notes the change. A battery's gauge reports its temperature and a charge that follows its voltage.
+        /// </summary>
+        public void SetPowerSource(int source, double volts, double celsius = 20)
+        {
+            lock (registers) FitPowerSource(source, volts, celsius);
+            SendNote(NotePowerSourceStatusChanged);
+        }
+
+        private void FitPowerSource(int source, double volts, double celsius)
+        {
+            int detected = 1 << source, low = 0x10 << source, oneWire = 0x1000 << source;
+            int status = registers[RegPowerSourceStatus] & ~(detected | low | oneWire);
+            if (volts > 0) status |= detected | (volts < LowVolts ? low : 0) | (source < 2 ? oneWire : 0);
+            registers[RegPowerSourceStatus] = status;
+            registers[RegSourceVoltage + source] = (int)Math.Round(volts * 1000);
+            byte[] block = OneWire[source];
+            Array.Clear(block, 0, block.Length);
+            if ((status & oneWire) != 0)
+            {
+                short temperature = (short)Math.Round(celsius * 256);
+                block[1] = (byte)temperature; block[2] = (byte)(temperature >> 8);
+                block[29] = 20;                                   // sense resistor, mOhm
+                block[53] = 4480 & 0xFF; block[54] = 4480 >> 8;   // design capacity, mAh
+                for (int i = 34; i < 40; i++) block[i] = 224;     // full design capacity at every temperature
+                block[59] = 1;
+                double charge = Math.Max(0, Math.Min(1, (volts - EmptyVolts) / (FullVolts - EmptyVolts)));
+                block[12] = (byte)Math.Round(charge * 4.48 * 2048 * 0.020);   // remaining charge, in the gauge's units
+            }
+            SelectPowerSource(registers[RegPowerSourceSelect]);
+        }
+
+        /// <summary>The system runs on the selected sources that are present, else on the first present one.</summary>
+        private void SelectPowerSource(int selection)
+        {
+            int[] sources = { 0, 0x01, 0x02, 0x04, 0x03 };   // none, primary, secondary, external, both
+            int present = registers[RegPowerSourceStatus] & 0x07;
+            int active = sources[selection] & present;
+            registers[RegPowerSourceActive] = active != 0 ? active : present & -present;
         }
 
         protected override void OnLine(string line)
@@ -148,6 +196,11 @@ namespace Alrinor.Scanning.Devices
                 case RegHardwareInfoSelect:
                     if (!hardwareInfo.TryGetValue(value, out hardwareInfoText)) return null;
                     break;
+                case RegPowerSourceSelect:
+                    if (value >= 5) return null;
+                    registers[register] = value;
+                    SelectPowerSource(value);
+                    return value;
                 case RegLcdVcomSave:
                     value = registers[RegLcdVcom];
                     break;
