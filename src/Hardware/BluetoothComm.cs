@@ -34,7 +34,6 @@ namespace Alrinor.Scanning.P20.Bluetooth
             m_syncMessageQueue = new Queue<string>();       //receive queue for all synchronous messages from collector
             
             m_comPort = new SerialPort();
-            m_comPort.ReceivedBytesThreshold = 1;
             m_comPort.DataReceived += new SerialDataReceivedEventHandler(m_comPort_DataReceived);
             //serial port related worker threads
             m_rxListenerWorker = new BackgroundWorker();
@@ -81,7 +80,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 
                 //port options
                 m_comPort.NewLine = "\r";
-                m_comPort.Parity = Parity.None;
+                m_comPort.Parity = System.IO.Ports.Parity.None;
                 m_comPort.DataBits = 8;
                 m_comPort.Handshake = Handshake.RequestToSend;
 
@@ -338,6 +337,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
                         }
 
                         Thread.Sleep(TimeRool);
+                        if (m_comPort.BytesToRead > 0) m_comPort_DataReceived(m_comPort, null);   // Mono never raises DataReceived
 
                         rxTimer.Stop();
 

@@ -10,6 +10,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 
     public enum PairingMode
     {
+        UnDefined = 0,
         GAP_non_pairing = 1,
         GAP_pairing
     }
@@ -23,6 +24,9 @@ namespace Alrinor.Scanning.P20.Bluetooth
 
     public enum DiscoverabilityMode
     {
+        UnDefined = 0,
+        Discoverable = GAP_general_discoverable,
+        NonDiscoverable = GAP_non_discoverable,
         GAP_non_discoverable = 1,
         GAP_limited_discoverable,
         GAP_general_discoverable
@@ -30,6 +34,9 @@ namespace Alrinor.Scanning.P20.Bluetooth
 
     public enum ConnectivityMode
     {
+        UnDefined = 0,
+        ConnectableFrom = GAP_connectable,
+        NotConnectable = GAP_non_connectable,
         GAP_non_connectable = 1,
         GAP_connectable
     }
@@ -64,12 +71,14 @@ namespace Alrinor.Scanning.P20.Bluetooth
     public enum BluetoothMode
     {
         ATMode,
+        LCI_COM = ATMode,   // the AT command line protocol of BluetoothComm
         DataMode,
         ExtendedDataMode
     }
 
     public enum DataMode
     {
+        UnDefined = 0,
         DataMode = 1,
         ExtendedDataMode
     }
@@ -109,6 +118,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 
     public enum SecurityMode
     {
+        UnDefined = 0,
         Disabled = 1,
         Enabled_Enforce_BT2,
         Enabled_Fixed_Pin,
@@ -120,6 +130,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 
     public enum PowerSaveMode
     {
+        UnDefined = 0,
         OnlineModeOnly = 1,
         SleepMode,
         SleepStopMode,
@@ -163,6 +174,15 @@ namespace Alrinor.Scanning.P20.Bluetooth
         ObjectPush = 5,
         PAN_PANU = 8,
         PAN_NAP = 9
+    }
+
+    public enum SRegister
+    {
+    }
+
+    public enum BondStatus
+    {
+        UnDefined = -1
     }
 
     #endregion Enumerations

@@ -19,6 +19,21 @@ namespace Alrinor.Scanning
 
     public interface IBluetoothManager
     {
+        void Initialize(int comPort);
+        Control.BluetoothConfiguration GetBluetoothConfiguration();
+        void AttachDataReceivedHandler(BluetoothDataReceivedEventHandler handler);
+        void SetBluetoothConfiguration(Control.BluetoothConfiguration configuration, BluetoothDataReceivedEventHandler handler);
+        void SetBluetoothConfiguration(Control.BluetoothConfiguration configuration);
+        void ReConfigureModule();
+        void EnableModule();
+        void DisableModule();
+        void BluetoothLoopback(bool bEnable = true);
+        string BluetoothProductionTest(string bdAddr, int buildConnectionTimeInSec);
+        Control.BluetoothState State { get; }
+        BluetoothConnectionState GetConnectionState();
+        string ReadVersionInformation();
+        string ReadDeviceAddress();
+        event EventHandler<BluetoothStateChangedEventArgs> StateChanged;
     }
 }
 
@@ -42,5 +57,7 @@ namespace Alrinor.Scanning.Control
 
     public interface IGpsMessage
     {
+        string Message { get; }
+        GpsPositionSource Source { get; }
     }
 }

@@ -40,7 +40,7 @@ namespace Alrinor.Scanning.Devices
             {
                 { RegLoaderVersion, 0x0102 }, { RegRunwareVersion, 0x0305 }, { RegUniqueIdHigh, 0x0012 }, { RegUniqueIdLow, 0xD687 },
                 { RegFanIntensity, 0 }, { RegPlummetIntensity, 0 }, { RegBeep, 0 }, { RegLcdVcom, 120 }, { RegLcdVcomSave, 120 },
-                { RegBluetoothEnable, 0 }, { RegHeatSinkTemperature, 3150 }, { RegAutoRun, 0 }, { RegPowerSourceSelect, 0 },
+                { RegBluetoothEnable, 1 }, { RegHeatSinkTemperature, 3150 }, { RegAutoRun, 0 }, { RegPowerSourceSelect, 0 },
                 { RegActualCurrent, 1850 }, { RegActualPower, 277 }, { RegReboot, 0 }, { RegHardShutdown, 0 },
                 { RegPowerSwitches, 0x130F }, { RegAccelerationX, 12 }, { RegAccelerationY, 0x10000 - 5 }, { RegAccelerationZ, 981 },
                 { RegPowerSourceActive, 0 }, { RegPowerSourceStatus, 0 }, { RegOneWireControl, 0 }, { RegOneWireSelect, 0 },
