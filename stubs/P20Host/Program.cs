@@ -19,6 +19,7 @@ namespace Alrinor.Scanning.Host
             { "plummet", Plummet },
             { "accel", Accel },
             { "baseboard", BaseBoardInfo },
+            { "bt", Bluetooth },
             { "licence", Licence },
             { "features", Features },
             { "identity", Identity },
@@ -28,6 +29,7 @@ namespace Alrinor.Scanning.Host
 
         private static string callerFolder;
         private static BaseBoardDevice board;
+        private static BluetoothModuleDevice btModule;
         private static ProcManService procMan;
         private static P20SensorPlugin plugin;
 
@@ -49,6 +51,7 @@ namespace Alrinor.Scanning.Host
             try
             {
                 using (board = new BaseBoardDevice())
+                using (btModule = new BluetoothModuleDevice(() => board[BaseBoardDevice.RegBluetoothEnable] != 0))
                 using (procMan = new ProcManService())
                 using (plugin = new P20SensorPlugin())
                 {
@@ -62,6 +65,7 @@ namespace Alrinor.Scanning.Host
                     {
                         var frames = board.Received.Skip(seen).ToList();
                         if (frames.Count > 0) Console.WriteLine("base board received: " + string.Join(" ", frames));
+                        if (btModule.Received.Count > 0) Console.WriteLine("bluetooth module received: " + string.Join(" ", btModule.Received));
                         if (procMan.Requests.Count > 0) Console.WriteLine("procman received: " + string.Join("; ", procMan.Requests));
                     }
                 }

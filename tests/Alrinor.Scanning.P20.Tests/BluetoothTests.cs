@@ -1,9 +1,107 @@
+using System.Collections.Generic;
+using System.Threading;
+using System.IO;
+using System.Linq;
+using Alrinor.Scanning.Control;
 using Alrinor.Scanning.Devices;
 using Alrinor.Scanning.P20.Bluetooth;
 using Xunit;
 
 namespace Alrinor.Scanning.P20.Tests
 {
+    public class BluetoothJobTests : PluginFixture
+    {
+        private readonly BluetoothModuleDevice module;
+        private readonly List<string> states = new List<string>();
+
+        public BluetoothJobTests()
+        {
+            module = new BluetoothModuleDevice(() => Board[BaseBoardDevice.RegBluetoothEnable] != 0);
+            Plugin.Bluetooth.StateChanged += (sender, e) => states.Add(e.State.ToString());
+        }
+
+        /// <summary>xunit waits for the workers a test starts; the plug-in's serial workers run until it is disposed.</summary>
+        private static void WithoutTestContext()
+        {
+            SynchronizationContext.SetSynchronizationContext(null);
+        }
+
+        private IEnumerable<string> PowerFrames
+        {
+            get { return Board.Received.Where(frame => frame.StartsWith("S1F=")); }
+        }
+
+        [Fact]
+        public void ConfigurationIsWrittenAndReadBackSwitchedOff()
+        {
+            Assert.Equal(BluetoothState.NoSuchDevice, Plugin.Bluetooth.State);
+            Plugin.Bluetooth.SetBluetoothConfiguration(new BluetoothConfiguration { BluetoothSwitch = BluetoothSwitch.AlwaysOn, DeviceAddress = 0x0012F3998877 });
+            Assert.Contains("<BluetoothSwitch>AlwaysOn</BluetoothSwitch>", File.ReadAllText(Path.Combine(ScannerEnvironment.Instance.UserConfigFolder, "Bluetooth.config")));
+
+            Restart();
+            var configuration = Plugin.Bluetooth.GetBluetoothConfiguration();
+            Assert.Equal(0x0012F3998877ul, configuration.DeviceAddress);
+            Assert.Equal(BluetoothSwitch.Off, configuration.BluetoothSwitch);   // read back Off: the start leaves the module alone
+            Assert.Equal(BluetoothState.NoSuchDevice, configuration.State);
+            Assert.Empty(module.Received);
+        }
+
+        [Fact]
+        public void SetConfigurationNamesAndSecuresTheModuleThenSwitchesItOff()
+        {
+            WithoutTestContext();
+            Plugin.Bluetooth.SetBluetoothConfiguration(new BluetoothConfiguration { BluetoothSwitch = BluetoothSwitch.On }, e => { });
+            Assert.Equal("\"" + Plugin.Bluetooth.GetBluetoothConfiguration().Name + "\"", module["AGLN"]);
+            Assert.Equal(new[] { "4", "0,0", "1", "1" }, new[] { module["AGSM"], module["ADWM"], module["AGDM"], module["AGCM"] });
+            Assert.Equal(new[] { "Disabling", "Disabled", "Off", "InActive", "Disabling", "Disabled" }, states);
+            Assert.Equal(new[] { "S1F=0000", "S1F=0001", "S1F=0000" }, PowerFrames);
+        }
+
+        [Fact]
+        public void VersionAndAddressAreReadFromTheModule()
+        {
+            WithoutTestContext();
+            Assert.Equal("connectBlue,4.1.0,0318,2.1.2,6.1,CSR", Plugin.Bluetooth.ReadVersionInformation());
+            Assert.Equal("0012F3201A2B", Plugin.Bluetooth.ReadDeviceAddress());
+            Assert.Equal(new[] { "AT*AILVI?", "AT*AILBA?" }, module.Received);
+        }
+
+        [Fact]
+        public void GpsSentencesReachTheHandlerAndLoopBackToTheReceiver()
+        {
+            WithoutTestContext();
+            var messages = new List<IGpsMessage>();
+            Plugin.Bluetooth.SetBluetoothConfiguration(new BluetoothConfiguration { BluetoothSwitch = BluetoothSwitch.On }, e => { lock (messages) messages.Add((IGpsMessage)e); });
+            module.GpsOn = true;
+            Plugin.Bluetooth.BluetoothLoopback(true);
+            Assert.True(WaitFor(() => { lock (messages) return messages.Count >= 2; }));
+            Assert.StartsWith("$GPGGA,", messages[0].Message);
+            Assert.Matches(@"^\$GPRMC,[^\r\n]*\*[0-9A-F]{2}$", messages[1].Message);
+            Assert.Equal(GpsPositionSource.Bluetooth, messages[0].Source);
+            Assert.Equal(BluetoothState.Connectable, Plugin.Bluetooth.State);
+            Assert.True(WaitFor(() => module.ToRemote.Contains(messages[1].Message)));
+        }
+
+        [Fact]
+        public void ProductionTestEchoesThroughTheStationAndResetsThePeer()
+        {
+            WithoutTestContext();
+            string result = Plugin.Bluetooth.BluetoothProductionTest(module.StationAddress, 0);
+            Assert.StartsWith("True,", result);
+            Assert.True(double.Parse(result.Substring(5)) > 0);
+            Assert.Equal(20 * 1024, module.ToRemote.Length);
+            Assert.Equal(new[] { "255", "000000000000,0,0,\"\"", "1" }, new[] { module["ADDSP"], module["ADRDRP=0"], module["AGCM"] });
+            Assert.Equal(BluetoothState.Disabled, Plugin.Bluetooth.State);
+            Assert.Equal("S1F=0000", PowerFrames.Last());
+        }
+
+        public override void Dispose()
+        {
+            base.Dispose();
+            module.Dispose();
+        }
+    }
+
     public class BluetoothModuleTests
     {
         [Fact]

@@ -14,6 +14,7 @@ namespace Alrinor.Scanning.P20
         private readonly Accelerometer accelerometer;
         private readonly IProcMan procMan;
         private readonly PowerManagementBase powerManagement;
+        private readonly PXXBluetoothManager bluetooth;
 
         public P20SensorPlugin()
         {
@@ -30,6 +31,8 @@ namespace Alrinor.Scanning.P20
             var scannerType = LicenseManager.ScannerType;
             powerManagement = scannerType == ScannerType.HDS7000 || scannerType == ScannerType.HDS7100 || scannerType == ScannerType.HDS7000FA
                 ? (PowerManagementBase)new P30PowerManagement(BaseBoard) : new P20PowerManagement(BaseBoard);
+            bluetooth = new PXXBluetoothManager(LicenseManager, BaseBoard);
+            bluetooth.Initialize(P20.Bluetooth.BluetoothComm.DefaultComPortNr);
         }
 
         public IP20BaseBoard BaseBoard { get; private set; }
@@ -60,8 +63,14 @@ namespace Alrinor.Scanning.P20
             get { return powerManagement; }
         }
 
+        public IBluetoothManager Bluetooth
+        {
+            get { return bluetooth; }
+        }
+
         public void Dispose()
         {
+            bluetooth.Dispose();
             var channel = procMan as ICommunicationObject;
             if (channel != null) channel.Abort();
             accelerometer.Dispose();

@@ -19,14 +19,9 @@ namespace Alrinor.Scanning
 
     public interface IBluetoothManager
     {
-        void Initialize(int comPort);
         Control.BluetoothConfiguration GetBluetoothConfiguration();
-        void AttachDataReceivedHandler(BluetoothDataReceivedEventHandler handler);
         void SetBluetoothConfiguration(Control.BluetoothConfiguration configuration, BluetoothDataReceivedEventHandler handler);
         void SetBluetoothConfiguration(Control.BluetoothConfiguration configuration);
-        void ReConfigureModule();
-        void EnableModule();
-        void DisableModule();
         void BluetoothLoopback(bool bEnable = true);
         string BluetoothProductionTest(string bdAddr, int buildConnectionTimeInSec);
         Control.BluetoothState State { get; }
