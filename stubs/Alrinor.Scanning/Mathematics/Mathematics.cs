@@ -1,5 +1,5 @@
 // Stand-in for the framework's mathematics (Alrinor.Scanning.Mathematics): angle conversions, checksums,
-// matrices and camera models. CRCCalculator is declared here; the sensor area's developer fills it.
+// matrices and camera models.
 using System;
 
 namespace Alrinor.Scanning.Mathematics
@@ -31,22 +31,37 @@ namespace Alrinor.Scanning.Mathematics
         }
     }
 
+    /// <summary>
+    /// Checksums: the GeoCom CRC is CRC-16/ARC (the sensor board stand-in checks it the same way); the compressed
+    /// scan lines carry CRC-8 (polynomial 0x07) of the block size and CRC-32 (IEEE) of the block.
+    /// </summary>
     public static class CRCCalculator
     {
-        /// <summary>The sensor board's GeoCom CRC.</summary>
         public static ushort Crc16(byte[] data)
         {
-            throw new NotImplementedException(); // the sensor area's developer fills this
+            int crc = 0;
+            foreach (byte b in data)
+            {
+                crc ^= b;
+                for (int bit = 0; bit < 8; bit++) crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xA001 : crc >> 1;
+            }
+            return (ushort)crc;
         }
 
         public static byte Crc8(byte[] data)
         {
-            throw new NotImplementedException(); // the sensor area's developer fills this
+            int crc = 0;
+            foreach (byte b in data)
+            {
+                crc ^= b;
+                for (int bit = 0; bit < 8; bit++) crc = (crc & 0x80) != 0 ? (crc << 1) ^ 0x07 : crc << 1;
+            }
+            return (byte)crc;
         }
 
         public static uint Crc32(byte[] buffer, int offset, int length)
         {
-            throw new NotImplementedException(); // the sensor area's developer fills this
+            return System.IO.Hashing.Crc32.HashToUInt32(new ReadOnlySpan<byte>(buffer, offset, length));
         }
     }
 

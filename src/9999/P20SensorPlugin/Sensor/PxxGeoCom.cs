@@ -6,11 +6,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using Alrinor.Scanning;
 using Alrinor.Scanning.Mathematics;
-using Alrinor.Scanning.Mathematics.Geometry3d;
-using Alrinor.Scanning.Mathematics.Geometry3d.Manifolds;
-using Alrinor.Scanning.Mathematics.Geometry3d.Primitives;
-using Alrinor.Scanning.Mathematics.LinearAlgebra;
-using Alrinor.Scanning.Mathematics.Rotations;
 
 namespace Alrinor.Scanning.P20
 {
