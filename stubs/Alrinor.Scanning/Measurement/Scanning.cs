@@ -1,6 +1,7 @@
 // Stand-in for the framework's scan-measurement types (Alrinor.Scanning.Measurement): quality and scan modes,
-// range filter, line positions and resolution. RangeScan, LinePosTransform and IQualityCalculations are
-// declared here; the sensor area's developer fills their behaviour.
+// range filter, line positions and resolution. A scan's lines (as the sensor board runs them): a window over
+// the whole circle is scanned with both faces, each mirror turn giving a line of each face while the head turns
+// half a circle (the faces overlap by a few lines); other windows with one face.
 using System;
 
 namespace Alrinor.Scanning.Measurement
@@ -40,7 +41,7 @@ namespace Alrinor.Scanning.Measurement
         /// <summary>Point spacing [m] at the range.</summary>
         public static double GetResolution(double range, double deltaEl, int numEl)
         {
-            throw new NotImplementedException(); // the sensor area's developer fills this
+            return range * Math.Abs(deltaEl) / Math.Max(numEl - 1, 1);
         }
     }
 
@@ -64,22 +65,31 @@ namespace Alrinor.Scanning.Measurement
 
     public static class LinePosTransform
     {
+        /// <summary>The lines of each face that do not overlap the other face: half the requested lines each when both faces scan.</summary>
         public static OverlapValues ApplyOverlapAngleAndExtraLines(double deltaAz, int numAz, int backScanLines)
         {
-            throw new NotImplementedException(); // the sensor area's developer fills this
+            return backScanLines == 0 ? new OverlapValues(numAz, 0) : new OverlapValues((numAz + 1) / 2, numAz / 2);
         }
 
         /// <summary>Whether the window is the whole circle (deltaAz at least 2 pi less the tolerance).</summary>
         public static bool IsTargetAll(double deltaAz, double tolerance)
         {
-            throw new NotImplementedException(); // the sensor area's developer fills this
+            return deltaAz >= 2 * Math.PI - tolerance;
         }
 
-        /// <summary>The spatial index of a line in time order; onBack == 2 means the back face.</summary>
+        /// <summary>
+        /// The spatial index of a line in time order; onBack == 2 means the back face. With both faces the lines
+        /// alternate in time (the back face first when the first point starts the back move) and lie in space
+        /// front lines first, then back lines; with one face (no back lines) time and space agree.
+        /// </summary>
         public static int LineTimeIndexToSpatialIndex(int lineTimeIndex, int totalLines, int numBackLines, bool firstPointStartsBackMove,
             out bool front, out int onBack)
         {
-            throw new NotImplementedException(); // the sensor area's developer fills this
+            bool back = numBackLines == 0 ? firstPointStartsBackMove : (lineTimeIndex % 2 == 1) != firstPointStartsBackMove;
+            front = !back;
+            onBack = back ? 2 : 1;
+            if (numBackLines == 0) return lineTimeIndex;
+            return back ? totalLines - numBackLines + lineTimeIndex / 2 : lineTimeIndex / 2;
         }
     }
 

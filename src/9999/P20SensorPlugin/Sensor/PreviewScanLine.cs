@@ -1,6 +1,5 @@
 using Alrinor.Scanning.Measurement;
 using Alrinor.Scanning;
-using Alrinor.Scanning.Measurement.AsynMeasurement;
 using Alrinor.Scanning.P20;
 using Alrinor.Scanning.P20.Sensor;
 using System;

@@ -321,7 +321,11 @@ namespace Alrinor.Scanning.P20
             ProfilerCircles,
             DecodedTrigon,
             RawTrigonV2,
-            RawAngleV2
+            RawAngleV2,
+            ReplayDump = RawAngleV2,
+            PreProcessedReplayDump = RawTrigonV2,
+            DecodedRawPolar = DecodedAngle,
+            DecodedPreProcessedPolar = DecodedTrigon
         }
     }
 }

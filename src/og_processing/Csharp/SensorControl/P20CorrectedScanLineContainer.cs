@@ -278,7 +278,7 @@ namespace Alrinor.Scanning.P20
 
 			cPointer = this.CompressLineBody(detailedInvalidPoints, cPointer, azimuth, elevation, range, intensity, status, statusExt);
 
-			var datalength = (uint)((int)cPointer - (int)blockStart);
+			var datalength = (uint)(cPointer.ToInt64() - blockStart.ToInt64());
 
 			// block size
 			*(int*)blockSizePointer = (int)datalength;
@@ -286,10 +286,10 @@ namespace Alrinor.Scanning.P20
 			var headerCrc = CRCCalculator.Crc8(BitConverter.GetBytes(datalength));
 			*(byte*)headerCrcPointer = headerCrc;
 			// block crc
-			var blockCrc = CRCCalculator.Crc32(this.UnalignedBuffer.Buffer, (int)blockStart - (int)this.UnalignedBuffer.Pointer, (int)datalength);
+			var blockCrc = CRCCalculator.Crc32(this.UnalignedBuffer.Buffer, (int)(blockStart.ToInt64() - this.UnalignedBuffer.Pointer.ToInt64()), (int)datalength);
 			*(int*)blockCrcPointer = (int)blockCrc;
 
-			this.ProcessedDataStream.SetLength((uint)((int)cPointer - (int)this.UnalignedBuffer.Pointer));
+			this.ProcessedDataStream.SetLength(cPointer.ToInt64() - this.UnalignedBuffer.Pointer.ToInt64());
 			this.ProcessedDataStream.Position = 0;
 		}
 

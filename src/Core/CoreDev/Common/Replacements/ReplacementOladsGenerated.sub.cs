@@ -1,18 +1,11 @@
 using System;
 using System.IO;
-using Alrinor.Scanning.Common;
-using Alrinor.Scanning.Kinematic;
 using System.Xml.Serialization;
 using Alrinor.Scanning.Hardware;
 using System.Diagnostics;
 using System.Reflection;
 using System.Runtime.Serialization.Formatters.Binary;
-using Alrinor.Scanning.Common.COSInterfaces;
-using Alrinor.Scanning.Common.Diagnostics;
-using Alrinor.Scanning.Common.SensorSupport;
-using Alrinor.Scanning.Common.Configuration;
 using Alrinor.Scanning.Measurement;
-using Alrinor.Scanning.Common.CustomExceptions;
 
 namespace Alrinor.Scanning.P20
 {
@@ -47,6 +40,20 @@ namespace Alrinor.Scanning.P20
                 new AlignedScanLineBuffer(6, Kinematic.RayStreamingKinematic.KinBufferElements);
         }
 
+
+        /// <summary> Decodes the body into azimuth, elevation, range, intensity, status and extended status. </summary>
+        public override unsafe void DecodeSensorStreamBody()
+        {
+            Kinematic.RayStreamingKinematic.DecodeSensorStreamBodyToAngles(NumElevations, NumOfReturns, TrigonometricData,
+                (byte*)UnalignedBuffer.Pointer + SensorStreamFormat.CalculateRawLineHeaderSize(), (float*)AlignedBuffer.GetVector(0));
+
+            AlignedBuffer.UpdateVectorType(0, AlignedScanLineBuffer.BufferContentType.Azimuth);
+            AlignedBuffer.UpdateVectorType(1, AlignedScanLineBuffer.BufferContentType.Elevation);
+            AlignedBuffer.UpdateVectorType(2, AlignedScanLineBuffer.BufferContentType.Range);
+            AlignedBuffer.UpdateVectorType(3, AlignedScanLineBuffer.BufferContentType.Intensity);
+            AlignedBuffer.UpdateVectorType(4, AlignedScanLineBuffer.BufferContentType.Status);
+            AlignedBuffer.UpdateVectorType(5, AlignedScanLineBuffer.BufferContentType.StatusExt);
+        }
 
         /// <summary> Skips the correction for raw lines. </summary>
         /// <param name="kinModule"> kinematic module. </param>
@@ -98,9 +105,9 @@ namespace Alrinor.Scanning.P20
                 }
                 *(int*)source = (int)intHelper;
                 source += 4;
-                *(Int64*)source = this.FirstPointTimeStamp;
+                *(Int64*)source = (long)this.FirstPointTimeStamp;
                 source += 8;
-                *(Int64*)source = this.LastPointTimeStamp;
+                *(Int64*)source = (long)this.LastPointTimeStamp;
                 source += 8;
                 byte helperbyte;
                 helperbyte = (byte)(PPSInTimeStamps.Count << 1);
@@ -122,11 +129,11 @@ namespace Alrinor.Scanning.P20
                     *(Int32*)source = (int)p.Id;
                     source += 4;
                 }
-                *(float*)source = InclLenOriAtAz0.Radian;
+                *(float*)source = InclLenOriAtAz0;
                 source += 4;
-                *(float*)source = InclCroOriAtAz0.Radian;
+                *(float*)source = InclCroOriAtAz0;
                 source += 4;
-                *(float*)source = Temperature.Celsius;
+                *(float*)source = (float)Temperature.Celsius;
                 source += 4;
             }
 
@@ -134,7 +141,7 @@ namespace Alrinor.Scanning.P20
             
             unsafe
             {
-                uint finalLength = (uint)((int)source - (int)UnalignedBuffer.Pointer);
+                uint finalLength = (uint)(source.ToInt64() - UnalignedBuffer.Pointer.ToInt64());
                 *(int*)UnalignedBuffer.Pointer = (int)finalLength;                
                 
                 // Update processed data stream length here again to match final compressed line length

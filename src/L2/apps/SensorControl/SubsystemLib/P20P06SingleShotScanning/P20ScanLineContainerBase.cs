@@ -3,11 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using Alrinor.Scanning.Data;
-using Alrinor.Scanning.Kinematic.WindMillController;
 using Alrinor.Scanning.Measurement;
 using Alrinor.Scanning.P20.Kinematic;
-using Alrinor.Scanning.SensorFrame;
-using Alrinor.Scanning.SensorFrame.SensorFrameV2;
 
 namespace Alrinor.Scanning.P20
 {

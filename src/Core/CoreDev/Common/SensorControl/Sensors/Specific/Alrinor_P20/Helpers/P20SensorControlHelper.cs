@@ -1,4 +1,3 @@
-using Alrinor.Scanning.Common;
 using System;
 
 namespace Alrinor.Scanning.P20
