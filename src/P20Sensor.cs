@@ -490,7 +490,7 @@ namespace Alrinor.Scanning.P20
             var overlapValues = LinePosTransform.ApplyOverlapAngleAndExtraLines(scanWindowDeltaAz, numAz, backScanLines);
 
             TimeSpan scanDuration = TimeSpan.FromSeconds(expectedScanDuration);
-            return Tuple.Create(scanDuration, elevationRotationTime, frontScanLines, (int)overlapValues.NumOfNonOverlappingFrontLines, backScanLines, (int)overlapValues.NumOfNonOverlappingBackLines);
+            return Tuple.Create(scanDuration, elevationRotationTime, frontScanLines, (int)overlapValues.NumOfNonOverlappingFrontLines, (int)overlapValues.NumOfNonOverlappingBackLines, backScanLines);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -669,7 +669,7 @@ namespace Alrinor.Scanning.P20
 
             _sensorTraceSource.TraceEvent(TraceEventType.Verbose, 0, "ScanTest: StartElOri={0:F4} PointsPerLine={1} ElevationStep={2:F4} NumLines={3}",
                 elAngleStart, pointsPerLine, deltaAngle, numberLines);
-            TestTriggerAngle(elAngleStart, pointsPerLine, deltaAngle, numberLines, 0, true, modeSinCos, modeWfd, bypassWFD);
+            TestTriggerAngle(elAngleStart, pointsPerLine, deltaAngle, numberLines, 0, true, bypassWFD, modeWfd, modeSinCos);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -1156,13 +1156,15 @@ namespace Alrinor.Scanning.P20
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Close()
         {
-            _geoCom.COM_End();
+            if (_geoCom != null)
+                _geoCom.COM_End();
             _geoCom = null;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Dispose()
         {
+            GC.SuppressFinalize(this);
             _geoCom.COM_CloseConnection();
             _geoCom.COM_End();
         }

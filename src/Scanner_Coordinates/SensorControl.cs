@@ -15,7 +15,7 @@ namespace Alrinor.Scanning.P20.Sensor
         public PpsControl(ISensor sensor)
         {
             this.sensor = sensor;
-            this.baudrate = Baudrate.Baudrate4800;
+            this.baudrate = null;
         }
 
         public string PpsUtcStartDate
