@@ -4,6 +4,10 @@ namespace Alrinor.Scanning
     public interface IAngleSensor
     {
         LazyProperty<OriDirection> LaserOriDirection { get; }
+
+        AngularVelocity AzimuthVelocity { get; }
+
+        AngularVelocity ElevationVelocity { get; }
     }
 
     public interface ITiltSensor

@@ -3,6 +3,7 @@
 using System;
 using System.Diagnostics;
 using System.Threading;
+using System.Threading.Tasks;
 using Alrinor.Scanning.Data;
 using Alrinor.Scanning.Measurement;
 
@@ -136,9 +137,55 @@ namespace Alrinor.Scanning.Control
         public int NumberOfScannedBackLines { get; private set; }
     }
 
+    /// <summary>The sensor's top-level control as the host uses it.</summary>
     public interface ISensorControl
     {
         SensorControlState State { get; }
+
+        Exception LastError { get; }
+
+        void Initialize();
+
+        void MoveLaser(SensorDirection direction, Face face, Distance range, MoveModes mode);
+
+        void MoveCamera(SensorDirection direction, Face face, double range, MoveModes mode);
+
+        void MoveToHomePosition();
+
+        void Rotate(double azVelocity, double elVelocity);
+
+        void StopRotate();
+
+        SensorVector[] GetDistance(SensorDirection direction, Face face, int numSamples, ICancellationTokenEx cancellationToken);
+
+        SensorDirection GetLaserDirection(Distance distance, out Face face);
+
+        SensorDirection GetCameraDirection(double distance, out Face face);
+
+        bool CheckNadir();
+
+        Version GetHardwareRevision();
+
+        bool GetSynchState();
+
+        void GetSynchInfo(out int synchronisationCounter, out string lastReceivedNmeaMessage, out int nmeaChecksumFailureCounter, out int nmeaWithoutPpsCounter,
+            out double totalDriftInNs, out double driftInPpm);
+
+        void CalibrateTiltSensorFineIndex(out double lenghtIndex, out double crossIndex);
+
+        void GetTiltSensorFineIndices(out double lenghtIndex, out double crossIndex);
+
+        void SetTiltSensorFineIndices(double lenghtIndex, double crossIndex);
+
+        ScanParameter GetRawScanParameter(double centerAz, double centerEl, double deltaAz, double deltaEl, int numAz, int numEl, ScanMode? forcedScanMode,
+            QualityType? forcedQualityType, double? forcedElSpeed, double? oriScanElevationOffset);
+
+        ScanParameter GetRangeScanParameter(SensorWindow window, Face scanFace, int numAz, int numEl, bool tiltCorrected, ScanMode? forcedScanMode,
+            QualityType? forcedQualityType, RangeScanMode? rangeScanMode, double? forcedElSpeed, RangeFilter rangeFilter, bool applyTraceFilter, bool doubleScan = false);
+
+        ScanParameter GetProfilerScanParameter(double centerEl, double deltaEl, int numEl, QualityType? forcedQualityType, double? forcedElSpeed, RangeFilter rangeFilter);
+
+        Task<ScanStatistics> StartScan(ScanParameter scanParams, Progress progress, ICancellationTokenEx cancellationToken, IScanLineObserver dataSink);
     }
 
     public static class SensorControlExtensions

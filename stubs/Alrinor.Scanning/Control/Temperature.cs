@@ -18,5 +18,10 @@ namespace Alrinor.Scanning.Control
 
     public interface ITemperatureManagement
     {
+        ManualProperty<bool> AutomaticFanIntensityRegulation { get; }
+
+        ManualProperty<int> FanIntensity { get; }
+
+        ComputedProperty<bool> OutOfTemperatureRange { get; }
     }
 }

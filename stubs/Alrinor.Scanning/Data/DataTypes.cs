@@ -55,6 +55,13 @@ namespace Alrinor.Scanning.Data
 
     public interface IScanLineContainer
     {
+        System.IO.Stream ProcessedDataStream { get; }
+
+        int LineTimeIndex { get; }
+
+        int LineSpatialIndex { get; }
+
+        Measurement.IDecompressedLine PreviewScanLine { get; }
     }
 
     public interface IImageContainerWithPinholeModel : IImageContainer

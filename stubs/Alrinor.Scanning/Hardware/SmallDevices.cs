@@ -10,6 +10,15 @@ namespace Alrinor.Scanning.Hardware
 
     public interface IMotorControl
     {
+        void SetVelocities(AngularVelocity azVelocity, AngularVelocity elVelocity);
+
+        void DeactivateAzMotor();
+
+        void ActivateAzMotor();
+
+        double GetElMotorVoltage();
+
+        LazyProperty<bool> IsAzMotorActive { get; }
     }
 
     public interface IDisplayControl
@@ -24,6 +33,11 @@ namespace Alrinor.Scanning.Hardware
 
     public interface IPpsControl
     {
+        string PpsUtcStartDate { get; }
+
+        string PpsUtcDate { get; }
+
+        Baudrate PpsBaudrate { get; set; }
     }
 }
 

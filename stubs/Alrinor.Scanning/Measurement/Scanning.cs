@@ -93,7 +93,17 @@ namespace Alrinor.Scanning.Measurement
         }
     }
 
+    /// <summary>A line's profile for a preview.</summary>
     public interface IDecompressedLine
     {
+        float[] Range { get; set; }
+
+        float[] Intensity { get; set; }
+
+        int NumElevations { get; set; }
+
+        int LineSpatialIndex { get; set; }
+
+        Face LineFace { get; }
     }
 }
