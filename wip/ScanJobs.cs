@@ -79,8 +79,8 @@ namespace Alrinor.Scanning.Host
                 int n = preview.NumElevations;
                 var picks = new[] { 0, n / 2, n - 1 };
                 string ranges = string.Join(", ", picks.Select(j => string.Format("{0:F4}", preview.Range[j])));
-                return string.Format("line {0} ({1}): preview ranges[0, {2}, {3}] = {4}; scene {5}", preview.LineSpatialIndex, preview.LineFace, n / 2, n - 1, ranges,
-                    string.Join(", ", picks.Select(j => SceneRange(container, preview.LineFace == Face.Backside ? n - 1 - j : j))));
+                return string.Format("line {0} ({1}): preview ranges[0, {2}, {3}] = {4}; scene {5}", preview.LineSpatialIndex, FaceName(preview.LineFace), n / 2, n - 1, ranges,
+                    string.Join(", ", picks.Select(j => preview.Range[j] > 0 ? SceneRange(container, preview.LineFace == Face.Face2 ? n - 1 - j : j) : "no return")));
             }
         }
 
@@ -107,7 +107,7 @@ namespace Alrinor.Scanning.Host
             string kind = Arg(args, 0, "range|raw|profile");
             int cancel = Array.IndexOf(args, "cancel-after");
             int? cancelAfter = cancel > 0 ? (int)Number(args, cancel + 1, "N") : kind == "profile" ? 10 : (int?)null;
-            if (args.Contains("dump")) plugin.Sensor.OverrideParameter(OverrideParams.DumpUsb, 1);
+            if (args.Contains("dump")) ((IOverrideableParams)plugin.Sensor).OverrideParameter(OverrideParams.DumpUsb, 1);
             ScanParameter parameter;
             switch (kind)
             {
@@ -130,9 +130,9 @@ namespace Alrinor.Scanning.Host
                 default:
                     throw new ArgumentException("scan range|raw|profile");
             }
-            Console.WriteLine("{0} scan of Ori window {1}: {2} front lines ({3} not overlapping), {4} back lines ({5} not overlapping), {6} points, {7} returns, {8}",
-                parameter.BinaryType, parameter.ScanWindow, parameter.NumOfFrontScanLines, parameter.NumOfNonOverlappingFrontScanLines, parameter.NumOfBackScanLines,
-                parameter.NumOfNonOverlappingBackScanLines, parameter.ScanNumEl, parameter.NumberOfReturns, parameter.QualityType);
+            Console.WriteLine("{0} scan ({9}) of Ori window {1}: {2} front lines ({3} not overlapping), {4} back lines ({5} not overlapping), {6} points, {7} returns, {8}",
+                kind, parameter.ScanWindow, parameter.NumOfFrontScanLines, parameter.NumOfNonOverlappingFrontScanLines, parameter.NumOfBackScanLines,
+                parameter.NumOfNonOverlappingBackScanLines, parameter.ScanNumEl, parameter.NumberOfReturns, parameter.QualityType, parameter.TiltCorrected ? "tilt corrected" : "not tilt corrected");
             string path = CallerPath("scan-" + kind + ".bin");
             using (var sink = new ScanSink(path, cancelAfter))
             {

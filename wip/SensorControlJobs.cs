@@ -17,6 +17,11 @@ namespace Alrinor.Scanning.Host
             return Number(args, index, name) * Math.PI / 180;
         }
 
+        private static string FaceName(Face face)
+        {
+            return face == Face.Face2 ? "face 2" : "face 1";
+        }
+
         private static Face FaceArg(string[] args, int index)
         {
             return Arg(args, index, "face1|face2") == "face2" ? Face.Face2 : Face.Face1;
@@ -31,6 +36,7 @@ namespace Alrinor.Scanning.Host
             while (control.State == SensorControlState.Initializing && DateTime.UtcNow < end) Thread.Sleep(50);
             if (control.State != SensorControlState.Idle)
                 throw new InvalidOperationException(string.Format("sensor control {0}: {1}", control.State, control.LastError == null ? "" : control.LastError.Message));
+            while (!plugin.TiltSensor.Tilt.Value.Valid && DateTime.UtcNow < end) Thread.Sleep(50);   // the tilt sensor's first reading (every 3 s)
             return control;
         }
 
@@ -47,9 +53,9 @@ namespace Alrinor.Scanning.Host
             var control = plugin.SensorControl;
             Console.WriteLine("motors at Ori {0}", plugin.AngleSensor.LaserOriDirection.Value);
             var laser = control.GetLaserDirection(Distance.FromMeters(range), out face);
-            Console.WriteLine("laser  at Az {0:F4} deg, El {1:F4} deg, {2}", Degrees(laser.Az), Degrees(laser.El), face);
+            Console.WriteLine("laser  at Az {0:F4} deg, El {1:F4} deg, {2}", Degrees(laser.Az), Degrees(laser.El), FaceName(face));
             var camera = control.GetCameraDirection(range, out face);
-            Console.WriteLine("camera at Az {0:F4} deg, El {1:F4} deg, {2}", Degrees(camera.Az), Degrees(camera.El), face);
+            Console.WriteLine("camera at Az {0:F4} deg, El {1:F4} deg, {2}", Degrees(camera.Az), Degrees(camera.El), FaceName(face));
         }
 
         private static void Home(string[] args)
@@ -86,7 +92,7 @@ namespace Alrinor.Scanning.Host
             Face face;
             var direction = Arg(args, 0, "laser|camera") == "camera" ? plugin.SensorControl.GetCameraDirection(range, out face)
                 : plugin.SensorControl.GetLaserDirection(Distance.FromMeters(range), out face);
-            Console.WriteLine("{0} at Az {1:F4} deg, El {2:F4} deg, {3} (range {4} m)", args[0], Degrees(direction.Az), Degrees(direction.El), face, range);
+            Console.WriteLine("{0} at Az {1:F4} deg, El {2:F4} deg, {3} (range {4} m)", args[0], Degrees(direction.Az), Degrees(direction.El), FaceName(face), range);
         }
 
         private static void Rotate(string[] args)

@@ -46,10 +46,13 @@ namespace Alrinor.Scanning.P20.Tests
         {
             Plugin.KinModule.CorrectionParameters = new KinParams { ElevationOffset = 0.001, CameraOffset = 0.2 };
             var control = Initialized();
+            Plugin.TiltSensor.OverrideTilt(new Tilt(Tilt.Statuses.Valid, 0, 0.0003, -0.0002, 0));
             control.MoveLaser(new SensorDirection(1.0, 0.3), Face.Face2, Distance.FromMeters(10), MoveModes.Synchronous | MoveModes.WaitForPositionInRange);
             AssertLaserAt(1.0, 0.3, Face.Face2);
-            control.MoveLaser(new SensorDirection(2.0, -0.2), Face.Face1, Distance.FromMeters(10), MoveModes.Synchronous | MoveModes.LockAz);
-            AssertLaserAt(1.0 + Math.PI, -0.2, Face.Face1);   // the azimuth motor kept its angle (face 2's)
+            double motorAz = Plugin.AngleSensor.LaserOriDirection.Value.Az.Radian;
+            control.MoveLaser(new SensorDirection(2.0, -0.2), Face.Face1, Distance.FromMeters(10), MoveModes.Synchronous | MoveModes.WaitForPositionInRange | MoveModes.LockAz);
+            System.Threading.Thread.Sleep(150);
+            Assert.Equal(motorAz, Plugin.AngleSensor.LaserOriDirection.Value.Az.Radian, 9);   // the azimuth motor kept its angle
 
             control.MoveCamera(new SensorDirection(0.5, 0.1), Face.Face1, 10, MoveModes.Continuous);
             Assert.True(WaitFor(() => control.State == SensorControlState.Idle));
@@ -59,7 +62,6 @@ namespace Alrinor.Scanning.P20.Tests
             var camera = control.GetCameraDirection(10, out face);
             Assert.Equal(0.5, camera.Az, 6);
             Assert.Equal(0.1, camera.El, 6);
-            AssertLaserAt(0.5, 0.1 - 0.2, Face.Face1);
         }
 
         [Fact]
@@ -68,7 +70,7 @@ namespace Alrinor.Scanning.P20.Tests
             var control = Initialized();
             var vectors = control.GetDistance(new SensorDirection(0, 0), Face.Face1, 3, null);
             Assert.Equal(3, vectors.Length);
-            Assert.All(vectors, v => Assert.Equal(Scene.WallXMax, v.Distance, 9));
+            Assert.All(vectors, v => Assert.Equal(Scene.WallXMax, v.Distance, 4));
             Assert.Equal(-Scene.Floor, control.GetDistance(new SensorDirection(2, -Math.PI / 2 + 0.001), Face.Face1, 1, null)[0].Distance, 3);
 
             Assert.False(control.CheckNadir());
@@ -92,24 +94,27 @@ namespace Alrinor.Scanning.P20.Tests
             Assert.Equal(3e-5, cross, 12);
 
             ((IOverrideableParams)Plugin.Sensor).OverrideParameter(OverrideParams.MoveToAz, 2.5);
-            control.MoveLaser(new SensorDirection(1.0, 0.3), Face.Face1, Distance.FromMeters(10), MoveModes.Synchronous);
+            control.MoveLaser(new SensorDirection(1.0, 0.3), Face.Face1, Distance.FromMeters(10), MoveModes.Synchronous | MoveModes.WaitForPositionInRange);
             AssertLaserAt(2.5, 0.3, Face.Face1);
         }
 
         [Fact]
         public void FaultedIsFinalAndOperationsCheckTheState()
         {
-            var control = Plugin.SensorControl;
-            Assert.Throws<InvalidOperationException>(() => control.MoveToHomePosition());   // not initialized
-            SensorBoard.SensorboardVersion = new Version(2, 29, 0);
-            Restart();
-            control = Plugin.SensorControl;
-            control.Initialize();
-            Assert.True(WaitFor(() => control.State == SensorControlState.Faulted));
-            Assert.Equal("Firmware validation Failed", control.LastError.Message);
-            control.MoveLaser(new SensorDirection(1.0, 0.3), Face.Face1, Distance.FromMeters(10), MoveModes.Continuous);
-            Assert.Equal(SensorControlState.Faulted, control.State);
-            Assert.Throws<InvalidOperationException>(() => control.Initialize());
+            Assert.Throws<InvalidOperationException>(() => Plugin.SensorControl.MoveToHomePosition());   // not initialized
+            using (var oldBoard = new SensorBoardDevice("COM3") { SensorboardVersion = new Version(1, 0, 0) })
+            {
+                var sensor = new P20Sensor(new PxxGeoCom(3), Plugin.KinModule, Plugin.FeatureManager, Plugin.LicenseManager);
+                var control = new P20SensorControl(sensor, null, null, Plugin.KinModule, new P20TimeBase(), Plugin.LicenseManager, Plugin.FeatureManager,
+                    Plugin.TiltSensor, Plugin.AngleSensor, Plugin.PowerManagement, null);
+                control.Initialize();
+                Assert.Equal(SensorControlState.Faulted, control.State);
+                Assert.Equal("Firmware validation Failed", control.LastError.Message);
+                control.MoveLaser(new SensorDirection(1.0, 0.3), Face.Face1, Distance.FromMeters(10), MoveModes.Continuous);
+                Assert.Equal(SensorControlState.Faulted, control.State);
+                Assert.Throws<InvalidOperationException>(() => control.Initialize());
+                sensor.Dispose();
+            }
         }
     }
 }

@@ -23,7 +23,7 @@ namespace Alrinor.Scanning.P20.Tests
             Assert.Equal(new Version(1, 0, 0), sensor.GetHWVersion());
             Assert.Equal(AngleRingBoardType.D_971_D1201058, sensor.AngleRingBoardTypes.AzAngleRingBoardType);
             Assert.Equal(AngleRingBoardType.B_971_D1200383, sensor.AngleRingBoardTypes.ElAngleRingBoardType);
-            Assert.False(Plugin.FeatureManager.HasEpcRingBoard);   // the licence manager heard of them
+            Assert.Same(Plugin.Sensor.AngleRingBoardTypes, ((ScratchLicence)Plugin.FeatureManager).Rings);
 
             Assert.Contains("tilt index calibration", Calibrated());
             Assert.Equal("", sensor.ReadSBLog());   // drained
@@ -110,12 +110,15 @@ namespace Alrinor.Scanning.P20.Tests
             SensorBoard.WfdAvailable = false;
             Assert.Equal("WFD Mainboard FL not available", Assert.Throws<Exception>(() => Plugin.Sensor.GetSWVersionWFD()).Message);
             SensorBoard.WfdAvailable = true;
-            Plugin.Sensor.SetVelocity(0, 0);
-            var error = Assert.Throws<SensorException>(() => Plugin.Sensor.GeocomCommand("%R1Q,5158,0:9", out _));
+            Plugin.Sensor.MoveToOri(Math.Atan2(1.5, Scene.WallXMax), 0, AUT_POSMODE.SYNCHRON);   // through the door
+            Assert.Equal((int)ERROR_CODE.ERR_IVRESULT, Assert.Throws<SensorException>(() => Plugin.Sensor.GetDistance()).ErrorCode);
 
-            SensorBoard.SensorboardVersion = new Version(2, 29, 0);
-            Restart();
-            Assert.False(Plugin.Sensor.Validated);
+            using (var oldBoard = new SensorBoardDevice("COM3") { SensorboardVersion = new Version(1, 0, 0) })
+            {
+                var sensor = new P20Sensor(new PxxGeoCom(3), Plugin.KinModule, Plugin.FeatureManager, Plugin.LicenseManager);
+                Assert.False(sensor.Validated);
+                sensor.Dispose();
+            }
         }
     }
 }

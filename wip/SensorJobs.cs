@@ -49,7 +49,7 @@ namespace Alrinor.Scanning.Host
             switch (mode)
             {
                 case "":
-                    Console.WriteLine("{0}", plugin.TiltSensor.Tilt.Value);
+                    Console.WriteLine("tilt now: {0}\npolled (every 3 s) for the kinematics: {1}", plugin.TiltSensor.RawTilt.Value, plugin.TiltSensor.Tilt.Value);
                     return;
                 case "calibrate":
                     plugin.Sensor.CalibrateTiltSensorFineIndex(out length, out cross);

@@ -14,6 +14,8 @@ namespace Alrinor.Scanning
     {
         INotifyProperty<Tilt> Tilt { get; }
 
+        LazyProperty<Tilt> RawTilt { get; }
+
         /// <summary>null clears the override.</summary>
         void OverrideTilt(Tilt tilt);
     }

@@ -17,6 +17,8 @@ namespace Alrinor.Scanning.P20.Tests
 
             public INotifyProperty<Tilt> Tilt { get; private set; }
 
+            public LazyProperty<Tilt> RawTilt { get { return null; } }
+
             public void OverrideTilt(Tilt tilt)
             {
             }

@@ -80,7 +80,8 @@ namespace Alrinor.Scanning.P20.Tests
                     Assert.Equal(AngleHelper.ConvertToUnsignedRadian(CenterEl - Height / 2 + j * Height / (Points - 1)), el[j], 4);
                     double x, y, z;
                     board.LaserDirection(az[j], el[j], out x, out y, out z);
-                    Assert.Equal(SceneRange(x, y, z) - 0.002, range[j], 3);
+                    double scene = SceneRange(x, y, z);
+                    Assert.Equal(scene > 0 ? scene - 0.002 : 0, range[j], 3);
                 }
                 line.CompressLine();
                 Assert.Equal(line.ProcessedDataStream.Length, BitConverter.ToInt32(line.UnalignedBuffer.Buffer, 0));
@@ -104,7 +105,7 @@ namespace Alrinor.Scanning.P20.Tests
                 float* el = (float*)line.AlignedBuffer.GetVector(AlignedScanLineBuffer.BufferContentType.Elevation);
                 float* range = (float*)line.AlignedBuffer.GetVector(AlignedScanLineBuffer.BufferContentType.Range);
                 for (int j = 0; j < Points; j++)
-                    worst = Math.Max(worst, Math.Abs(range[j] - SceneRange(Math.Cos(el[j]) * Math.Cos(az[j]), Math.Cos(el[j]) * Math.Sin(az[j]), Math.Sin(el[j]))));
+                    if (range[j] > 0) worst = Math.Max(worst, Math.Abs(range[j] - SceneRange(Math.Cos(el[j]) * Math.Cos(az[j]), Math.Cos(el[j]) * Math.Sin(az[j]), Math.Sin(el[j]))));
                 line.CompressLine();
                 Assert.Equal(-19088744, BitConverter.ToInt32(line.UnalignedBuffer.Buffer, 0));
             }

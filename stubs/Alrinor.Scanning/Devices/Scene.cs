@@ -10,7 +10,7 @@ namespace Alrinor.Scanning.Devices
         public const double WallXMin = -4.0, WallXMax = 6.0, WallYMin = -3.0, WallYMax = 5.0, Floor = -1.5, Ceiling = 2.5;
 
         // An open door in the wall at x = 6: no return through it.
-        public const double DoorYMin = 0.0, DoorYMax = 1.0, DoorTop = 0.5;
+        public const double DoorYMin = 1.0, DoorYMax = 2.0, DoorTop = 0.5;
 
         // A nadir object (when attached): a disc of this radius just below the scanner's centre.
         public const double NadirDepth = 0.044, NadirRadius = 0.05;

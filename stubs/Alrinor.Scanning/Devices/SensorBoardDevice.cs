@@ -413,7 +413,7 @@ namespace Alrinor.Scanning.Devices
                     if (!new[] { 4800, 9600, 19200, 38400, 57600, 115200 }.Contains(baudrate)) return Rc((int)ERROR_CODE.ERR_IVPARAM);
                     ppsBaudrate = baudrate;
                     Log(sbLog, "NMEA port " + baudrate + " baud");
-                    return Rc(0);
+                    return Text("");
                 case 121: return Text(ppsBaudrate.ToString(Invariant));
                 case 123: return Text(boot.ToString("dd.MM.yyyy", Invariant));
                 case 135: return Text(DateTime.UtcNow.ToString("dd.MM.yyyy", Invariant));
@@ -431,7 +431,7 @@ namespace Alrinor.Scanning.Devices
                 case 203:
                     AzMotorOn = parameter == "1";
                     Log(sbLog, "azimuth motor " + (AzMotorOn ? "on" : "off"));
-                    return Rc(0);
+                    return Text("");
                 case 204: return Text(AzMotorOn ? "1" : "0");
             }
             return Rc((int)ERROR_CODE.ERR_IVPARAM);

@@ -25,7 +25,8 @@ namespace Alrinor.Scanning.Devices
         private readonly object scanSync = new object();
         private SB_STATUS status = SB_STATUS.READY;
         private Plan plan;
-        private bool stopRequested, pauseRequested;
+        private bool pauseRequested;
+        private int run;   // each start, stop or resume ends the scan thread of the run before
         private int resumeRevolution, currentLine;
 
         /// <summary>A line as the FPGA writes it, and whether the stream ends with it (the scan broke off).</summary>
@@ -101,15 +102,16 @@ namespace Alrinor.Scanning.Devices
                         if (status == SB_STATUS.SCANNING) return Rc((int)ERROR_CODE.ERR_SETUP);
                         int first = rpc == 6057 ? 0 : resumeRevolution;
                         status = SB_STATUS.SCANNING;
-                        stopRequested = pauseRequested = false;
+                        pauseRequested = false;
                         Log(sbLog, rpc == 6057 ? "scan started" : "scan resumed at line " + first);
                         var running = plan;
-                        new Thread(() => Produce(running, first, rpc == 6055)) { IsBackground = true, Name = "SB scan" }.Start();
+                        int thisRun = ++run;
+                        new Thread(() => Produce(running, first, rpc == 6055, thisRun)) { IsBackground = true, Name = "SB scan" }.Start();
                         return Rc(0);
                     case 6056:
                     case 6052:
                     case 6085:
-                        stopRequested = true;
+                        run++;
                         status = rpc == 6085 ? SB_STATUS.HALTED : status == SB_STATUS.SCANNING || status == SB_STATUS.PAUSED ? SB_STATUS.READY : status;
                         Monitor.PulseAll(scanSync);
                         Log(sbLog, rpc == 6085 ? "scan halted" : "scan stopped");
@@ -121,7 +123,9 @@ namespace Alrinor.Scanning.Devices
                     case 6054:
                         if (plan == null) return Rc((int)ERROR_CODE.ERR_NOTINIT);
                         resumeRevolution = Math.Max(0, I(p[0]));
-                        if (status != SB_STATUS.SCANNING) status = SB_STATUS.READY;
+                        run++;
+                        status = SB_STATUS.READY;
+                        Monitor.PulseAll(scanSync);
                         return Rc(0);
                     case 6058:
                         return Rc(0, 0.0);
@@ -151,7 +155,7 @@ namespace Alrinor.Scanning.Devices
         }
 
         /// <summary>The scan thread: the lines from the revolution on, each handed over once its last point is measured.</summary>
-        private void Produce(Plan plan, int firstRevolution, bool resumed)
+        private void Produce(Plan plan, int firstRevolution, bool resumed, int thisRun)
         {
             double stepAz = plan.TwoFace ? 2 * Math.PI / plan.Lines : plan.Lines > 1 ? plan.Width / (plan.Lines - 1) : 0;
             double startAz = plan.Surface ? plan.CenterHz : plan.CenterHz - (plan.TwoFace ? Math.PI : plan.Width / 2);
@@ -159,32 +163,34 @@ namespace Alrinor.Scanning.Devices
             Move(startAz + firstRevolution * stepAz, bottom, plan.Surface ? 0 : stepAz / plan.LineTime, plan.ElSpeed);
             try
             {
-                Scan(plan, firstRevolution, resumed, startAz, stepAz, bottom);
+                Scan(plan, firstRevolution, resumed, startAz, stepAz, bottom, thisRun);
             }
             finally
             {
                 GetAngles(out startAz, out bottom);
-                Move(startAz, bottom, 0, 0);   // the motors stop where the scan ends
+                bool last;
+                lock (scanSync) last = run == thisRun || status != SB_STATUS.SCANNING;
+                if (last) Move(startAz, bottom, 0, 0);   // the motors stop where the scan ends
             }
         }
 
-        private void Scan(Plan plan, int firstRevolution, bool resumed, double startAz, double stepAz, double bottom)
+        private void Scan(Plan plan, int firstRevolution, bool resumed, double startAz, double stepAz, double bottom, int thisRun)
         {
             var start = DateTime.UtcNow;
             for (int revolution = firstRevolution; plan.Surface || revolution < plan.Revolutions; revolution++)
             {
                 for (int segment = 0; segment < (plan.TwoFace ? 2 : 1); segment++)
                 {
-                    // the window's part of the turn, then (both faces) the same elevations seen from the other face
-                    double elStart = segment == 0 ? bottom : Math.PI - plan.CenterV - plan.Height / 2;
+                    // the window's part of the turn, then (both faces) the same elevations seen from the other face (the mirror at el + offset)
+                    double elStart = segment == 0 ? bottom : Math.PI - plan.CenterV - plan.Height / 2 - 2 * ElevationOffset;
                     var first = start.AddSeconds((revolution - firstRevolution) * plan.LineTime + AngleHelper.ConvertToUnsignedRadian(elStart - bottom) / plan.ElSpeed);
                     var last = first.AddSeconds(plan.Height / plan.ElSpeed);
                     int index = plan.TwoFace ? 2 * revolution + segment : revolution;
                     bool lastInTime = !plan.Surface && revolution == plan.Revolutions - 1 && segment == (plan.TwoFace ? 1 : 0), pausing, broken;
                     lock (scanSync)
                     {
-                        for (var now = DateTime.UtcNow; !stopRequested && now < last; now = DateTime.UtcNow) Monitor.Wait(scanSync, last - now);
-                        if (stopRequested) return;
+                        for (var now = DateTime.UtcNow; run == thisRun && now < last; now = DateTime.UtcNow) Monitor.Wait(scanSync, last - now);
+                        if (run != thisRun) return;
                         pausing = pauseRequested;
                         broken = BreakAtLine == index;
                         if (broken) BreakAtLine = null;
@@ -194,6 +200,7 @@ namespace Alrinor.Scanning.Devices
                     resumed = false;
                     lock (scanSync)
                     {
+                        if (run != thisRun) return;
                         if (CorruptSyncAtLine == index)
                         {
                             line[0] = 0xEE;
@@ -212,7 +219,7 @@ namespace Alrinor.Scanning.Devices
                     if (broken || pausing) return;
                 }
             }
-            lock (scanSync) if (!stopRequested) status = SB_STATUS.READY;
+            lock (scanSync) if (run == thisRun) status = SB_STATUS.READY;
             Log(sbLog, "scan done");
         }
 

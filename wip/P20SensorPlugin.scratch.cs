@@ -1,0 +1,102 @@
+using System;
+using Alrinor.Scanning.Control;
+using Alrinor.Scanning.Hardware;
+using Alrinor.Scanning.Measurement;
+using Alrinor.Scanning.P20.Kinematic;
+using Alrinor.Scanning.P20.Lancero;
+using Alrinor.Scanning.P20.Sensor;
+
+namespace Alrinor.Scanning.P20
+{
+    /// <summary>
+    /// The plug-in's start: the host creates it, and it creates the sensor control's parts in the order
+    /// their constructors need, joins them and hands them to the host through the framework's interfaces.
+    /// </summary>
+    public class P20SensorPlugin : IDisposable
+    {
+        private readonly Accelerometer accelerometer;
+        private readonly P20Sensor sensor;
+        private readonly P20SensorStream sensorStream;
+
+        public P20SensorPlugin(ILanceroDriver lancero)
+        {
+            BaseBoard = new P20BaseBoard();
+            UserInterface = new UserInterface(BaseBoard);
+            LaserPlummet = new LaserPlummet(BaseBoard);
+            accelerometer = new Accelerometer(BaseBoard);
+            var scratch = new ScratchLicence();
+            LicenseManager = scratch;
+            FeatureManager = scratch;
+            PowerManagement = scratch;
+
+            var geoCom = new PxxGeoCom(2);
+            KinModule = new P20KinModuleThreadSafe();
+            sensor = new P20Sensor(geoCom, KinModule, FeatureManager, LicenseManager);
+            sensor.AngleRingBoardTypesAvailable += FeatureManager.AngleRingBoardTypeAvailableEventHandler;
+            sensor.Open();
+            MotorControl = new MotorControl(sensor);
+            AngleSensor = new AngleSensor(sensor);
+            var timeBase = new P20TimeBase();
+            TiltSensor = new TiltSensor(sensor, timeBase, AngleSensor);
+            KinModule.TiltSensor = TiltSensor;
+            PpsControl = new PpsControl(sensor);
+            TemperatureSensor = new TemperatureSensor(sensor, BaseBoard);
+            KinModule.Temperature = TemperatureSensor.TurretTemperature.Value;
+            TemperatureSensor.TurretTemperature.ValueChanged += (previous, current) => KinModule.Temperature = current;
+            TemperatureManagement = new TemperatureManagement(BaseBoard, TemperatureSensor, PowerManagement);
+            sensorStream = new P20SensorStream(lancero, geoCom);
+            SensorControl = new P20SensorControl(sensor, sensorStream, null, KinModule, timeBase, LicenseManager, FeatureManager, TiltSensor, AngleSensor, PowerManagement, null);
+        }
+
+        public IP20BaseBoard BaseBoard { get; private set; }
+
+        public IP20UserInterface UserInterface { get; private set; }
+
+        public ILaserPlummet LaserPlummet { get; private set; }
+
+        public I20Accelerometer Accelerometer
+        {
+            get { return accelerometer; }
+        }
+
+        public IUpsideDownDetector UpsideDownDetector
+        {
+            get { return accelerometer; }
+        }
+
+        public ILicenseManager LicenseManager { get; private set; }
+
+        public IFeatureManager FeatureManager { get; private set; }
+
+        public IPowerManagement PowerManagement { get; private set; }
+
+        public ISensor Sensor
+        {
+            get { return sensor; }
+        }
+
+        public P20KinModuleThreadSafe KinModule { get; private set; }
+
+        public IMotorControl MotorControl { get; private set; }
+
+        public IAngleSensor AngleSensor { get; private set; }
+
+        public ITiltSensor TiltSensor { get; private set; }
+
+        public IPpsControl PpsControl { get; private set; }
+
+        public ITemperatureSensor TemperatureSensor { get; private set; }
+
+        public ITemperatureManagement TemperatureManagement { get; private set; }
+
+        public ISensorControl SensorControl { get; private set; }
+
+        public void Dispose()
+        {
+            sensorStream.Dispose();
+            sensor.Dispose();
+            accelerometer.Dispose();
+            BaseBoard.Dispose();
+        }
+    }
+}
