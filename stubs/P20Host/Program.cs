@@ -24,10 +24,20 @@ namespace Alrinor.Scanning.Host
             { "identity", Identity },
             { "firmware", Firmware },
             { "power", Power },
+            { "sensor", SensorInfo },
+            { "pointer", Pointer },
+            { "angles", Angles },
+            { "tilt", TiltJob },
+            { "temperature", Temperatures },
+            { "motor", Motor },
+            { "pps", Pps },
+            { "sync", Sync },
+            { "geocom", GeoCom },
         };
 
         private static string callerFolder;
         private static BaseBoardDevice board;
+        private static SensorBoardDevice sensorBoard;
         private static ProcManService procMan;
         private static P20SensorPlugin plugin;
 
@@ -49,6 +59,7 @@ namespace Alrinor.Scanning.Host
             try
             {
                 using (board = new BaseBoardDevice())
+                using (sensorBoard = new SensorBoardDevice())
                 using (procMan = new ProcManService())
                 using (plugin = new P20SensorPlugin())
                 {

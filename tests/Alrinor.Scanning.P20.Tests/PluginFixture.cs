@@ -17,10 +17,13 @@ namespace Alrinor.Scanning.P20.Tests
         {
             ScannerEnvironment.Initialize(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()));
             Board = new BaseBoardDevice();
+            SensorBoard = new SensorBoardDevice();
             Plugin = new P20SensorPlugin();
         }
 
         public BaseBoardDevice Board { get; private set; }
+
+        public SensorBoardDevice SensorBoard { get; private set; }
 
         public P20SensorPlugin Plugin { get; private set; }
 
@@ -49,6 +52,7 @@ namespace Alrinor.Scanning.P20.Tests
         public virtual void Dispose()
         {
             Plugin.Dispose();
+            SensorBoard.Dispose();
             Board.Dispose();
         }
     }

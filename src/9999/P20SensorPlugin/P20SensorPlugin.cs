@@ -1,7 +1,10 @@
 using System;
 using System.ServiceModel;
+using Alrinor.Scanning.Control;
 using Alrinor.Scanning.Hardware;
 using Alrinor.Scanning.Measurement;
+using Alrinor.Scanning.P20.Kinematic;
+using Alrinor.Scanning.P20.Sensor;
 
 namespace Alrinor.Scanning.P20
 {
@@ -14,6 +17,8 @@ namespace Alrinor.Scanning.P20
         private readonly Accelerometer accelerometer;
         private readonly IProcMan procMan;
         private readonly PowerManagementBase powerManagement;
+        private readonly PxxGeoCom geoCom;
+        private readonly P20Sensor sensor;
 
         public P20SensorPlugin()
         {
@@ -30,6 +35,22 @@ namespace Alrinor.Scanning.P20
             var scannerType = LicenseManager.ScannerType;
             powerManagement = scannerType == ScannerType.HDS7000 || scannerType == ScannerType.HDS7100 || scannerType == ScannerType.HDS7000FA
                 ? (PowerManagementBase)new P30PowerManagement(BaseBoard) : new P20PowerManagement(BaseBoard);
+
+            // the sensor board on COM2 and the parts over it; the kinematics follow the turret's temperature and the tilt
+            geoCom = new PxxGeoCom(2);
+            KinModule = new P20KinModuleThreadSafe();
+            sensor = new P20Sensor(geoCom, KinModule, FeatureManager, LicenseManager);
+            sensor.AngleRingBoardTypesAvailable += FeatureManager.AngleRingBoardTypeAvailableEventHandler;
+            sensor.Open();
+            MotorControl = new MotorControl(sensor);
+            AngleSensor = new AngleSensor(sensor);
+            TimeBase = new P20TimeBase();
+            TiltSensor = new TiltSensor(sensor, TimeBase, AngleSensor);
+            KinModule.TiltSensor = TiltSensor;
+            PpsControl = new PpsControl(sensor);
+            TemperatureSensor = new TemperatureSensor(sensor, BaseBoard);
+            KinModule.Temperature = TemperatureSensor.TurretTemperature.Value;
+            TemperatureSensor.TurretTemperature.ValueChanged += (previous, current) => KinModule.Temperature = current;
         }
 
         public IP20BaseBoard BaseBoard { get; private set; }
@@ -60,8 +81,28 @@ namespace Alrinor.Scanning.P20
             get { return powerManagement; }
         }
 
+        public ISensor Sensor
+        {
+            get { return sensor; }
+        }
+
+        public P20KinModuleThreadSafe KinModule { get; private set; }
+
+        public IMotorControl MotorControl { get; private set; }
+
+        public IAngleSensor AngleSensor { get; private set; }
+
+        public ITimeBase TimeBase { get; private set; }
+
+        public ITiltSensor TiltSensor { get; private set; }
+
+        public IPpsControl PpsControl { get; private set; }
+
+        public ITemperatureSensor TemperatureSensor { get; private set; }
+
         public void Dispose()
         {
+            sensor.Dispose();
             var channel = procMan as ICommunicationObject;
             if (channel != null) channel.Abort();
             accelerometer.Dispose();

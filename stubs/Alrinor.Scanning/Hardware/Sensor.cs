@@ -130,5 +130,23 @@ namespace Alrinor.Scanning.Hardware
         int GetPpsBaudrate();
 
         void SetPpsBaudrate(int baudrate);
+
+        string GetSB2HwId();
+
+        string GetSB2ArticleNo();
+
+        string GetSB2HwVer();
+
+        string GetSB2TraceId();
+
+        string GetSB2ProdDate();
+
+        string GetWFDBoardId();
+
+        int GetADPTempCoeff();
+
+        string GetAngleFpgaRevision();
+
+        AngleRingBoardTypes AngleRingBoardTypes { get; }
     }
 }

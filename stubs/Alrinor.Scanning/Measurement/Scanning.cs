@@ -51,6 +51,28 @@ namespace Alrinor.Scanning.Measurement
         QualityType GetQualityType(double toolLength, AngularResolution resolution, RangeScanMode rangeScanMode);
     }
 
+    /// <summary>
+    /// The measurement mode for a scan from its point spacing at 10 m: a fine grid needs many points a second and
+    /// takes the short integration of I10, coarser grids the longer (less noisy) I40 and I160; alike for every
+    /// scanner type.
+    /// </summary>
+    public static class QualityCalulationsFactory
+    {
+        private class QualityCalculations : IQualityCalculations
+        {
+            public QualityType GetQualityType(double toolLength, AngularResolution resolution, RangeScanMode rangeScanMode)
+            {
+                double spacingAt10m = resolution.Spacing.Meters * 10 / resolution.AtRange.Meters;
+                return spacingAt10m < 0.0016 ? QualityType.PreciseI10 : spacingAt10m < 0.0063 ? QualityType.PreciseI40 : QualityType.PreciseI160;
+            }
+        }
+
+        public static IQualityCalculations Create(ScannerType scannerType)
+        {
+            return new QualityCalculations();
+        }
+    }
+
     public class OverlapValues
     {
         public OverlapValues(int numOfNonOverlappingFrontLines, int numOfNonOverlappingBackLines)

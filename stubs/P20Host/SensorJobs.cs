@@ -68,12 +68,10 @@ namespace Alrinor.Scanning.Host
 
         private static void Temperatures(string[] args)
         {
-            foreach (var sensor in new[] { TemperatureSensorTypes.AngleSensorFront, TemperatureSensorTypes.AngleSensorBack, TemperatureSensorTypes.Sb, TemperatureSensorTypes.Wfd })
-                Console.WriteLine("{0}: {1:F2} degC", sensor, plugin.Sensor.GetTemperature(sensor));
+            var sensors = new[] { TemperatureSensorTypes.AngleSensorFront, TemperatureSensorTypes.AngleSensorBack, TemperatureSensorTypes.Sb, TemperatureSensorTypes.Wfd };
+            var names = new[] { "angle sensor front", "angle sensor back", "sensor board", "WFD" };
+            for (int i = 0; i < sensors.Length; i++) Console.WriteLine("{0}: {1:F2} degC", names[i], plugin.Sensor.GetTemperature(sensors[i]));
             Console.WriteLine("turret {0}, heat sink {1}", plugin.TemperatureSensor.TurretTemperature.Value, plugin.TemperatureSensor.HeatSinkTemperature.Value);
-            var management = plugin.TemperatureManagement;
-            Console.WriteLine("fan intensity {0} %, automatic regulation {1}, out of temperature range {2}", management.FanIntensity.Value,
-                management.AutomaticFanIntensityRegulation.Value ? "on" : "off", management.OutOfTemperatureRange.Value ? "yes" : "no");
         }
 
         private static void Motor(string[] args)
@@ -103,6 +101,14 @@ namespace Alrinor.Scanning.Host
             var pps = plugin.PpsControl;
             if (args.Length > 0) pps.PpsBaudrate = (Baudrate)Enum.Parse(typeof(Baudrate), "Baudrate" + args[0]);
             Console.WriteLine("PPS/NMEA {0}, UTC start date {1}, UTC date {2}", pps.PpsBaudrate, pps.PpsUtcStartDate, pps.PpsUtcDate);
+        }
+
+        private static void Sync(string[] args)
+        {
+            var sensor = plugin.Sensor;
+            Console.WriteLine("synchronized: {0}", sensor.GetSynchState());
+            Console.WriteLine("sync counter {0}, last NMEA '{1}', checksum failures {2}, NMEA without PPS {3}, drift {4} ns ({5} ppm)", sensor.GetSynchronisationCounter(),
+                sensor.GetLastReceivedNmeaMessage(), sensor.GetNmeaChecksumFailureCounter(), sensor.GetNmeaWithoutPpsCounter(), sensor.GetTotalDriftInNs(), sensor.GetDriftInPpm());
         }
 
         private static void GeoCom(string[] args)

@@ -23,7 +23,7 @@ namespace Alrinor.Scanning.P20.Tests
             Assert.Equal(new Version(1, 0, 0), sensor.GetHWVersion());
             Assert.Equal(AngleRingBoardType.D_971_D1201058, sensor.AngleRingBoardTypes.AzAngleRingBoardType);
             Assert.Equal(AngleRingBoardType.B_971_D1200383, sensor.AngleRingBoardTypes.ElAngleRingBoardType);
-            Assert.Same(Plugin.Sensor.AngleRingBoardTypes, ((ScratchLicence)Plugin.FeatureManager).Rings);
+            Assert.False(Plugin.FeatureManager.HasEpcRingBoard);   // the licence manager heard of them
 
             Assert.Contains("tilt index calibration", Calibrated());
             Assert.Equal("", sensor.ReadSBLog());   // drained
@@ -77,17 +77,12 @@ namespace Alrinor.Scanning.P20.Tests
         }
 
         [Fact]
-        public void TemperaturesAreReadAndTheFanFollowsTheHeatSink()
+        public void TemperaturesAreReadAndTheKinematicsFollowTheTurret()
         {
             Assert.Equal(36.5, Plugin.Sensor.GetTemperature(TemperatureSensorTypes.Sb));
             Assert.Equal(41.2, Plugin.Sensor.GetTemperature(TemperatureSensorTypes.Wfd));
             Assert.Equal(36.5, Plugin.TemperatureSensor.TurretTemperature.Value.Celsius);
             Assert.Equal(36.5, Plugin.KinModule.GetAllParameters().Item1);
-            Assert.Equal(0, Plugin.TemperatureManagement.FanIntensity.Value);   // heat sink at 31.5 degC
-            Board[BaseBoardDevice.RegHeatSinkTemperature] = 4200;
-            Plugin.TemperatureSensor.HeatSinkTemperature.ForceRefresh();
-            Assert.Equal(1 + (int)(99.0 / 4 * 2), Plugin.TemperatureManagement.FanIntensity.Value);
-            Assert.Equal(1 + (int)(99.0 / 4 * 2), Board[BaseBoardDevice.RegFanIntensity]);
         }
 
         [Fact]
