@@ -25,8 +25,10 @@ namespace Alrinor.Scanning.P20.Tests
             Assert.Equal(AngleRingBoardType.B_971_D1200383, sensor.AngleRingBoardTypes.ElAngleRingBoardType);
             Assert.False(Plugin.FeatureManager.HasEpcRingBoard);   // the licence manager heard of them
 
-            Assert.Contains("tilt index calibration", Calibrated());
-            Assert.Equal("", sensor.ReadSBLog());   // drained
+            string log = Calibrated();
+            Assert.Contains("tilt index calibration started", log);
+            Assert.Equal(log, sensor.ReadSBLog());   // read from its start each time
+            Assert.Contains("WFD boot", sensor.ReadWFDLog());
         }
 
         private string Calibrated()

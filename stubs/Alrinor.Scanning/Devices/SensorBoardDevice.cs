@@ -28,7 +28,7 @@ namespace Alrinor.Scanning.Devices
         private readonly DateTime boot = DateTime.UtcNow;
         private readonly List<string> received = new List<string>();
         private readonly Queue<GeoComFault> faults = new Queue<GeoComFault>();
-        private readonly Queue<string> sbLog = new Queue<string>(), wfdLog = new Queue<string>();
+        private readonly BoardLog sbLog = new BoardLog(), wfdLog = new BoardLog();
         private readonly Dictionary<int, string> calibrationValues = new Dictionary<int, string> { { 0, "1250" }, { 1, "600" }, { 2, "-35" }, { 3, "125" } };
 
         // motors: positioning towards a target, or turning at a velocity, from (az0, el0) at t0
@@ -179,22 +179,31 @@ namespace Alrinor.Scanning.Devices
             z = xi * Math.Sin(TiltX) + z1 * Math.Cos(TiltX);
         }
 
-        private void Log(Queue<string> log, string text)
+        /// <summary>A board's log (its last 200 entries), read in chunks from the start to an empty chunk.</summary>
+        private class BoardLog
+        {
+            public readonly List<string> Entries = new List<string>();
+            public int Read;
+        }
+
+        private void Log(BoardLog log, string text)
         {
             lock (log)
             {
-                log.Enqueue(string.Format("{0:HH:mm:ss.fff} {1}", DateTime.Now, text));
-                while (log.Count > 200) log.Dequeue();
+                log.Entries.Add(string.Format("{0:HH:mm:ss.fff} {1}", DateTime.Now, text));
+                if (log.Entries.Count > 200) log.Entries.RemoveAt(0);
             }
         }
 
-        /// <summary>The next chunk of a log (two entries, each ending in a literal \x0d\x0a); empty once drained.</summary>
-        private static string LogChunk(Queue<string> log)
+        /// <summary>The next chunk of a log (two entries, each ending in a literal \x0d\x0a); empty at the end, where the next reading starts over.</summary>
+        private static string LogChunk(BoardLog log)
         {
-            var chunk = new StringBuilder();
             lock (log)
-                for (int i = 0; i < 2 && log.Count > 0; i++) chunk.Append(log.Dequeue()).Append("\\x0d\\x0a");
-            return chunk.ToString();
+            {
+                var chunk = string.Concat(log.Entries.Skip(log.Read).Take(2).Select(entry => entry + "\\x0d\\x0a"));
+                log.Read = chunk.Length == 0 ? 0 : Math.Min(log.Read + 2, log.Entries.Count);
+                return chunk;
+            }
         }
 
         protected override void OnLine(string line)
