@@ -1,4 +1,5 @@
 using System;
+using System.ServiceModel;
 using Alrinor.Scanning.Control;
 using Alrinor.Scanning.Hardware;
 using Alrinor.Scanning.Measurement;
@@ -15,7 +16,10 @@ namespace Alrinor.Scanning.P20
     public class P20SensorPlugin : IDisposable
     {
         private readonly Accelerometer accelerometer;
+        private readonly IProcMan procMan;
+        private readonly PxxGeoCom geoCom;
         private readonly P20Sensor sensor;
+        private readonly PowerManagementBase powerManagement;
         private readonly P20SensorStream sensorStream;
 
         public P20SensorPlugin(ILanceroDriver lancero)
@@ -24,28 +28,36 @@ namespace Alrinor.Scanning.P20
             UserInterface = new UserInterface(BaseBoard);
             LaserPlummet = new LaserPlummet(BaseBoard);
             accelerometer = new Accelerometer(BaseBoard);
-            var scratch = new ScratchLicence();
-            LicenseManager = scratch;
-            FeatureManager = scratch;
-            PowerManagement = scratch;
+            procMan = ProcmanFactory.Create();
+            Licensing = new LicenseManagement.LicenseManagement(BaseBoard, procMan);
+            var licence = new LicenseManagement.LicenseManagementThreadSafe(Licensing);
+            LicenseManager = licence;
+            FeatureManager = licence;
+            var scannerType = LicenseManager.ScannerType;
+            powerManagement = scannerType == ScannerType.HDS7000 || scannerType == ScannerType.HDS7100 || scannerType == ScannerType.HDS7000FA
+                ? (PowerManagementBase)new P30PowerManagement(BaseBoard) : new P20PowerManagement(BaseBoard);
 
-            var geoCom = new PxxGeoCom(2);
+            // the sensor board on COM2 and the parts over it; the kinematics follow the turret's temperature and the tilt
+            geoCom = new PxxGeoCom(2);
             KinModule = new P20KinModuleThreadSafe();
             sensor = new P20Sensor(geoCom, KinModule, FeatureManager, LicenseManager);
             sensor.AngleRingBoardTypesAvailable += FeatureManager.AngleRingBoardTypeAvailableEventHandler;
             sensor.Open();
             MotorControl = new MotorControl(sensor);
             AngleSensor = new AngleSensor(sensor);
-            var timeBase = new P20TimeBase();
-            TiltSensor = new TiltSensor(sensor, timeBase, AngleSensor);
+            TimeBase = new P20TimeBase();
+            TiltSensor = new TiltSensor(sensor, TimeBase, AngleSensor);
             KinModule.TiltSensor = TiltSensor;
             PpsControl = new PpsControl(sensor);
             TemperatureSensor = new TemperatureSensor(sensor, BaseBoard);
             KinModule.Temperature = TemperatureSensor.TurretTemperature.Value;
             TemperatureSensor.TurretTemperature.ValueChanged += (previous, current) => KinModule.Temperature = current;
             TemperatureManagement = new TemperatureManagement(BaseBoard, TemperatureSensor, PowerManagement);
+
+            // the sensor control over them, with the scan data from the PCIe stream the host hands in
             sensorStream = new P20SensorStream(lancero, geoCom);
-            SensorControl = new P20SensorControl(sensor, sensorStream, null, KinModule, timeBase, LicenseManager, FeatureManager, TiltSensor, AngleSensor, PowerManagement, null);
+            SensorControl = new P20SensorControl(sensor, sensorStream, null, KinModule, TimeBase, LicenseManager, FeatureManager, TiltSensor, AngleSensor,
+                PowerManagement, null);
         }
 
         public IP20BaseBoard BaseBoard { get; private set; }
@@ -68,7 +80,8 @@ namespace Alrinor.Scanning.P20
 
         public IFeatureManager FeatureManager { get; private set; }
 
-        public IPowerManagement PowerManagement { get; private set; }
+        /// <summary>The licence manager itself, for the key clearing the interfaces do not offer.</summary>
+        public LicenseManagement.LicenseManagement Licensing { get; private set; }
 
         public ISensor Sensor
         {
@@ -81,6 +94,8 @@ namespace Alrinor.Scanning.P20
 
         public IAngleSensor AngleSensor { get; private set; }
 
+        public ITimeBase TimeBase { get; private set; }
+
         public ITiltSensor TiltSensor { get; private set; }
 
         public IPpsControl PpsControl { get; private set; }
@@ -91,10 +106,17 @@ namespace Alrinor.Scanning.P20
 
         public ISensorControl SensorControl { get; private set; }
 
+        public IPowerManagement PowerManagement
+        {
+            get { return powerManagement; }
+        }
+
         public void Dispose()
         {
             sensorStream.Dispose();
             sensor.Dispose();
+            var channel = procMan as ICommunicationObject;
+            if (channel != null) channel.Abort();
             accelerometer.Dispose();
             BaseBoard.Dispose();
         }

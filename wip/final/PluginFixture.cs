@@ -1,0 +1,57 @@
+using System;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using Alrinor.Scanning.Devices;
+using Alrinor.Scanning.Host;
+using Alrinor.Scanning.P20.Lancero;
+
+namespace Alrinor.Scanning.P20.Tests
+{
+    /// <summary>The plug-in started as the host starts it, over the stand-in devices, in a fresh scanner folder.</summary>
+    public class PluginFixture : IDisposable
+    {
+        /// <summary>The process manager the plug-in connects to at its start (one per test process: its port is fixed).</summary>
+        public static readonly ProcManService ProcMan = new ProcManService();
+
+        public PluginFixture()
+        {
+            ScannerEnvironment.Initialize(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()));
+            Board = new BaseBoardDevice();
+            SensorBoard = new SensorBoardDevice();
+            Plugin = new P20SensorPlugin(new LanceroDriver(SensorBoard));
+        }
+
+        public BaseBoardDevice Board { get; private set; }
+
+        public SensorBoardDevice SensorBoard { get; private set; }
+
+        public P20SensorPlugin Plugin { get; private set; }
+
+        /// <summary>Stops the plug-in and starts it again over the same devices and folders.</summary>
+        public void Restart()
+        {
+            Plugin.Dispose();
+            // started off xunit's synchronization context, which would wait for the ProcMan channel's open operation
+            Plugin = Task.Run(() => new P20SensorPlugin(new LanceroDriver(SensorBoard))).Result;
+        }
+
+        public static bool WaitFor(Func<bool> condition, int timeoutMs = 5000)
+        {
+            var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > end) return false;
+                Thread.Sleep(20);
+            }
+            return true;
+        }
+
+        public virtual void Dispose()
+        {
+            Plugin.Dispose();
+            SensorBoard.Dispose();
+            Board.Dispose();
+        }
+    }
+}
