@@ -72,6 +72,9 @@ namespace Alrinor.Scanning.Host
             var names = new[] { "angle sensor front", "angle sensor back", "sensor board", "WFD" };
             for (int i = 0; i < sensors.Length; i++) Console.WriteLine("{0}: {1:F2} degC", names[i], plugin.Sensor.GetTemperature(sensors[i]));
             Console.WriteLine("turret {0}, heat sink {1}", plugin.TemperatureSensor.TurretTemperature.Value, plugin.TemperatureSensor.HeatSinkTemperature.Value);
+            var management = plugin.TemperatureManagement;
+            Console.WriteLine("fan intensity {0} %, automatic regulation {1}, out of temperature range {2}", management.FanIntensity.Value,
+                management.AutomaticFanIntensityRegulation.Value ? "on" : "off", management.OutOfTemperatureRange.Value ? "yes" : "no");
         }
 
         private static void Motor(string[] args)

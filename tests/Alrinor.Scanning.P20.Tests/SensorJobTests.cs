@@ -88,6 +88,32 @@ namespace Alrinor.Scanning.P20.Tests
         }
 
         [Fact]
+        public void TheFanFollowsTheHeatSinkAndOverTemperatureWithoutFanShutsDown()
+        {
+            var management = Plugin.TemperatureManagement;
+            Assert.Equal(0, management.FanIntensity.Value);   // heat sink at 31.5 degC
+            Board[BaseBoardDevice.RegHeatSinkTemperature] = 4200;
+            Plugin.TemperatureSensor.HeatSinkTemperature.ForceRefresh();
+            Assert.Equal(1 + (int)(99.0 / 4 * 2), management.FanIntensity.Value);
+            Assert.Equal(1 + (int)(99.0 / 4 * 2), Board[BaseBoardDevice.RegFanIntensity]);
+
+            // a hot turret (another sensor board) with the fan switched off by hand: the system shuts down
+            using (var hotBoard = new SensorBoardDevice("COM3"))
+            {
+                hotBoard.Temperatures[2] = 85;
+                var sensor = new P20Sensor(new PxxGeoCom(3), Plugin.KinModule, Plugin.FeatureManager, Plugin.LicenseManager);
+                var hot = new TemperatureManagement(Plugin.BaseBoard, new Sensor.TemperatureSensor(sensor, Plugin.BaseBoard), Plugin.PowerManagement);
+                bool shutDown = false;
+                Plugin.PowerManagement.ShutDownInitiated += () => shutDown = true;
+                Assert.True(hot.OutOfTemperatureRange.Value);
+                hot.OverrideParameter(OverrideParams.AutomaticFanIntensityRegulation, 0);
+                hot.OverrideParameter(OverrideParams.FanIntensity, 2);
+                Assert.True(WaitFor(() => shutDown, 8000));
+                sensor.Dispose();
+            }
+        }
+
+        [Fact]
         public void PpsAndSynchronisationAreReadFromTheBoard()
         {
             Plugin.PpsControl.PpsBaudrate = Baudrate.Baudrate4800;

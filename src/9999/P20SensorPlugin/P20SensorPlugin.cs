@@ -51,6 +51,7 @@ namespace Alrinor.Scanning.P20
             TemperatureSensor = new TemperatureSensor(sensor, BaseBoard);
             KinModule.Temperature = TemperatureSensor.TurretTemperature.Value;
             TemperatureSensor.TurretTemperature.ValueChanged += (previous, current) => KinModule.Temperature = current;
+            TemperatureManagement = new TemperatureManagement(BaseBoard, TemperatureSensor, PowerManagement);
         }
 
         public IP20BaseBoard BaseBoard { get; private set; }
@@ -99,6 +100,8 @@ namespace Alrinor.Scanning.P20
         public IPpsControl PpsControl { get; private set; }
 
         public ITemperatureSensor TemperatureSensor { get; private set; }
+
+        public ITemperatureManagement TemperatureManagement { get; private set; }
 
         public void Dispose()
         {
