@@ -8,6 +8,7 @@ using System.Linq;
 using System.Threading;
 using Alrinor.Scanning.Devices;
 using Alrinor.Scanning.P20;
+using Alrinor.Scanning.P20.Kinematic;
 
 namespace Alrinor.Scanning.Host
 {
@@ -33,6 +34,16 @@ namespace Alrinor.Scanning.Host
             { "pps", Pps },
             { "sync", Sync },
             { "geocom", GeoCom },
+            { "init", Init },
+            { "home", Home },
+            { "move", Move },
+            { "direction", Direction },
+            { "rotate", Rotate },
+            { "distance", DistanceJob },
+            { "nadir", Nadir },
+            { "hwrev", HardwareRevision },
+            { "override", Override },
+            { "tilt-index", TiltIndex },
         };
 
         private static string callerFolder;
@@ -56,6 +67,9 @@ namespace Alrinor.Scanning.Host
             string home = Directory.CreateDirectory(Path.Combine(callerFolder, ".p20host")).FullName;
             Environment.CurrentDirectory = home;
             ScannerEnvironment.Initialize(home);
+            string calibration = Path.Combine(ScannerEnvironment.Instance.FactoryMachineConfigFolder, "kinParams.bin");
+            if (!File.Exists(calibration))   // the scanner's factory calibration
+                KinParams.WriteParamsToFile(new KinParams { ElevationOffset = 0.0003, ElevationOffsetPerDegree = 1e-6, RangeOffset = 0.0015, CameraOffset = 0.1 }, calibration);
             try
             {
                 using (board = new BaseBoardDevice())

@@ -106,14 +106,6 @@ namespace Alrinor.Scanning.Host
             Console.WriteLine("PPS/NMEA {0}, UTC start date {1}, UTC date {2}", pps.PpsBaudrate, pps.PpsUtcStartDate, pps.PpsUtcDate);
         }
 
-        private static void Sync(string[] args)
-        {
-            var sensor = plugin.Sensor;
-            Console.WriteLine("synchronized: {0}", sensor.GetSynchState());
-            Console.WriteLine("sync counter {0}, last NMEA '{1}', checksum failures {2}, NMEA without PPS {3}, drift {4} ns ({5} ppm)", sensor.GetSynchronisationCounter(),
-                sensor.GetLastReceivedNmeaMessage(), sensor.GetNmeaChecksumFailureCounter(), sensor.GetNmeaWithoutPpsCounter(), sensor.GetTotalDriftInNs(), sensor.GetDriftInPpm());
-        }
-
         private static void GeoCom(string[] args)
         {
             string reply;

@@ -52,6 +52,8 @@ namespace Alrinor.Scanning.P20.Tests
         public virtual void Dispose()
         {
             Plugin.Dispose();
+            Board.SendNote(0);   // ends the closed port's reader (see Restart) before the next test's port opens
+            Thread.Sleep(100);
             SensorBoard.Dispose();
             Board.Dispose();
         }

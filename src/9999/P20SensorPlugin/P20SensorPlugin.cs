@@ -52,6 +52,10 @@ namespace Alrinor.Scanning.P20
             KinModule.Temperature = TemperatureSensor.TurretTemperature.Value;
             TemperatureSensor.TurretTemperature.ValueChanged += (previous, current) => KinModule.Temperature = current;
             TemperatureManagement = new TemperatureManagement(BaseBoard, TemperatureSensor, PowerManagement);
+
+            // the sensor control over them (the cameras join with their issues)
+            SensorControl = new P20SensorControl(sensor, null, null, KinModule, TimeBase, LicenseManager, FeatureManager, TiltSensor, AngleSensor,
+                PowerManagement, null);
         }
 
         public IP20BaseBoard BaseBoard { get; private set; }
@@ -102,6 +106,8 @@ namespace Alrinor.Scanning.P20
         public ITemperatureSensor TemperatureSensor { get; private set; }
 
         public ITemperatureManagement TemperatureManagement { get; private set; }
+
+        public ISensorControl SensorControl { get; private set; }
 
         public void Dispose()
         {

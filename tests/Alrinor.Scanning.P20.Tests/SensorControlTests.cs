@@ -33,7 +33,9 @@ namespace Alrinor.Scanning.P20.Tests
         [Fact]
         public void InitializingSetsTheElevationOffsetAndMovesHome()
         {
-            Plugin.KinModule.CorrectionParameters = new KinParams { ElevationOffset = 0.001 };
+            Assert.Equal(36.5, SensorBoard.KinTemperature);   // the kinematics' parameters reach the board as they change
+            Plugin.KinModule.CorrectionParameters = new KinParams { ElevationOffset = 0.001, RangeOffset = 0.002 };
+            Assert.Equal(0.002, SensorBoard.RangeOffset, 12);
             Initialized();
             Assert.Equal(0.001, SensorBoard.ElevationOffset, 12);
             double az, el;
