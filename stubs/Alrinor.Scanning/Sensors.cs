@@ -4,11 +4,17 @@ namespace Alrinor.Scanning
     public interface IAngleSensor
     {
         LazyProperty<OriDirection> LaserOriDirection { get; }
+
+        AngularVelocity AzimuthVelocity { get; }
+
+        AngularVelocity ElevationVelocity { get; }
     }
 
     public interface ITiltSensor
     {
         INotifyProperty<Tilt> Tilt { get; }
+
+        LazyProperty<Tilt> RawTilt { get; }
 
         /// <summary>null clears the override.</summary>
         void OverrideTilt(Tilt tilt);

@@ -8,6 +8,7 @@ using System.Linq;
 using System.Threading;
 using Alrinor.Scanning.Devices;
 using Alrinor.Scanning.P20;
+using Alrinor.Scanning.P20.Kinematic;
 
 namespace Alrinor.Scanning.Host
 {
@@ -25,11 +26,31 @@ namespace Alrinor.Scanning.Host
             { "identity", Identity },
             { "firmware", Firmware },
             { "power", Power },
+            { "sensor", SensorInfo },
+            { "pointer", Pointer },
+            { "angles", Angles },
+            { "tilt", TiltJob },
+            { "temperature", Temperatures },
+            { "motor", Motor },
+            { "pps", Pps },
+            { "sync", Sync },
+            { "geocom", GeoCom },
+            { "init", Init },
+            { "home", Home },
+            { "move", Move },
+            { "direction", Direction },
+            { "rotate", Rotate },
+            { "distance", DistanceJob },
+            { "nadir", Nadir },
+            { "hwrev", HardwareRevision },
+            { "override", Override },
+            { "tilt-index", TiltIndex },
         };
 
         private static string callerFolder;
         private static BaseBoardDevice board;
         private static BluetoothModuleDevice btModule;
+        private static SensorBoardDevice sensorBoard;
         private static ProcManService procMan;
         private static P20SensorPlugin plugin;
 
@@ -48,10 +69,14 @@ namespace Alrinor.Scanning.Host
             string home = Directory.CreateDirectory(Path.Combine(callerFolder, ".p20host")).FullName;
             Environment.CurrentDirectory = home;
             ScannerEnvironment.Initialize(home);
+            string calibration = Path.Combine(ScannerEnvironment.Instance.FactoryMachineConfigFolder, "kinParams.bin");
+            if (!File.Exists(calibration))   // the scanner's factory calibration
+                KinParams.WriteParamsToFile(new KinParams { ElevationOffset = 0.0003, ElevationOffsetPerDegree = 1e-6, RangeOffset = 0.0015, CameraOffset = 0.1 }, calibration);
             try
             {
                 using (board = new BaseBoardDevice())
                 using (btModule = new BluetoothModuleDevice(() => board[BaseBoardDevice.RegBluetoothEnable] != 0))
+                using (sensorBoard = new SensorBoardDevice())
                 using (procMan = new ProcManService())
                 using (plugin = new P20SensorPlugin())
                 {

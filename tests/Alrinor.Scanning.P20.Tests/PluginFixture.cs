@@ -17,10 +17,13 @@ namespace Alrinor.Scanning.P20.Tests
         {
             ScannerEnvironment.Initialize(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()));
             Board = new BaseBoardDevice();
+            SensorBoard = new SensorBoardDevice();
             Plugin = new P20SensorPlugin();
         }
 
         public BaseBoardDevice Board { get; private set; }
+
+        public SensorBoardDevice SensorBoard { get; private set; }
 
         public P20SensorPlugin Plugin { get; private set; }
 
@@ -49,6 +52,9 @@ namespace Alrinor.Scanning.P20.Tests
         public virtual void Dispose()
         {
             Plugin.Dispose();
+            Board.SendNote(0);   // ends the closed port's reader (see Restart) before the next test's port opens
+            Thread.Sleep(100);
+            SensorBoard.Dispose();
             Board.Dispose();
         }
     }

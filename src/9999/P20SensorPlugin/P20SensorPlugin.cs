@@ -1,7 +1,10 @@
 using System;
 using System.ServiceModel;
+using Alrinor.Scanning.Control;
 using Alrinor.Scanning.Hardware;
 using Alrinor.Scanning.Measurement;
+using Alrinor.Scanning.P20.Kinematic;
+using Alrinor.Scanning.P20.Sensor;
 
 namespace Alrinor.Scanning.P20
 {
@@ -15,6 +18,8 @@ namespace Alrinor.Scanning.P20
         private readonly IProcMan procMan;
         private readonly PowerManagementBase powerManagement;
         private readonly PXXBluetoothManager bluetooth;
+        private readonly PxxGeoCom geoCom;
+        private readonly P20Sensor sensor;
 
         public P20SensorPlugin()
         {
@@ -33,6 +38,27 @@ namespace Alrinor.Scanning.P20
                 ? (PowerManagementBase)new P30PowerManagement(BaseBoard) : new P20PowerManagement(BaseBoard);
             bluetooth = new PXXBluetoothManager(LicenseManager, BaseBoard);
             bluetooth.Initialize(P20.Bluetooth.BluetoothComm.DefaultComPortNr);
+
+            // the sensor board on COM2 and the parts over it; the kinematics follow the turret's temperature and the tilt
+            geoCom = new PxxGeoCom(2);
+            KinModule = new P20KinModuleThreadSafe();
+            sensor = new P20Sensor(geoCom, KinModule, FeatureManager, LicenseManager);
+            sensor.AngleRingBoardTypesAvailable += FeatureManager.AngleRingBoardTypeAvailableEventHandler;
+            sensor.Open();
+            MotorControl = new MotorControl(sensor);
+            AngleSensor = new AngleSensor(sensor);
+            TimeBase = new P20TimeBase();
+            TiltSensor = new TiltSensor(sensor, TimeBase, AngleSensor);
+            KinModule.TiltSensor = TiltSensor;
+            PpsControl = new PpsControl(sensor);
+            TemperatureSensor = new TemperatureSensor(sensor, BaseBoard);
+            KinModule.Temperature = TemperatureSensor.TurretTemperature.Value;
+            TemperatureSensor.TurretTemperature.ValueChanged += (previous, current) => KinModule.Temperature = current;
+            TemperatureManagement = new TemperatureManagement(BaseBoard, TemperatureSensor, PowerManagement);
+
+            // the sensor control over them (the cameras join with their issues)
+            SensorControl = new P20SensorControl(sensor, null, null, KinModule, TimeBase, LicenseManager, FeatureManager, TiltSensor, AngleSensor,
+                PowerManagement, null);
         }
 
         public IP20BaseBoard BaseBoard { get; private set; }
@@ -68,8 +94,32 @@ namespace Alrinor.Scanning.P20
             get { return bluetooth; }
         }
 
+        public ISensor Sensor
+        {
+            get { return sensor; }
+        }
+
+        public P20KinModuleThreadSafe KinModule { get; private set; }
+
+        public IMotorControl MotorControl { get; private set; }
+
+        public IAngleSensor AngleSensor { get; private set; }
+
+        public ITimeBase TimeBase { get; private set; }
+
+        public ITiltSensor TiltSensor { get; private set; }
+
+        public IPpsControl PpsControl { get; private set; }
+
+        public ITemperatureSensor TemperatureSensor { get; private set; }
+
+        public ITemperatureManagement TemperatureManagement { get; private set; }
+
+        public ISensorControl SensorControl { get; private set; }
+
         public void Dispose()
         {
+            sensor.Dispose();
             bluetooth.Dispose();
             var channel = procMan as ICommunicationObject;
             if (channel != null) channel.Abort();
