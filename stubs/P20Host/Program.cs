@@ -9,6 +9,7 @@ using System.Threading;
 using Alrinor.Scanning.Devices;
 using Alrinor.Scanning.P20;
 using Alrinor.Scanning.P20.Kinematic;
+using Alrinor.Scanning.P20.Lancero;
 
 namespace Alrinor.Scanning.Host
 {
@@ -45,6 +46,7 @@ namespace Alrinor.Scanning.Host
             { "hwrev", HardwareRevision },
             { "override", Override },
             { "tilt-index", TiltIndex },
+            { "scan", Scan },
         };
 
         private static string callerFolder;
@@ -78,7 +80,7 @@ namespace Alrinor.Scanning.Host
                 using (btModule = new BluetoothModuleDevice(() => board[BaseBoardDevice.RegBluetoothEnable] != 0))
                 using (sensorBoard = new SensorBoardDevice())
                 using (procMan = new ProcManService())
-                using (plugin = new P20SensorPlugin())
+                using (plugin = new P20SensorPlugin(new LanceroDriver(sensorBoard)))
                 {
                     WaitQuiet();   // the start's power-source reads are over before the job runs
                     int seen = board.Received.Count;

@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Alrinor.Scanning.Devices;
 using Alrinor.Scanning.Host;
+using Alrinor.Scanning.P20.Lancero;
 
 namespace Alrinor.Scanning.P20.Tests
 {
@@ -18,7 +19,7 @@ namespace Alrinor.Scanning.P20.Tests
             ScannerEnvironment.Initialize(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()));
             Board = new BaseBoardDevice();
             SensorBoard = new SensorBoardDevice();
-            Plugin = new P20SensorPlugin();
+            Plugin = new P20SensorPlugin(new LanceroDriver(SensorBoard));
         }
 
         public BaseBoardDevice Board { get; private set; }
@@ -35,7 +36,7 @@ namespace Alrinor.Scanning.P20.Tests
             Board.SendNote(0);
             Thread.Sleep(200);
             // started off xunit's synchronization context: the test would wait for the base board's background workers
-            Plugin = Task.Run(() => new P20SensorPlugin()).Result;
+            Plugin = Task.Run(() => new P20SensorPlugin(new LanceroDriver(SensorBoard))).Result;
         }
 
         public static bool WaitFor(Func<bool> condition, int timeoutMs = 5000)

@@ -4,6 +4,7 @@ using Alrinor.Scanning.Control;
 using Alrinor.Scanning.Hardware;
 using Alrinor.Scanning.Measurement;
 using Alrinor.Scanning.P20.Kinematic;
+using Alrinor.Scanning.P20.Lancero;
 using Alrinor.Scanning.P20.Sensor;
 
 namespace Alrinor.Scanning.P20
@@ -20,8 +21,9 @@ namespace Alrinor.Scanning.P20
         private readonly PXXBluetoothManager bluetooth;
         private readonly PxxGeoCom geoCom;
         private readonly P20Sensor sensor;
+        private readonly P20SensorStream sensorStream;
 
-        public P20SensorPlugin()
+        public P20SensorPlugin(ILanceroDriver lancero)
         {
             BaseBoard = new P20BaseBoard();
             UserInterface = new UserInterface(BaseBoard);
@@ -56,8 +58,9 @@ namespace Alrinor.Scanning.P20
             TemperatureSensor.TurretTemperature.ValueChanged += (previous, current) => KinModule.Temperature = current;
             TemperatureManagement = new TemperatureManagement(BaseBoard, TemperatureSensor, PowerManagement);
 
-            // the sensor control over them (the cameras join with their issues)
-            SensorControl = new P20SensorControl(sensor, null, null, KinModule, TimeBase, LicenseManager, FeatureManager, TiltSensor, AngleSensor,
+            // the sensor control over them, with the scan data from the PCIe driver the host hands in (the cameras join with their issues)
+            sensorStream = new P20SensorStream(lancero, geoCom);
+            SensorControl = new P20SensorControl(sensor, sensorStream, null, KinModule, TimeBase, LicenseManager, FeatureManager, TiltSensor, AngleSensor,
                 PowerManagement, null);
         }
 
@@ -119,6 +122,7 @@ namespace Alrinor.Scanning.P20
 
         public void Dispose()
         {
+            sensorStream.Dispose();
             sensor.Dispose();
             bluetooth.Dispose();
             var channel = procMan as ICommunicationObject;

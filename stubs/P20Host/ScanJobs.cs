@@ -133,7 +133,8 @@ namespace Alrinor.Scanning.Host
             Console.WriteLine("{0} scan ({9}) of Ori window {1}: {2} front lines ({3} not overlapping), {4} back lines ({5} not overlapping), {6} points, {7} returns, {8}",
                 kind, parameter.ScanWindow, parameter.NumOfFrontScanLines, parameter.NumOfNonOverlappingFrontScanLines, parameter.NumOfBackScanLines,
                 parameter.NumOfNonOverlappingBackScanLines, parameter.ScanNumEl, parameter.NumberOfReturns, parameter.QualityType, parameter.TiltCorrected ? "tilt corrected" : "not tilt corrected");
-            string path = CallerPath("scan-" + kind + ".bin");
+            string path = Path.GetFullPath("scan-" + kind + ".bin");
+            var dumps = Directory.GetFiles(".", "F:*ReplayFile*");
             using (var sink = new ScanSink(path, cancelAfter))
             {
                 var statistics = control.StartScan(parameter, new Progress(), sink, sink).Result;
@@ -143,7 +144,7 @@ namespace Alrinor.Scanning.Host
                 foreach (string line in sink.Lines) Console.WriteLine(line);
             }
             Console.WriteLine("compressed lines written to {0} ({1} bytes); sensor control {2}", path, new FileInfo(path).Length, control.State);
-            foreach (var dump in Directory.GetFiles(".", "F:*ReplayFile*")) Console.WriteLine("replay file {0} ({1} bytes)", Path.GetFileName(dump), new FileInfo(dump).Length);
+            foreach (var dump in Directory.GetFiles(".", "F:*ReplayFile*").Except(dumps)) Console.WriteLine("replay file {0} ({1} bytes)", Path.GetFileName(dump), new FileInfo(dump).Length);
         }
     }
 }
