@@ -47,6 +47,9 @@ namespace Alrinor.Scanning.Host
             { "override", Override },
             { "tilt-index", TiltIndex },
             { "scan", Scan },
+            { "display", Display },
+            { "touch", Touch },
+            { "assembly", AssemblyService },
         };
 
         private static string callerFolder;
@@ -71,6 +74,7 @@ namespace Alrinor.Scanning.Host
             string home = Directory.CreateDirectory(Path.Combine(callerFolder, ".p20host")).FullName;
             Environment.CurrentDirectory = home;
             ScannerEnvironment.Initialize(home);
+            PanelTools.Install();
             string calibration = Path.Combine(ScannerEnvironment.Instance.FactoryMachineConfigFolder, "kinParams.bin");
             if (!File.Exists(calibration))   // the scanner's factory calibration
                 KinParams.WriteParamsToFile(new KinParams { ElevationOffset = 0.0003, ElevationOffsetPerDegree = 1e-6, RangeOffset = 0.0015, CameraOffset = 0.1 }, calibration);

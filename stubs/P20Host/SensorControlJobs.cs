@@ -136,14 +136,13 @@ namespace Alrinor.Scanning.Host
                 counter, nmea, checksumFailures, withoutPps, drift, ppm);
         }
 
-        /// <summary>Forwarded to each part that takes overrides, as the framework does.</summary>
+        /// <summary>Through the assembly service, which forwards it to each part that takes overrides.</summary>
         private static void Override(string[] args)
         {
             Initialized();
             var parameter = (OverrideParams)Enum.Parse(typeof(OverrideParams), Arg(args, 0, "PARAM"));
             double value = Number(args, 1, "VALUE");
-            foreach (var part in new object[] { plugin.SensorControl, plugin.Sensor, plugin.TemperatureManagement })
-                ((IOverrideableParams)part).OverrideParameter(parameter, value);
+            plugin.AssemblySensorControl.OverrideParameter(parameter, value);
             Console.WriteLine("{0} = {1} given to sensor control, sensor and temperature management", parameter, value);
         }
 

@@ -15,7 +15,7 @@ namespace Alrinor.Scanning.P20.Tests
     public class ScanTests : PluginFixture
     {
         /// <summary>The host's side: takes each line's indices and preview, cancels after a number of lines.</summary>
-        private class Sink : IScanLineObserver, ICancellationTokenEx
+        internal class Sink : IScanLineObserver, ICancellationTokenEx
         {
             public readonly List<Tuple<int, bool, float[], float[], float[]>> Lines = new List<Tuple<int, bool, float[], float[], float[]>>();
             public int? CancelAfter;

@@ -3,6 +3,7 @@ using System.ServiceModel;
 using Alrinor.Scanning.Control;
 using Alrinor.Scanning.Hardware;
 using Alrinor.Scanning.Measurement;
+using Alrinor.Scanning.P20.Display;
 using Alrinor.Scanning.P20.Kinematic;
 using Alrinor.Scanning.P20.Lancero;
 using Alrinor.Scanning.P20.Sensor;
@@ -62,6 +63,13 @@ namespace Alrinor.Scanning.P20
             sensorStream = new P20SensorStream(lancero, geoCom);
             SensorControl = new P20SensorControl(sensor, sensorStream, null, KinModule, TimeBase, LicenseManager, FeatureManager, TiltSensor, AngleSensor,
                 PowerManagement, null);
+
+            // the display, the touch panel and the assembly (service) façade over the parts above
+            DisplayControl = new DisplayControl();
+            var touchPanel = new P20TouchPanel();
+            TouchPanel = touchPanel;
+            AssemblySensorControl = new AssemblySensorControl(sensor, KinModule, BaseBoard, PowerManagement, TemperatureManagement, (P20SensorControl)SensorControl,
+                touchPanel, procMan);
         }
 
         public IP20BaseBoard BaseBoard { get; private set; }
@@ -120,8 +128,16 @@ namespace Alrinor.Scanning.P20
 
         public ISensorControl SensorControl { get; private set; }
 
+        public IDisplayControl DisplayControl { get; private set; }
+
+        public ITouchPanel TouchPanel { get; private set; }
+
+        /// <summary>The assembly (production and service) façade; its contract can not name the project's KinParams.</summary>
+        public AssemblySensorControl AssemblySensorControl { get; private set; }
+
         public void Dispose()
         {
+            AssemblySensorControl.StopTemperatureMonitoring();
             sensorStream.Dispose();
             sensor.Dispose();
             bluetooth.Dispose();

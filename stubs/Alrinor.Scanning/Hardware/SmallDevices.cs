@@ -23,10 +23,16 @@ namespace Alrinor.Scanning.Hardware
 
     public interface IDisplayControl
     {
+        int GetBrightness();
+
+        void SetBrightness(int targetBrightness);
     }
 
     public interface ITouchPanel
     {
+        void Calibrate();
+
+        int RunTouchTest();
     }
 
     public enum Baudrate { Baudrate4800 = 0, Baudrate9600 = 1, Baudrate19200 = 2, Baudrate38400 = 3, Baudrate57600 = 4, Baudrate115200 = 5 }

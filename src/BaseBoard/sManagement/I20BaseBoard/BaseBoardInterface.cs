@@ -56,7 +56,7 @@ namespace Alrinor.Scanning.P20
 
         double GetActualPower();
 
-        void ReBoot(bool hardReboot);
+        void ReBoot(bool bDoPowerOff);
 
         bool HardSystemShutDown { set; }
 

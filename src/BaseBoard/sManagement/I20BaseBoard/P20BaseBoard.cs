@@ -174,9 +174,9 @@ namespace Alrinor.Scanning.P20
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void ReBoot(bool hardReboot)
+        public void ReBoot(bool bDoPowerOff)
         {
-            WriteRegister(RegReboot, hardReboot ? 2 : 1);
+            WriteRegister(RegReboot, bDoPowerOff ? 2 : 1);
         }
 
         public bool HardSystemShutDown
