@@ -110,6 +110,8 @@ namespace Alrinor.Scanning.P20.Tests
             Assert.False(features.IsApiEnabledSupported || features.IsExtCameraSupported || features.HasCameraFilterV2 || features.DemoModeActive);
             Assert.False(features.HasBaseboard3);        // the board reports hardware version V1
             Assert.False(features.HasEpcRingBoard);
+            string memTotal = File.ReadLines("/proc/meminfo").First();   // "MemTotal:  N kB": WMI's memory size on Mono
+            Assert.Equal(long.Parse(memTotal.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[1]) / 1048576.0, features.TotalPhysicalMemoryInGB, 9);
             features.AngleRingBoardTypeAvailableEventHandler(new AngleRingBoardTypesMessage(
                 new AngleRingBoardTypes(AngleRingBoardType.B_971_D1200383, AngleRingBoardType.epc_ring)));
             Assert.True(features.HasEpcRingBoard);
