@@ -47,12 +47,17 @@ namespace Alrinor.Scanning.Host
             { "override", Override },
             { "tilt-index", TiltIndex },
             { "scan", Scan },
+            { "image", Image },
+            { "live-image", LiveImage },
+            { "measure-color", MeasureColor },
+            { "white-balance", WhiteBalance },
         };
 
         private static string callerFolder;
         private static BaseBoardDevice board;
         private static BluetoothModuleDevice btModule;
         private static SensorBoardDevice sensorBoard;
+        private static VectorCameraDevice camera;
         private static ProcManService procMan;
         private static P20SensorPlugin plugin;
 
@@ -80,8 +85,9 @@ namespace Alrinor.Scanning.Host
                 using (btModule = new BluetoothModuleDevice(() => board[BaseBoardDevice.RegBluetoothEnable] != 0))
                 using (sensorBoard = new SensorBoardDevice())
                 using (procMan = new ProcManService())
-                using (plugin = new P20SensorPlugin(new LanceroDriver(sensorBoard)))
+                using (plugin = new P20SensorPlugin(new LanceroDriver(sensorBoard), camera = new VectorCameraDevice()))
                 {
+                    camera.LookThrough(sensorBoard, () => plugin.KinModule.CorrectionParameters.CameraOffset);
                     WaitQuiet();   // the start's power-source reads are over before the job runs
                     int seen = board.Received.Count;
                     try

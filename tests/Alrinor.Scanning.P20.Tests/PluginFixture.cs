@@ -2,9 +2,11 @@ using System;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
+using Alrinor.Scanning.Control;
 using Alrinor.Scanning.Devices;
 using Alrinor.Scanning.Host;
 using Alrinor.Scanning.P20.Lancero;
+using Xunit;
 
 namespace Alrinor.Scanning.P20.Tests
 {
@@ -19,12 +21,17 @@ namespace Alrinor.Scanning.P20.Tests
             ScannerEnvironment.Initialize(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName()));
             Board = new BaseBoardDevice();
             SensorBoard = new SensorBoardDevice();
-            Plugin = new P20SensorPlugin(new LanceroDriver(SensorBoard));
+            Camera = new VectorCameraDevice();
+            Plugin = new P20SensorPlugin(new LanceroDriver(SensorBoard), Camera);
+            Camera.LookThrough(SensorBoard, () => Plugin.KinModule.CorrectionParameters.CameraOffset);
         }
 
         public BaseBoardDevice Board { get; private set; }
 
         public SensorBoardDevice SensorBoard { get; private set; }
+
+        /// <summary>The internal camera's driver the test hands to the plug-in, as the host does.</summary>
+        public VectorCameraDevice Camera { get; private set; }
 
         public P20SensorPlugin Plugin { get; private set; }
 
@@ -36,7 +43,17 @@ namespace Alrinor.Scanning.P20.Tests
             Board.SendNote(0);
             Thread.Sleep(200);
             // started off xunit's synchronization context: the test would wait for the base board's background workers
-            Plugin = Task.Run(() => new P20SensorPlugin(new LanceroDriver(SensorBoard))).Result;
+            Plugin = Task.Run(() => new P20SensorPlugin(new LanceroDriver(SensorBoard), Camera)).Result;
+        }
+
+        /// <summary>The sensor control, initialized and idle.</summary>
+        public ISensorControl Initialized()
+        {
+            var control = Plugin.SensorControl;
+            control.Initialize();
+            Assert.True(WaitFor(() => control.State != SensorControlState.Initializing, 20000));
+            Assert.Equal(SensorControlState.Idle, control.State);
+            return control;
         }
 
         public static bool WaitFor(Func<bool> condition, int timeoutMs = 5000)

@@ -42,14 +42,6 @@ namespace Alrinor.Scanning.P20.Tests
             }
         }
 
-        private ISensorControl Initialized()
-        {
-            var control = Plugin.SensorControl;
-            control.Initialize();
-            Assert.True(WaitFor(() => control.State != SensorControlState.Initializing, 20000));
-            return control;
-        }
-
         private ScanStatistics Run(ScanParameter parameter, Sink sink)
         {
             var statistics = Plugin.SensorControl.StartScan(parameter, new Progress(), sink, sink).Result;

@@ -11,15 +11,6 @@ namespace Alrinor.Scanning.P20.Tests
     /// <summary>The sensor control's jobs through the start, over the stand-in sensor board.</summary>
     public class SensorControlTests : PluginFixture
     {
-        private ISensorControl Initialized()
-        {
-            var control = Plugin.SensorControl;
-            control.Initialize();
-            Assert.True(WaitFor(() => control.State != SensorControlState.Initializing, 20000));
-            Assert.Equal(SensorControlState.Idle, control.State);
-            return control;
-        }
-
         private void AssertLaserAt(double az, double el, Face face)
         {
             Face read;

@@ -23,7 +23,8 @@ namespace Alrinor.Scanning.P20
         private readonly P20Sensor sensor;
         private readonly P20SensorStream sensorStream;
 
-        public P20SensorPlugin(ILanceroDriver lancero)
+        /// <summary>The host hands in the PCIe driver and the internal camera's driver.</summary>
+        public P20SensorPlugin(ILanceroDriver lancero, IVectorCamera vectorCamera)
         {
             BaseBoard = new P20BaseBoard();
             UserInterface = new UserInterface(BaseBoard);
@@ -58,9 +59,11 @@ namespace Alrinor.Scanning.P20
             TemperatureSensor.TurretTemperature.ValueChanged += (previous, current) => KinModule.Temperature = current;
             TemperatureManagement = new TemperatureManagement(BaseBoard, TemperatureSensor, PowerManagement);
 
-            // the sensor control over them, with the scan data from the PCIe driver the host hands in (the cameras join with their issues)
+            // the internal camera through its driver (the Canon camera joins with its issue)
+            ImageGrabber = new P20ImageGrabber(vectorCamera, KinModule, new DebugManager(), FeatureManager);
+            // the sensor control over them, with the scan data from the PCIe driver the host hands in
             sensorStream = new P20SensorStream(lancero, geoCom);
-            SensorControl = new P20SensorControl(sensor, sensorStream, null, KinModule, TimeBase, LicenseManager, FeatureManager, TiltSensor, AngleSensor,
+            SensorControl = new P20SensorControl(sensor, sensorStream, ImageGrabber, KinModule, TimeBase, LicenseManager, FeatureManager, TiltSensor, AngleSensor,
                 PowerManagement, null);
         }
 
@@ -119,6 +122,8 @@ namespace Alrinor.Scanning.P20
         public ITemperatureManagement TemperatureManagement { get; private set; }
 
         public ISensorControl SensorControl { get; private set; }
+
+        public IImageGrabber ImageGrabber { get; private set; }
 
         public void Dispose()
         {

@@ -1,6 +1,8 @@
 // Stand-in for the framework's image algorithms (Alrinor.Scanning.Algorithm): the BMP header and the JPEG-XR
-// codec. The codec's encoder is declared here; the imaging area's developer fills it.
+// codec, which hands the encoding on to jxrlib's encoder (Debian package libjxr-tools).
 using System;
+using System.Diagnostics;
+using System.IO;
 using Alrinor.Scanning.Data;
 
 namespace Alrinor.Scanning.Algorithm
@@ -35,7 +37,10 @@ namespace Alrinor.Scanning.Algorithm
         }
     }
 
-    /// <summary>The shared JPEG-XR encoder; DisposeInstance drops it (image containers call it from their finalizer).</summary>
+    /// <summary>
+    /// The shared JPEG-XR encoder (quality 0.9; RGB and RGBA16 textures, alpha dropped); DisposeInstance drops it (image
+    /// containers call it from their finalizer).
+    /// </summary>
     public class JpegXRCodec
     {
         private static readonly object Sync = new object();
@@ -53,7 +58,39 @@ namespace Alrinor.Scanning.Algorithm
 
         public void EncodeThreadSafe(Texture source, byte[] destination, out int encodedBytes)
         {
-            throw new NotImplementedException(); // the imaging area's developer fills this
+            bool wide = source.TextureFormat == Texture.Format.RGBA16;
+            string name = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")), pnm = name + ".pnm", jxr = name + ".jxr";
+            try
+            {
+                var header = System.Text.Encoding.ASCII.GetBytes(string.Format("P6\n{0} {1}\n{2}\n", source.Width, source.Height, wide ? 65535 : 255));
+                var pixels = new byte[header.Length + source.Width * source.Height * (wide ? 6 : 3)];
+                header.CopyTo(pixels, 0);
+                for (int i = 0, at = header.Length; i < source.Width * source.Height * 3; i++)
+                {
+                    int channel = i % 3, pixel = source.PaddingBefore + i / 3 * (wide ? 8 : 3);
+                    if (!wide) pixels[at++] = source.PixelStorage[pixel + 2 - channel];
+                    else
+                    {
+                        pixels[at++] = source.PixelStorage[pixel + channel * 2 + 1];
+                        pixels[at++] = source.PixelStorage[pixel + channel * 2];
+                    }
+                }
+                File.WriteAllBytes(pnm, pixels);
+                using (var encoder = Process.Start(new ProcessStartInfo("JxrEncApp", "-q 0.9 -i " + pnm + " -o " + jxr) { UseShellExecute = false, RedirectStandardOutput = true }))
+                {
+                    encoder.StandardOutput.ReadToEnd();
+                    encoder.WaitForExit();
+                    if (encoder.ExitCode != 0) throw new InvalidOperationException("JxrEncApp failed: " + encoder.ExitCode);
+                }
+                byte[] encoded = File.ReadAllBytes(jxr);
+                encoded.CopyTo(destination, 0);
+                encodedBytes = encoded.Length;
+            }
+            finally
+            {
+                File.Delete(pnm);
+                File.Delete(jxr);
+            }
         }
     }
 }

@@ -186,6 +186,12 @@ namespace Alrinor.Scanning.Control
         ScanParameter GetProfilerScanParameter(double centerEl, double deltaEl, int numEl, QualityType? forcedQualityType, double? forcedElSpeed, RangeFilter rangeFilter);
 
         Task<ScanStatistics> StartScan(ScanParameter scanParams, Progress progress, ICancellationTokenEx cancellationToken, IScanLineObserver dataSink);
+
+        ImagingParameter GetImagingParameter(SensorWindow window, bool compressed, int width, int height, TimeSpan exposure, bool tiltCorrected,
+            ImageWhiteBalance whiteBalance, ImagingMode imagingMode);
+
+        Task StartImaging(ImagingParameter imagingParameters, Progress progress, ICancellationTokenEx cancellationToken,
+            IObserver<IImageContainerWithPinholeModel> dataSink);
     }
 
     public static class SensorControlExtensions

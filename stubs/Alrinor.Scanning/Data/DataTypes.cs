@@ -1,12 +1,23 @@
 // Stand-in for the framework's data types (Alrinor.Scanning.Data, and the image container of Alrinor.Scanning):
 // binary and image types, textures, scan-line and image containers.
 using System;
+using System.IO;
+using Alrinor.Scanning.Mathematics;
 
 namespace Alrinor.Scanning
 {
+    /// <summary>One image of an imaging job: its encoded data, where it was taken and how.</summary>
     public interface IImageContainer
     {
+        Data.BinaryType BinaryDataType { get; }
+        Stream ProcessedDataStream { get; }
+        int Width { get; }
+        int Height { get; }
         int ImageIndex { get; set; }
+        string Name { get; set; }
+        SensorDirection Center { get; set; }
+        Face Face { get; set; }
+        TimeSpan ExposureTime { get; set; }
     }
 }
 
@@ -30,7 +41,8 @@ namespace Alrinor.Scanning.Data
 
     /// <summary>
     /// An image in one byte array: PaddingBefore bytes (paddingLeft + paddingTop, e.g. room for a BMP header), the pixels
-    /// row after row, PaddingAfter bytes (none).
+    /// row after row, PaddingAfter bytes (none). Samples: U8 one byte; U12 16-bit little-endian; RGB bytes in BMP order
+    /// (blue, green, red); RGBA16 and R16G16B16A16 16-bit little-endian red, green, blue, alpha.
     /// </summary>
     public class Texture
     {
@@ -40,12 +52,14 @@ namespace Alrinor.Scanning.Data
 
         public Texture(Format format, int width, int height, int paddingLeft, int paddingTop)
         {
+            TextureFormat = format;
             Width = width;
             Height = height;
             PaddingBefore = paddingLeft + paddingTop;
             PixelStorage = new byte[PaddingBefore + width * height * BytesPerPixel[(int)format] + PaddingAfter];
         }
 
+        public Format TextureFormat { get; private set; }
         public byte[] PixelStorage { get; private set; }
         public int PaddingBefore { get; private set; }
         public int PaddingAfter { get { return 0; } }
@@ -64,8 +78,10 @@ namespace Alrinor.Scanning.Data
         Measurement.IDecompressedLine PreviewScanLine { get; }
     }
 
-    public interface IImageContainerWithPinholeModel : IImageContainer
+    public interface IImageContainerWithPinholeModel : IImageContainer, IDisposable
     {
+        InteriorOrientation InternalOri { get; }
+        ExteriorOrientation ExternalOri { get; }
     }
 
     public interface IImageContainerWithFisheyeModel : IImageContainer

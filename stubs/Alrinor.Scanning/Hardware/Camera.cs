@@ -6,7 +6,7 @@ using Alrinor.Scanning.Data;
 
 namespace Alrinor.Scanning.Hardware
 {
-    public enum ICameraStates { Unknown = 0, NotInitialized = 1, Faulted = 2 }
+    public enum ICameraStates { Unknown = 0, NotInitialized = 1, Faulted = 2, Ready = 3 }
 
     public class CameraGains
     {
@@ -113,5 +113,15 @@ namespace Alrinor.Scanning.Hardware
         void StartLog(string fileName);
 
         void StopLog();
+
+        ColorStatistics MeasureColor(TimeSpan exposureTime, int fieldOfInterestInPixels);
+
+        LiveImage CreateLiveImageContainer();
+
+        void CaptureLiveImage(LiveImage liveImageContainter);
+
+        void PrepareLiveImageMode();
+
+        void CancelLiveImageMode();
     }
 }

@@ -104,8 +104,18 @@ namespace Alrinor.Scanning.Mathematics
         public double RotationKappa { get; private set; }
     }
 
-    /// <summary>A pinhole camera's interior model.</summary>
+    /// <summary>A pinhole camera's interior model, in pixels.</summary>
     public class InteriorOrientation
     {
+        public InteriorOrientation(double focalLength, double principalPointX, double principalPointY)
+        {
+            FocalLength = focalLength;
+            PrincipalPointX = principalPointX;
+            PrincipalPointY = principalPointY;
+        }
+
+        public double FocalLength { get; private set; }
+        public double PrincipalPointX { get; private set; }
+        public double PrincipalPointY { get; private set; }
     }
 }

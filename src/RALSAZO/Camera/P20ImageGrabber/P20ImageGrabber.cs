@@ -177,6 +177,7 @@ namespace Alrinor.Scanning.P20
 				{
 					m_ImageGrabberTraceSource.TraceEvent(TraceEventType.Error, 0,
 						"Capture Image {0} Failed with {1} - Retry {2}", container.ImageIndex, timeOutException.Message, retry );
+					continue;
 				}
 				catch (Exception e)
 				{
