@@ -118,7 +118,7 @@ namespace Alrinor.Scanning.P20.ExtCam
                     if (tvValues.Length == 1)
                         tvTableCache.Add(tvKey, TimeSpan.FromMilliseconds(nominator));
                     else if (tvValues.Length == 2 && int.TryParse(tvValues[1], NumberStyles.Any, CultureInfo.InvariantCulture, out denominator) && denominator > 0)
-                        tvTableCache.Add(tvKey, TimeSpan.FromMilliseconds((double)nominator / denominator));
+                        tvTableCache.Add(tvKey, TimeSpan.FromTicks(TimeSpan.TicksPerMillisecond * nominator / denominator));
                 }
                 return tvTableCache;
             }

@@ -51,6 +51,7 @@ namespace Alrinor.Scanning.Host
             { "live-image", LiveImage },
             { "measure-color", MeasureColor },
             { "white-balance", WhiteBalance },
+            { "extcam", ExtCam },
         };
 
         private static string callerFolder;
@@ -88,6 +89,7 @@ namespace Alrinor.Scanning.Host
                 using (plugin = new P20SensorPlugin(new LanceroDriver(sensorBoard), camera = new VectorCameraDevice()))
                 {
                     camera.LookThrough(sensorBoard, () => plugin.KinModule.CorrectionParameters.CameraOffset);
+                    CanonCameraDevice.Camera.MountOn(sensorBoard);
                     WaitQuiet();   // the start's power-source reads are over before the job runs
                     int seen = board.Received.Count;
                     try

@@ -24,6 +24,7 @@ namespace Alrinor.Scanning.P20.Tests
             Camera = new VectorCameraDevice();
             Plugin = new P20SensorPlugin(new LanceroDriver(SensorBoard), Camera);
             Camera.LookThrough(SensorBoard, () => Plugin.KinModule.CorrectionParameters.CameraOffset);
+            CanonCameraDevice.Camera.MountOn(SensorBoard);
         }
 
         public BaseBoardDevice Board { get; private set; }

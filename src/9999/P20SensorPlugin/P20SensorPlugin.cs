@@ -2,7 +2,9 @@ using System;
 using System.ServiceModel;
 using Alrinor.Scanning.Control;
 using Alrinor.Scanning.Hardware;
+using Alrinor.Scanning.Hardware.ExtCam;
 using Alrinor.Scanning.Measurement;
+using Alrinor.Scanning.P20.ExtCam;
 using Alrinor.Scanning.P20.Kinematic;
 using Alrinor.Scanning.P20.Lancero;
 using Alrinor.Scanning.P20.Sensor;
@@ -22,6 +24,8 @@ namespace Alrinor.Scanning.P20
         private readonly PxxGeoCom geoCom;
         private readonly P20Sensor sensor;
         private readonly P20SensorStream sensorStream;
+        private readonly CanonExtCameraMsg canonCamera;
+        private readonly ExtCamera extCamera;
 
         /// <summary>The host hands in the PCIe driver and the internal camera's driver.</summary>
         public P20SensorPlugin(ILanceroDriver lancero, IVectorCamera vectorCamera)
@@ -59,12 +63,14 @@ namespace Alrinor.Scanning.P20
             TemperatureSensor.TurretTemperature.ValueChanged += (previous, current) => KinModule.Temperature = current;
             TemperatureManagement = new TemperatureManagement(BaseBoard, TemperatureSensor, PowerManagement);
 
-            // the internal camera through its driver (the Canon camera joins with its issue)
+            // the cameras: the internal one through its driver, the Canon camera through its SDK
             ImageGrabber = new P20ImageGrabber(vectorCamera, KinModule, new DebugManager(), FeatureManager);
+            canonCamera = new CanonExtCameraMsg();
+            extCamera = new ExtCamera(canonCamera, KinModule);
             // the sensor control over them, with the scan data from the PCIe driver the host hands in
             sensorStream = new P20SensorStream(lancero, geoCom);
             SensorControl = new P20SensorControl(sensor, sensorStream, ImageGrabber, KinModule, TimeBase, LicenseManager, FeatureManager, TiltSensor, AngleSensor,
-                PowerManagement, null);
+                PowerManagement, extCamera);
         }
 
         public IP20BaseBoard BaseBoard { get; private set; }
@@ -125,8 +131,15 @@ namespace Alrinor.Scanning.P20
 
         public IImageGrabber ImageGrabber { get; private set; }
 
+        public IExtCamera ExtCamera
+        {
+            get { return extCamera; }
+        }
+
         public void Dispose()
         {
+            extCamera.Dispose();
+            canonCamera.Dispose();
             sensorStream.Dispose();
             sensor.Dispose();
             bluetooth.Dispose();

@@ -192,6 +192,11 @@ namespace Alrinor.Scanning.Control
 
         Task StartImaging(ImagingParameter imagingParameters, Progress progress, ICancellationTokenEx cancellationToken,
             IObserver<IImageContainerWithPinholeModel> dataSink);
+
+        ImagingExtCamParameter GetImagingExtCamParameter(SensorWindow window, TimeSpan exposure);
+
+        Task StartImagingExtCam(ImagingExtCamParameter imagingParameters, Progress progress, ICancellationTokenEx cancellationToken,
+            IObserver<IImageContainerWithFisheyeModel> dataSink);
     }
 
     public static class SensorControlExtensions

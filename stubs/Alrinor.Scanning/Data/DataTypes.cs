@@ -86,5 +86,8 @@ namespace Alrinor.Scanning.Data
 
     public interface IImageContainerWithFisheyeModel : IImageContainer
     {
+        VCamera VCamera { get; }
+        Matrix RKin { get; }
+        bool IsCamOriCalib { get; }
     }
 }

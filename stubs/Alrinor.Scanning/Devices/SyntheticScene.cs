@@ -2,6 +2,9 @@
 // of azimuth, in 2-degree tiles) with a grid line every 10 degrees, a white ceiling and a grey checkered floor. The camera stand-ins
 // render it through their lenses.
 using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
 
 namespace Alrinor.Scanning.Devices
 {
@@ -70,6 +73,26 @@ namespace Alrinor.Scanning.Devices
             rgb[at] = (float)r;
             rgb[at + 1] = (float)g;
             rgb[at + 2] = (float)b;
+        }
+
+        /// <summary>A JPEG file of rendered colours scaled by <paramref name="brightness"/>.</summary>
+        public static byte[] Jpeg(float[] rgb, int width, int height, double brightness)
+        {
+            using (var bitmap = new Bitmap(width, height, PixelFormat.Format24bppRgb))
+            using (var jpeg = new MemoryStream())
+            {
+                var data = bitmap.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.WriteOnly, PixelFormat.Format24bppRgb);
+                var row = new byte[data.Stride];
+                for (int y = 0; y < height; y++)
+                {
+                    for (int x = 0; x < width * 3; x++)
+                        row[x] = (byte)Math.Min(255, 255 * brightness * rgb[y * width * 3 + x - x % 3 + 2 - x % 3]);
+                    System.Runtime.InteropServices.Marshal.Copy(row, 0, data.Scan0 + y * data.Stride, data.Stride);
+                }
+                bitmap.UnlockBits(data);
+                bitmap.Save(jpeg, ImageFormat.Jpeg);
+                return jpeg.ToArray();
+            }
         }
     }
 }

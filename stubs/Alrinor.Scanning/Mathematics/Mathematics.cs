@@ -77,9 +77,22 @@ namespace Alrinor.Scanning.Mathematics
         public double this[int row, int column] { get { return values[row, column]; } }
     }
 
-    /// <summary>The fisheye camera model of the external camera.</summary>
+    /// <summary>The fisheye (equidistant) camera model of the external camera: focal length and its rotation on the head.</summary>
     public class VCamera
     {
+        public VCamera(double focalLength, double omega, double phi, double kappa)
+        {
+            FocalLength = focalLength;
+            Omega = omega;
+            Phi = phi;
+            Kappa = kappa;
+        }
+
+        /// <summary>Pixels per radian off the axis.</summary>
+        public double FocalLength { get; private set; }
+        public double Omega { get; private set; }
+        public double Phi { get; private set; }
+        public double Kappa { get; private set; }
     }
 
     /// <summary>A pinhole camera's position and rotation.</summary>

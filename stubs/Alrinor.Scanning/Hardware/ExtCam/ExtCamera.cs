@@ -70,19 +70,30 @@ namespace Alrinor.Scanning.Hardware.ExtCam
         public bool IsCamOriCalib { get; set; }
     }
 
-    /// <summary>An external camera's calibration record, from the kinematics.</summary>
+    /// <summary>
+    /// An external camera's calibration record, from the kinematics: the fisheye's focal length [pixels/rad] and, when
+    /// its orientation is calibrated, the camera's rotation on the head (omega, phi, kappa [rad]).
+    /// </summary>
     public class ExtCamParams
     {
-        public ExtCamParams(string serialNumber, bool isCamOriCalib, string userName)
+        public ExtCamParams(string serialNumber, bool isCamOriCalib, string userName, double focalLength, double omega, double phi, double kappa)
         {
             SerialNumber = serialNumber;
             IsCamOriCalib = isCamOriCalib;
             UserName = userName;
+            FocalLength = focalLength;
+            Omega = omega;
+            Phi = phi;
+            Kappa = kappa;
         }
 
         public string SerialNumber { get; private set; }
         public bool IsCamOriCalib { get; private set; }
         public string UserName { get; private set; }
+        public double FocalLength { get; private set; }
+        public double Omega { get; private set; }
+        public double Phi { get; private set; }
+        public double Kappa { get; private set; }
     }
 
     /// <summary>A vendor's camera, wrapped by the external camera.</summary>
@@ -128,5 +139,15 @@ namespace Alrinor.Scanning.Hardware.ExtCam
         string SerialNumber { get; }
 
         string DeviceName { get; }
+
+        bool ManualMode { get; }
+
+        void StartReadLifeImage(Func<Stream, TimeSpan> callBack);
+
+        void StopReadLifeImage();
+
+        void SetExposure(CameraSetting cameraSetting);
+
+        event EventHandler<EventArgs> CameraChanged;
     }
 }

@@ -34,7 +34,7 @@ namespace Alrinor.Scanning.P20.ExtCam
 
 		public bool Install()
 		{
-			bool installed = false;
+			bool? installed = null; // set before the pulse: a caller that comes late does not wait for it
 			object installLock = new object();
 
 			// a Message Loop to process Events of the SDK. If this Thread ends the Color Camera can NOT be used any more.
@@ -67,8 +67,8 @@ namespace Alrinor.Scanning.P20.ExtCam
 			}
 			lock (installLock)
 			{
-				Monitor.Wait(installLock, TimeSpan.FromSeconds(20));
-				return installed;
+				if (installed == null) Monitor.Wait(installLock, TimeSpan.FromSeconds(20));
+				return installed == true;
 			}
 		}
 
@@ -163,6 +163,7 @@ namespace Alrinor.Scanning.P20.ExtCam
 			this.MessageLoopThread = null;
 			if (thread != null && disp != null) {
 				disp.InvokeShutdown();
+				disp.BeginInvoke(DispatcherPriority.Send, new Action(() => { })); // wakes Mono's dispatcher, which the shutdown alone does not
 				thread.Join(TimeSpan.FromSeconds(1));
 			}
 		}

@@ -1,0 +1,130 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Alrinor.Scanning.Control;
+using Alrinor.Scanning.Data;
+using Alrinor.Scanning.Devices;
+using Alrinor.Scanning.Hardware.ExtCam;
+using Xunit;
+
+namespace Alrinor.Scanning.P20.Tests
+{
+    /// <summary>The external camera's jobs through the start, over the EDSDK stand-in's camera, and the camera rules.</summary>
+    public class ExtCameraTests : PluginFixture
+    {
+        private static CanonCameraDevice Canon { get { return CanonCameraDevice.Camera; } }
+
+        private class Sink : IObserver<IImageContainerWithFisheyeModel>, ICancellationTokenEx
+        {
+            public readonly List<Tuple<Size, TimeSpan, IImageContainerWithFisheyeModel>> Pictures = new List<Tuple<Size, TimeSpan, IImageContainerWithFisheyeModel>>();
+            public bool Completed;
+            public bool IsCancellationRequested { get { return false; } }
+            public bool IsSuspendRequested { get { return false; } }
+
+            public void OnNext(IImageContainerWithFisheyeModel picture)
+            {
+                using (var bitmap = new Bitmap(picture.ProcessedDataStream)) Pictures.Add(Tuple.Create(bitmap.Size, picture.ExposureTime, picture));
+            }
+
+            public void OnError(Exception error) { }
+            public void OnCompleted() { Completed = true; }
+            public void ThrowIfCancellationRequested() { }
+            public void WaitForResume() { }
+        }
+
+        public override void Dispose()
+        {
+            Canon.CaptureFails = false;
+            Canon.Set(CanonCameraDevice.PropAEMode, CanonCameraDevice.ModeManual);
+            Canon.PlugIn();
+            base.Dispose();
+        }
+
+        [Fact]
+        public void TheConnectedCameraIsReadyInManualMode()
+        {
+            var camera = Plugin.ExtCamera;
+            Assert.True(camera.IsReady);
+            Assert.Equal("Canon EOS 80D", camera.DeviceName);
+            Assert.Equal(Canon.Serial, camera.SerialNumber);
+            Assert.Equal(ExtCameraType.Full, camera.CameraType);
+            Assert.True(camera.ManualMode);
+        }
+
+        [Fact]
+        public void ImagingTakesACalibratedPictureWithTheExposureAtEachPosition()
+        {
+            File.WriteAllText(Path.Combine(ScannerEnvironment.Instance.FactoryMachineConfigFolder, "extCamParams.txt"), Canon.Serial + ";true;factory;611;0;0;0.01\n");
+            var control = Initialized();
+            var parameter = control.GetImagingExtCamParameter(new SensorWindow(new SensorDirection(Math.PI / 3, 0), 0.1, 0), TimeSpan.FromMilliseconds(4));
+            var sink = new Sink();
+            control.StartImagingExtCam(parameter, new Progress(), sink, sink).Wait();
+            Assert.True(sink.Completed);
+            var picture = sink.Pictures.Single();
+            Assert.Equal(new Size(CanonCameraDevice.PictureWidth, CanonCameraDevice.PictureHeight), picture.Item1);
+            Assert.Equal(TimeSpan.FromMilliseconds(4), picture.Item2);
+            Assert.Equal(0x78u, Canon[CanonCameraDevice.PropTv]);
+            Assert.True(picture.Item3.IsCamOriCalib);
+            Assert.Equal(611, picture.Item3.VCamera.FocalLength);
+            Assert.Equal(Math.Cos(Math.PI / 3), picture.Item3.RKin[0, 0], 3);
+        }
+
+        [Fact]
+        public void LiveViewDeliversFramesUntilStopped()
+        {
+            var frames = new List<byte[]>();
+            Plugin.ExtCamera.StartReadLifeImage(frame =>
+            {
+                lock (frames) frames.Add(((MemoryStream)frame).ToArray());
+                return TimeSpan.FromMilliseconds(10);
+            });
+            Assert.True(WaitFor(() => frames.Count >= 3));
+            Plugin.ExtCamera.StopReadLifeImage();
+            using (var bitmap = new Bitmap(new MemoryStream(frames[0]))) Assert.Equal(new Size(CanonCameraDevice.LiveWidth, CanonCameraDevice.LiveHeight), bitmap.Size);
+            Assert.Equal(0u, Canon[CanonCameraDevice.PropEvfOutputDevice]);
+        }
+
+        [Fact]
+        public void TheTvTableChoosesTheNearestShutterSpeed()
+        {
+            var expected = new Dictionary<long, uint> { { 2500, 0x98 }, { 30000, 0x7B }, { 10000000, 0x38 }, { 20000000, 0x30 }, { 1300, 0xA0 } };
+            foreach (var pair in expected)
+            {
+                Plugin.ExtCamera.SetExposure(new CameraSetting(TimeSpan.FromTicks(pair.Key), ImagingMode.SingleImage));
+                Assert.Equal(pair.Value, Canon[CanonCameraDevice.PropTv]);
+            }
+        }
+
+        [Fact]
+        public void TheCameraFollowsBeingUnpluggedPluggedInAndItsModeDial()
+        {
+            var camera = Plugin.ExtCamera;
+            int changes = 0;
+            camera.CameraChanged += (s, e) => Interlocked.Increment(ref changes);
+            Canon.Unplug();
+            Assert.True(WaitFor(() => !camera.IsReady));
+            Assert.Null(camera.SerialNumber);
+            Canon.PlugIn();
+            Assert.True(WaitFor(() => camera.IsReady));
+            Assert.Equal(Canon.Serial, camera.SerialNumber);
+            Canon.Set(CanonCameraDevice.PropAEMode, CanonCameraDevice.ModeProgram);
+            Assert.True(WaitFor(() => !camera.ManualMode));
+            Assert.False(camera.ExtCameraParams().ManualExposure);
+            Assert.True(changes >= 4);
+        }
+
+        [Fact]
+        public void ACaptureErrorGivesAnEmptyPicture()
+        {
+            var picture = Plugin.ExtCamera.CreateImageContainer(6000, 4000);
+            Canon.CaptureFails = true;
+            int before = Canon.PicturesTaken;
+            Plugin.ExtCamera.TakePicture(new CameraSetting(TimeSpan.FromMilliseconds(4), ImagingMode.SingleImage), picture);
+            Assert.Equal(0, picture.ProcessedDataStream.Length);
+            Assert.Equal(before, Canon.PicturesTaken);
+        }
+    }
+}
