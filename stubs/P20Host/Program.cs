@@ -50,12 +50,18 @@ namespace Alrinor.Scanning.Host
             { "display", Display },
             { "touch", Touch },
             { "assembly", AssemblyService },
+            { "image", Image },
+            { "live-image", LiveImage },
+            { "measure-color", MeasureColor },
+            { "white-balance", WhiteBalance },
+            { "extcam", ExtCam },
         };
 
         private static string callerFolder;
         private static BaseBoardDevice board;
         private static BluetoothModuleDevice btModule;
         private static SensorBoardDevice sensorBoard;
+        private static VectorCameraDevice camera;
         private static ProcManService procMan;
         private static P20SensorPlugin plugin;
 
@@ -84,8 +90,10 @@ namespace Alrinor.Scanning.Host
                 using (btModule = new BluetoothModuleDevice(() => board[BaseBoardDevice.RegBluetoothEnable] != 0))
                 using (sensorBoard = new SensorBoardDevice())
                 using (procMan = new ProcManService())
-                using (plugin = new P20SensorPlugin(new LanceroDriver(sensorBoard)))
+                using (plugin = new P20SensorPlugin(new LanceroDriver(sensorBoard), camera = new VectorCameraDevice()))
                 {
+                    camera.LookThrough(sensorBoard, () => plugin.KinModule.CorrectionParameters.CameraOffset);
+                    CanonCameraDevice.Camera.MountOn(sensorBoard);
                     WaitQuiet();   // the start's power-source reads are over before the job runs
                     int seen = board.Received.Count;
                     try

@@ -2,8 +2,10 @@ using System;
 using System.ServiceModel;
 using Alrinor.Scanning.Control;
 using Alrinor.Scanning.Hardware;
+using Alrinor.Scanning.Hardware.ExtCam;
 using Alrinor.Scanning.Measurement;
 using Alrinor.Scanning.P20.Display;
+using Alrinor.Scanning.P20.ExtCam;
 using Alrinor.Scanning.P20.Kinematic;
 using Alrinor.Scanning.P20.Lancero;
 using Alrinor.Scanning.P20.Sensor;
@@ -23,8 +25,11 @@ namespace Alrinor.Scanning.P20
         private readonly PxxGeoCom geoCom;
         private readonly P20Sensor sensor;
         private readonly P20SensorStream sensorStream;
+        private readonly CanonExtCameraMsg canonCamera;
+        private readonly ExtCamera extCamera;
 
-        public P20SensorPlugin(ILanceroDriver lancero)
+        /// <summary>The host hands in the PCIe driver and the internal camera's driver.</summary>
+        public P20SensorPlugin(ILanceroDriver lancero, IVectorCamera vectorCamera)
         {
             BaseBoard = new P20BaseBoard();
             UserInterface = new UserInterface(BaseBoard);
@@ -59,10 +64,14 @@ namespace Alrinor.Scanning.P20
             TemperatureSensor.TurretTemperature.ValueChanged += (previous, current) => KinModule.Temperature = current;
             TemperatureManagement = new TemperatureManagement(BaseBoard, TemperatureSensor, PowerManagement);
 
-            // the sensor control over them, with the scan data from the PCIe driver the host hands in (the cameras join with their issues)
+            // the cameras: the internal one through its driver, the Canon camera through its SDK
+            ImageGrabber = new P20ImageGrabber(vectorCamera, KinModule, new DebugManager(), FeatureManager);
+            canonCamera = new CanonExtCameraMsg();
+            extCamera = new ExtCamera(canonCamera, KinModule);
+            // the sensor control over them, with the scan data from the PCIe driver the host hands in
             sensorStream = new P20SensorStream(lancero, geoCom);
-            SensorControl = new P20SensorControl(sensor, sensorStream, null, KinModule, TimeBase, LicenseManager, FeatureManager, TiltSensor, AngleSensor,
-                PowerManagement, null);
+            SensorControl = new P20SensorControl(sensor, sensorStream, ImageGrabber, KinModule, TimeBase, LicenseManager, FeatureManager, TiltSensor, AngleSensor,
+                PowerManagement, extCamera);
 
             // the display, the touch panel and the assembly (service) façade over the parts above
             DisplayControl = new DisplayControl();
@@ -135,9 +144,18 @@ namespace Alrinor.Scanning.P20
         /// <summary>The assembly (production and service) façade; its contract can not name the project's KinParams.</summary>
         public AssemblySensorControl AssemblySensorControl { get; private set; }
 
+        public IImageGrabber ImageGrabber { get; private set; }
+
+        public IExtCamera ExtCamera
+        {
+            get { return extCamera; }
+        }
+
         public void Dispose()
         {
             AssemblySensorControl.StopTemperatureMonitoring();
+            extCamera.Dispose();
+            canonCamera.Dispose();
             sensorStream.Dispose();
             sensor.Dispose();
             bluetooth.Dispose();

@@ -186,6 +186,17 @@ namespace Alrinor.Scanning.Control
         ScanParameter GetProfilerScanParameter(double centerEl, double deltaEl, int numEl, QualityType? forcedQualityType, double? forcedElSpeed, RangeFilter rangeFilter);
 
         Task<ScanStatistics> StartScan(ScanParameter scanParams, Progress progress, ICancellationTokenEx cancellationToken, IScanLineObserver dataSink);
+
+        ImagingParameter GetImagingParameter(SensorWindow window, bool compressed, int width, int height, TimeSpan exposure, bool tiltCorrected,
+            ImageWhiteBalance whiteBalance, ImagingMode imagingMode);
+
+        Task StartImaging(ImagingParameter imagingParameters, Progress progress, ICancellationTokenEx cancellationToken,
+            IObserver<IImageContainerWithPinholeModel> dataSink);
+
+        ImagingExtCamParameter GetImagingExtCamParameter(SensorWindow window, TimeSpan exposure);
+
+        Task StartImagingExtCam(ImagingExtCamParameter imagingParameters, Progress progress, ICancellationTokenEx cancellationToken,
+            IObserver<IImageContainerWithFisheyeModel> dataSink);
     }
 
     public static class SensorControlExtensions
