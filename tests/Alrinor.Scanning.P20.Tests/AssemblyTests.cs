@@ -18,14 +18,6 @@ namespace Alrinor.Scanning.P20.Tests
             get { return Plugin.AssemblySensorControl; }
         }
 
-        private ISensorControl Initialized()
-        {
-            var control = Plugin.SensorControl;
-            control.Initialize();
-            Assert.True(WaitFor(() => control.State == SensorControlState.Idle, 20000));
-            return control;
-        }
-
         [Fact]
         public void BrightnessGoesUpToTheDisplaysNextLevelAndItsLowestStepReadsAsOff()
         {

@@ -46,14 +46,12 @@ namespace Alrinor.Scanning.P20.Tests
         public void ImagingTakesOneImageOfTheScenePerPositionOfTheWindow()
         {
             var control = Initialized();
-            // one azimuth column: between columns the camera's azimuth is kept from the angle sensor's reading, which it keeps for 100 ms
-            System.Threading.Thread.Sleep(150);
-            var window = new SensorWindow(new SensorDirection(0.48, 0.1), 0.1, 0.2);
+            var window = new SensorWindow(new SensorDirection(0.6, 0.1), 0.1, 0.2);   // two azimuth columns, two rows
             var parameter = control.GetImagingParameter(window, true, 96, 96, Exposure, false, ImageWhiteBalance.None, ImagingMode.SingleImage);
             var sink = new Sink();
             control.StartImaging(parameter, new Progress(), sink, sink).Wait();
             Assert.Equal(SensorControlState.Idle, control.State);
-            Assert.Equal(2, parameter.Positions.Length);
+            Assert.Equal(4, parameter.Positions.Length);
             Assert.Equal(parameter.Positions.Select(p => p.Name).OrderBy(n => n), sink.Images.Select(i => i.Item1).OrderBy(n => n));
             foreach (var image in sink.Images)
             {

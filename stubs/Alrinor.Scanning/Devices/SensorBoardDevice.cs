@@ -21,6 +21,7 @@ namespace Alrinor.Scanning.Devices
     public partial class SensorBoardDevice : SerialDevice
     {
         public const double PositioningSpeedAz = 2 * Math.PI, PositioningSpeedEl = 4 * Math.PI;   // rad/s
+        public const double PositioningSettleTime = 0.15;                                           // s, a positioning ends when the servos settle
         public const double TiltRange = 0.0582;                                                    // rad (3.33 deg)
         private const int FpgaRegisterScanStatus = 0x304A8;
 
@@ -141,7 +142,7 @@ namespace Alrinor.Scanning.Devices
                 elTarget = el;
                 azVelocity = azSpeed ?? 0;
                 elVelocity = elSpeed ?? 0;
-                return positioning ? Math.Max(Math.Abs(Difference(nowAz, azTarget)) / PositioningSpeedAz, Math.Abs(Difference(nowEl, el)) / PositioningSpeedEl) : 0;
+                return positioning ? PositioningSettleTime + Math.Max(Math.Abs(Difference(nowAz, azTarget)) / PositioningSpeedAz, Math.Abs(Difference(nowEl, el)) / PositioningSpeedEl) : 0;
             }
         }
 
