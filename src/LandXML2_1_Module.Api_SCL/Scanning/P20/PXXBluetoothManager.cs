@@ -629,7 +629,7 @@ namespace Alrinor.Scanning.P20
                     {
                         var theConfiguration = (Control.BluetoothConfiguration)_serializer.ReadObject(theStream);
 
-                        _bluetoothSwitch = Control.BluetoothSwitch.Off;
+                        _bluetoothSwitch = theConfiguration.BluetoothSwitch;
                         _deviceAddress = theConfiguration.DeviceAddress;
                         _name = theConfiguration.Name;
                         _baudRate = theConfiguration.BaudRate != 0 ? theConfiguration.BaudRate : 115200;
