@@ -68,22 +68,24 @@ namespace Alrinor.Scanning.Host
         }
 
         /// <summary>
-        /// Attaches a handler with the configuration and opens the module to the GPS receiver. The switch is read back
-        /// Off, so the configuration leaves the module off; the loopback is what makes it connectable.
+        /// Hands a handler to the module and lets the GPS receiver in range send. A module the start set up (switch
+        /// AlwaysOn) gets the handler attached; else the configuration switches the module on with the handler.
         /// </summary>
         private static void BluetoothGps(IBluetoothManager bt, int count)
         {
             int received = 0;
-            bt.SetBluetoothConfiguration(new BluetoothConfiguration { BluetoothSwitch = BluetoothSwitch.On }, e =>
+            BluetoothDataReceivedEventHandler handler = e =>
             {
                 var message = e as IGpsMessage;
                 if (message != null && Interlocked.Increment(ref received) <= count) Console.WriteLine("{0}: {1}", message.Source, message.Message);
-            });
+            };
+            if (bt.State == BluetoothState.NoSuchDevice)
+                bt.SetBluetoothConfiguration(new BluetoothConfiguration { BluetoothSwitch = BluetoothSwitch.On, DeviceAddress = bt.GetBluetoothConfiguration().DeviceAddress }, handler);
+            else
+                bt.AttachDataReceivedHandler(handler);
             btModule.GpsOn = true;
-            bt.BluetoothLoopback(true);
-            bool done = WaitFor(() => received >= count, count * btModule.GpsIntervalMs + 5000);
-            bt.BluetoothLoopback(false);
-            if (!done) throw new TimeoutException(string.Format("{0} of {1} GPS messages", received, count));
+            if (!WaitFor(() => received >= count, count * btModule.GpsIntervalMs + 5000))
+                throw new TimeoutException(string.Format("{0} of {1} GPS messages", received, count));
         }
 
         private static bool WaitFor(Func<bool> condition, int timeoutMs)

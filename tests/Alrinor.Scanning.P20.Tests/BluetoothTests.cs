@@ -31,30 +31,51 @@ namespace Alrinor.Scanning.P20.Tests
             get { return Board.Received.Where(frame => frame.StartsWith("S1F=")); }
         }
 
+        /// <summary>The module's last commands: made connectable, back to data mode.</summary>
+        private static readonly string[] Connectable = { "AT*AGDM=3,1", "AT*AGCM=2,1", "AT*ADDM=1,0", "AT*ADDM" };
+
         [Fact]
-        public void ConfigurationIsWrittenAndReadBackSwitchedOff()
+        public void AlwaysOnIsKeptAndTheNextStartConnectsTheModuleForGps()
         {
             Assert.Equal(BluetoothState.NoSuchDevice, Plugin.Bluetooth.State);
             Plugin.Bluetooth.SetBluetoothConfiguration(new BluetoothConfiguration { BluetoothSwitch = BluetoothSwitch.AlwaysOn, DeviceAddress = 0x0012F3998877 });
             Assert.Contains("<BluetoothSwitch>AlwaysOn</BluetoothSwitch>", File.ReadAllText(Path.Combine(ScannerEnvironment.Instance.UserConfigFolder, "Bluetooth.config")));
+            Assert.Empty(module.Received);   // without a handler only the file is written
 
             Restart();
             var configuration = Plugin.Bluetooth.GetBluetoothConfiguration();
             Assert.Equal(0x0012F3998877ul, configuration.DeviceAddress);
-            Assert.Equal(BluetoothSwitch.Off, configuration.BluetoothSwitch);   // read back Off: the start leaves the module alone
-            Assert.Equal(BluetoothState.NoSuchDevice, configuration.State);
-            Assert.Empty(module.Received);
+            Assert.Equal(BluetoothSwitch.AlwaysOn, configuration.BluetoothSwitch);
+            Assert.Equal(BluetoothState.InActive, configuration.State);
+            Assert.Equal("\"" + configuration.Name + "\"", module["AGLN"]);
+            Assert.Equal(Connectable, module.Received.Skip(module.Received.Count - 4));
+            Assert.Equal("S1F=0001", PowerFrames.Last());
+
+            var messages = new List<IGpsMessage>();
+            Plugin.Bluetooth.AttachDataReceivedHandler(e => { lock (messages) messages.Add((IGpsMessage)e); });
+            module.GpsOn = true;
+            Assert.True(WaitFor(() => { lock (messages) return messages.Count >= 2; }));
+            Assert.StartsWith("$GPGGA,", messages[0].Message);
+            Assert.Matches(@"^\$GPRMC,[^\r\n]*\*[0-9A-F]{2}$", messages[1].Message);
+            Assert.Equal(GpsPositionSource.Bluetooth, messages[0].Source);
+            Assert.Equal(BluetoothState.Connectable, Plugin.Bluetooth.State);
         }
 
         [Fact]
-        public void SetConfigurationNamesAndSecuresTheModuleThenSwitchesItOff()
+        public void SwitchedOnTheModuleIsSetUpAndStaysConnectableUntilSwitchedOff()
         {
             WithoutTestContext();
             Plugin.Bluetooth.SetBluetoothConfiguration(new BluetoothConfiguration { BluetoothSwitch = BluetoothSwitch.On }, e => { });
             Assert.Equal("\"" + Plugin.Bluetooth.GetBluetoothConfiguration().Name + "\"", module["AGLN"]);
-            Assert.Equal(new[] { "4", "0,0", "1", "1" }, new[] { module["AGSM"], module["ADWM"], module["AGDM"], module["AGCM"] });
-            Assert.Equal(new[] { "Disabling", "Disabled", "Off", "InActive", "Disabling", "Disabled" }, states);
-            Assert.Equal(new[] { "S1F=0000", "S1F=0001", "S1F=0000" }, PowerFrames);
+            Assert.Equal(new[] { "4", "0,0" }, new[] { module["AGSM"], module["ADWM"] });
+            Assert.Equal(Connectable, module.Received.Skip(module.Received.Count - 4));
+            Assert.Equal(new[] { "Disabling", "Disabled", "Off", "InActive", "Disabling", "Disabled", "Off", "InActive" }, states);
+            Assert.Equal(new[] { "S1F=0000", "S1F=0001", "S1F=0000", "S1F=0001" }, PowerFrames);
+
+            Plugin.Bluetooth.SetBluetoothConfiguration(new BluetoothConfiguration { BluetoothSwitch = BluetoothSwitch.Off });
+            Assert.Equal(new[] { "1", "1" }, new[] { module["AGDM"], module["AGCM"] });
+            Assert.Equal(BluetoothState.Disabled, Plugin.Bluetooth.State);
+            Assert.Equal("S1F=0000", PowerFrames.Last());
         }
 
         [Fact]
@@ -67,23 +88,7 @@ namespace Alrinor.Scanning.P20.Tests
         }
 
         [Fact]
-        public void GpsSentencesReachTheHandlerAndLoopBackToTheReceiver()
-        {
-            WithoutTestContext();
-            var messages = new List<IGpsMessage>();
-            Plugin.Bluetooth.SetBluetoothConfiguration(new BluetoothConfiguration { BluetoothSwitch = BluetoothSwitch.On }, e => { lock (messages) messages.Add((IGpsMessage)e); });
-            module.GpsOn = true;
-            Plugin.Bluetooth.BluetoothLoopback(true);
-            Assert.True(WaitFor(() => { lock (messages) return messages.Count >= 2; }));
-            Assert.StartsWith("$GPGGA,", messages[0].Message);
-            Assert.Matches(@"^\$GPRMC,[^\r\n]*\*[0-9A-F]{2}$", messages[1].Message);
-            Assert.Equal(GpsPositionSource.Bluetooth, messages[0].Source);
-            Assert.Equal(BluetoothState.Connectable, Plugin.Bluetooth.State);
-            Assert.True(WaitFor(() => module.ToRemote.Contains(messages[1].Message)));
-        }
-
-        [Fact]
-        public void ProductionTestEchoesThroughTheStationAndResetsThePeer()
+        public void ProductionTestEchoesThroughTheStationAndResetsThePeerThenTheLoopbackEchoesARemote()
         {
             WithoutTestContext();
             string result = Plugin.Bluetooth.BluetoothProductionTest(module.StationAddress, 0);
@@ -93,6 +98,10 @@ namespace Alrinor.Scanning.P20.Tests
             Assert.Equal(new[] { "255", "000000000000,0,0,\"\"", "1" }, new[] { module["ADDSP"], module["ADRDRP=0"], module["AGCM"] });
             Assert.Equal(BluetoothState.Disabled, Plugin.Bluetooth.State);
             Assert.Equal("S1F=0000", PowerFrames.Last());
+
+            Plugin.Bluetooth.BluetoothLoopback(true);
+            Assert.True(module.SendFromRemote("LOOPBACK CHECK\r\n"));
+            Assert.True(WaitFor(() => module.ToRemote.EndsWith("LOOPBACK CHECK")));
         }
 
         public override void Dispose()

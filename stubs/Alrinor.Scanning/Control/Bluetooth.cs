@@ -20,6 +20,7 @@ namespace Alrinor.Scanning
     public interface IBluetoothManager
     {
         Control.BluetoothConfiguration GetBluetoothConfiguration();
+        void AttachDataReceivedHandler(BluetoothDataReceivedEventHandler handler);
         void SetBluetoothConfiguration(Control.BluetoothConfiguration configuration, BluetoothDataReceivedEventHandler handler);
         void SetBluetoothConfiguration(Control.BluetoothConfiguration configuration);
         void BluetoothLoopback(bool bEnable = true);
