@@ -14,6 +14,16 @@ namespace Alrinor.Scanning.P20.Tests
         private readonly BluetoothModuleDevice module;
         private readonly List<string> states = new List<string>();
 
+        /// <summary>
+        /// A plug-in's Bluetooth module keeps its two receive workers (pool threads) after Dispose and the tests start many
+        /// plug-ins in one process; Mono adds pool threads slowly while the CPU is busy, so a new module's workers could
+        /// start after its answers are due (2 s).
+        /// </summary>
+        static BluetoothJobTests()
+        {
+            ThreadPool.SetMinThreads(64, 64);
+        }
+
         public BluetoothJobTests()
         {
             module = new BluetoothModuleDevice(() => Board[BaseBoardDevice.RegBluetoothEnable] != 0);
