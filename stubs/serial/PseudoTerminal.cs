@@ -1,6 +1,8 @@
 // Stand-in plumbing for the scanner's serial ports: a pseudo-terminal whose slave side is linked as ./COMn
 // in the working directory, where Mono's SerialPort("COMn") opens it. A device stand-in reads and writes
-// the master side; the slave's modem-line ioctls are served by ptyshim.so (LD_PRELOAD).
+// the master side; the slave's modem-line ioctls are served by ptyshim.so (LD_PRELOAD). Like a UART's line,
+// the pty is raw (no echo, no line editing) from the start, what is sent while nobody has the port open is lost,
+// and a device that is switched off (disposed) leaves a port that is still open silent, not hung up.
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
@@ -11,17 +13,23 @@ namespace Alrinor.Scanning.Devices
 {
     public sealed class PseudoTerminal : IDisposable
     {
-        private const int O_RDWR = 2, O_NOCTTY = 0x100, POLLIN = 1;
-        private readonly int master, slave;
+        private const int O_RDWR = 2, O_NOCTTY = 0x100, O_NONBLOCK = 0x800, POLLIN = 1, POLLHUP = 0x10, TCSANOW = 0;
+        private readonly int master;
         private readonly string link;
+        private bool closed;
 
         public PseudoTerminal(string portName)
         {
-            master = posix_openpt(O_RDWR | O_NOCTTY);
+            master = posix_openpt(O_RDWR | O_NOCTTY | O_NONBLOCK);
             if (master < 0 || grantpt(master) != 0 || unlockpt(master) != 0)
                 throw new IOException("No pseudo-terminal for " + portName);
             SlavePath = Marshal.PtrToStringAnsi(ptsname(master));
-            slave = open(SlavePath, O_RDWR | O_NOCTTY);   // kept open: the master never sees a hang-up
+            int slave = open(SlavePath, O_RDWR | O_NOCTTY);
+            var termios = new byte[256];   // struct termios, with room to spare
+            tcgetattr(slave, termios);
+            cfmakeraw(termios);
+            tcsetattr(slave, TCSANOW, termios);
+            close(slave);
             link = Path.Combine(Directory.GetCurrentDirectory(), portName);
             File.Delete(link);
             if (symlink(SlavePath, link) != 0)
@@ -29,6 +37,17 @@ namespace Alrinor.Scanning.Devices
         }
 
         public string SlavePath { get; private set; }
+
+        /// <summary>Whether a port user has the slave open: while nobody has, the master sees a hang-up.</summary>
+        private bool PortOpen
+        {
+            get
+            {
+                var fds = new PollFd { fd = master };
+                poll(ref fds, 1, 0);
+                return (fds.revents & POLLHUP) == 0;
+            }
+        }
 
         /// <summary>Reads what the port's user wrote; 0 when nothing came within the timeout.</summary>
         public int Read(byte[] buffer, int timeoutMs)
@@ -46,14 +65,21 @@ namespace Alrinor.Scanning.Devices
         public void Write(string text)
         {
             var bytes = Encoding.ASCII.GetBytes(text);
-            lock (this) write(master, bytes, (IntPtr)bytes.Length);
+            lock (this)
+            {
+                if (!closed && PortOpen) write(master, bytes, (IntPtr)bytes.Length);
+            }
         }
 
         public void Dispose()
         {
-            File.Delete(link);
-            close(slave);
-            close(master);
+            lock (this)
+            {
+                if (closed) return;
+                closed = true;
+                File.Delete(link);
+                if (!PortOpen) close(master);
+            }
         }
 
         [StructLayout(LayoutKind.Sequential)]
@@ -66,6 +92,9 @@ namespace Alrinor.Scanning.Devices
         [DllImport("libc")] private static extern int open(string path, int flags);
         [DllImport("libc")] private static extern int close(int fd);
         [DllImport("libc")] private static extern int symlink(string target, string linkPath);
+        [DllImport("libc")] private static extern int tcgetattr(int fd, byte[] termios);
+        [DllImport("libc")] private static extern void cfmakeraw(byte[] termios);
+        [DllImport("libc")] private static extern int tcsetattr(int fd, int action, byte[] termios);
         [DllImport("libc")] private static extern int poll(ref PollFd fds, uint nfds, int timeout);
         [DllImport("libc")] private static extern IntPtr read(int fd, byte[] buffer, IntPtr count);
         [DllImport("libc")] private static extern IntPtr write(int fd, byte[] buffer, IntPtr count);

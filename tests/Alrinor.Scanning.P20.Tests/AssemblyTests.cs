@@ -114,8 +114,8 @@ namespace Alrinor.Scanning.P20.Tests
             int seen = Board.Received.Count;
             foreach (PowerSwitch part in Enum.GetValues(typeof(PowerSwitch)))
                 if (part < PowerSwitch.Power_OFF) Assembly.SetPowerSwitch(part, false);
-            // the power management leaves these parts' bits of the power switches as they are
-            Assert.Equal(Enumerable.Repeat(new[] { "G36", "S36=130F" }, 8).SelectMany(f => f), Board.Received.Skip(seen));
+            // the power management leaves these parts' bits of the power switches as they are (its power polls may come between)
+            Assert.Equal(Enumerable.Repeat(new[] { "G36", "S36=130F" }, 8).SelectMany(f => f), Board.Received.Skip(seen).Where(f => f.Substring(1, 2) == "36"));
             Assembly.SetPowerSwitch(PowerSwitch.Power_OFF, true);
             Assert.Equal(1, Board[BaseBoardDevice.RegReboot]);
             Assembly.SetPowerSwitch(PowerSwitch.Reboot, true);

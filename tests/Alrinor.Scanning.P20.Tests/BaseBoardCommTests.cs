@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using System.Threading.Tasks;
 using Alrinor.Scanning.Devices;
 using Xunit;
 
@@ -49,6 +51,15 @@ namespace Alrinor.Scanning.P20.Tests
             var started = DateTime.UtcNow;
             Assert.Throws<BaseBoardCommException>(() => baseBoard.ReadRegister(0x4C));
             Assert.True(DateTime.UtcNow - started >= TimeSpan.FromSeconds(1.9));
+        }
+
+        [Fact]
+        public void ThreadsTransferringAtOnceEachGetTheAnswerForTheirRegister()
+        {
+            board.Answer = line => "R" + line.Substring(1, 2) + "=00" + line.Substring(1, 2);
+            var other = Task.Run(() => Enumerable.Range(0, 200).Count(i => baseBoard.ReadRegister(0x4D) == 0x4D));
+            Assert.Equal(200, Enumerable.Range(0, 200).Count(i => baseBoard.ReadRegister(0x4C) == 0x4C));
+            Assert.Equal(200, other.Result);
         }
 
         public void Dispose()

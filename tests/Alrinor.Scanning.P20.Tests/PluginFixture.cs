@@ -40,9 +40,6 @@ namespace Alrinor.Scanning.P20.Tests
         public void Restart()
         {
             Plugin.Dispose();
-            // on Mono the closed port's reader still waits for a line: a dummy note ends it before the new port opens
-            Board.SendNote(0);
-            Thread.Sleep(200);
             // started off xunit's synchronization context: the test would wait for the base board's background workers
             Plugin = Task.Run(() => new P20SensorPlugin(new LanceroDriver(SensorBoard), Camera)).Result;
         }
@@ -71,8 +68,6 @@ namespace Alrinor.Scanning.P20.Tests
         public virtual void Dispose()
         {
             Plugin.Dispose();
-            Board.SendNote(0);   // ends the closed port's reader (see Restart) before the next test's port opens
-            Thread.Sleep(100);
             SensorBoard.Dispose();
             Board.Dispose();
         }

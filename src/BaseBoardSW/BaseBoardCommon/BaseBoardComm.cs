@@ -45,6 +45,11 @@ namespace Alrinor.Scanning.P20
 
     public const int DefaultWriteTimeout = 2000;
 
+    // Mono's SerialPort.Close does not end another thread's pending read: that reader goes on polling the closed
+    // descriptor's number, which the process soon gives to another file or port. So the reader comes round this
+    // often, and the port is closed once it has stopped.
+    private const int ReceiverRoundTimeout = 200;
+
     private bool isDisposed = false; 
     private bool loggingIsEnabled;
     private SerialPort pBaseBoard = null;
@@ -52,6 +57,7 @@ namespace Alrinor.Scanning.P20
     private AutoResetEvent msgRxedEvent;
     private BackgroundWorker msgReceiver;
     private BackgroundWorker msgPoster;
+    private ManualResetEvent msgReceiverStopped;
     private BaseBoardSerialMessage latestRxMessage;
     private Queue<BaseBoardSerialMessage> rxedNoteErrorMessagesQueue;
     private StreamWriter logWriter = null;
@@ -65,6 +71,7 @@ namespace Alrinor.Scanning.P20
       loggingIsEnabled = isLoggingEnabled;
       msgAnsReceivedEvent = new AutoResetEvent(false);
       msgRxedEvent = new AutoResetEvent(false);
+      msgReceiverStopped = new ManualResetEvent(true);
       rxedNoteErrorMessagesQueue = new Queue<BaseBoardSerialMessage>();
 
       pBaseBoard = new SerialPort();
@@ -104,9 +111,11 @@ namespace Alrinor.Scanning.P20
         pBaseBoard.DataBits = 8;
         pBaseBoard.Handshake = Handshake.None;
         pBaseBoard.WriteTimeout = DefaultWriteTimeout;
+        pBaseBoard.ReadTimeout = ReceiverRoundTimeout;
         pBaseBoard.Open();
 
         msgPoster.RunWorkerAsync();
+        msgReceiverStopped.Reset();
         msgReceiver.RunWorkerAsync();
         
         Connected = true;
@@ -114,6 +123,7 @@ namespace Alrinor.Scanning.P20
       else if (!doConnect && Connected)
       {
         msgReceiver.CancelAsync();
+        msgReceiverStopped.WaitOne();
         pBaseBoard.Close();
         msgPoster.CancelAsync();
         msgRxedEvent.Set();
@@ -250,13 +260,14 @@ namespace Alrinor.Scanning.P20
         }
         catch (Exception ex)
         {
-          if (!msgReceiver.CancellationPending)
+          if (!msgReceiver.CancellationPending && !(ex is TimeoutException))
           {
             if (loggingIsEnabled) logWriter.WriteLine(
               "!! " + DateTime.Now.ToString() + "  " + ex.Message);
           }
         }
       }
+      msgReceiverStopped.Set();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -313,6 +324,7 @@ namespace Alrinor.Scanning.P20
           pBaseBoard.Dispose();
           msgAnsReceivedEvent.Dispose();
           msgRxedEvent.Dispose();
+          msgReceiverStopped.Dispose();
           if (logWriter != null) logWriter.Dispose();
         }
       }

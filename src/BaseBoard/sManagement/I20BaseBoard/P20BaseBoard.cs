@@ -113,14 +113,18 @@ namespace Alrinor.Scanning.P20
 
         /// <summary>
         /// SendAndReceive logs its errors and returns the latest answer, which may be missing or another's:
-        /// only a Return frame for the register sent is an answer.
+        /// only a Return frame for the register sent is an answer. It reads that answer after its lock, so the
+        /// transfers of several threads (the power polls beside a job) take turns here.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         private int Transfer(BaseBoardSerialMessage request, out bool okay)
         {
-            var answer = comm.SendAndReceive(request);
-            okay = answer != null && answer.Descriptor == BaseBoardSerialMessageDescriptors.Return && answer.Address == request.Address;
-            return okay ? answer.Data : 0;
+            lock (comm)
+            {
+                var answer = comm.SendAndReceive(request);
+                okay = answer != null && answer.Descriptor == BaseBoardSerialMessageDescriptors.Return && answer.Address == request.Address;
+                return okay ? answer.Data : 0;
+            }
         }
 
         #endregion
@@ -311,7 +315,7 @@ namespace Alrinor.Scanning.P20
         public void Dispose()
         {
             comm.AsyncNoteMsgRx -= OnAsyncNote;
-            comm.Dispose();
+            lock (comm) comm.Dispose();   // between transfers: no answer is left on the line for the next opener
         }
     }
 }
