@@ -26,8 +26,7 @@ namespace Alrinor.Scanning.Host
             }
             File.Delete(PanelTools.CalibrationFile);
             plugin.TouchPanel.Calibrate();
-            var end = DateTime.UtcNow.AddSeconds(10);
-            while (!File.Exists(PanelTools.CalibrationFile) && DateTime.UtcNow < end) Thread.Sleep(50);
+            WaitFor(() => File.Exists(PanelTools.CalibrationFile), 10000);
             Console.WriteLine("touch calibration stored: {0}", File.Exists(PanelTools.CalibrationFile) ? File.ReadAllText(PanelTools.CalibrationFile).Trim() : "none");
         }
 

@@ -39,7 +39,7 @@ namespace Alrinor.Scanning.Host
                     Console.WriteLine("device address {0}", bt.ReadDeviceAddress());
                     break;
                 case "gps":
-                    BluetoothGps(bt, int.Parse(Arg(args, 1, "N")));
+                    BluetoothGps(bt, (int)Number(args, 1, "N"));
                     break;
                 case "test":
                     Console.WriteLine("production test: {0}", bt.BluetoothProductionTest(args.Length > 1 ? args[1] : btModule.StationAddress, args.Length > 2 ? int.Parse(args[2]) : 1));
@@ -86,17 +86,6 @@ namespace Alrinor.Scanning.Host
             btModule.GpsOn = true;
             if (!WaitFor(() => received >= count, count * btModule.GpsIntervalMs + 5000))
                 throw new TimeoutException(string.Format("{0} of {1} GPS messages", received, count));
-        }
-
-        private static bool WaitFor(Func<bool> condition, int timeoutMs)
-        {
-            var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-            while (!condition())
-            {
-                if (DateTime.UtcNow > end) return false;
-                Thread.Sleep(20);
-            }
-            return true;
         }
     }
 }

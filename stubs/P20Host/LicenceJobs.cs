@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using Alrinor.Scanning.Hardware;
 
 namespace Alrinor.Scanning.Host
@@ -108,7 +107,7 @@ namespace Alrinor.Scanning.Host
             {
                 bool started = licence.UpdateScanner(package);
                 Console.WriteLine("update {0}", started ? "handed to the process manager" : "refused");
-                for (int i = 0; started && i < 100 && !procMan.Requests.Any(r => r.StartsWith("UpdateSystem")); i++) Thread.Sleep(20);
+                if (started) WaitFor(() => procMan.Requests.Any(r => r.StartsWith("UpdateSystem")), 2000);
             }
             else throw new ArgumentException("firmware check|update FILE");
         }

@@ -24,7 +24,7 @@ namespace Alrinor.Scanning.Host
                 case "set":
                     int source = Array.IndexOf(PowerSourceNames, Arg(args, 1, "battery1|battery2|dc"));
                     if (source < 0) throw new ArgumentException("power set battery1|battery2|dc VOLTS [TEMP]");
-                    board.SetPowerSource(source, double.Parse(Arg(args, 2, "VOLTS")), args.Length > 3 ? double.Parse(args[3]) : 20);
+                    board.SetPowerSource(source, Number(args, 2, "VOLTS"), args.Length > 3 ? Number(args, 3, "TEMP") : 20);
                     WaitQuiet();
                     PrintPowerSources();
                     break;

@@ -124,6 +124,17 @@ namespace Alrinor.Scanning.Host
             for (int count = -1; count != board.Received.Count && DateTime.UtcNow < end; Thread.Sleep(700)) count = board.Received.Count;
         }
 
+        private static bool WaitFor(Func<bool> condition, int timeoutMs)
+        {
+            var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > end) return false;
+                Thread.Sleep(20);
+            }
+            return true;
+        }
+
         private static string Arg(string[] args, int index, string name)
         {
             if (index >= args.Length) throw new ArgumentException("missing " + name);

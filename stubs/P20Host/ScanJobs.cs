@@ -113,8 +113,7 @@ namespace Alrinor.Scanning.Host
             {
                 case "range":
                     var window = new SensorWindow(new SensorDirection(Radian(args, 1, "CAZ"), Radian(args, 2, "CEL")), Radian(args, 3, "DAZ"), Radian(args, 4, "DEL"));
-                    var limits = args.Skip(7).Where(a => char.IsDigit(a[0])).Take(2).ToList();
-                    if (cancel > 0) limits.Remove(args[cancel + 1]);
+                    var limits = args.Where((a, i) => i >= 7 && i != cancel + 1 && char.IsDigit(a[0])).Take(2).ToList();
                     var filter = limits.Count == 2 ? new RangeFilter(double.Parse(limits[0]), double.Parse(limits[1]), true) : new RangeFilter(double.NaN, double.NaN, false);
                     parameter = control.GetRangeScanParameter(window, args.Contains("face2") ? Face.Face2 : Face.Face1, (int)Number(args, 5, "NAZ"), (int)Number(args, 6, "NEL"),
                         args.Contains("tilt"), null, null, null, null, filter, false);
