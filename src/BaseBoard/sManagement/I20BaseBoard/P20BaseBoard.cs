@@ -204,14 +204,20 @@ namespace Alrinor.Scanning.P20
         [MethodImpl(MethodImplOptions.NoInlining)]
         public Version GetRunwareVersion()
         {
-            int version = ReadRegister(RegRunwareVersion);
-            return new Version(version >> 8, version & 0xFF);
+            return ReadVersion(RegRunwareVersion);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public Version GetLoaderVersion()
         {
-            int version = ReadRegister(RegLoaderVersion);
+            return ReadVersion(RegLoaderVersion);
+        }
+
+        /// <summary>A version register: major in the high byte, minor in the low.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private Version ReadVersion(int registerNr)
+        {
+            int version = ReadRegister(registerNr);
             return new Version(version >> 8, version & 0xFF);
         }
 
