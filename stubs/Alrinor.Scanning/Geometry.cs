@@ -25,11 +25,7 @@ namespace Alrinor.Scanning
         /// <summary>Normalised to [0, 2pi).</summary>
         public Angle UnsignedCircle
         {
-            get
-            {
-                double r = radian % (2 * Math.PI);
-                return new Angle(r < 0 ? r + 2 * Math.PI : r);
-            }
+            get { return new Angle(Mathematics.AngleHelper.ConvertToUnsignedRadian(radian)); }
         }
 
         /// <summary>Normalised to (-pi, pi].</summary>

@@ -77,7 +77,6 @@ namespace Alrinor.Scanning
     {
         private readonly Func<T, T> poll;
         private readonly Timer timer;
-        private TimeSpan interval;
         private bool suspended, polled;
 
         public PolledProperty(TimeSpan pollingInterval, Func<T, T> poll) : this(pollingInterval, poll, default(T), false)
@@ -92,7 +91,6 @@ namespace Alrinor.Scanning
         {
             this.poll = poll;
             polled = hasInitialValue;
-            interval = pollingInterval;
             timer = new Timer(_ => OnTimer(), null, pollingInterval, pollingInterval);
         }
 
@@ -103,11 +101,7 @@ namespace Alrinor.Scanning
 
         public TimeSpan PollingInterval
         {
-            set
-            {
-                interval = value;
-                timer.Change(value, value);
-            }
+            set { timer.Change(value, value); }
         }
 
         public override T Value

@@ -4,7 +4,9 @@
 // the pty is raw (no echo, no line editing) from the start, what is sent while nobody has the port open is lost,
 // and a device that is switched off (disposed) leaves a port that is still open silent, not hung up.
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
@@ -104,6 +106,7 @@ namespace Alrinor.Scanning.Devices
     public abstract class SerialDevice : IDisposable
     {
         private readonly Thread reader;
+        private readonly List<string> received = new List<string>();
         private volatile bool stopped;
 
         protected SerialDevice(string portName)
@@ -114,6 +117,22 @@ namespace Alrinor.Scanning.Devices
         }
 
         protected PseudoTerminal Port { get; private set; }
+
+        /// <summary>The lines (frames, requests, commands) the device received, in order.</summary>
+        public IList<string> Received
+        {
+            get { lock (received) return received.ToList(); }
+        }
+
+        /// <summary>Adds a line received to <see cref="Received"/>, which keeps the last <paramref name="kept"/>.</summary>
+        protected void Record(string line, int kept = int.MaxValue)
+        {
+            lock (received)
+            {
+                received.Add(line);
+                if (received.Count > kept) received.RemoveAt(0);
+            }
+        }
 
         /// <summary>Called on the reader thread for each line received (without its line end).</summary>
         protected abstract void OnLine(string line);

@@ -11,13 +11,19 @@ namespace Alrinor.Scanning.Algorithm
     {
         public const int BmpHeaderSize = 54;
 
+        /// <summary>The pixels' size, rows padded to 4 bytes.</summary>
+        public static int BmpImageSize(int width, int height, int bitsPerPixel)
+        {
+            return (width * bitsPerPixel + 31) / 32 * 4 * Math.Abs(height);
+        }
+
         /// <summary>
         /// Writes a BMP file header and BITMAPINFOHEADER (54 bytes) at offset 0; the pixels follow, rows padded to
         /// 4 bytes. A negative height means top-down rows.
         /// </summary>
         public static void FillBmpHeader(byte[] buffer, int width, int height, int bitsPerPixel)
         {
-            int imageSize = (width * bitsPerPixel + 31) / 32 * 4 * Math.Abs(height);
+            int imageSize = BmpImageSize(width, height, bitsPerPixel);
             Array.Clear(buffer, 0, BmpHeaderSize);
             buffer[0] = (byte)'B';
             buffer[1] = (byte)'M';

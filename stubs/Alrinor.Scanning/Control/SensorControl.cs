@@ -77,7 +77,6 @@ namespace Alrinor.Scanning.Control
             RangeFilter minMaxFilter, bool applyTraceFilter, double? oriScanElevationOffset)
         {
             Window = window;
-            ScanWindow = window;
             NumOfRequestedAz = numOfRequestedAz;
             NumOfFrontScanLines = numOfFrontScanLines;
             NumOfNonOverlappingFrontScanLines = numOfNonOverlappingFrontScanLines;
@@ -96,7 +95,7 @@ namespace Alrinor.Scanning.Control
         }
 
         public OriWindow Window { get; private set; }
-        public OriWindow ScanWindow { get; private set; }
+        public OriWindow ScanWindow { get { return Window; } }
         public int ScanNumEl { get; private set; }
         public int NumOfRequestedAz { get; private set; }
         public int NumOfFrontScanLines { get; private set; }

@@ -29,7 +29,6 @@ namespace Alrinor.Scanning.Devices
 
         private readonly Dictionary<int, int> registers = new Dictionary<int, int>();
         private readonly Dictionary<int, string> hardwareInfo = new Dictionary<int, string>();
-        private readonly List<string> received = new List<string>();
         private TimeSpan clockOffset;
         private DateTime clockLatch;
         private string hardwareInfoText = "";
@@ -60,12 +59,6 @@ namespace Alrinor.Scanning.Devices
 
         /// <summary>The 64-byte 1-wire blocks of the three power sources (Primary, Secondary, DCIn).</summary>
         public readonly byte[][] OneWire = { new byte[64], new byte[64], new byte[64] };
-
-        /// <summary>Every frame the board received, in order.</summary>
-        public IList<string> Received
-        {
-            get { lock (received) return received.ToList(); }
-        }
 
         public int this[int register]
         {
@@ -129,7 +122,7 @@ namespace Alrinor.Scanning.Devices
         protected override void OnLine(string line)
         {
             line = line.Trim().ToUpperInvariant();
-            lock (received) received.Add(line);
+            Record(line);
             int register;
             if (line.Length < 3 || !int.TryParse(line.Substring(1, 2), NumberStyles.HexNumber, null, out register))
             {

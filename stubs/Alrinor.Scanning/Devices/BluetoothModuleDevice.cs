@@ -33,7 +33,6 @@ namespace Alrinor.Scanning.Devices
         };
 
         private readonly Func<bool> powered;
-        private readonly List<string> received = new List<string>();
         private readonly StringBuilder toRemote = new StringBuilder();
         private readonly Thread gpsReceiver;
         private volatile bool stopped;
@@ -59,12 +58,6 @@ namespace Alrinor.Scanning.Devices
         public string this[string name]
         {
             get { lock (settings) return settings[name]; }
-        }
-
-        /// <summary>Every AT command the module received, in order.</summary>
-        public IList<string> Received
-        {
-            get { lock (received) return received.ToList(); }
         }
 
         /// <summary>What the scanner sent to the remote devices in data mode.</summary>
@@ -115,7 +108,7 @@ namespace Alrinor.Scanning.Devices
 
         protected override void OnLine(string line)
         {
-            lock (received) received.Add(line);
+            Record(line);
             string answer = Answer(line);
             Port.Write((echo ? line + "\r\n" : "") + (answer == null ? "ERROR\r\n" : answer + "OK\r\n"));
         }

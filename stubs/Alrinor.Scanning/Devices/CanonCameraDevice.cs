@@ -11,7 +11,7 @@ namespace Alrinor.Scanning.Devices
 {
     public class CanonCameraDevice
     {
-        public const uint PropSaveTo = 0x0B, PropBodyId = 0x15, PropAEMode = 0x400, PropTv = 0x406, PropEvfOutputDevice = 0x500;
+        public const uint PropSaveTo = 0x0B, PropAEMode = 0x400, PropTv = 0x406, PropEvfOutputDevice = 0x500;
         public const uint ModeProgram = 0, ModeManual = 3, SaveToHost = 2, EvfToPc = 2;
         public const int PictureWidth = 1920, PictureHeight = 1280, LiveWidth = 480, LiveHeight = 320;
 

@@ -27,7 +27,6 @@ namespace Alrinor.Scanning.Devices
 
         private static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
         private readonly DateTime boot = DateTime.UtcNow;
-        private readonly List<string> received = new List<string>();
         private readonly Queue<GeoComFault> faults = new Queue<GeoComFault>();
         private readonly BoardLog sbLog = new BoardLog(), wfdLog = new BoardLog();
         private readonly Dictionary<int, string> calibrationValues = new Dictionary<int, string> { { 0, "1250" }, { 1, "600" }, { 2, "-35" }, { 3, "125" } };
@@ -94,12 +93,6 @@ namespace Alrinor.Scanning.Devices
         public double ElevationOffset { get; private set; }
         public double RangeOffset { get; private set; }
         public double KinTemperature { get; private set; }
-
-        /// <summary>Every request line the board received, in order (the last 1000).</summary>
-        public IList<string> Received
-        {
-            get { lock (received) return received.ToList(); }
-        }
 
         public void InjectFault(GeoComFault fault)
         {
@@ -209,11 +202,7 @@ namespace Alrinor.Scanning.Devices
 
         protected override void OnLine(string line)
         {
-            lock (received)
-            {
-                received.Add(line);
-                if (received.Count > 1000) received.RemoveAt(0);
-            }
+            Record(line, 1000);
             GeoComFault fault = GeoComFault.None;
             lock (faults) if (faults.Count > 0) fault = faults.Dequeue();
             if (fault == GeoComFault.NoAnswer) return;

@@ -51,8 +51,12 @@ namespace Alrinor.Scanning.Devices
         private class Plan
         {
             public double CenterHz, CenterV, Width, Height, ElSpeed, LineTime;
-            public int Lines, Points, Returns, Front, Back, Revolutions;
+            public int Lines, Points, Returns, Revolutions;
             public bool Surface, TwoFace, Trigonometric;
+
+            public int Front { get { return Revolutions; } }
+
+            public int Back { get { return TwoFace ? Revolutions : 0; } }
 
             public double Duration { get { return Surface ? 0 : Revolutions * LineTime; } }
         }
@@ -67,8 +71,6 @@ namespace Alrinor.Scanning.Devices
             plan.LineTime = 2 * Math.PI / plan.ElSpeed;
             plan.TwoFace = !plan.Surface && width >= 2 * Math.PI - 1e-6;
             plan.Revolutions = plan.TwoFace ? (lines + 1) / 2 + (int)Math.Ceiling(OverlapAngle * lines / (2 * Math.PI)) : lines;
-            plan.Front = plan.Revolutions;
-            plan.Back = plan.TwoFace ? plan.Revolutions : 0;
             return plan;
         }
 

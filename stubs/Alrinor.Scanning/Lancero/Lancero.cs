@@ -4,6 +4,7 @@
 // hands them out byte by byte.
 using System;
 using System.Collections.Generic;
+using System.Runtime.InteropServices;
 using System.Threading;
 using Alrinor.Scanning.Devices;
 
@@ -111,7 +112,7 @@ namespace Alrinor.Scanning.P20.Lancero
                     }
                     byte[] packet = packets.Peek();
                     int n = Math.Min(count - read, packet.Length - offset);
-                    for (int i = 0; i < n; i++) buffer[read + i] = packet[offset + i];
+                    Marshal.Copy(packet, offset, (IntPtr)(buffer + read), n);
                     read += n;
                     offset += n;
                     AvailableBytes -= n;

@@ -8,8 +8,7 @@ namespace Alrinor.Scanning.Measurement
         /// <summary>A negative height means top-down rows.</summary>
         public BitmapImage(int width, int height)
         {
-            int size = ImageUtils.BmpHeaderSize + (width * 24 + 31) / 32 * 4 * System.Math.Abs(height);
-            BitmapArray = new byte[size];
+            BitmapArray = new byte[ImageUtils.BmpHeaderSize + ImageUtils.BmpImageSize(width, height, 24)];
             ImageUtils.FillBmpHeader(BitmapArray, width, height, 24);
         }
 
