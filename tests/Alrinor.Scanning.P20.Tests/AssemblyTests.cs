@@ -145,16 +145,14 @@ namespace Alrinor.Scanning.P20.Tests
             var control = Initialized();
             Face face;
             Assembly.MoveLaserAtDist(Distance.FromMeters(20), new SensorDirection(1.0, 0.3), Face.Face2);
-            Assert.True(WaitFor(() => control.State == SensorControlState.Idle && Plugin.AngleSensor.ElevationVelocity.Velocity.Radian == 0));
-            System.Threading.Thread.Sleep(150);   // the angle sensor keeps a reading for 100 ms
+            WaitUntilSettled();
             var laser = Assembly.GetLaserAngleAtDist(20, out face);
             Assert.Equal(Face.Face2, face);
             Assert.Equal(1.0, laser.Az, 6);
             Assert.Equal(0.3, laser.El, 6);
 
             Assembly.MoveCameraAtDist(10, new SensorDirection(0.5, 0.1), Face.Face1);
-            Assert.True(WaitFor(() => control.State == SensorControlState.Idle && Plugin.AngleSensor.ElevationVelocity.Velocity.Radian == 0));
-            System.Threading.Thread.Sleep(150);
+            WaitUntilSettled();
             var camera = Assembly.GetCameraAngleAtDist(10, out face);
             Assert.Equal(Face.Face1, face);
             Assert.Equal(0.5, camera.Az, 6);

@@ -54,6 +54,13 @@ namespace Alrinor.Scanning.P20.Tests
             return control;
         }
 
+        /// <summary>Waits until the sensor control is idle and the head stands still, then for a fresh reading of the angle sensor (it keeps one 100 ms).</summary>
+        public void WaitUntilSettled()
+        {
+            Assert.True(WaitFor(() => Plugin.SensorControl.State == SensorControlState.Idle && Plugin.AngleSensor.ElevationVelocity.Velocity.Radian == 0));
+            Thread.Sleep(150);
+        }
+
         public static bool WaitFor(Func<bool> condition, int timeoutMs = 5000)
         {
             var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);

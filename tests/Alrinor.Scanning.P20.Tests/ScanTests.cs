@@ -98,7 +98,7 @@ namespace Alrinor.Scanning.P20.Tests
             SensorBoard.LineCounterStart = 0x3FFFD;
             var parameter = control.GetProfilerScanParameter(0.3, 1.0, 30, null, null, new RangeFilter(0, 0, false));
             var sink = new Sink { CancelAfter = 6 };
-            var statistics = Run(parameter, sink);
+            Run(parameter, sink);
             // the lines after the counter's wrap continue the spatial indices (the first two of this test's scan, which does not start at 0, wait for a neighbour)
             Assert.Contains(0x40000, sink.Lines.Select(l => l.Item1));
             Assert.Contains(0x40001, sink.Lines.Select(l => l.Item1));

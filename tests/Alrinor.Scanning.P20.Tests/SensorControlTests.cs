@@ -48,10 +48,8 @@ namespace Alrinor.Scanning.P20.Tests
             Assert.Equal(motorAz, Plugin.AngleSensor.LaserOriDirection.Value.Az.Radian, 9);   // the azimuth motor kept its angle
 
             control.MoveCamera(new SensorDirection(0.5, 0.1), Face.Face1, 10, MoveModes.Continuous);
-            Assert.True(WaitFor(() => control.State == SensorControlState.Idle));
-            Assert.True(WaitFor(() => Plugin.AngleSensor.ElevationVelocity.Velocity.Radian == 0));
+            WaitUntilSettled();
             Face face;
-            System.Threading.Thread.Sleep(150);
             var camera = control.GetCameraDirection(10, out face);
             Assert.Equal(0.5, camera.Az, 6);
             Assert.Equal(0.1, camera.El, 6);
@@ -98,6 +96,7 @@ namespace Alrinor.Scanning.P20.Tests
             using (var oldBoard = new SensorBoardDevice("COM3") { SensorboardVersion = new Version(1, 0, 0) })
             {
                 var sensor = new P20Sensor(new PxxGeoCom(3), Plugin.KinModule, Plugin.FeatureManager, Plugin.LicenseManager);
+                Assert.False(sensor.Validated);
                 var control = new P20SensorControl(sensor, null, null, Plugin.KinModule, new P20TimeBase(), Plugin.LicenseManager, Plugin.FeatureManager,
                     Plugin.TiltSensor, Plugin.AngleSensor, Plugin.PowerManagement, null);
                 control.Initialize();

@@ -128,20 +128,13 @@ namespace Alrinor.Scanning.P20.Tests
         }
 
         [Fact]
-        public void BoardErrorsBecomeSensorExceptionsAndAWrongFirmwareIsNotValidated()
+        public void BoardErrorsBecomeSensorExceptions()
         {
             SensorBoard.WfdAvailable = false;
             Assert.Equal("WFD Mainboard FL not available", Assert.Throws<Exception>(() => Plugin.Sensor.GetSWVersionWFD()).Message);
             SensorBoard.WfdAvailable = true;
             Plugin.Sensor.MoveToOri(Math.Atan2(1.5, Scene.WallXMax), 0, AUT_POSMODE.SYNCHRON);   // through the door
             Assert.Equal((int)ERROR_CODE.ERR_IVRESULT, Assert.Throws<SensorException>(() => Plugin.Sensor.GetDistance()).ErrorCode);
-
-            using (var oldBoard = new SensorBoardDevice("COM3") { SensorboardVersion = new Version(1, 0, 0) })
-            {
-                var sensor = new P20Sensor(new PxxGeoCom(3), Plugin.KinModule, Plugin.FeatureManager, Plugin.LicenseManager);
-                Assert.False(sensor.Validated);
-                sensor.Dispose();
-            }
         }
     }
 }
