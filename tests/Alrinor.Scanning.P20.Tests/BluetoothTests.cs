@@ -14,20 +14,26 @@ namespace Alrinor.Scanning.P20.Tests
         private readonly BluetoothModuleDevice module;
         private readonly List<string> states = new List<string>();
 
-        /// <summary>
-        /// A plug-in's Bluetooth module keeps its two receive workers (pool threads) after Dispose and the tests start many
-        /// plug-ins in one process; Mono adds pool threads slowly while the CPU is busy, so a new module's workers could
-        /// start after its answers are due (2 s).
-        /// </summary>
-        static BluetoothJobTests()
-        {
-            ThreadPool.SetMinThreads(64, 64);
-        }
-
         public BluetoothJobTests()
         {
+            StartIdlePoolThreads();
             module = new BluetoothModuleDevice(() => Board[BaseBoardDevice.RegBluetoothEnable] != 0);
             Plugin.Bluetooth.StateChanged += (sender, e) => states.Add(e.State.ToString());
+        }
+
+        /// <summary>
+        /// A module's two receive workers are pool threads, and a plug-in's module keeps them after Dispose (the tests start
+        /// many plug-ins in one process). Once no pool thread is idle, Mono 6.8 starts the next one after up to 4 s, then one
+        /// each 0.5 s, whatever SetMinThreads says, so a new module's listener could start after its answers are due (2 s).
+        /// A test first has the pool start idle threads for the modules it creates.
+        /// </summary>
+        internal static void StartIdlePoolThreads()
+        {
+            var started = new CountdownEvent(8);
+            var release = new ManualResetEvent(false);
+            for (int i = 0; i < 8; i++) ThreadPool.QueueUserWorkItem(_ => { started.Signal(); release.WaitOne(); });
+            started.Wait();
+            release.Set();
         }
 
         /// <summary>xunit waits for the workers a test starts; the plug-in's serial workers run until it is disposed.</summary>
@@ -126,6 +132,7 @@ namespace Alrinor.Scanning.P20.Tests
         [Fact]
         public void AtCommandsAreAnsweredAfterTheEscapeAndAnErrorLeavesNoAnswerBehind()
         {
+            BluetoothJobTests.StartIdlePoolThreads();
             using (var device = new BluetoothModuleDevice(() => true))
             {
                 var module = new BluetoothModule(7, 115200);
