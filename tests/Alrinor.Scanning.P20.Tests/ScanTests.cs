@@ -114,7 +114,7 @@ namespace Alrinor.Scanning.P20.Tests
             var sink = new Sink();
             Assert.Equal(6, Run(parameter, sink).NumberOfArchivedLines);
             Assert.Equal(1, ((P20SensorControl)control).CountTotalLineSynchErr);
-            Assert.Equal(Enumerable.Range(0, 6), sink.Lines.Select(l => l.Item1));
+            Assert.Equal(Enumerable.Range(0, 6), sink.Lines.Select(l => l.Item1).OrderBy(i => i));   // archived as each line is ready
         }
 
         [Fact]
