@@ -104,7 +104,7 @@ namespace Alrinor.Scanning.P20.Tests
         }
 
         [Fact]
-        public void ProductionTestEchoesThroughTheStationAndResetsThePeerThenTheLoopbackEchoesARemote()
+        public void ProductionTestEchoesThroughTheStationAndResetsThePeerFailsWithoutOneThenTheLoopbackEchoesARemote()
         {
             WithoutTestContext();
             string result = Plugin.Bluetooth.BluetoothProductionTest(module.StationAddress, 0);
@@ -114,6 +114,7 @@ namespace Alrinor.Scanning.P20.Tests
             Assert.Equal(new[] { "255", "000000000000,0,0,\"\"", "1" }, new[] { module["ADDSP"], module["ADRDRP=0"], module["AGCM"] });
             Assert.Equal(BluetoothState.Disabled, Plugin.Bluetooth.State);
             Assert.Equal("S1F=0000", PowerFrames.Last());
+            Assert.StartsWith("False,", Plugin.Bluetooth.BluetoothProductionTest("0012F3000000", 0));   // no station there
 
             Plugin.Bluetooth.BluetoothLoopback(true);
             Assert.True(module.SendFromRemote("LOOPBACK CHECK\r\n"));

@@ -98,12 +98,16 @@ namespace Alrinor.Scanning.P20.Tests
         [Fact]
         public void MeasuredColourGrowsWithTheExposure()
         {
-            Camera.Direction = () => new SensorDirection(0.3, 0.1);
+            Camera.Direction = () => new SensorDirection(0.47, 0.1);   // the next hue starts 3 degrees to the left
             var shorter = Plugin.ImageGrabber.MeasureColor(TimeSpan.FromMilliseconds(2), 64);
             var longer = Plugin.ImageGrabber.MeasureColor(TimeSpan.FromMilliseconds(4), 64);
             Assert.True(shorter.Red > 10 && shorter.Green > 10 && shorter.Blue > 10);
             Assert.Equal(2 * shorter.Red, longer.Red, 1.5);
             Assert.Equal(2 * shorter.Blue, longer.Blue, 1.5);
+            var middle = SceneAt(Camera.Direction(), 0.4);   // the field in the middle of the 4 ms frame, not beside it
+            Assert.InRange(longer.Red, middle.R - 3, middle.R + 3);
+            Assert.InRange(longer.Green, middle.G - 3, middle.G + 3);
+            Assert.InRange(longer.Blue, middle.B - 3, middle.B + 3);
         }
 
         [Fact]

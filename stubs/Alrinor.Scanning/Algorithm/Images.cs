@@ -77,8 +77,8 @@ namespace Alrinor.Scanning.Algorithm
                     if (!wide) pixels[at++] = source.PixelStorage[pixel + 2 - channel];
                     else
                     {
-                        pixels[at++] = source.PixelStorage[pixel + channel * 2 + 1];
                         pixels[at++] = source.PixelStorage[pixel + channel * 2];
+                        pixels[at++] = source.PixelStorage[pixel + channel * 2 + 1];
                     }
                 }
                 File.WriteAllBytes(pnm, pixels);

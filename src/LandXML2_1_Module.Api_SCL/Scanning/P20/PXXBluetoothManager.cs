@@ -582,6 +582,7 @@ namespace Alrinor.Scanning.P20
             }
             catch(Exception e)
             {
+                success = false;
                 Console.WriteLine("Could not send data to devices", e);
                 _tracer.TraceEvent(TraceEventType.Error, 1, "Could not send data to device \r\n Error Message: {0}", e.Message);
             }

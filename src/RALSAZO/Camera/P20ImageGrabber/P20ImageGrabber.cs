@@ -136,7 +136,7 @@ namespace Alrinor.Scanning.P20
 
 				for (int c = colStart; c < colEnd; c++)
 				{
-					int rgb_rr_0 = (rr << 2) + (c << 1);
+					int rgb_rr_0 = uncorrectedImage.PaddingBefore + (rr << 2) + (c << 1);
 					int rgb_rr_1 = rgb_rr_0 + 1;
 					int rgb_rr1920_0 = rgb_rr_0 + 1920;
 					int rgb_rr1920_1 = rgb_rr1920_0 + 1;
