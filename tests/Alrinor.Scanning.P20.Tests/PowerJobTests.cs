@@ -144,8 +144,10 @@ namespace Alrinor.Scanning.P20.Tests
                 Assert.Equal((int)PowerSourceSelectedId.CablePacks, board[BaseBoardDevice.RegPowerSourceSelect]);
                 Assert.True(power.PowerSourceInfos[PowerSourceId.Battery2].Cold);
 
+                bool emptierAfterCablePacks = false;   // selected for one refresh only, then the fuller of the two ready ones
+                power.ActivePowerSource.ValueChanged += (old, now) => emptierAfterCablePacks |= old == PowerSourceSelectedId.CablePacks && now == PowerSourceSelectedId.Battery2;
                 board.SetPowerSource(1, 14.8, 20);   // warm again: of the two active batteries the emptier
-                Assert.True(PluginFixture.WaitFor(() => power.ActivePowerSource.Value == PowerSourceSelectedId.Battery2));
+                Assert.True(PluginFixture.WaitFor(() => emptierAfterCablePacks));
             }
         }
 

@@ -13,9 +13,13 @@ namespace Alrinor.Scanning.P20.Tests
     {
         private void AssertLaserAt(double az, double el, Face face)
         {
-            Face read;
-            System.Threading.Thread.Sleep(150);   // the angle sensor keeps a reading for 100 ms
-            var direction = Plugin.SensorControl.GetLaserDirection(Distance.FromMeters(100), out read);
+            Face read = Face.Face1;
+            SensorDirection direction = null;
+            WaitFor(() =>   // the angle sensor keeps a reading for 100 ms
+            {
+                direction = Plugin.SensorControl.GetLaserDirection(Distance.FromMeters(100), out read);
+                return Math.Abs(direction.Az - az) < 5e-7 && Math.Abs(direction.El - el) < 5e-7;
+            });
             Assert.Equal(face, read);
             Assert.Equal(az, direction.Az, 6);
             Assert.Equal(el, direction.El, 6);
