@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.IO;
@@ -130,14 +131,28 @@ namespace Alrinor.Scanning.P20.Tests
 
     public class BluetoothModuleTests
     {
-        [Fact]
-        public void AtCommandsAreAnsweredAfterTheEscapeAndAnErrorLeavesNoAnswerBehind()
+        /// <summary>Runs a test on a module over the stand-in, which is powered while <paramref name="powered"/> says so.</summary>
+        private static void WithModule(Func<bool> powered, Action<BluetoothModuleDevice, BluetoothModule> test)
         {
             BluetoothJobTests.StartIdlePoolThreads();
-            using (var device = new BluetoothModuleDevice(() => true))
+            using (var device = new BluetoothModuleDevice(powered))
             {
                 var module = new BluetoothModule(7, 115200);
                 try
+                {
+                    test(device, module);
+                }
+                finally
+                {
+                    module.Dispose();
+                }
+            }
+        }
+
+        [Fact]
+        public void AtCommandsAreAnsweredAfterTheEscapeAndAnErrorLeavesNoAnswerBehind()
+        {
+            WithModule(() => true, (device, module) =>
                 {
                     Assert.True(module.TestConnection());   // escape, AT*AMRS? and AT*AILTI? echoed and answered, back to data mode
                     Assert.Equal(BluetoothModule.TypeInfoMinorId.OBS421, module.TypeInformation.minorId);
@@ -149,12 +164,31 @@ namespace Alrinor.Scanning.P20.Tests
                     Assert.Equal("2", device["AGCM"]);
                     Assert.Equal("4", device["AGSM"]);
                     Assert.Equal(new[] { "AT*AMRS?", "AT*AILTI?", "AT*ADDM=1,0", "AT*ADDM", "ATE0", "AT*AGCM=3,1", "AT*AGSM=4,0", "AT*AGLN?" }, device.Received);
-                }
-                finally
+                });
+        }
+
+        [Fact]
+        public void SettingsAndPinsGoAsNumbersAndAreReadBackAndAnUnansweredTypeQueryIsNoTypeInfo()
+        {
+            bool powered = true;
+            WithModule(() => powered, (device, module) =>
                 {
-                    module.Dispose();
-                }
-            }
+                    module.SetOperationMode(BluetoothMode.ATMode);
+                    module.AllowConfigOverBluetooth = false;
+                    module.PowerSaveMode = PowerSaveMode.SleepMode;
+                    module.ConfigIO(BluetoothModule.IOPins.Blue, BluetoothModule.IOConfig.InputPullDown);
+                    module.WriteIO(BluetoothModule.IOPins.Red, 1);
+                    Assert.Equal(new[] { "0", "2", "2" }, new[] { device["ACCB"], device["AMPM"], device["AMCIO=4"] });
+                    Assert.False(module.AllowConfigOverBluetooth);
+                    Assert.Equal(1, module.ReadIO(BluetoothModule.IOPins.Red));
+                    Assert.Equal(0x011F00, module.LocalCOD);
+                    module.LocalCOD = 0x200404;
+                    Assert.Equal("2098180", device["AGLC"]);
+                    Assert.Equal(65535, module.ChannelMap.channel48to63);
+
+                    powered = false;
+                    Assert.Null(module.ReadTypeInfo());
+                });
         }
     }
 }

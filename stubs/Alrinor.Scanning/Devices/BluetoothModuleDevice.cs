@@ -1,6 +1,7 @@
 // Stand-in for the scanner's Bluetooth module (a connectBlue/u-blox serial-port adapter on COM7, powered through the
 // base board). It starts in data mode; `///` switches to AT mode, where it answers `AT*<name>?` and
-// `AT*<name>=<value>,<store>` from its own settings (echo, OK, ERROR); `AT*ADDM` returns to data mode. In data mode it
+// `AT*<name>=<value>,<store>` from its own settings (echo, OK, ERROR), and sets and reads its IO pins (`AT*AMCIO=<pin>,<config>`,
+// `AT*AMWIO=<pin>,<level>`, `AT*AMRIO=<pin>`); `AT*ADDM` returns to data mode. In data mode it
 // carries data to and from two remote devices in range: a test station that echoes what it gets once it is the
 // default remote peer (connected always), and a GPS receiver that connects while the module is connectable and
 // sends NMEA sentences of its position.
@@ -22,13 +23,16 @@ namespace Alrinor.Scanning.Devices
             { "AGLN", "^\"[^\"]{1,31}\"$" }, { "AGDM", "^[1-3]$" }, { "AGCM", "^[12]$" }, { "AGSM", "^[1-7]$" },
             { "ADDSP", "^(0|1|[3-9]|1[124]|255)$" }, { "ADDCP", "^(0|1|[3-9]|1[124]|255)$" }, { "ADNRP", "^[0-7]$" },
             { "ADWM", "^[01],[01]$" }, { "ADDM", "^[12]$" }, { "ADRDRP=0", "^[0-9A-F]{12},[0-7],[01],\"[^\"]{0,32}\"$" },
+            { "ACCB", "^[01]$" }, { "AMPM", "^[1-3]$" }, { "AGLC", "^[0-9]{1,8}$" },
         };
 
         private readonly Dictionary<string, string> settings = new Dictionary<string, string>
         {
             { "AGLN", "\"OBS421\"" }, { "AGDM", "3" }, { "AGCM", "2" }, { "AGSM", "1" }, { "ADDSP", "0" }, { "ADDCP", "0" },
             { "ADNRP", "1" }, { "ADWM", "1,0" }, { "ADDM", "1" }, { "ADRDRP=0", "000000000000,0,0,\"\"" },
-            { "AMRS", "9,1,1,1,1" }, { "AILTI", "1,10" }, { "AILBA", "0012F3201A2B" },
+            { "AMRS", "9,1,1,1,1" }, { "AILTI", "1,10" }, { "AILBA", "0012F3201A2B" }, { "ACCB", "1" }, { "AMPM", "1" },
+            { "AGLC", "73472" },   // class of device 0x011F00: positioning service, uncategorized device
+            { "AMCM", "65535,65535,65535,65535,32767" },   // the channel map: all 79 channels used
             { "AILVI", "\"connectBlue\",\"4.1.0,0318\",\"2.1.2\",\"6.1\",\"CSR\"" },
         };
 
@@ -128,8 +132,15 @@ namespace Alrinor.Scanning.Devices
                 atMode = false;
                 return "";
             }
-            if (command.EndsWith("?") || name.StartsWith("ADRDRP="))
+            if (command.EndsWith("?") || name.StartsWith("ADRDRP=") || name.StartsWith("AMRIO="))
                 return settings.TryGetValue(name, out value) ? string.Format("*{0}:{1}\r\n", name.Split('=')[0], value) : null;
+            if (Regex.IsMatch(name, "^AM[CW]IO=([0-9]|1[0-9]|20),[0-3]$"))   // a pin's configuration (0-3) or level (0, 1), not stored
+            {
+                string[] pin = name.Substring(6).Split(',');
+                if (name[2] == 'W' && pin[1] != "0" && pin[1] != "1") return null;
+                settings[(name[2] == 'C' ? "AMCIO=" : "AMRIO=") + pin[0]] = pin[1];
+                return "";
+            }
             int equals = name.IndexOf('='), store = name.LastIndexOf(',');
             if (equals < 0 || store < equals) return null;
             value = name.Substring(equals + 1, store - equals - 1);   // the last argument says whether to store it

@@ -520,7 +520,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 						index2 = op[i + 1].IndexOf(',', index) - 1;
 						field[i].deviceName = op[i + 1].Substring(index, index2 - index);
 
-						index = ++index2;
+						index = ++index2 + 1;
 						index2 = op[i + 1].Length;
 						field[i].rssi = Convert.ToInt16(op[i + 1].Substring(index, index2 - index));
 					}
@@ -544,7 +544,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 			{
 				int index = 0;
 				int index2 = 0;
-                string data = m_btComm.SendAndReceive("AT*AGI=" + inquiryType + "," + inquiryLength + "," + maxResponses, 2000)[0];
+                string data = m_btComm.SendAndReceive("AT*AGI=" + (short)inquiryType + "," + inquiryLength + "," + maxResponses, 2000)[0];
 				index = data.IndexOf("*AGI:");
 				index = index + "*AGI:".Length;
 				index2 = data.Length;
@@ -714,7 +714,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 				{
 					if (localName == "")
 					{
-						GetLocalName();
+						localName = GetLocalName();
 					}
 					if (value == localName)
 					{
@@ -784,7 +784,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 					if (localCOD == -1)
 					{
 						String userCOD = ReadAT("AGLC");
-						localCOD = Convert.ToInt16(userCOD);
+						localCOD = Convert.ToInt32(userCOD);
 					}
 					return localCOD;
 				}
@@ -800,7 +800,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 			{
 				try
 				{
-                    m_btComm.SendOnlyCheckOK("AT*AGLC=\"" + value.ToString() + "\",1");
+                    m_btComm.SendOnlyCheckOK("AT*AGLC=" + value.ToString() + ",1");
 					localCOD = value;
 				}
 				catch (Exception e)
@@ -922,7 +922,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 			{
 				try
 				{
-                    m_btComm.SendOnlyCheckOK("AT*AGLE=" + value + ",1");
+                    m_btComm.SendOnlyCheckOK("AT*AGLE=" + (short)value + ",1");
 				}
 				catch (Exception e)
 				{
@@ -1001,7 +1001,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 			{
 				int index = 0;
 				int index2 = 0;
-                string data = m_btComm.SendAndReceive("AT*ARSS=" + bdAddr + "," + profile + "," + index3, 2000)[0];
+                string data = m_btComm.SendAndReceive("AT*ARSS=" + bdAddr + "," + (short)profile + "," + index3, 2000)[0];
 				index = data.IndexOf("*ARSS:");
 				index = index + "*ARSS:".Length;
 				index2 = data.Length;
@@ -1066,7 +1066,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 			int index2 = 0;
 			try
 			{
-                string data = m_btComm.SendAndReceive("AT*ADCP=" + bdAddr + "," + profile + "," + serverChannel + "," + flag, 2000)[0];
+                string data = m_btComm.SendAndReceive("AT*ADCP=" + bdAddr + "," + (short)profile + "," + serverChannel + "," + Convert.ToDecimal(flag), 2000)[0];
 				index = data.IndexOf("*ADCP:");
 				index = index + "*ADCP:".Length;
 				index2 = data.Length;
@@ -1176,7 +1176,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 			{
 				int index = 0;
 				int index2 = 0;
-                string data = m_btComm.SendAndReceive("AT*ADRSN=" + profile, 2000)[0];
+                string data = m_btComm.SendAndReceive("AT*ADRSN=" + (short)profile, 2000)[0];
 				index = data.IndexOf("*ADRSN:");
 				index = index + "*ADRSN:".Length;
 				index2 = data.Length;
@@ -1198,7 +1198,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 				{
 					name = name.Substring(0, 15);
 				}
-				string txStr = "AT*ADWSN=" + profile + "," + name + "0";
+				string txStr = "AT*ADWSN=" + (short)profile + "," + name + ",0";
                 m_btComm.SendOnlyCheckOK(txStr);
 			}
 			catch (Exception e)
@@ -1574,7 +1574,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 			catch (Exception e)
 			{
 				m_Trace.TraceException("Could not read type", e);
-
+				throw e;
 			}
 			return typeInfo;
 		}
@@ -1621,8 +1621,8 @@ namespace Alrinor.Scanning.P20.Bluetooth
 			{
 				try
 				{
-                    m_btComm.SendOnlyCheckOK("AT*AMRS=" + value.baudRate + "," + value.dataBits + "," + value.stopBits + "," +
-                                       value.parity + "," + value.flowControl + ",1,0");
+                    m_btComm.SendOnlyCheckOK("AT*AMRS=" + (short)value.baudRate + "," + (short)value.dataBits + "," + (short)value.stopBits + "," +
+                                       (short)value.parity + "," + (short)value.flowControl + ",1,0");
 				}
 				catch (Exception e)
 				{
@@ -1658,7 +1658,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 			{
 				try
 				{
-                    m_btComm.SendOnlyCheckOK("AT*AMSIT=" + value.serialInterfaceType + "," + value.storeInStartupDatabase);
+                    m_btComm.SendOnlyCheckOK("AT*AMSIT=" + (short)value.serialInterfaceType + "," + (short)value.storeInStartupDatabase);
 				}
 				catch (Exception e)
 				{
@@ -1696,7 +1696,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 					index = op.IndexOf("*ACCB:", index);
 					index = index + "*ACCB:".Length;
 					index2 = op.Length;
-					return Convert.ToBoolean(op.Substring(index, index2 - index));
+					return Convert.ToBoolean(Convert.ToInt16(op.Substring(index, index2 - index)));
 				}
 				catch (Exception e)
 				{
@@ -1709,7 +1709,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 			{
 				try
 				{
-                    m_btComm.SendOnlyCheckOK("AT*ACCB=" + value + ",0");
+                    m_btComm.SendOnlyCheckOK("AT*ACCB=" + Convert.ToDecimal(value) + ",0");
 
 				}
 				catch (Exception e)
@@ -1748,7 +1748,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 				{
 					if (value != PowerSaveMode.OnlineMode32MHz)
 					{
-                        m_btComm.SendOnlyCheckOK("AT*AMPM=" + value.ToString() + ",1");
+                        m_btComm.SendOnlyCheckOK("AT*AMPM=" + (short)value + ",1");
 						_powerSaveMode = value;
 					}
 				}
@@ -2220,19 +2220,19 @@ namespace Alrinor.Scanning.P20.Bluetooth
 				{
 					string op = ReadAT("AMCM");
 					index2 = op.IndexOf(',', index);
-					ret.channel0to15 = Convert.ToInt16(op.Substring(index, index2 - index));
+					ret.channel0to15 = Convert.ToInt32(op.Substring(index, index2 - index));
 
 					index = index2 = index2 + 1;
 					index2 = op.IndexOf(',', index);
-					ret.channel16to31 = Convert.ToInt16(op.Substring(index, index2 - index));
+					ret.channel16to31 = Convert.ToInt32(op.Substring(index, index2 - index));
 
 					index = index2 = index2 + 1;
 					index2 = op.IndexOf(',', index);
-					ret.channel32to47 = Convert.ToInt16(op.Substring(index, index2 - index));
+					ret.channel32to47 = Convert.ToInt32(op.Substring(index, index2 - index));
 
 					index = index2 = index2 + 1;
 					index2 = op.IndexOf(',', index);
-					ret.channel48to63 = Convert.ToInt16(op.Substring(index, index2 - index));
+					ret.channel48to63 = Convert.ToInt32(op.Substring(index, index2 - index));
 
 					index = index2 = index2 + 1;
 					index2 = op.Length;
@@ -2274,19 +2274,19 @@ namespace Alrinor.Scanning.P20.Bluetooth
 				{
 					string op = ReadAT("AMCM");
 					index2 = op.IndexOf(',', index);
-					ret.channel0to15 = Convert.ToInt16(op.Substring(index, index2 - index));
+					ret.channel0to15 = Convert.ToInt32(op.Substring(index, index2 - index));
 
 					index = index2 = index2 + 1;
 					index2 = op.IndexOf(',', index);
-					ret.channel16to31 = Convert.ToInt16(op.Substring(index, index2 - index));
+					ret.channel16to31 = Convert.ToInt32(op.Substring(index, index2 - index));
 
 					index = index2 = index2 + 1;
 					index2 = op.IndexOf(',', index);
-					ret.channel32to47 = Convert.ToInt16(op.Substring(index, index2 - index));
+					ret.channel32to47 = Convert.ToInt32(op.Substring(index, index2 - index));
 
 					index = index2 = index2 + 1;
 					index2 = op.IndexOf(',', index);
-					ret.channel48to63 = Convert.ToInt16(op.Substring(index, index2 - index));
+					ret.channel48to63 = Convert.ToInt32(op.Substring(index, index2 - index));
 
 					index = index2 = index2 + 1;
 					index2 = op.Length;
@@ -2347,7 +2347,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 		{
 			try
 			{
-                m_btComm.SendOnlyCheckOK("AT*AMCIO=" + ioPin.ToString() + "," + ioConfig.ToString());
+                m_btComm.SendOnlyCheckOK("AT*AMCIO=" + (short)ioPin + "," + (short)ioConfig);
 			}
 			catch (Exception e)
 			{
@@ -2362,7 +2362,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 			int index2 = 0;
 			try
 			{
-                string op = m_btComm.SendAndReceive("AT*AMRIO=" + ioPin.ToString(), 2000)[0];
+                string op = m_btComm.SendAndReceive("AT*AMRIO=" + (short)ioPin, 2000)[0];
 				index = op.IndexOf("*AMRIO:", index);
 				index = index + "*AMRIO:".Length;
 				index2 = op.Length;
@@ -2381,7 +2381,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 		{
 			try
 			{
-                m_btComm.SendOnlyCheckOK("AT*AMWIO=" + ioPin.ToString() + "," + value);
+                m_btComm.SendOnlyCheckOK("AT*AMWIO=" + (short)ioPin + "," + value);
 			}
 			catch (Exception e)
 			{
