@@ -222,6 +222,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
         {
             if (!rxGate.WaitOne(timeout))
             {
+                syncReceivePending = false;
                 string str = string.Format("COM{0}: Timeout ({1}ms) occurred. No answer received!", ComPortNr, timeout);
                 throw new BluetoothCommException(str);
             }
@@ -455,9 +456,14 @@ namespace Alrinor.Scanning.P20.Bluetooth
                     //wait for message pending event            
                     gate.WaitOne();
 
-                    while (m_asyncMessageQueue.Count > 0)
+                    while (true)
                     {
-                        string msg = m_asyncMessageQueue.Dequeue();
+                        string msg;
+                        lock (m_asyncMessageQueue)
+                        {
+                            if (m_asyncMessageQueue.Count == 0) break;
+                            msg = m_asyncMessageQueue.Dequeue();
+                        }
 
                         if (msg.StartsWith("$GP"))
                         {
@@ -475,8 +481,6 @@ namespace Alrinor.Scanning.P20.Bluetooth
                 {
                     if (isLogging)
                         commLogger.WriteLine("!! " + DateTime.Now.ToString("MM/dd/yyyy hh:mm:ss.fff tt") + " RxAsyncMsgHandlerDoWork " + ex.Message);
-
-                    throw;
                 }
             }
         }

@@ -190,5 +190,22 @@ namespace Alrinor.Scanning.P20.Tests
                     Assert.Null(module.ReadTypeInfo());
                 });
         }
+
+        [Fact]
+        public void GpsMessagesStillComeAfterAnUnansweredSendAndAFailingHandler()
+        {
+            WithModule(() => true, (device, module) =>
+                {
+                    Assert.True(module.TestConnection());   // back in data mode
+                    Assert.Throws<BluetoothComm.BluetoothCommException>(() => module.SendData("NO STATION"));   // no remote peer echoes
+                    bool failed = false;
+                    var messages = new List<string>();
+                    module.AttachDataReceivedHandler(e => { if (!failed) { failed = true; throw new InvalidDataException(); } });
+                    module.AttachDataReceivedHandler(e => { lock (messages) messages.Add(((IGpsMessage)e).Message); });
+                    device.GpsOn = true;
+                    Assert.True(PluginFixture.WaitFor(() => { lock (messages) return messages.Count >= 2; }));
+                    Assert.True(failed);
+                });
+        }
     }
 }
