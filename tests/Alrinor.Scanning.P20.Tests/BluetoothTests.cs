@@ -101,7 +101,7 @@ namespace Alrinor.Scanning.P20.Tests
             WithoutTestContext();
             Assert.Equal("connectBlue,4.1.0,0318,2.1.2,6.1,CSR", Plugin.Bluetooth.ReadVersionInformation());
             Assert.Equal("0012F3201A2B", Plugin.Bluetooth.ReadDeviceAddress());
-            Assert.Equal(new[] { "AT*AILVI?", "AT*AILBA?" }, module.Received);
+            Assert.Equal(new[] { "AT*AILVI?", "AT*ADDM=1,0", "AT*ADDM", "AT*AILBA?", "AT*ADDM=1,0", "AT*ADDM" }, module.Received);   // back in data mode after each
         }
 
         [Fact]

@@ -96,6 +96,7 @@ namespace Alrinor.Scanning.P20
                     SetUserModeConnectable(false);
 
                     _tc65iModule.Dispose();
+                    _tc65iModule = null;
                 }
 
                 // Read Bluetooth config file (written on last scanner shutdown)
@@ -154,6 +155,7 @@ namespace Alrinor.Scanning.P20
                 if(_tc65iModule != null)
                 {
                     _tc65iModule.Dispose();
+                    _tc65iModule = null;
                 }
             }
         }
@@ -650,6 +652,7 @@ namespace Alrinor.Scanning.P20
                         "Could not read bluetooth Configuration at {0}", 
                         _bluetoothConfigPath);
                     _tracer.TraceEvent(TraceEventType.Error, 1, e.Message);
+                    _baudRate = 115200;
                 }
             }
             else
@@ -685,6 +688,7 @@ namespace Alrinor.Scanning.P20
 
                 _tc65iModule.SetOperationMode(BluetoothMode.ATMode);
                 var versionInfo = _tc65iModule.ReadVersion();
+                _tc65iModule.SetOperationMode(BluetoothMode.DataMode);
 
                 versionString += versionInfo.manufacturer;
                 versionString += ",";
@@ -759,6 +763,7 @@ namespace Alrinor.Scanning.P20
 
                 _tc65iModule.SetOperationMode(BluetoothMode.ATMode);
                 deviceAddress = _tc65iModule.ReadDeviceAddress();
+                _tc65iModule.SetOperationMode(BluetoothMode.DataMode);
                 if(oldState == Control.BluetoothState.Disabled)
                 {
                     DisableModule();
