@@ -44,6 +44,11 @@ namespace Alrinor.Scanning.P20.Tests
 
             for (int i = 0; i < 3; i++) board.InjectFault(GeoComFault.WrongTransactionId);
             Assert.Equal((short)ERROR_CODE.RS_MAXNO, geoCom.CSV_GetTemp_5158(2, ref temperature));
+
+            // a request sent as it is: the link reports the mismatch, not the transport's success
+            string reply = "";
+            for (int i = 0; i < 3; i++) board.InjectFault(GeoComFault.WrongTransactionId);
+            Assert.Equal((short)ERROR_CODE.RS_MAXNO, geoCom.COM_SendAndWait("%R1Q,5158,0:2", ref reply));
         }
 
         [Fact]

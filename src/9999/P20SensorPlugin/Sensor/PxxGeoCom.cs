@@ -75,7 +75,8 @@ namespace Alrinor.Scanning.P20
 
             szReply = RemoveCrcFromReply(answer);
 
-		    return commonReturnValue;
+		    // a CRC mismatch or the retries used up fail the request; the reply's own return code is left to the caller
+		    return shouldRetry || stat == 3102 ? stat : commonReturnValue;
 		}
 
 		
