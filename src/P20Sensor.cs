@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
+using System.Globalization;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text;
@@ -932,7 +933,7 @@ namespace Alrinor.Scanning.P20
                 elTrgAngle = _destinationElevation.Value;
             }
 
-            string request = string.Format("%R1Q,9096:{0:F10},{1},{2:F10},{3},{4},{5},{6},{7},{8}",
+            string request = string.Format(CultureInfo.InvariantCulture, "%R1Q,9096:{0:F10},{1},{2:F10},{3},{4},{5},{6},{7},{8}",
                 elTrgAngle, numberTrg, deltaAngle, numberLinesFace1, numberLinesFace2,
                 enableUsb ? 1 : 0, bypassWFD ? 1 : 0, modeWFD, modeSinCos ? 1 : 0);
             string reply = "";
@@ -989,7 +990,7 @@ namespace Alrinor.Scanning.P20
             }
             string voltage = reply.Substring(index);
             voltage = voltage.Substring(0, voltage.Length - 1).Replace("Voltage: ", string.Empty);
-            return double.Parse(voltage);
+            return double.Parse(voltage, CultureInfo.InvariantCulture);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -2207,7 +2208,7 @@ namespace Alrinor.Scanning.P20
             {
                 throw new Exception("GetTotalDriftInNs - could not parse GeoCom response: " + reply);
             }
-            return double.Parse(match.Result("${params}"));
+            return double.Parse(match.Result("${params}"), CultureInfo.InvariantCulture);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -2221,7 +2222,7 @@ namespace Alrinor.Scanning.P20
             {
                 throw new Exception("GetDriftInPpm - could not parse GeoCom response: " + reply);
             }
-            return double.Parse(match.Result("${params}"));
+            return double.Parse(match.Result("${params}"), CultureInfo.InvariantCulture);
         }
 
         #endregion

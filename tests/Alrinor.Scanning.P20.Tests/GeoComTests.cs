@@ -1,5 +1,7 @@
 using System;
+using System.Globalization;
 using System.Linq;
+using System.Threading;
 using Alrinor.Scanning.Devices;
 using Alrinor.Scanning.Hardware;
 using Xunit;
@@ -27,6 +29,30 @@ namespace Alrinor.Scanning.P20.Tests
 
             double temperature = 0;
             Assert.Equal((short)ERROR_CODE.ERR_IVPARAM, geoCom.CSV_GetTemp_5158(7, ref temperature));
+
+            double duration = 0;
+            Assert.Equal(0, geoCom.MOT_ScanInit_6058(1.25, 3.5, 0.3, 0.4, 10, 20, 0.01, MOT_SCAN_MODE.PR3, ref duration));
+            Assert.EndsWith(":1.25,3.5,0.3,0.4,10,20,0.01,3", board.Received.Last());   // the scan mode as its number
+        }
+
+        [Fact]
+        public void NumbersOnTheLineDoNotDependOnTheCulture()
+        {
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");   // decimal comma, dot between groups
+            try
+            {
+                Assert.Equal(0, geoCom.TMC_SetFineInclineIndex_2076(1.5e-5, -0.25));
+                Assert.Equal(1.5e-5, board.TiltIndexL);
+                Assert.Equal(-0.25, board.TiltIndexQ);
+                double temperature = 0;
+                Assert.Equal(0, geoCom.CSV_GetTemp_5158(2, ref temperature));
+                Assert.Equal(36.5, temperature);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]
@@ -62,6 +88,11 @@ namespace Alrinor.Scanning.P20.Tests
                 short rc = geoCom.CSV_GetTemp_5158(2, ref temperature);
                 Assert.Equal(i <= 10 ? (short)COM_ERROR.ERR_CMD_STR_SIZE : (short)COM_ERROR.COM_TIMEDOUT, rc);
             }
+
+            // an answer ends the run of timeouts: the next one is a single timeout again
+            Assert.Equal(0, geoCom.CSV_GetTemp_5158(2, ref temperature));
+            board.InjectFault(GeoComFault.NoAnswer);
+            Assert.Equal((short)COM_ERROR.ERR_CMD_STR_SIZE, geoCom.CSV_GetTemp_5158(2, ref temperature));
         }
 
         public void Dispose()

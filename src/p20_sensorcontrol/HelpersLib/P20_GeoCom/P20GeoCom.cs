@@ -6,6 +6,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.IO;
 using System.Runtime.CompilerServices;
+using System.Globalization;
 
 namespace Alrinor.Scanning.P20
 {
@@ -61,6 +62,7 @@ namespace Alrinor.Scanning.P20
                 if (Tracer != null) Tracer.TraceEvent(TraceEventType.Warning, 0, "Retry with other baudrate");
                 // second time OPEN connection: retry init with min. baudrate 
                 eBaudRate = COM_BAUD_RATE.COM_B9600;
+                _oCommHelper.Close();
                 nError = COM_OpenConnection_0(comPort, ref eBaudRate, (short)BOOLE.BOOLE_TRUE);
                 if (nError != (short)ERROR_CODE.ERR_OK)
                  {
@@ -110,17 +112,18 @@ namespace Alrinor.Scanning.P20
             switch (eMaxComRate)
             {
                 default:
-                case COM_BAUD_RATE.COM_B9600: break;
+                case COM_BAUD_RATE.COM_B9600: speed = 9600; break;
                 case COM_BAUD_RATE.COM_B57600:
                   speed =  57600;
                   break;
             }
             _oCommHelper.CreateAndOpen(chosenPortIndex, speed);
+            short nError = (short)ERROR_CODE.ERR_OK;
             for (short i = 0, retries = 3; i < retries; ++i)
             {
-                if (COM_NullProc_0() == (short)ERROR_CODE.ERR_OK)break; 
+                if ((nError = COM_NullProc_0()) == (short)ERROR_CODE.ERR_OK)break; 
             }
-            return (short)ERROR_CODE.ERR_OK;
+            return nError;
         }
 
 
@@ -207,6 +210,7 @@ namespace Alrinor.Scanning.P20
                 try
                 {
                     szReply = _oCommHelper.ReadLine(timeout * 1000);
+                    _numberOfConsecutiveTimeouts = 0;
                     if (Tracer != null && Tracer.Switch.ShouldTrace(TraceEventType.Verbose))
                         Tracer.TraceInformation(szReply);
                     _callHistory.Enqueue(Tuple.Create(false, szReply , DateTime.Now, (StackTrace) null));
@@ -592,7 +596,7 @@ namespace Alrinor.Scanning.P20
         {
             short nTransID = GetNextTransID();
             string Reply = "";
-            string szSend = String.Format("%R1Q,3022,{0}:{1},{2}", nTransID, dElOffset, bCalWrite == BOOLE.BOOLE_TRUE ? 1 : 0);
+            string szSend = String.Format(CultureInfo.InvariantCulture, "%R1Q,3022,{0}:{1},{2}", nTransID, dElOffset, bCalWrite == BOOLE.BOOLE_TRUE ? 1 : 0);
 
             short retVal = COM_SendAndWait(szSend, ref Reply);
 
@@ -760,7 +764,7 @@ namespace Alrinor.Scanning.P20
         {
             short nTransID = GetNextTransID();
             string Reply = "";
-            string szSend = String.Format("%R1Q,2076,{0}:{1},{2}", nTransID, dL_Index, dQ_Index);
+            string szSend = String.Format(CultureInfo.InvariantCulture, "%R1Q,2076,{0}:{1},{2}", nTransID, dL_Index, dQ_Index);
 
             short retVal = COM_SendAndWait(szSend, ref Reply);
 
@@ -836,7 +840,7 @@ namespace Alrinor.Scanning.P20
         {
             short nTransID = GetNextTransID();
             string Reply = "";
-            string szSend = String.Format("%R1Q,6004,{0}:{1},{2}", nTransID, RefOmega.adValue0, RefOmega.adValue1);
+            string szSend = String.Format(CultureInfo.InvariantCulture, "%R1Q,6004,{0}:{1},{2}", nTransID, RefOmega.adValue0, RefOmega.adValue1);
 
             short retVal = COM_SendAndWait(szSend, ref Reply);
 
@@ -915,9 +919,9 @@ namespace Alrinor.Scanning.P20
         {
             short nTransID = GetNextTransID();
             string Reply = "";
-            string szSend = String.Format("%R1Q,6058,{0}:{1},{2},{3},{4},{5},{6},{7},{8}",
+            string szSend = String.Format(CultureInfo.InvariantCulture, "%R1Q,6058,{0}:{1},{2},{3},{4},{5},{6},{7},{8}",
                 nTransID, dCenter_Hz,dCenter_V,dWindowWidth,dWindowHeight,
-                ulNumberLines,ulNumberPoints, dLineTime,unScanMode);
+                ulNumberLines,ulNumberPoints, dLineTime,(int)unScanMode);
 
             short retVal = COM_SendAndWait(szSend, ref Reply);
 
@@ -943,7 +947,7 @@ namespace Alrinor.Scanning.P20
         {
             short nTransID = GetNextTransID();
             string Reply = "";
-            string szSend = String.Format("%R1Q,6059,{0}:{1},{2},{3},{4},{5},{6}", 
+            string szSend = String.Format(CultureInfo.InvariantCulture, "%R1Q,6059,{0}:{1},{2},{3},{4},{5},{6}", 
                 nTransID,dWindowWidth, dWindowHeight, ulNumberLines,ulNumberPoints,dMaxLidarSpeed,(int)unScanMode);
 
             short retVal = COM_SendAndWait(szSend, ref Reply);
@@ -972,7 +976,7 @@ namespace Alrinor.Scanning.P20
         {
             short nTransID = GetNextTransID();
             string Reply = "";
-            string szSend = String.Format("%R1Q,9027,{0}:{1},{2},{3},{4},{5}", nTransID,  dHz, dV, (int)ePOSMode, (int)eATRMode, 0);
+            string szSend = String.Format(CultureInfo.InvariantCulture, "%R1Q,9027,{0}:{1},{2},{3},{4},{5}", nTransID,  dHz, dV, (int)ePOSMode, (int)eATRMode, 0);
 
             short retVal = COM_SendAndWait(szSend, ref Reply);
 
@@ -989,7 +993,7 @@ namespace Alrinor.Scanning.P20
         {
             short nTransID = GetNextTransID();
             string Reply = "";
-            string szSend = String.Format("%R1Q,9096,{0}:{1},{2},{3}", nTransID, dElTrgAngle, ulNumberTrg, dDeltaAngle);
+            string szSend = String.Format(CultureInfo.InvariantCulture, "%R1Q,9096,{0}:{1},{2},{3}", nTransID, dElTrgAngle, ulNumberTrg, dDeltaAngle);
 
             short retVal = COM_SendAndWait(szSend, ref Reply);
 
@@ -1012,7 +1016,7 @@ namespace Alrinor.Scanning.P20
         {
             string[] cDelim = (strReply.Split(delimeters[1]));
             string[] aRequestPara =cDelim[1].Split(delimeters[0]);
-            return (Convert.ToDouble(aRequestPara[1 + nPos]));
+            return (Convert.ToDouble(aRequestPara[1 + nPos], CultureInfo.InvariantCulture));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -1125,7 +1129,7 @@ namespace Alrinor.Scanning.P20
         {
             short nTransID = GetNextTransID();
             string Reply = "";
-            string szSend = String.Format("%R1Q,2171,{0}:{1},{2},{3}", nTransID, dTemperature, dElevationOffset, dRangeOffset);
+            string szSend = String.Format(CultureInfo.InvariantCulture, "%R1Q,2171,{0}:{1},{2},{3}", nTransID, dTemperature, dElevationOffset, dRangeOffset);
 
             short retVal = COM_SendAndWait(szSend, ref Reply);
 
@@ -1177,7 +1181,7 @@ namespace Alrinor.Scanning.P20
         {
             short nTransID = GetNextTransID();
             string Reply = "";
-            string szSend = String.Format("%R1Q,6082,{0}:{1},{2},{3},{4},{5},{6},{7},{8},{9},{10}",
+            string szSend = String.Format(CultureInfo.InvariantCulture, "%R1Q,6082,{0}:{1},{2},{3},{4},{5},{6},{7},{8},{9},{10}",
                 nTransID, dCenter_Hz, dCenter_V, dWindowWidth, dWindowHeight,
                 ulNumberLines, ulNumberPoints, dLineTime,
                 (int)unScanMode, (int)ulWfdMode, (int)eAngMode);
@@ -1207,7 +1211,7 @@ namespace Alrinor.Scanning.P20
         {
             short nTransID = GetNextTransID();
             string Reply = "";
-            string szSend = String.Format("%R1Q,6081,{0}:{1},{2},{3},{4},{5},{6},{7}",
+            string szSend = String.Format(CultureInfo.InvariantCulture, "%R1Q,6081,{0}:{1},{2},{3},{4},{5},{6},{7}",
                 nTransID, dWindowWidth, dWindowHeight, ulNumberLines,
                 ulNumberPoints, dMaxLidarSpeed, (int)unScanMode, (int)ulWfdMode);
 
