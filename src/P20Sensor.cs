@@ -296,7 +296,7 @@ namespace Alrinor.Scanning.P20
             using (Timeout(100))
             {
                 _sensorTraceSource.TraceEvent(TraceEventType.Verbose, 0, "MoveToOri: AzOri={0:F4} ElOri={1:F4}", destinationAzimuthOri, destinationElevationOri);
-                _geoCom.AUT_MakePositioning_9027(destinationAzimuthOri, destinationElevationOri, ePOSMode, AUT_ATRMODE.AUT_NORMAL, 0);
+                HandleGeoComErrors(_geoCom.AUT_MakePositioning_9027(destinationAzimuthOri, destinationElevationOri, ePOSMode, AUT_ATRMODE.AUT_NORMAL, 0));
             }
         }
 
@@ -1058,13 +1058,13 @@ namespace Alrinor.Scanning.P20
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void GetTiltSensorFineIndices(out double lenghtIndex, out double crossIndex)
         {
-            _geoCom.TMC_GetInclineIndex_2071(out lenghtIndex, out crossIndex);
+            HandleGeoComErrors(_geoCom.TMC_GetInclineIndex_2071(out lenghtIndex, out crossIndex));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetTiltSensorFineIndices(double lenghtIndex, double crossIndex)
         {
-            _geoCom.TMC_SetFineInclineIndex_2076(lenghtIndex, crossIndex);
+            HandleGeoComErrors(_geoCom.TMC_SetFineInclineIndex_2076(lenghtIndex, crossIndex));
         }
 
         #endregion
@@ -1166,6 +1166,8 @@ namespace Alrinor.Scanning.P20
         public void Dispose()
         {
             GC.SuppressFinalize(this);
+            if (_geoCom == null)
+                return;
             _geoCom.COM_CloseConnection();
             _geoCom.COM_End();
         }
@@ -1584,6 +1586,9 @@ namespace Alrinor.Scanning.P20
             _destinationAzimuth = null;
             _destinationElevation = null;
             _laserSafetyOverride = null;
+            _dumpUsb = null;
+            _dumpImage = null;
+            _useStoppModeScan = null;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -1803,7 +1808,7 @@ namespace Alrinor.Scanning.P20
             int coefficient = 0;
             string value = "0";
             uint calibrationId = 3;
-            _geoCom.EDM_GetCalValue_1105(calibrationId, ref value);
+            HandleGeoComErrors(_geoCom.EDM_GetCalValue_1105(calibrationId, ref value));
             coefficient = Convert.ToInt32(value);
             return coefficient;
         }

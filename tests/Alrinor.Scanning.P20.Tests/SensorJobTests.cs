@@ -135,6 +135,18 @@ namespace Alrinor.Scanning.P20.Tests
             SensorBoard.WfdAvailable = true;
             Plugin.Sensor.MoveToOri(Math.Atan2(1.5, Scene.WallXMax), 0, AUT_POSMODE.SYNCHRON);   // through the door
             Assert.Equal((int)ERROR_CODE.ERR_IVRESULT, Assert.Throws<SensorException>(() => Plugin.Sensor.GetDistance()).ErrorCode);
+
+            // on a board of its own (no pollers between the tries): a positioning the board refuses each time, then Dispose after Close
+            using (var board = new SensorBoardDevice("COM3"))
+            {
+                var geoCom = new PxxGeoCom(3);
+                var sensor = new P20Sensor(geoCom, Plugin.KinModule, Plugin.FeatureManager, Plugin.LicenseManager);
+                for (int i = 0; i < 3; i++) board.InjectFault(GeoComFault.RequestCrcRejected);
+                Assert.Equal((int)ERROR_CODE.COM_BCC_ERROR, Assert.Throws<SensorException>(() => sensor.MoveToOri(1, 4, AUT_POSMODE.SYNCHRON)).ErrorCode);
+                sensor.Close();
+                sensor.Dispose();
+                geoCom.COM_CloseConnection();
+            }
         }
     }
 }
