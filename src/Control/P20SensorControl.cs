@@ -2022,7 +2022,7 @@ namespace Alrinor.Scanning.P20
                         progress.SetControlFlags(Progress.ControlFlags.None);
                         SetState(SensorControlState.Cancelling);
                         dataSink.OnError(new OperationCanceledException());
-                        break;
+                        return;
                     }
 
                     if (cancellationToken.IsSuspendRequested)

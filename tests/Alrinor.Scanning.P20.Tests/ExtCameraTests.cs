@@ -20,8 +20,9 @@ namespace Alrinor.Scanning.P20.Tests
         private class Sink : IObserver<IImageContainerWithFisheyeModel>, ICancellationTokenEx
         {
             public readonly List<Tuple<Size, TimeSpan, IImageContainerWithFisheyeModel>> Pictures = new List<Tuple<Size, TimeSpan, IImageContainerWithFisheyeModel>>();
-            public bool Completed;
-            public bool IsCancellationRequested { get { return false; } }
+            public bool Completed, Cancelled;
+            public Exception Error;
+            public bool IsCancellationRequested { get { return Cancelled; } }
             public bool IsSuspendRequested { get { return false; } }
 
             public void OnNext(IImageContainerWithFisheyeModel picture)
@@ -29,7 +30,7 @@ namespace Alrinor.Scanning.P20.Tests
                 using (var bitmap = new Bitmap(picture.ProcessedDataStream)) Pictures.Add(Tuple.Create(bitmap.Size, picture.ExposureTime, picture));
             }
 
-            public void OnError(Exception error) { }
+            public void OnError(Exception error) { Error = error; }
             public void OnCompleted() { Completed = true; }
             public void ThrowIfCancellationRequested() { }
             public void WaitForResume() { }
@@ -70,6 +71,11 @@ namespace Alrinor.Scanning.P20.Tests
             Assert.True(picture.Item3.IsCamOriCalib);
             Assert.Equal(611, picture.Item3.VCamera.FocalLength);
             Assert.Equal(Math.Cos(Math.PI / 3), picture.Item3.RKin[0, 0], 3);
+            var cancelled = new Sink { Cancelled = true };
+            var run = control.StartImagingExtCam(parameter, new Progress(), cancelled, cancelled);
+            Assert.True(WaitFor(() => run.IsCompleted, 20000));
+            Assert.IsType<OperationCanceledException>(cancelled.Error);
+            Assert.False(cancelled.Completed);
         }
 
         [Fact]
