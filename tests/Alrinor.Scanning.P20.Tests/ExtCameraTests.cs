@@ -4,10 +4,12 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Alrinor.Scanning.Control;
 using Alrinor.Scanning.Data;
 using Alrinor.Scanning.Devices;
 using Alrinor.Scanning.Hardware.ExtCam;
+using Alrinor.Scanning.P20.ExtCam;
 using Xunit;
 
 namespace Alrinor.Scanning.P20.Tests
@@ -38,7 +40,7 @@ namespace Alrinor.Scanning.P20.Tests
 
         public override void Dispose()
         {
-            Canon.CaptureFails = false;
+            Canon.CaptureFails = Canon.TransferFails = Canon.AnswersAfterTransfer = false;
             Canon.Set(CanonCameraDevice.PropAEMode, CanonCameraDevice.ModeManual);
             Canon.PlugIn();
             base.Dispose();
@@ -91,6 +93,18 @@ namespace Alrinor.Scanning.P20.Tests
             Plugin.ExtCamera.StopReadLifeImage();
             using (var bitmap = new Bitmap(new MemoryStream(frames[0]))) Assert.Equal(new Size(CanonCameraDevice.LiveWidth, CanonCameraDevice.LiveHeight), bitmap.Size);
             Assert.Equal(0u, Canon[CanonCameraDevice.PropEvfOutputDevice]);
+            // a frame the viewer can no longer take ends the live view as an SDK error: the camera is given up
+            Exception paramsError = null;
+            int changes = 0;
+            Plugin.ExtCamera.CameraChanged += (s, e) =>
+            {
+                paramsError = Record.Exception(() => Assert.Null(Plugin.ExtCamera.ExtCameraParams()));
+                Interlocked.Increment(ref changes);
+            };
+            Plugin.ExtCamera.StartReadLifeImage(frame => { throw new ObjectDisposedException("viewer"); });
+            Assert.True(WaitFor(() => changes > 0));
+            Assert.False(Plugin.ExtCamera.IsReady);
+            Assert.Null(paramsError);
         }
 
         [Fact]
@@ -120,17 +134,48 @@ namespace Alrinor.Scanning.P20.Tests
             Assert.True(WaitFor(() => !camera.ManualMode));
             Assert.False(camera.ExtCameraParams().ManualExposure);
             Assert.True(changes >= 4);
+            // the mode dial turned just before the cable is pulled: the mode can no longer be read when its event comes
+            var gate = new ManualResetEventSlim();
+            camera.CameraChanged += (s, e) => gate.Wait(5000);
+            Canon.Set(CanonCameraDevice.PropAEMode, CanonCameraDevice.ModeManual);
+            Assert.True(WaitFor(() => camera.ManualMode));
+            Canon.Set(CanonCameraDevice.PropAEMode, CanonCameraDevice.ModeProgram);
+            Canon.Unplug();
+            gate.Set();
+            Assert.True(WaitFor(() => !camera.IsReady));
+            Canon.PlugIn();
+            Assert.True(WaitFor(() => camera.IsReady && !camera.ManualMode));
         }
 
         [Fact]
-        public void ACaptureErrorGivesAnEmptyPicture()
+        public void EachShotEndsWithItsPictureOrAnEmptyOne()
         {
-            var picture = Plugin.ExtCamera.CreateImageContainer(6000, 4000);
+            Canon.AnswersAfterTransfer = true;
+            Assert.NotEqual(0, TakePicture().Length);
+            Canon.AnswersAfterTransfer = false;
             Canon.CaptureFails = true;
             int before = Canon.PicturesTaken;
-            Plugin.ExtCamera.TakePicture(new CameraSetting(TimeSpan.FromMilliseconds(4), ImagingMode.SingleImage), picture);
-            Assert.Equal(0, picture.ProcessedDataStream.Length);
+            Assert.Equal(0, TakePicture().Length);
             Assert.Equal(before, Canon.PicturesTaken);
+            Canon.CaptureFails = false;
+            Canon.TransferFails = true;
+            Assert.Equal(0, TakePicture().Length);
+            using (var notConnected = new CanonExtCamera())
+            {
+                var picture = new P20ExtCamImageContainer(6000, 4000);
+                notConnected.TakePicture(new CameraSetting(TimeSpan.FromMilliseconds(4), ImagingMode.SingleImage), picture);
+                Assert.Equal(0, picture.ProcessedDataStream.Length);
+                Assert.Equal(ExtCameraType.None, notConnected.CameraType);
+            }
+        }
+
+        /// <summary>A picture through the external camera, which must come within 10 s.</summary>
+        private Stream TakePicture()
+        {
+            var picture = Plugin.ExtCamera.CreateImageContainer(6000, 4000);
+            var shot = Task.Run(() => Plugin.ExtCamera.TakePicture(new CameraSetting(TimeSpan.FromMilliseconds(4), ImagingMode.SingleImage), picture));
+            Assert.True(WaitFor(() => shot.IsCompleted, 10000));
+            return picture.ProcessedDataStream;
         }
     }
 }

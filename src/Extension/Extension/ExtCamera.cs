@@ -79,7 +79,7 @@ namespace Alrinor.Scanning.P20.ExtCam
                     switch (theProp)
                     {
                         case PropId.ShootingMode:
-                            var m = (AEMode)(uint)eArgs.Val;
+                            var m = (AEMode?)(eArgs.Val as uint?);
                             manualMode = m == AEMode.Manual;
                             OnCameraChanged();
                             break;
@@ -255,7 +255,7 @@ namespace Alrinor.Scanning.P20.ExtCam
         public ExtCameraProperties ExtCameraParams()
         {
             //camera is not present at startup but is connected to the Point after first scan
-            if (!m_thirdPartyCam.IsReady)
+            if (m_thirdPartyCam == null || !m_thirdPartyCam.IsReady)
                 return null;
 
             ExtCameraProperties ret = new ExtCameraProperties();

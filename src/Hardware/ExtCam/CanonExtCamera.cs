@@ -321,6 +321,7 @@ namespace Alrinor.Scanning.P20.ExtCam
 					catch (Exception ex)
 					{
 						m_traceSource.TraceEvent(TraceEventType.Warning, 0, "DownloadImage: failed - exception {0}", ex.Message);
+						m_takePictureSuccess = true;
 					}
 					finally
 					{
@@ -330,6 +331,7 @@ namespace Alrinor.Scanning.P20.ExtCam
 				else
 				{
 					m_traceSource.TraceEvent(TraceEventType.Warning, 0, "DownloadImage: failed - error {0}", err);
+					m_takePictureSuccess = true;
 				}
 			});
 		}
@@ -400,7 +402,7 @@ namespace Alrinor.Scanning.P20.ExtCam
 		{
 			if ( propId == PropId.AEMode )
 			{
-				m_manualMode = (uint)GetVal(ExtCamEvent.PropertyEvent, m_camera, propId) == EDSDK.AEMode_Manual;
+				m_manualMode = (GetVal(ExtCamEvent.PropertyEvent, m_camera, propId) as uint?) == EDSDK.AEMode_Manual;
 			}
 		}
 
@@ -607,7 +609,7 @@ namespace Alrinor.Scanning.P20.ExtCam
 			P20ExtCamImageContainer p20ImageContaienr = (P20ExtCamImageContainer)imageContainer;
 			byte[] rawData = TakePicture(camSettings);
 
-					p20ImageContaienr.ProcessedDataStream =  new MemoryStream(rawData);
+					p20ImageContaienr.ProcessedDataStream =  new MemoryStream(rawData ?? new byte[0]);
 				
 			DebugHelper.PrintMemInfo(false);
 		}
@@ -627,6 +629,7 @@ namespace Alrinor.Scanning.P20.ExtCam
 					SetupExposure(camSettings);
 
 					m_takePictureSuccess = false;
+					m_imageData = null;
 					uint err = EDSDK.EdsSendCommand(m_camera, EDSDK.CameraCommand_TakePicture, 0);
 					if (err == EDSDK.EDS_ERR_OK)
 					{
@@ -634,15 +637,17 @@ namespace Alrinor.Scanning.P20.ExtCam
 						{
 							lock (m_takePictureSyncObj)
 							{
-								while(IsReady)
+								while(IsReady && !m_takePictureSuccess)
 								{
-									if(Monitor.Wait(m_takePictureSyncObj, TimeSpan.FromSeconds(1.0)) && m_imageData != null)
+									if((m_imageData != null || Monitor.Wait(m_takePictureSyncObj, TimeSpan.FromSeconds(1.0))) && m_imageData != null)
 									{
 										byte[] ret = m_imageData;
 										m_imageData = null;
 										return ret;
 									}
 								}
+								if (m_takePictureSuccess)
+									return null;
 								m_traceSource.TraceEvent(System.Diagnostics.TraceEventType.Warning, 0, "TakePicture: failed - camera disconnected");
 								throw new ExtCamException(193u);
 							}
@@ -781,6 +786,8 @@ namespace Alrinor.Scanning.P20.ExtCam
 			[MethodImpl(MethodImplOptions.NoInlining)]
 			get
 			{
+				if (DeviceName == null)
+					return ExtCameraType.None;
 				if (DeviceName.Contains("90"))
 					return ExtCameraType.Canon1Dx;
 				if (DeviceName.Contains("80"))

@@ -47,6 +47,12 @@ namespace Alrinor.Scanning.Devices
         /// <summary>Shots fail (focus not found, no card) while set.</summary>
         public bool CaptureFails { get; set; }
 
+        /// <summary>Picture transfers break off (a USB bus error) while set.</summary>
+        public bool TransferFails { get; set; }
+
+        /// <summary>The camera answers the shutter command only once the picture was handed over, while set.</summary>
+        public bool AnswersAfterTransfer { get; set; }
+
         public int PicturesTaken { get; private set; }
 
         /// <summary>Where the lens looks (the host joins it to the head); the horizon at azimuth 0 unless set.</summary>

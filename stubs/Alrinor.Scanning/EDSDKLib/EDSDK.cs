@@ -1,8 +1,7 @@
 // Stand-in for Canon's EDSDK wrapper (EDSDKLib): constants, data types, callbacks and structures as Canon's SDK
 // declares them, and its functions over the one simulated camera (Devices/CanonCameraDevice). References are
 // handles into the stand-in's own table; it calls the registered handlers itself, from its event thread (camera
-// added, shutdown, property changed, picture ready for transfer) or, for a shot the camera refuses, within the
-// command that caused it.
+// added, shutdown, property changed, picture ready for transfer, capture error).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -109,7 +108,7 @@ namespace EDSDKLib
         }
 
         private const uint ErrNotSupported = 0x07, ErrPropertiesUnavailable = 0x50, ErrInvalidParameter = 0x60, ErrInvalidHandle = 0x61,
-            ErrCommDisconnected = 0xC1, ErrSessionNotOpen = 0x2003, StateEventShutdown = 0x301, StateEventCaptureError = 0x305,
+            ErrCommDisconnected = 0xC1, ErrUsbBusError = 0xC4, ErrSessionNotOpen = 0x2003, StateEventShutdown = 0x301, StateEventCaptureError = 0x305,
             ObjectEventDirItemRequestTransfer = 0x208;
 
         private static readonly object Sync = new object();
@@ -297,7 +296,7 @@ namespace EDSDKLib
             return InSession(inRef);
         }
 
-        /// <summary>Takes a picture: the transfer request follows once it is exposed; a refused shot raises CaptureError at once.</summary>
+        /// <summary>Takes a picture: the transfer request follows once it is exposed, a failed shot's CaptureError instead.</summary>
         public static uint EdsSendCommand(IntPtr inCameraRef, uint inCommand, int inParam)
         {
             uint err = InSession(inCameraRef);
@@ -305,15 +304,22 @@ namespace EDSDKLib
             if (err != EDS_ERR_OK || inCommand != CameraCommand_TakePicture) return err != EDS_ERR_OK ? err : ErrNotSupported;
             if (Device.CaptureFails)
             {
-                if (camera.StateHandler != null) camera.StateHandler(StateEventCaptureError, 0, camera.StateContext);
+                if (camera.StateHandler != null) Task.Delay(Device.Exposure).ContinueWith(t => Events.Add(() => camera.StateHandler(StateEventCaptureError, 0, camera.StateContext)));
                 return EDS_ERR_OK;
             }
-            Task.Run(() =>
+            var shot = Task.Run(() =>
             {
                 var item = Add(new DirItem { Data = Device.Shoot(), Number = Device.PicturesTaken });
                 if ((Device[CanonCameraDevice.PropSaveTo] & CanonCameraDevice.SaveToHost) != 0 && camera.ObjectHandler != null)
                     Events.Add(() => camera.ObjectHandler(ObjectEventDirItemRequestTransfer, item, camera.ObjectContext));
             });
+            if (Device.AnswersAfterTransfer)
+            {
+                var handled = new ManualResetEventSlim();
+                shot.Wait();
+                Events.Add(handled.Set);
+                handled.Wait();
+            }
             return EDS_ERR_OK;
         }
 
@@ -355,6 +361,7 @@ namespace EDSDKLib
             var item = Get<DirItem>(inDirItemRef);
             var stream = Get<SdkStream>(outStream);
             if (item == null || stream == null) return ErrInvalidHandle;
+            if (Device.TransferFails) return ErrUsbBusError;
             if ((ulong)(item.Data.Length - item.Read) < inReadSize) return ErrInvalidParameter;
             stream.Write(item.Data, item.Read, (int)inReadSize);
             item.Read += (int)inReadSize;
