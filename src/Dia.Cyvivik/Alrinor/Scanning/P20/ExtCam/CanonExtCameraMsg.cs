@@ -14,10 +14,11 @@ namespace Alrinor.Scanning.P20.ExtCam
 		private Dispatcher Dispatcher;
 		private Thread MessageLoopThread;
 		private IExtCameraInternal Inner;
+		private bool? installed; // set before the pulse: a caller that comes late does not wait for it
+		private readonly object installLock = new object();
 
 		public CanonExtCameraMsg(IExtCameraInternal use)
 		{
-			this.Dispatcher = Dispatcher.CurrentDispatcher;
 			this.Inner = use;
 			this.Inner.CamChange += use_CamChange;
 		}
@@ -34,16 +35,15 @@ namespace Alrinor.Scanning.P20.ExtCam
 
 		public bool Install()
 		{
-			bool? installed = null; // set before the pulse: a caller that comes late does not wait for it
-			object installLock = new object();
-
 			// a Message Loop to process Events of the SDK. If this Thread ends the Color Camera can NOT be used any more.
 			if (this.MessageLoopThread == null)
 			{
+				installed = null;
 				this.MessageLoopThread = new Thread(() =>
 				{
 					try
 					{
+						this.Dispatcher = Dispatcher.CurrentDispatcher;
 						try
 						{
 							installed = this.Inner.Install();
@@ -51,9 +51,8 @@ namespace Alrinor.Scanning.P20.ExtCam
 						finally
 						{
 							lock (installLock)
-								Monitor.Pulse(installLock);
+								Monitor.PulseAll(installLock);
 						}
-						this.Dispatcher = Dispatcher.CurrentDispatcher;
 						Dispatcher.Run();
 					}
 					finally
