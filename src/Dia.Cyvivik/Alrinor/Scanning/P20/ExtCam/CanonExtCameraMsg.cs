@@ -19,6 +19,7 @@ namespace Alrinor.Scanning.P20.ExtCam
 
 		public CanonExtCameraMsg(IExtCameraInternal use)
 		{
+			this.Dispatcher = Dispatcher.CurrentDispatcher;
 			this.Inner = use;
 			this.Inner.CamChange += use_CamChange;
 		}
@@ -160,7 +161,7 @@ namespace Alrinor.Scanning.P20.ExtCam
 			var disp = this.Dispatcher;
 			this.Dispatcher = null;
 			this.MessageLoopThread = null;
-			if (thread != null && disp != null) {
+			if (thread != null && disp != null && disp.Thread == thread) { // not the constructing thread's, before the loop stored its own
 				disp.InvokeShutdown();
 				disp.BeginInvoke(DispatcherPriority.Send, new Action(() => { })); // wakes Mono's dispatcher, which the shutdown alone does not
 				thread.Join(TimeSpan.FromSeconds(1));
