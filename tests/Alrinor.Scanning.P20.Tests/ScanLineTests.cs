@@ -108,6 +108,10 @@ namespace Alrinor.Scanning.P20.Tests
                     if (range[j] > 0) worst = Math.Max(worst, Math.Abs(range[j] - SceneRange(Math.Cos(el[j]) * Math.Cos(az[j]), Math.Cos(el[j]) * Math.Sin(az[j]), Math.Sin(el[j]))));
                 line.CompressLine();
                 Assert.Equal(-19088744, BitConverter.ToInt32(line.UnalignedBuffer.Buffer, 0));
+                long full = line.ProcessedDataStream.Length;
+                line.ConfigureExtendedRangePointRemoval(true);   // a line of an extended window: its first 30 points are left out
+                line.CompressLine();
+                Assert.Equal(full - 30 * 11, line.ProcessedDataStream.Length);   // 11 bytes a point
             }
             if (tiltCorrected) Assert.InRange(worst, 0, 1e-3);
             else Assert.True(worst > 1e-2);

@@ -299,7 +299,7 @@ namespace Alrinor.Scanning.P20
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		protected virtual unsafe IntPtr CompressLineBody(bool detailedInvalidPoints, IntPtr currentPointer, IntPtr azimuth, IntPtr elevation, IntPtr range, IntPtr intensity, IntPtr status, IntPtr statusExt)
 		{
-			currentPointer = (IntPtr)RayStreamingKinematic.CompressLineBody(this.NumElevations,
+			currentPointer = (IntPtr)RayStreamingKinematic.CompressLineBody(this.NumElevations - this.PointsOffset,
 				this.NumOfReturns,
 				detailedInvalidPoints,
 				(float*)azimuth,
