@@ -138,6 +138,7 @@ namespace Alrinor.Scanning.P20
             if (!_sensor.Validated || !_licenseManager.ValidateBaseboardVersion())
             {
                 SetState(SensorControlState.Faulted, new Exception("Firmware validation Failed", new Exception(Control.DetailedFaultedState.FirmwareValidationFailed.ToString())));
+                return;
             }
             SetState(SensorControlState.Initializing);
 
@@ -158,6 +159,7 @@ namespace Alrinor.Scanning.P20
         [MethodImpl(MethodImplOptions.NoInlining)]
         void init()
         {
+            _powerManagement.ActivePowerSource.ValueChanged -= onActivePowerSourceChanged;   // once, when a raw scan restores the events
             _powerManagement.ActivePowerSource.ValueChanged += onActivePowerSourceChanged;
             _p20KinModuleThreadSafe.TemperatureChanged += _sensor.UpdateSensorBoardFromKinModule;
             _p20KinModuleThreadSafe.KinParamsChanged += _sensor.UpdateSensorBoardFromKinModule;
@@ -1490,6 +1492,7 @@ namespace Alrinor.Scanning.P20
             catch (Exception ex)
             {
                 _traceScanLineProcessing.TraceEvent(TraceEventType.Error, 0, "{0}\n{1}\n{2}", ex.GetType(), ex.Message, ex.StackTrace);
+                SetState(SensorControlState.Faulted, ex);   // the line is lost: the scan loop ends with the error
             }
             finally
             {
@@ -1606,6 +1609,10 @@ namespace Alrinor.Scanning.P20
             {
                 for (; ; /*Ever*/)
                 {
+                    if (State == SensorControlState.Faulted)
+                    {
+                        throw new Exception("Scan line processing failed", LastError);
+                    }
                     foreach (var line in _spatialSortedLines.Values)
                     {
                         if (P20ScanLineContainerBase.BufferStatuses.ReadyToArchive == line.Status)
@@ -2738,7 +2745,7 @@ namespace Alrinor.Scanning.P20
                 [MethodImpl(MethodImplOptions.NoInlining)]
                 get
                 {
-                    if (Count < MaxCount)
+                    if (Count > MaxCount)
                     {
                         return true;
                     }
