@@ -197,7 +197,6 @@ namespace Alrinor.Scanning.P20
             TraceSource.TraceInformation( "Start ProcessCapturedImage();" );
 
             DateTime timerStart = DateTime.Now;
-            TimeSpan startDuration = timerStart.TimeOfDay;
 
             m_kinModule.ImageDebayeringAndRectification( m_SaveTexture, this.UncorrectedTexture, true );
             Matrix whiteBalanceMatrix = new Matrix( new double[ 3, 3 ] {
@@ -283,7 +282,7 @@ namespace Alrinor.Scanning.P20
 
             this.ProcessedDataStream.Position = 0;
 
-            TimeSpan stopDuration = DateTime.Now.TimeOfDay - startDuration;
+            TimeSpan stopDuration = DateTime.Now - timerStart;
             TraceSource.TraceInformation( "Stop ProcessCapturedImage(); {0}", stopDuration );
         }
 
@@ -296,7 +295,10 @@ namespace Alrinor.Scanning.P20
         [MethodImpl( MethodImplOptions.NoInlining )]
         public void Dispose()
         {
-            JpegXRCodec.DisposeInstance();
+            lock( m_lockEncodeObject )
+            {
+                JpegXRCodec.DisposeInstance();
+            }
             GC.SuppressFinalize( this );
         }
 
