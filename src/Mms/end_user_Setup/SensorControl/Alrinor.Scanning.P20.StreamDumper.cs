@@ -212,11 +212,17 @@ namespace Alrinor.Scanning.P20
         [MethodImpl(MethodImplOptions.NoInlining)]
         ~StreamDumper()
         {
-            this.Dispose();
+            this.Dispose(false);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Dispose()
+        {
+            this.Dispose(true);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void Dispose(bool disposing)
         {
             lock (this)
             {
@@ -227,6 +233,10 @@ namespace Alrinor.Scanning.P20
                 this.disposed = true;
             }
             GC.SuppressFinalize(this);
+            if (!disposing)
+            {
+                return;   // finalized: the writers' file streams may be finalized already, and flush themselves
+            }
             if (this.replayFileStream != null)
             {
                 this.replayFileStream.Item1.Flush();
