@@ -26,7 +26,7 @@ namespace System.Management
         public string ClassName { get; private set; }
     }
 
-    public class ManagementBaseObject
+    public class ManagementBaseObject : IDisposable
     {
         private readonly IDictionary<string, Func<object>> properties;
 
@@ -43,6 +43,10 @@ namespace System.Management
         public object GetPropertyValue(string propertyName)
         {
             return properties[propertyName]();
+        }
+
+        public void Dispose()
+        {
         }
     }
 
@@ -62,7 +66,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementClass
+    public class ManagementClass : IDisposable
     {
         private readonly string className;
 
@@ -74,6 +78,10 @@ namespace System.Management
         public ManagementObjectCollection GetInstances()
         {
             return new ManagementObjectCollection(Wmi.Instances(className));
+        }
+
+        public void Dispose()
+        {
         }
     }
 

@@ -1296,11 +1296,14 @@ namespace Alrinor.Scanning.P20.LicenseManagement
                 if (_totalPhysicalMemoryInGB == null)
                 {
                     //Using Managment class to get total RAM of pc
-                    ManagementClass mc = new ManagementClass("Win32_ComputerSystem");
-                    ManagementObjectCollection moc = mc.GetInstances();
-                    foreach (var item in moc)
+                    using (ManagementClass mc = new ManagementClass("Win32_ComputerSystem"))
+                    using (ManagementObjectCollection moc = mc.GetInstances())
                     {
-                        _totalPhysicalMemoryInGB = Convert.ToDouble(item["TotalPhysicalMemory"]) * 1 / Math.Pow(1024, 3);
+                        foreach (var item in moc)
+                        {
+                            _totalPhysicalMemoryInGB = Convert.ToDouble(item["TotalPhysicalMemory"]) * 1 / Math.Pow(1024, 3);
+                            item.Dispose();
+                        }
                     }
                 }
                 return _totalPhysicalMemoryInGB.Value;
