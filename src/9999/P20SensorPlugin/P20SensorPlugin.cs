@@ -31,54 +31,62 @@ namespace Alrinor.Scanning.P20
         /// <summary>The host hands in the PCIe driver and the internal camera's driver.</summary>
         public P20SensorPlugin(ILanceroDriver lancero, IVectorCamera vectorCamera)
         {
-            BaseBoard = new P20BaseBoard();
-            UserInterface = new UserInterface(BaseBoard);
-            LaserPlummet = new LaserPlummet(BaseBoard);
-            accelerometer = new Accelerometer(BaseBoard);
-            procMan = ProcmanFactory.Create();
-            Licensing = new LicenseManagement.LicenseManagement(BaseBoard, procMan);
-            var licence = new LicenseManagement.LicenseManagementThreadSafe(Licensing);
-            LicenseManager = licence;
-            FeatureManager = licence;
-            // the P30 family: the scanner types of HDSP30, HDSP40 and HDSP50 licences
-            var scannerType = LicenseManager.ScannerType;
-            powerManagement = scannerType == ScannerType.HDS7000 || scannerType == ScannerType.HDS7100 || scannerType == ScannerType.HDS7000FA
-                ? (PowerManagementBase)new P30PowerManagement(BaseBoard) : new P20PowerManagement(BaseBoard);
-            bluetooth = new PXXBluetoothManager(LicenseManager, BaseBoard);
-            bluetooth.Initialize(P20.Bluetooth.BluetoothComm.DefaultComPortNr);
+            try
+            {
+                BaseBoard = new P20BaseBoard();
+                UserInterface = new UserInterface(BaseBoard);
+                LaserPlummet = new LaserPlummet(BaseBoard);
+                accelerometer = new Accelerometer(BaseBoard);
+                procMan = ProcmanFactory.Create();
+                Licensing = new LicenseManagement.LicenseManagement(BaseBoard, procMan);
+                var licence = new LicenseManagement.LicenseManagementThreadSafe(Licensing);
+                LicenseManager = licence;
+                FeatureManager = licence;
+                // the P30 family: the scanner types of HDSP30, HDSP40 and HDSP50 licences
+                var scannerType = LicenseManager.ScannerType;
+                powerManagement = scannerType == ScannerType.HDS7000 || scannerType == ScannerType.HDS7100 || scannerType == ScannerType.HDS7000FA
+                    ? (PowerManagementBase)new P30PowerManagement(BaseBoard) : new P20PowerManagement(BaseBoard);
+                bluetooth = new PXXBluetoothManager(LicenseManager, BaseBoard);
+                bluetooth.Initialize(P20.Bluetooth.BluetoothComm.DefaultComPortNr);
 
-            // the sensor board on COM2 and the parts over it; the kinematics follow the turret's temperature and the tilt
-            geoCom = new PxxGeoCom(2);
-            KinModule = new P20KinModuleThreadSafe();
-            sensor = new P20Sensor(geoCom, KinModule, FeatureManager, LicenseManager);
-            sensor.AngleRingBoardTypesAvailable += FeatureManager.AngleRingBoardTypeAvailableEventHandler;
-            sensor.Open();
-            MotorControl = new MotorControl(sensor);
-            AngleSensor = new AngleSensor(sensor);
-            TimeBase = new P20TimeBase();
-            TiltSensor = new TiltSensor(sensor, TimeBase, AngleSensor);
-            KinModule.TiltSensor = TiltSensor;
-            PpsControl = new PpsControl(sensor);
-            TemperatureSensor = new TemperatureSensor(sensor, BaseBoard);
-            KinModule.Temperature = TemperatureSensor.TurretTemperature.Value;
-            TemperatureSensor.TurretTemperature.ValueChanged += (previous, current) => KinModule.Temperature = current;
-            TemperatureManagement = new TemperatureManagement(BaseBoard, TemperatureSensor, PowerManagement);
+                // the sensor board on COM2 and the parts over it; the kinematics follow the turret's temperature and the tilt
+                geoCom = new PxxGeoCom(2);
+                KinModule = new P20KinModuleThreadSafe();
+                sensor = new P20Sensor(geoCom, KinModule, FeatureManager, LicenseManager);
+                sensor.AngleRingBoardTypesAvailable += FeatureManager.AngleRingBoardTypeAvailableEventHandler;
+                sensor.Open();
+                MotorControl = new MotorControl(sensor);
+                AngleSensor = new AngleSensor(sensor);
+                TimeBase = new P20TimeBase();
+                TiltSensor = new TiltSensor(sensor, TimeBase, AngleSensor);
+                KinModule.TiltSensor = TiltSensor;
+                PpsControl = new PpsControl(sensor);
+                TemperatureSensor = new TemperatureSensor(sensor, BaseBoard);
+                KinModule.Temperature = TemperatureSensor.TurretTemperature.Value;
+                TemperatureSensor.TurretTemperature.ValueChanged += (previous, current) => KinModule.Temperature = current;
+                TemperatureManagement = new TemperatureManagement(BaseBoard, TemperatureSensor, PowerManagement);
 
-            // the cameras: the internal one through its driver, the Canon camera through its SDK
-            ImageGrabber = new P20ImageGrabber(vectorCamera, KinModule, new DebugManager(), FeatureManager);
-            canonCamera = new CanonExtCameraMsg();
-            extCamera = new ExtCamera(canonCamera, KinModule);
-            // the sensor control over them, with the scan data from the PCIe driver the host hands in
-            sensorStream = new P20SensorStream(lancero, geoCom);
-            SensorControl = new P20SensorControl(sensor, sensorStream, ImageGrabber, KinModule, TimeBase, LicenseManager, FeatureManager, TiltSensor, AngleSensor,
-                PowerManagement, extCamera);
+                // the cameras: the internal one through its driver, the Canon camera through its SDK
+                ImageGrabber = new P20ImageGrabber(vectorCamera, KinModule, new DebugManager(), FeatureManager);
+                canonCamera = new CanonExtCameraMsg();
+                extCamera = new ExtCamera(canonCamera, KinModule);
+                // the sensor control over them, with the scan data from the PCIe driver the host hands in
+                sensorStream = new P20SensorStream(lancero, geoCom);
+                SensorControl = new P20SensorControl(sensor, sensorStream, ImageGrabber, KinModule, TimeBase, LicenseManager, FeatureManager, TiltSensor, AngleSensor,
+                    PowerManagement, extCamera);
 
-            // the display, the touch panel and the assembly (service) façade over the parts above
-            DisplayControl = new DisplayControl();
-            var touchPanel = new P20TouchPanel();
-            TouchPanel = touchPanel;
-            AssemblySensorControl = new AssemblySensorControl(sensor, KinModule, BaseBoard, PowerManagement, TemperatureManagement, (P20SensorControl)SensorControl,
-                touchPanel, procMan);
+                // the display, the touch panel and the assembly (service) façade over the parts above
+                DisplayControl = new DisplayControl();
+                var touchPanel = new P20TouchPanel();
+                TouchPanel = touchPanel;
+                AssemblySensorControl = new AssemblySensorControl(sensor, KinModule, BaseBoard, PowerManagement, TemperatureManagement, (P20SensorControl)SensorControl,
+                    touchPanel, procMan);
+            }
+            catch
+            {
+                Dispose();   // what was opened, for a retry
+                throw;
+            }
         }
 
         public IP20BaseBoard BaseBoard { get; private set; }
@@ -153,16 +161,16 @@ namespace Alrinor.Scanning.P20
 
         public void Dispose()
         {
-            AssemblySensorControl.StopTemperatureMonitoring();
-            extCamera.Dispose();
-            canonCamera.Dispose();
-            sensorStream.Dispose();
-            sensor.Dispose();
-            bluetooth.Dispose();
+            AssemblySensorControl?.StopTemperatureMonitoring();
+            extCamera?.Dispose();
+            canonCamera?.Dispose();
+            sensorStream?.Dispose();
+            sensor?.Dispose();
+            bluetooth?.Dispose();
             var channel = procMan as ICommunicationObject;
             if (channel != null) channel.Abort();
-            accelerometer.Dispose();
-            powerManagement.Dispose();   // and with it the base board
+            accelerometer?.Dispose();
+            ((IDisposable)powerManagement ?? BaseBoard)?.Dispose();   // and with it the base board
         }
     }
 }
