@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Alrinor.Scanning.Devices;
 using Xunit;
@@ -47,7 +48,9 @@ namespace Alrinor.Scanning.P20.Tests
             Assert.False(okay);
             Assert.Throws<BaseBoardCommException>(() => baseBoard.WriteRegister(0x4C, 1));
 
-            board.Answer = line => null;                // no answer in time
+            board.Answer = line => "R4C=0001";
+            Assert.Equal(1, baseBoard.ReadRegister(0x4C));
+            board.Answer = line => null;                // no answer in time: not the last answer again
             var started = DateTime.UtcNow;
             Assert.Throws<BaseBoardCommException>(() => baseBoard.ReadRegister(0x4C));
             Assert.True(DateTime.UtcNow - started >= TimeSpan.FromSeconds(1.9));
@@ -60,6 +63,19 @@ namespace Alrinor.Scanning.P20.Tests
             var other = Task.Run(() => Enumerable.Range(0, 200).Count(i => baseBoard.ReadRegister(0x4D) == 0x4D));
             Assert.Equal(200, Enumerable.Range(0, 200).Count(i => baseBoard.ReadRegister(0x4C) == 0x4C));
             Assert.Equal(200, other.Result);
+        }
+
+        [Fact]
+        public void NotesComingFastAreAllRaised()
+        {
+            int pressed = 0;
+            baseBoard.PowerButtonChanged += isPressed => Interlocked.Increment(ref pressed);
+            board.Answer = line => "R4C=0001" + string.Concat(Enumerable.Repeat("\rN001", 700));   // what the port takes at once
+            for (int round = 1; round <= 50; round++)   // the receiver queues each note while the poster takes the ones before
+            {
+                baseBoard.ReadRegister(0x4C);
+                Assert.True(PluginFixture.WaitFor(() => pressed == round * 700), pressed + " of " + round * 700 + " notes raised");
+            }
         }
 
         public void Dispose()

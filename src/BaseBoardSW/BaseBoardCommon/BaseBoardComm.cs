@@ -60,7 +60,7 @@ namespace Alrinor.Scanning.P20
     private ManualResetEvent msgReceiverStopped;
     private BaseBoardSerialMessage latestRxMessage;
     private Queue<BaseBoardSerialMessage> rxedNoteErrorMessagesQueue;
-    private StreamWriter logWriter = null;
+    private TextWriter logWriter = null;
     private string logFileName = Scanning.ScannerEnvironment.Instance.LogFolder + @"\BaseBoardCommLog.txt";
 
     #region Construction
@@ -89,8 +89,9 @@ namespace Alrinor.Scanning.P20
 
       if (loggingIsEnabled)
       {
-        logWriter = new StreamWriter(logFileName);
-        logWriter.AutoFlush = true;
+        var streamWriter = new StreamWriter(logFileName);
+        streamWriter.AutoFlush = true;
+        logWriter = TextWriter.Synchronized(streamWriter);   // the caller's, the receiver's and the poster's thread write to it
       }
     }
 
@@ -136,7 +137,7 @@ namespace Alrinor.Scanning.P20
     /// or timeout.
     /// </summary>
     /// <param name="aTxMessage">The message to send.</param>
-    /// <returns>The corresponding answer message.</returns>
+    /// <returns>The corresponding answer message, or null when none came in time or it was an error or for another address.</returns>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public BaseBoardSerialMessage SendAndReceive(BaseBoardSerialMessage aTxMessage)
     {
@@ -180,6 +181,7 @@ namespace Alrinor.Scanning.P20
         {
           if (loggingIsEnabled) 
             logWriter.WriteLine("!! " + DateTime.Now.ToString() + "  " + ex.Message);
+          return null;
         }
       }
       
@@ -242,7 +244,7 @@ namespace Alrinor.Scanning.P20
             // we have an un-asked error message from the Base board (coming asynchronous)
             latestRxMessage = aRxMessage;
             msgAnsReceivedEvent.Set();
-            rxedNoteErrorMessagesQueue.Enqueue(aRxMessage);
+            lock (rxedNoteErrorMessagesQueue) rxedNoteErrorMessagesQueue.Enqueue(aRxMessage);
             msgRxedEvent.Set();
           }
           else if ((aRxMessage.Descriptor == BaseBoardSerialMessageDescriptors.Note)
@@ -253,7 +255,7 @@ namespace Alrinor.Scanning.P20
             //or a caller error from the Base board (coming asynchronous)
             if (AsyncNoteMsgRx != null)
             {
-              rxedNoteErrorMessagesQueue.Enqueue(aRxMessage);
+              lock (rxedNoteErrorMessagesQueue) rxedNoteErrorMessagesQueue.Enqueue(aRxMessage);
               msgRxedEvent.Set();
             }
           }
@@ -281,7 +283,8 @@ namespace Alrinor.Scanning.P20
 
           while (rxedNoteErrorMessagesQueue.Count > 0)
           {
-            BaseBoardSerialMessage readMsg = rxedNoteErrorMessagesQueue.Dequeue();
+            BaseBoardSerialMessage readMsg;
+            lock (rxedNoteErrorMessagesQueue) readMsg = rxedNoteErrorMessagesQueue.Dequeue();
             MessageArgs msgArgs = new MessageArgs(readMsg);
             if ((readMsg.Descriptor == BaseBoardSerialMessageDescriptors.Note) ||
                 (readMsg.Descriptor == BaseBoardSerialMessageDescriptors.Error))

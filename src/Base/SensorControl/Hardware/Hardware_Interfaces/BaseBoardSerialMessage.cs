@@ -43,12 +43,12 @@ namespace Alrinor.Scanning.P20
                 switch (Descriptor)
                 {
                     case BaseBoardSerialMessageDescriptors.Set:
+                    case BaseBoardSerialMessageDescriptors.Return:
                         output = string.Format("{0}{1:x2}{2}{3:x4}", (char)(byte)Descriptor, Address, Separator, Data).ToUpper();
                         break;
                     case BaseBoardSerialMessageDescriptors.Get:
                         output = string.Format("{0}{1:x2}", (char)(byte)Descriptor, Address).ToUpper();
                         break;
-                    case BaseBoardSerialMessageDescriptors.Return:
                     case BaseBoardSerialMessageDescriptors.Note:
                         output = string.Format("{0}{1:x3}", (char)(byte)Descriptor, Address).ToUpper();
                         break;
@@ -67,6 +67,10 @@ namespace Alrinor.Scanning.P20
                 string msg = value.ToUpper();
                 msg = msg.Trim();
                 int msgLength = msg.Length;
+                if (msgLength == 0)
+                {
+                    throw new BaseBoardMessageException("Message is empty!");
+                }
 
                 this.Descriptor = (BaseBoardSerialMessageDescriptors)(byte)msg[0];
 
