@@ -87,6 +87,11 @@ namespace Alrinor.Scanning.P20.Tests
             Plugin.PowerManagement.SetSystemPartPower(PowerableSystemParts.LaserPowerMeter1, true);
             Assert.True(Plugin.PowerManagement.GetSystemPartPowerState(PowerableSystemParts.LaserPowerMeter1));
             Assert.Equal(0x130F, Board[BaseBoardDevice.RegPowerSwitches]);
+
+            Plugin.PowerManagement.SetSystemPartPower(PowerableSystemParts.All, false);
+            Plugin.PowerManagement.SetSystemPartPower(PowerableSystemParts.LaserPowerMeter1, true);
+            Assert.True(Plugin.PowerManagement.GetSystemPartPowerState(PowerableSystemParts.LaserPowerMeter1));
+            Assert.False(Plugin.PowerManagement.GetSystemPartPowerState(PowerableSystemParts.All));   // only one part is on
         }
 
         [Fact]

@@ -29,6 +29,10 @@ namespace Alrinor.Scanning.P20.Tests
             Assert.Equal(53, battery.RemainingCapacity);
             Assert.True(battery.ReadyToUse);
 
+            battery.OneWireDataBlock[61] = 1;  // aged: what it was charged over its life compensates 5 Ah, more than its 4.48 Ah
+            Assert.Equal(0, battery.OneWirePercentage);
+            Assert.Equal(19, battery.RemainingCapacity);
+
             var plain = new PowerSource(PowerSourceId.ExternalFirst) { ExternalVoltage = 11 };
             Assert.Equal(100, plain.RemainingCapacity);
             Assert.Equal(46, plain.RegOffsetExternalMeasuredVoltage);

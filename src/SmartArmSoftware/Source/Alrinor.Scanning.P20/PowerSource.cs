@@ -466,7 +466,7 @@ namespace Alrinor.Scanning.P20
                     aTempCap = aGradient * (this.Temperature - aMin55) + aMin20Value;
                     aCompensationValue = ((this.Cca + this.Dca) * 0.025) / (this.Aclf);
                     aTotalCapacity = aTempCap - aCompensationValue;
-                    aOneWirePercentage = (int)((this.Ica * 100) / (aTotalCapacity));
+                    aOneWirePercentage = aTotalCapacity > 0 ? (int)((this.Ica * 100) / (aTotalCapacity)) : 0;   // an aged battery's compensation may take all of its capacity
 
                     if (aOneWirePercentage > 100)
                     {

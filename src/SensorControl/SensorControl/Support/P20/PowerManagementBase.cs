@@ -96,7 +96,7 @@ namespace Alrinor.Scanning.P20
             }
             else
             {
-                this.cancellationTokenSource.Cancel();
+                this.cancellationTokenSource?.Cancel();
             }
         }
 
@@ -364,7 +364,11 @@ namespace Alrinor.Scanning.P20
                 case PowerableSystemParts.MachineControlTcpIpBridge:
                     REG54 = 0x1000;
                     break;
+                case PowerableSystemParts.All:
+                    REG54 = 0x130F;
+                    break;
                 default:
+                    REG54 = 0;  // no switch of its own here (SetSystemPartPower leaves it on)
                     break;
             }
             return (BaseBoard.ReadRegister(0x36) & REG54) == REG54;
