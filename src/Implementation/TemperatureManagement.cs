@@ -115,11 +115,11 @@ namespace Alrinor.Scanning.P20
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateShutdownSentinel()
     {
-      if (OutOfTemperatureRange.Value)
+      if (OutOfTemperatureRange.Value                 &&
+          !AutomaticFanIntensityRegulation.Value      &&
+          FanIntensity.Value < 5)
       {
-        if (!AutomaticFanIntensityRegulation.Value  &&
-            FanIntensity.Value < 5                     &&
-            systemOutOfTemperatureRangesSentinel == null)
+        if (systemOutOfTemperatureRangesSentinel == null)
         {
           tracer.TraceEvent(TraceEventType.Verbose, 0, "SystemOutOfTemperatureRange sentinel scheduled shutdown");
           var t = TimeSpan.FromSeconds(5);
@@ -173,6 +173,7 @@ namespace Alrinor.Scanning.P20
 
         case OverrideParams.OutOfTemperatureRangeMaxTemp:
           outOfTemperatureRangeMaxTemp = (double?) value;
+          OutOfTemperatureRange.ForceRefresh();
           break;
       }
     }

@@ -117,9 +117,9 @@ namespace Alrinor.Scanning.P20.Tests
             // the power management leaves these parts' bits of the power switches as they are (its power polls may come between)
             Assert.Equal(Enumerable.Repeat(new[] { "G36", "S36=130F" }, 8).SelectMany(f => f), Board.Received.Skip(seen).Where(f => f.Substring(1, 2) == "36"));
             Assembly.SetPowerSwitch(PowerSwitch.Power_OFF, true);
-            Assert.Equal(1, Board[BaseBoardDevice.RegReboot]);
+            Assert.Equal(2, Board[BaseBoardDevice.RegReboot]);   // 2 powers off
             Assembly.SetPowerSwitch(PowerSwitch.Reboot, true);
-            Assert.Equal(2, Board[BaseBoardDevice.RegReboot]);
+            Assert.Equal(1, Board[BaseBoardDevice.RegReboot]);   // 1 reboots
         }
 
         [Fact]
@@ -186,6 +186,13 @@ namespace Alrinor.Scanning.P20.Tests
             Assembly.OverrideParameter(OverrideParams.AutomaticFanIntensityRegulation, 0);
             Assembly.OverrideParameter(OverrideParams.FanIntensity, 50);
             Assert.Equal(50, Board[BaseBoardDevice.RegFanIntensity]);
+
+            // the sensor board at 36.5 degC is out of range above 30: with the fan off a shutdown follows in 5 s, unless it runs again
+            Assembly.OverrideParameter(OverrideParams.OutOfTemperatureRangeMaxTemp, 30);
+            Assert.True(Plugin.TemperatureManagement.OutOfTemperatureRange.Value);
+            Assembly.OverrideParameter(OverrideParams.FanIntensity, 0);
+            Assembly.OverrideParameter(OverrideParams.FanIntensity, 100);
+            Assert.False(WaitFor(() => Plugin.PowerManagement.ShutDownRequestPending, 6000));
         }
     }
 }

@@ -131,10 +131,10 @@ namespace Alrinor.Scanning.P20 {
 					powerManagement.SetSystemPartPower(PowerableSystemParts.Cooling, setPowerOn);
 					break;
 				case PowerSwitch.Power_OFF:
-					baseboard.ReBoot(bDoPowerOff: false);
+					baseboard.ReBoot(bDoPowerOff: true);
 					return;
 				case PowerSwitch.Reboot:
-					baseboard.ReBoot(bDoPowerOff: true);
+					baseboard.ReBoot(bDoPowerOff: false);
 					return;
 			}
 			return;
@@ -150,6 +150,7 @@ namespace Alrinor.Scanning.P20 {
 		
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public virtual void StartTemperatureMonitoring(int timeInterval) {
+			StopTemperatureMonitoring();
 			tempMonitoring = new AssemblySensorControl.TempMonitoring();
 			tempMonitoring.TimeInterval = timeInterval;
 			tempMonitoring.AssemblySensorControl = this;
@@ -241,6 +242,7 @@ namespace Alrinor.Scanning.P20 {
 				return -1;
 			}
 			try {
+				if (vcomProcess != null) vcomProcess.Dispose();
 				vcomProcess = new Process();
 				vcomProcess.StartInfo.FileName = "C:\\Utils\\VcomScreen.exe";
 				vcomProcess.Start();
