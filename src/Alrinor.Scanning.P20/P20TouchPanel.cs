@@ -35,6 +35,7 @@ namespace Alrinor.Scanning.P20
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void SetProcess(string path, string arguments)
 		{
+			if (_proc != null) _proc.Dispose();
 			_proc = new Process();
 			AppName = System.IO.Path.GetFileName(path);
 			Path = path;
@@ -75,8 +76,8 @@ namespace Alrinor.Scanning.P20
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void Calibrate()
 		{
-			RegistryKey hwKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\ControlSet001\services\Tsharcu\parameters");
-			_traceSource.TraceEvent(hwKey.GetValue("EEEnable").Equals(0) ? TraceEventType.Warning : TraceEventType.Information, 0, "TouchPanel: EEEnable {0}", hwKey.GetValue("EEEnable"));
+			using (RegistryKey hwKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\ControlSet001\services\Tsharcu\parameters"))
+				_traceSource.TraceEvent(hwKey.GetValue("EEEnable").Equals(0) ? TraceEventType.Warning : TraceEventType.Information, 0, "TouchPanel: EEEnable {0}", hwKey.GetValue("EEEnable"));
 
 			SetProcess(@"C:\Program Files\Tsharc\hwincal", "-q4 -Cal -i20");
 			StartProcess();
@@ -110,13 +111,15 @@ namespace Alrinor.Scanning.P20
 		{
 			ProcessStartInfo ps = new ProcessStartInfo(@"C:\\Utils\\TouchTest.exe");
 
-			Process proc = Process.Start(ps);
-			if (proc.WaitForExit(60000))
+			using (Process proc = Process.Start(ps))
 			{
-				return proc.ExitCode;
+				if (proc.WaitForExit(60000))
+				{
+					return proc.ExitCode;
+				}
+				proc.Kill();
+				return -1;
 			}
-			proc.Kill();
-			return -1;
 		}
 	}
 }

@@ -46,8 +46,8 @@ namespace Alrinor.Scanning.P20.Sensor
                 if (this.baudrate.HasValue && this.baudrate.Value == value)
                     return;
 
-                this.baudrate = value;
                 this.sensor.SetPpsBaudrate(this.GetValueByBaudrate(value));
+                this.baudrate = value;
             }
         }
 

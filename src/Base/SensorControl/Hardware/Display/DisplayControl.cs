@@ -40,7 +40,7 @@ namespace Alrinor.Scanning.P20.Display
                 targetBrightness = 5;
             }
 
-            if (targetBrightness <= BrightnessLevels[BrightnessLevels.Count() - 1])
+            if (targetBrightness <= BrightnessLevels.LastOrDefault())
             {
                 byte tempBrightness = 100;
 
