@@ -112,7 +112,7 @@ namespace Alrinor.Scanning.P20
         }
 
         /// <summary>
-        /// SendAndReceive logs its errors and returns the latest answer, which may be missing or another's:
+        /// SendAndReceive logs its errors and returns null for them, else the latest answer, which may be another's:
         /// only a Return frame for the register sent is an answer. It reads that answer after its lock, so the
         /// transfers of several threads (the power polls beside a job) take turns here.
         /// </summary>
