@@ -639,7 +639,7 @@ namespace Alrinor.Scanning.P20.ExtCam
 							{
 								while(IsReady && !m_takePictureSuccess)
 								{
-									if((m_imageData != null || Monitor.Wait(m_takePictureSyncObj, TimeSpan.FromSeconds(1.0))) && m_imageData != null)
+									if(m_imageData != null || Monitor.Wait(m_takePictureSyncObj, TimeSpan.FromSeconds(1.0)) && m_imageData != null)
 									{
 										byte[] ret = m_imageData;
 										m_imageData = null;
