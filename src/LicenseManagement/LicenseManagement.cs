@@ -638,14 +638,14 @@ namespace Alrinor.Scanning.P20.LicenseManagement
                     }
 
                     // check CRC code
-                    UInt16 logicalCRC16 = calcCRC(logicalHeader.GetObjectByteData(), (uint)logicalHeader.cmnHdr.unHeaderLength, Convert.ToUInt32(21 + logicalHeader.cmnHdr.uiNameLength));
+                    UInt16 logicalCRC16 = calcCRC(logicalHeader.GetObjectByteData(), (uint)logicalHeader.cmnHdr.unHeaderLength, Convert.ToUInt32(CommonPhyHdrT.POS_OF_HDRCRC16_NO_NAME + logicalHeader.cmnHdr.uiNameLength));
                     if (logicalCRC16 != logicalHeader.cmnHdr.unHeaderCRC16)
                     {
                         return Tuple.Create<bool, Version>(false, null);
                     }
                     foreach (var item in phyHdrs)
                     {
-                        logicalCRC16 = calcCRC(item.GetObjectByteData(), (uint)item.unHeaderLength, Convert.ToUInt32(21 + item.uiNameLength));
+                        logicalCRC16 = calcCRC(item.GetObjectByteData(), (uint)item.unHeaderLength, Convert.ToUInt32(CommonPhyHdrT.POS_OF_HDRCRC16_NO_NAME + item.uiNameLength));
                         if (logicalCRC16 != item.unHeaderCRC16)
                         {
                             return Tuple.Create<bool, Version>(false, null);
