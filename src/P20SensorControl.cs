@@ -508,11 +508,11 @@ namespace Alrinor.Scanning.P20
             var binaryType = oriScanElevationOffset.HasValue ? BinaryType.RawScanWithOriInterlaceElevation : BinaryType.RawScan;
             var paramsTuple = _sensor.CalculateScanParamters(deltaAz, deltaEl, numAz, numEl, elSpeed, binaryType, scanMode, qualityType);
             var scanTime = paramsTuple.Item1;
-            var elSpeedCalculated = paramsTuple.Item2;
+            var elRotationTime = paramsTuple.Item2;
             var front = paramsTuple.Item3;
-            var other1 = paramsTuple.Item4;
-            var certainBack = paramsTuple.Item5;
-            var other2 = paramsTuple.Item6;
+            var nonOverlappingFront = paramsTuple.Item4;
+            var nonOverlappingBack = paramsTuple.Item5;
+            var back = paramsTuple.Item6;
 
             var numberOfReturns = 1;
             if (forcedQualityType.HasValue && forcedQualityType.Value == QualityType.FirstAndLast_Strongest)
@@ -527,9 +527,9 @@ namespace Alrinor.Scanning.P20
                     Angle.FromRadian(deltaEl)),
                 numOfRequestedAz: numAz,
                 numOfFrontScanLines: front,
-                numOfNonOverlappingFrontScanLines: other1,
-                numOfNonOverlappingBackScanLines: certainBack,
-                numOfBackScanLines: other2,
+                numOfNonOverlappingFrontScanLines: nonOverlappingFront,
+                numOfNonOverlappingBackScanLines: nonOverlappingBack,
+                numOfBackScanLines: back,
                 numOfScanLinesEl: numEl,
                 numberOfReturns: numberOfReturns,
                 tiltCorrected: false,
@@ -537,7 +537,7 @@ namespace Alrinor.Scanning.P20
                 qualityType: qualityType,
                 binaryType: binaryType,
                 estiamtedScanTime: scanTime,
-                elevationRotationTime: forcedElSpeed.HasValue ? (2 * Math.PI / forcedElSpeed.Value) : elSpeedCalculated,
+                elevationRotationTime: forcedElSpeed.HasValue ? (2 * Math.PI / forcedElSpeed.Value) : elRotationTime,
                 minMaxFilter: new RangeFilter(Double.NaN, Double.NaN, false),
                 applyTraceFilter: false,
                 oriScanElevationOffset: oriScanElevationOffset);
@@ -601,11 +601,11 @@ namespace Alrinor.Scanning.P20
             updateVoltageSupply();
             var paramsTuple = _sensor.CalculateScanParamters(oriWindow.DeltaAz.Radian, oriWindow.DeltaEl.Radian, numAz, numEl, elSpeed, BinaryType.PreProcessedRangeScan, scanMode, qualityType);
             var scanTime = paramsTuple.Item1;
-            var elSpeedCalculated = paramsTuple.Item2;
+            var elRotationTime = paramsTuple.Item2;
             var front = paramsTuple.Item3;
-            var other1 = paramsTuple.Item4;
-            var certainBack = paramsTuple.Item5;
-            var other2 = paramsTuple.Item6;
+            var nonOverlappingFront = paramsTuple.Item4;
+            var nonOverlappingBack = paramsTuple.Item5;
+            var back = paramsTuple.Item6;
 
             var numberOfReturns = 1;
             if (forcedQualityType.HasValue && forcedQualityType.Value == QualityType.FirstAndLast_Strongest)
@@ -628,9 +628,9 @@ namespace Alrinor.Scanning.P20
                 window: oriWindow,
                 numOfRequestedAz: numAz,
                 numOfFrontScanLines: front,
-                numOfNonOverlappingFrontScanLines: other1,
-                numOfNonOverlappingBackScanLines: certainBack,
-                numOfBackScanLines: other2,
+                numOfNonOverlappingFrontScanLines: nonOverlappingFront,
+                numOfNonOverlappingBackScanLines: nonOverlappingBack,
+                numOfBackScanLines: back,
                 numOfScanLinesEl: numEl,
                 numberOfReturns: numberOfReturns,
                 tiltCorrected: tiltCorrected,
@@ -638,7 +638,7 @@ namespace Alrinor.Scanning.P20
                 qualityType: qualityType,
                 binaryType: BinaryType.PreProcessedRangeScan,
                 estiamtedScanTime: scanTime,
-                elevationRotationTime: forcedElSpeed.HasValue ? (2 * Math.PI / forcedElSpeed.Value) : elSpeedCalculated,
+                elevationRotationTime: forcedElSpeed.HasValue ? (2 * Math.PI / forcedElSpeed.Value) : elRotationTime,
                 minMaxFilter: rangeFilter,
                 applyTraceFilter: applyTraceFilter,
                 oriScanElevationOffset: null);
@@ -649,19 +649,19 @@ namespace Alrinor.Scanning.P20
             // second iteration for extended area
             paramsTuple = _sensor.CalculateScanParamters(firstIter.ScanWindow.DeltaAz.Radian, firstIter.ScanWindow.DeltaEl.Radian, numAz, firstIter.ScanNumEl, elSpeed, BinaryType.PreProcessedRangeScan, scanMode, qualityType);
             scanTime = paramsTuple.Item1;
-            elSpeedCalculated = paramsTuple.Item2;
+            elRotationTime = paramsTuple.Item2;
             front = paramsTuple.Item3;
-            other1 = paramsTuple.Item4;
-            certainBack = paramsTuple.Item5;
-            other2 = paramsTuple.Item6;
+            nonOverlappingFront = paramsTuple.Item4;
+            nonOverlappingBack = paramsTuple.Item5;
+            back = paramsTuple.Item6;
 
             var finalIter = new ScanParameter(
                 window: oriWindow,
                 numOfRequestedAz: numAz,
                 numOfFrontScanLines: front,
-                numOfNonOverlappingFrontScanLines: other1,
-                numOfNonOverlappingBackScanLines: certainBack,
-                numOfBackScanLines: other2,
+                numOfNonOverlappingFrontScanLines: nonOverlappingFront,
+                numOfNonOverlappingBackScanLines: nonOverlappingBack,
+                numOfBackScanLines: back,
                 numOfScanLinesEl: numEl,
                 numberOfReturns: numberOfReturns,
                 tiltCorrected: tiltCorrected,
@@ -669,7 +669,7 @@ namespace Alrinor.Scanning.P20
                 qualityType: qualityType,
                 binaryType: BinaryType.PreProcessedRangeScan,
                 estiamtedScanTime: scanTime,
-                elevationRotationTime: forcedElSpeed.HasValue ? (2 * Math.PI / forcedElSpeed.Value) : elSpeedCalculated,
+                elevationRotationTime: forcedElSpeed.HasValue ? (2 * Math.PI / forcedElSpeed.Value) : elRotationTime,
                 minMaxFilter: rangeFilter,
                 applyTraceFilter: applyTraceFilter,
                 oriScanElevationOffset: null);
@@ -701,7 +701,7 @@ namespace Alrinor.Scanning.P20
             var oriWindow = P20SensorControlHelper.CropOriWindow(new OriWindow(center, Angle.FromDegree(10), Angle.FromRadian(deltaEl)), numEl, false);
 
             var paramsTuple = _sensor.CalculateScanParamters(Angle.FromDegree(270).UnsignedCircle.Radian, oriWindow.DeltaEl.UnsignedCircle.Radian, 100, numEl, elSpeed, BinaryType.ProfileScan, ScanMode.SurfaceMode, qualityType);
-            var elSpeedCalculated = paramsTuple.Item2;
+            var elRotationTime = paramsTuple.Item2;
 
             if (rangeFilter.ApplyRangeFilter)
             {
@@ -728,7 +728,7 @@ namespace Alrinor.Scanning.P20
                 qualityType: qualityType,
                 binaryType: BinaryType.ProfileScan,
                 estiamtedScanTime: TimeSpan.MaxValue,
-                elevationRotationTime: forcedElSpeed.HasValue ? (2 * Math.PI / forcedElSpeed.Value) : elSpeedCalculated,
+                elevationRotationTime: forcedElSpeed.HasValue ? (2 * Math.PI / forcedElSpeed.Value) : elRotationTime,
                 minMaxFilter: rangeFilter,
                 applyTraceFilter: false,
                 oriScanElevationOffset: null);
