@@ -2070,12 +2070,12 @@ namespace Alrinor.Scanning.P20
                     _extCamera.TakePicture(new CameraSetting(exposureTime, ImagingMode.SingleImage), container);
 
                     var oriDirection = _angleSensor.LaserOriDirection.Value;
-                    var extCamera = _p20KinModuleThreadSafe.ExtCamParams;
+                    var extCamParams = _p20KinModuleThreadSafe.ExtCamParams;
 
                     var serial = _extCamera.SerialNumber;
 
-                    var extCamParamsSerial = extCamera.FirstOrDefault(a => a.SerialNumber.Equals(serial) && a.IsCamOriCalib);
-                    var extCamOriTransformSerial = extCamera.FirstOrDefault(a => a.SerialNumber.Equals(serial) && !a.IsCamOriCalib);
+                    var extCamParamsSerial = extCamParams.FirstOrDefault(a => a.SerialNumber.Equals(serial) && a.IsCamOriCalib);
+                    var extCamOriTransformSerial = extCamParams.FirstOrDefault(a => a.SerialNumber.Equals(serial) && !a.IsCamOriCalib);
 
                     ExtCamParams extCamParam;
                     if (imagingParameters.UsePcWizParams)
@@ -2651,9 +2651,9 @@ namespace Alrinor.Scanning.P20
             container.TimeStampBegin = _timeBase.GetTimeStamp();
             try
             {
-                var exposure = synchronous ? 5 : 1;
+                var maxNrOfRetries = synchronous ? 5 : 1;
                 _captureIndex = container.ImageIndex;
-                _imageGrabber.CaptureImage(container, imagingParameters.Exposure, exposure);
+                _imageGrabber.CaptureImage(container, imagingParameters.Exposure, maxNrOfRetries);
             }
             catch (Exception)
             {
