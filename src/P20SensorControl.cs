@@ -174,11 +174,10 @@ namespace Alrinor.Scanning.P20
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        void UpdateSensorBoardOnce(double elevation)
+        void UpdateSensorBoardOnce(double deltaElevation)
         {
             var setup = _p20KinModuleThreadSafe.GetAllParameters();
             var temperature = setup.Item1;
-            var deltaElevation = elevation;
             _sensor.UpdateKinParameters(temperature, deltaElevation, 0);
 
             if (_traceSensorControl.Switch.ShouldTrace(TraceEventType.Verbose))
@@ -1011,8 +1010,7 @@ namespace Alrinor.Scanning.P20
 
                                     // read the next line as long as not all lines are read, otherwise archive the processed lines
                                     var lineContainer = getNextFreeScanLine(!done);
-                                    P20ScanLineContainerBase.BufferStatuses s = lineContainer.Status;
-                                    switch (s)
+                                    switch (lineContainer.Status)
                                     {
                                         case P20ScanLineContainerBase.BufferStatuses.Free:
                                             lineContainer.TimeStampBegin = _timeBase.GetTimeStamp();
@@ -1738,13 +1736,12 @@ namespace Alrinor.Scanning.P20
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void activateScanLine(P20ScanLineContainerBase scanLineContainer, List<P20ScanLineContainerBase> multiBackMove = null)
         {
-            var activateMethod = new Action<P20ScanLineContainerBase>(deactivateScanLine);
-            activateMethod(scanLineContainer);
+            deactivateScanLine(scanLineContainer);
             if (multiBackMove != null)
             {
                 foreach (var otherLine in multiBackMove)
                 {
-                    activateMethod(otherLine);
+                    deactivateScanLine(otherLine);
                 }
             }
         }
@@ -1780,13 +1777,12 @@ namespace Alrinor.Scanning.P20
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void releaseStatus(P20ScanLineContainerBase line, P20ScanLineContainerBase.BufferStatuses newStatus, List<P20ScanLineContainerBase> multiBackMove = null)
         {
-            var action = new Action<P20ScanLineContainerBase, P20ScanLineContainerBase.BufferStatuses>(releaseScanLineTo);
-            action(line, newStatus);
+            releaseScanLineTo(line, newStatus);
             if (multiBackMove != null)
             {
                 foreach (var otherLine in multiBackMove)
                 {
-                    action(otherLine, otherLine.Status);
+                    releaseScanLineTo(otherLine, otherLine.Status);
                 }
             }
         }
