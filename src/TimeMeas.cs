@@ -12,7 +12,7 @@ namespace Alrinor.Scanning.P20
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public int tic()
 		{
-			return (int)(this.TicCountMs = Environment.TickCount);
+			return this.TicCountMs = Environment.TickCount;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
