@@ -3076,13 +3076,13 @@ namespace Alrinor.Scanning.P20
                     OverrideDevelopment(Convert.ToBoolean(value));
                     break;
                 case OverrideParams.OriLim:
-                    OverrideOriLimits(Convert.ToDouble(value));
+                    OverrideOriLimits(value);
                     break;
                 case OverrideParams.OriLimElOffsetEnabled:
                     OverrideOriLimElOffset(Convert.ToBoolean(value));
                     break;
                 case OverrideParams.OriLimElOffset:
-                    OverrideOriLimElOffset(Convert.ToDouble(value));
+                    OverrideOriLimElOffset(value);
                     break;
                 case OverrideParams.ApplyIntensityCorrection:
                     OverrideIntensityAdjustment(Convert.ToBoolean(value));
