@@ -30,7 +30,7 @@ namespace Alrinor.Scanning.P20
         static readonly AutoResetEvent s_newImageAcquired = new AutoResetEvent(false);
         static readonly ManualResetEvent s_readyForNextImageEvent = new ManualResetEvent(true);
         public const int LineLoggingStep = 50;
-        const int HeadPositionCount = 26;
+        const int HeadPositionCount = P20KinModuleThreadSafe.CameraAzimuthPositions;
 
 
         #region fields
