@@ -5,6 +5,7 @@ using System.Runtime.Remoting.Metadata.W3cXsd2001;
 using System.Text;
 using System.Text.RegularExpressions;
 using Alrinor.Scanning;
+using Alrinor.Scanning.Hardware;
 using Alrinor.Scanning.Mathematics;
 
 namespace Alrinor.Scanning.P20
@@ -36,10 +37,10 @@ namespace Alrinor.Scanning.P20
 
             do
             {
-                string replyCopy = InsertCrcInRequest(inRequest);
+                string requestWithCrc = InsertCrcInRequest(inRequest);
 
                 // Send command to sensor bypassing our CRC handling 
-                commonReturnValue = stat = base.COM_SendAndWait(replyCopy, ref answer, timeout);
+                commonReturnValue = stat = base.COM_SendAndWait(requestWithCrc, ref answer, timeout);
 
                 if (stat == 0) // there was no communication error -> this does not mean it was a protocol error
                     stat = CheckHeader(currentTransactionId, answer);
@@ -50,19 +51,19 @@ namespace Alrinor.Scanning.P20
                         // reply will be checked for common errors ... no com errors
                         shouldRetry = false;
                         break;
-                    case 3078:
-                    case 3079:
-                    case 3081:
-                    case 3093:
-                    case 3094:
-                    case 3101:
+                    case (short)ERROR_CODE.COM_FORMATERROR:
+                    case (short)ERROR_CODE.COM_VERSIONERROR:
+                    case (short)ERROR_CODE.COM_RDWR_MAINCPU_ERROR:
+                    case (short)ERROR_CODE.RS_MAXNO:
+                    case (short)ERROR_CODE.RS_SELECTERROR:
+                    case (short)ERROR_CODE.COM_BCC_ERROR:
                         {
                             // retry
                             retries++;
 
                             COM_GetErrorText(stat, ref errorText);
 
-                            Tracer.TraceEvent(TraceEventType.Warning, 0, "Request failed {0} => {1} - Retry {2}", replyCopy, answer, retries);
+                            Tracer.TraceEvent(TraceEventType.Warning, 0, "Request failed {0} => {1} - Retry {2}", requestWithCrc, answer, retries);
                             shouldRetry = true;
                             continue;
                         }
@@ -76,7 +77,7 @@ namespace Alrinor.Scanning.P20
             szReply = RemoveCrcFromReply(answer);
 
 		    // a CRC mismatch or the retries used up fail the request; the reply's own return code is left to the caller
-		    return shouldRetry || stat == 3102 ? stat : commonReturnValue;
+		    return shouldRetry || stat == (short)ERROR_CODE.COM_CLIENT_BCC_ERROR ? stat : commonReturnValue;
 		}
 
 		
@@ -91,7 +92,7 @@ namespace Alrinor.Scanning.P20
             codes = args[0].Split(delimeters[0]);
             if (codes.Length >= 4 && VerifyCrc(answer) == false)
             {
-                return 3102;
+                return (short)ERROR_CODE.COM_CLIENT_BCC_ERROR;
             }
             
             return base.CheckHeader(transactionId, answer);
