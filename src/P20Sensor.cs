@@ -28,7 +28,7 @@ namespace Alrinor.Scanning.P20
         #region Member variables and constants
 
         // return code if the WFD mainboard is not available
-        private const short WfdMainboardNotAvailable = 3081;
+        private const short WfdMainboardNotAvailable = (short)ERROR_CODE.COM_RDWR_MAINCPU_ERROR;
 
         // elevation speed limit for short scans (rad/s)
         private const double MaxElevationSpeed = 314.1592653589793;
@@ -174,21 +174,21 @@ namespace Alrinor.Scanning.P20
                     _sensorTraceSource.TraceEvent(TraceEventType.Verbose, 0, "SBLog:\n{0}", ReadSBLog());
                     _sensorTraceSource.TraceEvent(TraceEventType.Verbose, 0, "WFDLog:\n{0}", ReadWFDLog());
                     break;
-                case 12:
+                case (short)ERROR_CODE.COM_TIMEDOUT:
                     _sensorTraceSource.TraceEvent(TraceEventType.Error, 0, "GEOCOM Error {0} - {1}", rc, message);
                     break;
                 case 1812:
                 case 1813:
                     _sensorTraceSource.TraceEvent(TraceEventType.Warning, 0, "GEOCOM Error {0} - {1}", rc, message);
                     break;
-                case 3077:
-                case 3101:
+                case (short)ERROR_CODE.COM_COMMUERROR:
+                case (short)ERROR_CODE.COM_BCC_ERROR:
                     _sensorTraceSource.TraceEvent(TraceEventType.Error, 0, "GEOCOM Error {0} - {1}", rc, message);
                     GetGeoComHistory();
                     _sensorTraceSource.TraceEvent(TraceEventType.Verbose, 0, "SBLog:\n{0}", ReadSBLog());
                     _sensorTraceSource.TraceEvent(TraceEventType.Verbose, 0, "WFDLog:\n{0}", ReadWFDLog());
                     break;
-                case 3093:
+                case (short)ERROR_CODE.RS_MAXNO:
                     _sensorTraceSource.TraceEvent(TraceEventType.Error, 0, "GEOCOM Error {0} - {1}", rc, message);
                     GetGeoComHistory();
                     break;
@@ -707,7 +707,7 @@ namespace Alrinor.Scanning.P20
                     centerAzOri, centerElOri, windowWidth, windowHeight, numberLines, numberPoints, elevationRotationTime,
                     scanMode, (int)scanMode, (int)wfdMode, angleMode, (int)angleMode, scanDuration);
 
-                if (rc == 792)
+                if (rc == (short)ERROR_CODE.ERR_INITLASERNOTNADIR)
                 {
                     throw new Exception("Laser was not at nadir during initalization");
                 }
@@ -719,7 +719,7 @@ namespace Alrinor.Scanning.P20
                 {
                     throw new Exception("Motor blocked");
                 }
-                if (rc == 825)
+                if (rc == (short)ERROR_CODE.ERR_INITLASERCALFAILED)
                 {
                     throw new Exception("Laser calibration failed");
                 }
@@ -753,7 +753,7 @@ namespace Alrinor.Scanning.P20
             using (Timeout(100))
             {
                 var rc = _geoCom.MOT_Scan_6057();
-                if (rc == 792)
+                if (rc == (short)ERROR_CODE.ERR_INITLASERNOTNADIR)
                 {
                     throw new Exception("Laser was not at nadir during initalization");
                 }
@@ -1036,7 +1036,7 @@ namespace Alrinor.Scanning.P20
                 {
                     return;
                 }
-                else if(rc == 261)
+                else if(rc == (short)ERROR_CODE.ERR_INCACC)
                 {
                     string message = string.Empty;
                     _geoCom.COM_GetErrorText(rc, ref message);
@@ -1131,12 +1131,12 @@ namespace Alrinor.Scanning.P20
                 case 0:
                     status = Tilt.Statuses.Ok;
                     break;
-                case 267:
+                case (short)ERROR_CODE.ERR_OUT_OF_RANGE:
                 case 278:
                 case 300:
                 case 301:
                 case 304:
-                case 316:
+                case (short)ERROR_CODE.ERR_INCTRIG:
                     status = Tilt.Statuses.Warning;
                     break;
                 default:
