@@ -184,13 +184,13 @@ namespace Alrinor.Scanning.P20
                 case (short)ERROR_CODE.COM_COMMUERROR:
                 case (short)ERROR_CODE.COM_BCC_ERROR:
                     _sensorTraceSource.TraceEvent(TraceEventType.Error, 0, "GEOCOM Error {0} - {1}", rc, message);
-                    GetGeoComHistory();
+                    TraceGeoComHistory();
                     _sensorTraceSource.TraceEvent(TraceEventType.Verbose, 0, "SBLog:\n{0}", ReadSBLog());
                     _sensorTraceSource.TraceEvent(TraceEventType.Verbose, 0, "WFDLog:\n{0}", ReadWFDLog());
                     break;
                 case (short)ERROR_CODE.RS_MAXNO:
                     _sensorTraceSource.TraceEvent(TraceEventType.Error, 0, "GEOCOM Error {0} - {1}", rc, message);
-                    GetGeoComHistory();
+                    TraceGeoComHistory();
                     break;
                 case WfdMainboardNotAvailable:            // WFD Mainboard not supported
                     _sensorTraceSource.TraceEvent(TraceEventType.Error, 0, "GEOCOM Error {0} - {1}", rc, message);
@@ -202,11 +202,11 @@ namespace Alrinor.Scanning.P20
                     break;
             }
 
-            throw new SensorException((int)rc, message);
+            throw new SensorException(rc, message);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void GetGeoComHistory()
+        private void TraceGeoComHistory()
         {
             var history = _geoCom.GeoComHistory(true);
             _sensorTraceSource.TraceEvent(TraceEventType.Verbose, 0, "GeoCom History:\n{0}", history);
