@@ -1100,16 +1100,16 @@ namespace Alrinor.Scanning.P20
 
             if (szRequestPara.Length >= 3)
             {
-                short szTransID = Convert.ToInt16(szRequestPara[2]);
+                short receivedTransId = Convert.ToInt16(szRequestPara[2]);
 
                 //Why does transaction need to match?
                 //eg. if takes 2 second to send. wait 10 seconds. 
                 //we have 2 transactions going on at the same time
  
-                if (szTransID != transactionId)
+                if (receivedTransId != transactionId)
                 {
                     if (Tracer != null && Tracer.Switch.ShouldTrace(TraceEventType.Warning))
-                        Tracer.TraceEvent(TraceEventType.Warning, 0, "Transaction id mismatch. Recevied {0} Expected: {1}", szTransID, transactionId);
+                        Tracer.TraceEvent(TraceEventType.Warning, 0, "Transaction id mismatch. Recevied {0} Expected: {1}", receivedTransId, transactionId);
 
                     return (short)ERROR_CODE.RS_MAXNO;
                 }
@@ -1185,8 +1185,7 @@ namespace Alrinor.Scanning.P20
                 nTransID, dCenter_Hz, dCenter_V, dWindowWidth, dWindowHeight,
                 ulNumberLines, ulNumberPoints, dLineTime,
                 (int)unScanMode, (int)ulWfdMode, (int)eAngMode);
-            short _timeoutTime = 60;
-            short retVal = COM_SendAndWait(szSend, ref Reply, _timeoutTime);
+            short retVal = COM_SendAndWait(szSend, ref Reply, 60);
 
             if (retVal == (short)ERROR_CODE.ERR_OK)
             {
