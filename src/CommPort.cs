@@ -70,22 +70,22 @@ namespace Alrinor.Scanning.P20
 		/// <param name="usePredefinedTerminator">Predefined string terminator</param>
 		public void WriteLine(string toTransmit, bool usePredefinedTerminator = true)
 		{
-			string toTransmit2 = "";
+			string textToTransmit = "";
 			if (usePredefinedTerminator)
-				toTransmit2 = toTransmit + "\r\n";
+				textToTransmit = toTransmit + "\r\n";
 			else
-				toTransmit2 = toTransmit;
+				textToTransmit = toTransmit;
 
 			if (this.isLoggingOn) {
 				this.systemTimeTimestamp = DateTime.Now;
-				this.logOutPutStream.Write("{0}:{1}:{2}:{3} - {4}", this.systemTimeTimestamp.Hour, this.systemTimeTimestamp.Minute, this.systemTimeTimestamp.Second, this.systemTimeTimestamp.Millisecond, toTransmit2);
+				this.logOutPutStream.Write("{0}:{1}:{2}:{3} - {4}", this.systemTimeTimestamp.Hour, this.systemTimeTimestamp.Minute, this.systemTimeTimestamp.Second, this.systemTimeTimestamp.Millisecond, textToTransmit);
 			}
 			if (P20GeoCom.COM_SendStringSize < 1) {
-				this.hardwarePort.Write(toTransmit2);
+				this.hardwarePort.Write(textToTransmit);
 				return;
 			}
 
-			IEnumerable<string> chunkList = ChunksUpto(toTransmit2, (int)P20GeoCom.COM_SendStringSize);
+			IEnumerable<string> chunkList = ChunksUpto(textToTransmit, P20GeoCom.COM_SendStringSize);
 			foreach (string str in chunkList) {
 				this.hardwarePort.Write(str);
 				Thread.Sleep(1);
