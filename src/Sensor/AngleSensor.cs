@@ -6,14 +6,14 @@ namespace Alrinor.Scanning.P20.Sensor
 {
 	public class AngleSensor : Alrinor.Scanning.IAngleSensor
 	{
-        private readonly Hardware.ISensor lancero;
+        private readonly Hardware.ISensor m_sensor;
 		private LazyProperty<Tuple<AngularVelocity, AngularVelocity>> m_velocitiesProperty;
 		private LazyProperty<OriDirection> m_oriDirectionLaser;
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public AngleSensor( Hardware.ISensor sensor )
 		{
-			lancero = sensor;
+			m_sensor = sensor;
 			LaserOriDirection = new LazyProperty<OriDirection>(
 				TimeSpan.FromMilliseconds(100), (a) => GetLaserOriAngle()) { Name = "LaserOriDirection" };
 			m_velocitiesProperty = new LazyProperty<Tuple<AngularVelocity, AngularVelocity>>(
@@ -25,7 +25,7 @@ namespace Alrinor.Scanning.P20.Sensor
 		{
 			double azimuth, elevation;
 
-			lancero.GetOriAngle(out azimuth, out elevation);
+			m_sensor.GetOriAngle(out azimuth, out elevation);
 			var ori = new OriDirection(Angle.FromRadian(azimuth), Angle.FromRadian(elevation));
 			return ori;
 		}
@@ -35,7 +35,7 @@ namespace Alrinor.Scanning.P20.Sensor
 		{
 			double azimuth, elevation;
 
-			lancero.GetSpeed( out azimuth, out elevation );
+			m_sensor.GetSpeed( out azimuth, out elevation );
 			return Tuple.Create(new AngularVelocity(Angle.FromRadian(azimuth)), new AngularVelocity(Angle.FromRadian(elevation)));
 		}
 
