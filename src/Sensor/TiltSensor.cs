@@ -23,7 +23,7 @@ namespace Alrinor.Scanning.P20.Sensor
 
       readonly PolledProperty<Tilt> tilt;
 
-      readonly ComputedProperty<Tilt> tiltCalculates;
+      readonly ComputedProperty<Tilt> computedTilt;
 
       Tilt overridenTilt;
 
@@ -36,15 +36,15 @@ namespace Alrinor.Scanning.P20.Sensor
 			this.timeBase = timeBase;
 			this.angleSensor = angleSensor;
 
-                this.tilt = new PolledProperty<Tilt>(this.tiltRefreshRate, ReadTilt, Alrinor.Scanning.Tilt.OutOfRange) { Name = "Tilt" };;
+                this.tilt = new PolledProperty<Tilt>(this.tiltRefreshRate, ReadTilt, Alrinor.Scanning.Tilt.OutOfRange) { Name = "Tilt" };
 
                 this.tilt.EqualityComparerMethod = CompareTilt;
 
-                this.tiltCalculates = new ComputedProperty<Tilt>(ComputeTilt) {ForceRefreshOnEachGet = true};;
+                this.computedTilt = new ComputedProperty<Tilt>(ComputeTilt) {ForceRefreshOnEachGet = true};
 
                 this.tilt.ValueChanged += OnTiltChanged;
 
-                this.RawTilt = new LazyProperty<Tilt>(this.rawTiltRefreshRate, ReadRawTilt, Alrinor.Scanning.Tilt.OutOfRange) { Name = "RawTilt" };;
+                this.RawTilt = new LazyProperty<Tilt>(this.rawTiltRefreshRate, ReadRawTilt, Alrinor.Scanning.Tilt.OutOfRange) { Name = "RawTilt" };
 
                 this.RawTilt.EqualityComparerMethod = CompareRawTilt;
 		}
@@ -56,7 +56,7 @@ namespace Alrinor.Scanning.P20.Sensor
 		public INotifyProperty<Tilt> Tilt
 		{
 			[MethodImpl(MethodImplOptions.NoInlining)]
-			get { return this.tiltCalculates; }
+			get { return this.computedTilt; }
 		}
 
 		public LazyProperty<Tilt> RawTilt
@@ -131,7 +131,7 @@ namespace Alrinor.Scanning.P20.Sensor
                 [MethodImpl(MethodImplOptions.NoInlining)]
                 void OnTiltChanged(Tilt a, Tilt b)
                 {
-                    this.tiltCalculates.ForceRefresh();
+                    this.computedTilt.ForceRefresh();
                 }
 
                 [MethodImpl(MethodImplOptions.NoInlining)]
