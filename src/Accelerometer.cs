@@ -29,13 +29,13 @@ namespace Alrinor.Scanning.P20
         internal bool GetUpsideDown()
         {
             double accelerationY = this.AccelerationY;
-            bool flag = (accelerationY > 0.0) && (accelerationY < 20.0);
-            if (flag != this.lastUpsideDown)
+            bool upsideDown = (accelerationY > 0.0) && (accelerationY < 20.0);
+            if (upsideDown != this.lastUpsideDown)
             {
-                this.baseBoardTracer.TraceInformation("Upside down {0} ({1:F5})", new object[] { flag ? "yes" : "no", accelerationY });
+                this.baseBoardTracer.TraceInformation("Upside down {0} ({1:F5})", new object[] { upsideDown ? "yes" : "no", accelerationY });
             }
-            this.lastUpsideDown = flag;
-            return flag;
+            this.lastUpsideDown = upsideDown;
+            return upsideDown;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -52,12 +52,12 @@ namespace Alrinor.Scanning.P20
             [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
-                int num = this.baseBoard.ReadRegister(0x4c);
-                if (num >= 0x8000)
+                int raw = this.baseBoard.ReadRegister(0x4c);
+                if (raw >= 0x8000)
                 {
-                    num = ((~num + 1) & 0xffff) * -1;
+                    raw = ((~raw + 1) & 0xffff) * -1;
                 }
-                return (((double) num) / 100.0);
+                return raw / 100.0;
             }
         }
 
@@ -66,12 +66,12 @@ namespace Alrinor.Scanning.P20
             [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
-                int num = this.baseBoard.ReadRegister(0x4d);
-                if (num >= 0x8000)
+                int raw = this.baseBoard.ReadRegister(0x4d);
+                if (raw >= 0x8000)
                 {
-                    num = ((~num + 1) & 0xffff) * -1;
+                    raw = ((~raw + 1) & 0xffff) * -1;
                 }
-                return (((double) num) / 100.0);
+                return raw / 100.0;
             }
         }
 
@@ -80,12 +80,12 @@ namespace Alrinor.Scanning.P20
             [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
-                int num = this.baseBoard.ReadRegister(0x4e);
-                if (num >= 0x8000)
+                int raw = this.baseBoard.ReadRegister(0x4e);
+                if (raw >= 0x8000)
                 {
-                    num = ((~num + 1) & 0xffff) * -1;
+                    raw = ((~raw + 1) & 0xffff) * -1;
                 }
-                return (((double) num) / 100.0);
+                return raw / 100.0;
             }
         }
 
@@ -102,10 +102,10 @@ namespace Alrinor.Scanning.P20
                 EventHandler<UpsideDownEventArgs> handler = this.upsideDownChanged;
                 while (true)
                 {
-                    EventHandler<UpsideDownEventArgs> objB = handler;
-                    EventHandler<UpsideDownEventArgs> objC = (EventHandler<UpsideDownEventArgs>) Delegate.Combine(objB, value);
-                    handler = Interlocked.CompareExchange<EventHandler<UpsideDownEventArgs>>(ref this.upsideDownChanged, objC, objB);
-                    if (ReferenceEquals(handler, objB))
+                    EventHandler<UpsideDownEventArgs> expected = handler;
+                    EventHandler<UpsideDownEventArgs> updated = (EventHandler<UpsideDownEventArgs>) Delegate.Combine(expected, value);
+                    handler = Interlocked.CompareExchange<EventHandler<UpsideDownEventArgs>>(ref this.upsideDownChanged, updated, expected);
+                    if (ReferenceEquals(handler, expected))
                     {
                         return;
                     }
@@ -117,10 +117,10 @@ namespace Alrinor.Scanning.P20
                 EventHandler<UpsideDownEventArgs> handler = this.upsideDownChanged;
                 while (true)
                 {
-                    EventHandler<UpsideDownEventArgs> objB = handler;
-                    EventHandler<UpsideDownEventArgs> objC = (EventHandler<UpsideDownEventArgs>) Delegate.Remove(objB, value);
-                    handler = Interlocked.CompareExchange<EventHandler<UpsideDownEventArgs>>(ref this.upsideDownChanged, objC, objB);
-                    if (ReferenceEquals(handler, objB))
+                    EventHandler<UpsideDownEventArgs> expected = handler;
+                    EventHandler<UpsideDownEventArgs> updated = (EventHandler<UpsideDownEventArgs>) Delegate.Remove(expected, value);
+                    handler = Interlocked.CompareExchange<EventHandler<UpsideDownEventArgs>>(ref this.upsideDownChanged, updated, expected);
+                    if (ReferenceEquals(handler, expected))
                     {
                         return;
                     }
