@@ -475,7 +475,7 @@ namespace Alrinor.Scanning.P20
                         ref frontScanLines, ref backScanLines);
                 }
 
-                if (binaryType == BinaryType.Sin || binaryType == BinaryType.Cos)
+                if (binaryType == BinaryType.PreProcessedRangeScan || binaryType == BinaryType.ProfileScan)
                 {
                     acceptedElevationSpeed = desiredElevationSpeed;
                     elevationRotationTime = 2 * Math.PI / acceptedElevationSpeed;
@@ -517,12 +517,12 @@ namespace Alrinor.Scanning.P20
         {
             switch (value)
             {
-                case BinaryType.Sin:
+                case BinaryType.PreProcessedRangeScan:
                     return MOT_SC_ANGLE_MODE.SC_SIN;
-                case BinaryType.Cos:
+                case BinaryType.ProfileScan:
                     return MOT_SC_ANGLE_MODE.SC_COS;
-                case BinaryType.Babbage:
-                case BinaryType.Jeffress:
+                case BinaryType.RawScan:
+                case BinaryType.RawScanWithOriInterlaceElevation:
                     return MOT_SC_ANGLE_MODE.SC_ANGLES;
                 default:
                     throw new NotImplementedException();
@@ -663,7 +663,7 @@ namespace Alrinor.Scanning.P20
             }
 
             bool bypassWFD = true;
-            if(binaryType == BinaryType.Sin || binaryType == BinaryType.Cos)
+            if(binaryType == BinaryType.PreProcessedRangeScan || binaryType == BinaryType.ProfileScan)
             {
                 bypassWFD = false;
             }

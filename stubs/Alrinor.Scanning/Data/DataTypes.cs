@@ -23,11 +23,9 @@ namespace Alrinor.Scanning
 
 namespace Alrinor.Scanning.Data
 {
-    // The four scan types are the sensor's angle modes: Babbage/Jeffress carry angles, Sin/Cos trigonometric values.
     public enum BinaryType
     {
         RawScan = 0, RawScanWithOriInterlaceElevation = 1, PreProcessedRangeScan = 2, ProfileScan = 3,
-        Babbage = RawScan, Jeffress = RawScanWithOriInterlaceElevation, Sin = PreProcessedRangeScan, Cos = ProfileScan,
         Bitmap = 10, Jpeg = 11, Jpegsf = 12, Jpegsfi = 13, ClassificationMaps = 14,
         CompressedBayer = 20, Compressed10BitBayer = 21, CompressedVcamSYUV = 22, Compressed10BitVcamSYUV = 23
     }
