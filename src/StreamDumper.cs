@@ -12,7 +12,7 @@ namespace Alrinor.Scanning.P20
         private Tuple<BinaryWriter, DumpFileType> correctedCartStream;
         private Tuple<BinaryWriter, DumpFileType> correctedStream;
         private Tuple<BinaryWriter, DumpFileType> traceFilteredStream;
-        private byte[] lineMarker = new byte[] { 0, 0x11, 0x22, 0x33, 0x44, 0x55, 0x66, 0x77, 0x88, 0x99, 170, 0xbb, 0xcc, 0xdd, 0xee, 0xff };
+        private byte[] lineMarker = new byte[] { 0, 0x11, 0x22, 0x33, 0x44, 0x55, 0x66, 0x77, 0x88, 0x99, 0xaa, 0xbb, 0xcc, 0xdd, 0xee, 0xff };
         private bool disposed;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -25,23 +25,23 @@ namespace Alrinor.Scanning.P20
             }
             if (decodedStreamFileName != null)
             {
-                BinaryWriter writer2 = new BinaryWriter(new FileStream(decodedStreamFileName, FileMode.Create));
-                this.decodedStream = Tuple.Create<BinaryWriter, DumpFileType>(writer2, decodedDumpType);
+                BinaryWriter bw = new BinaryWriter(new FileStream(decodedStreamFileName, FileMode.Create));
+                this.decodedStream = Tuple.Create<BinaryWriter, DumpFileType>(bw, decodedDumpType);
             }
             if (correctedCartStreamFileName != null)
             {
-                BinaryWriter writer3 = new BinaryWriter(new FileStream(correctedCartStreamFileName, FileMode.Create));
-                this.correctedCartStream = Tuple.Create<BinaryWriter, DumpFileType>(writer3, correctedCartDumpType);
+                BinaryWriter bw = new BinaryWriter(new FileStream(correctedCartStreamFileName, FileMode.Create));
+                this.correctedCartStream = Tuple.Create<BinaryWriter, DumpFileType>(bw, correctedCartDumpType);
             }
             if (correctedStreamFileName != null)
             {
-                BinaryWriter writer4 = new BinaryWriter(new FileStream(correctedStreamFileName, FileMode.Create));
-                this.correctedStream = Tuple.Create<BinaryWriter, DumpFileType>(writer4, correctedDumpType);
+                BinaryWriter bw = new BinaryWriter(new FileStream(correctedStreamFileName, FileMode.Create));
+                this.correctedStream = Tuple.Create<BinaryWriter, DumpFileType>(bw, correctedDumpType);
             }
             if (traceFilteredStreamFileName != null)
             {
-                BinaryWriter writer5 = new BinaryWriter(new FileStream(traceFilteredStreamFileName, FileMode.Create));
-                this.traceFilteredStream = Tuple.Create<BinaryWriter, DumpFileType>(writer5, traceFilteredDumpType);
+                BinaryWriter bw = new BinaryWriter(new FileStream(traceFilteredStreamFileName, FileMode.Create));
+                this.traceFilteredStream = Tuple.Create<BinaryWriter, DumpFileType>(bw, traceFilteredDumpType);
             }
         }
 
@@ -61,46 +61,36 @@ namespace Alrinor.Scanning.P20
                     item.Write(scanLineContainer.LastPointTimeStamp);
                     if (scanLineContainer is P20RawScanLineContainer)
                     {
-                        float* vector = (float*) (void*) scanLineContainer.AlignedBuffer.GetVector(AlignedScanLineBuffer.BufferContentType.Azimuth);
-                        float* numPtr2 = (float*) (void*) scanLineContainer.AlignedBuffer.GetVector(AlignedScanLineBuffer.BufferContentType.Elevation);
-                        float* numPtr3 = (float*) (void*) scanLineContainer.AlignedBuffer.GetVector(AlignedScanLineBuffer.BufferContentType.Range);
-                        float* numPtr4 = (float*) (void*) scanLineContainer.AlignedBuffer.GetVector(AlignedScanLineBuffer.BufferContentType.Intensity);
+                        float* azimuth = (float*) scanLineContainer.AlignedBuffer.GetVector(AlignedScanLineBuffer.BufferContentType.Azimuth);
+                        float* elevation = (float*) scanLineContainer.AlignedBuffer.GetVector(AlignedScanLineBuffer.BufferContentType.Elevation);
+                        float* range = (float*) scanLineContainer.AlignedBuffer.GetVector(AlignedScanLineBuffer.BufferContentType.Range);
+                        float* intensity = (float*) scanLineContainer.AlignedBuffer.GetVector(AlignedScanLineBuffer.BufferContentType.Intensity);
                         int numElevations = scanLineContainer.NumElevations;
                         for (int i = 0; i < numElevations; i++)
                         {
-                            float num3 = vector[i];
-                            float num4 = numPtr2[i];
-                            float num5 = numPtr3[i];
-                            float num6 = numPtr4[i];
-                            item.Write(num3);
-                            item.Write(num4);
-                            item.Write(num5);
-                            item.Write(num6);
+                            item.Write(azimuth[i]);
+                            item.Write(elevation[i]);
+                            item.Write(range[i]);
+                            item.Write(intensity[i]);
                         }
                     }
                     else
                     {
-                        float* numPtr5 = (float*) (void*) scanLineContainer.AlignedBuffer.GetVector(AlignedScanLineBuffer.BufferContentType.CosAzimuth);
-                        float* numPtr6 = (float*) (void*) scanLineContainer.AlignedBuffer.GetVector(AlignedScanLineBuffer.BufferContentType.SinAzimuth);
-                        float* numPtr7 = (float*) (void*) scanLineContainer.AlignedBuffer.GetVector(AlignedScanLineBuffer.BufferContentType.CosElevation);
-                        float* numPtr8 = (float*) (void*) scanLineContainer.AlignedBuffer.GetVector(AlignedScanLineBuffer.BufferContentType.SinElevation);
-                        float* numPtr9 = (float*) (void*) scanLineContainer.AlignedBuffer.GetVector(AlignedScanLineBuffer.BufferContentType.Range);
-                        float* numPtr10 = (float*) (void*) scanLineContainer.AlignedBuffer.GetVector(AlignedScanLineBuffer.BufferContentType.Intensity);
-                        int num8 = scanLineContainer.NumElevations;
-                        for (int j = 0; j < num8; j++)
+                        float* cosAzimuth = (float*) scanLineContainer.AlignedBuffer.GetVector(AlignedScanLineBuffer.BufferContentType.CosAzimuth);
+                        float* sinAzimuth = (float*) scanLineContainer.AlignedBuffer.GetVector(AlignedScanLineBuffer.BufferContentType.SinAzimuth);
+                        float* cosElevation = (float*) scanLineContainer.AlignedBuffer.GetVector(AlignedScanLineBuffer.BufferContentType.CosElevation);
+                        float* sinElevation = (float*) scanLineContainer.AlignedBuffer.GetVector(AlignedScanLineBuffer.BufferContentType.SinElevation);
+                        float* range = (float*) scanLineContainer.AlignedBuffer.GetVector(AlignedScanLineBuffer.BufferContentType.Range);
+                        float* intensity = (float*) scanLineContainer.AlignedBuffer.GetVector(AlignedScanLineBuffer.BufferContentType.Intensity);
+                        int numElevations = scanLineContainer.NumElevations;
+                        for (int j = 0; j < numElevations; j++)
                         {
-                            float num10 = numPtr5[j];
-                            float num11 = numPtr6[j];
-                            float num12 = numPtr7[j];
-                            float num13 = numPtr8[j];
-                            float num14 = numPtr9[j];
-                            float num15 = numPtr10[j];
-                            item.Write(num10);
-                            item.Write(num11);
-                            item.Write(num12);
-                            item.Write(num13);
-                            item.Write(num14);
-                            item.Write(num15);
+                            item.Write(cosAzimuth[j]);
+                            item.Write(sinAzimuth[j]);
+                            item.Write(cosElevation[j]);
+                            item.Write(sinElevation[j]);
+                            item.Write(range[j]);
+                            item.Write(intensity[j]);
                         }
                     }
                 }
@@ -121,21 +111,17 @@ namespace Alrinor.Scanning.P20
                     item.Write(scanLineContainer.BackLine);
                     item.Write(scanLineContainer.FirstPointTimeStamp);
                     item.Write(scanLineContainer.LastPointTimeStamp);
-                    float* vector = (float*) (void*) scanLineContainer.AlignedBuffer.GetVector(0);
-                    float* numPtr2 = (float*) (void*) scanLineContainer.AlignedBuffer.GetVector(1);
-                    float* numPtr3 = (float*) (void*) scanLineContainer.AlignedBuffer.GetVector(2);
-                    float* numPtr4 = (float*) (void*) scanLineContainer.AlignedBuffer.GetVector(AlignedScanLineBuffer.BufferContentType.Intensity);
+                    float* x = (float*) scanLineContainer.AlignedBuffer.GetVector(0);
+                    float* y = (float*) scanLineContainer.AlignedBuffer.GetVector(1);
+                    float* z = (float*) scanLineContainer.AlignedBuffer.GetVector(2);
+                    float* intensity = (float*) scanLineContainer.AlignedBuffer.GetVector(AlignedScanLineBuffer.BufferContentType.Intensity);
                     int numElevations = scanLineContainer.NumElevations;
                     for (int i = 0; i < numElevations; i++)
                     {
-                        float num3 = vector[i];
-                        float num4 = numPtr2[i];
-                        float num5 = numPtr3[i];
-                        float num6 = numPtr4[i];
-                        item.Write(num3);
-                        item.Write(num4);
-                        item.Write(num5);
-                        item.Write(num6);
+                        item.Write(x[i]);
+                        item.Write(y[i]);
+                        item.Write(z[i]);
+                        item.Write(intensity[i]);
                     }
                 }
             }
@@ -155,21 +141,17 @@ namespace Alrinor.Scanning.P20
                     item.Write(scanLineContainer.BackLine);
                     item.Write(scanLineContainer.FirstPointTimeStamp);
                     item.Write(scanLineContainer.LastPointTimeStamp);
-                    float* vector = (float*) (void*) scanLineContainer.AlignedBuffer.GetVector(AlignedScanLineBuffer.BufferContentType.Azimuth);
-                    float* numPtr2 = (float*) (void*) scanLineContainer.AlignedBuffer.GetVector(AlignedScanLineBuffer.BufferContentType.Elevation);
-                    float* numPtr3 = (float*) (void*) scanLineContainer.AlignedBuffer.GetVector(AlignedScanLineBuffer.BufferContentType.Range);
-                    float* numPtr4 = (float*) (void*) scanLineContainer.AlignedBuffer.GetVector(AlignedScanLineBuffer.BufferContentType.Intensity);
+                    float* azimuth = (float*) scanLineContainer.AlignedBuffer.GetVector(AlignedScanLineBuffer.BufferContentType.Azimuth);
+                    float* elevation = (float*) scanLineContainer.AlignedBuffer.GetVector(AlignedScanLineBuffer.BufferContentType.Elevation);
+                    float* range = (float*) scanLineContainer.AlignedBuffer.GetVector(AlignedScanLineBuffer.BufferContentType.Range);
+                    float* intensity = (float*) scanLineContainer.AlignedBuffer.GetVector(AlignedScanLineBuffer.BufferContentType.Intensity);
                     int numElevations = scanLineContainer.NumElevations;
                     for (int i = 0; i < numElevations; i++)
                     {
-                        float num3 = vector[i];
-                        float num4 = numPtr2[i];
-                        float num5 = numPtr3[i];
-                        float num6 = numPtr4[i];
-                        item.Write(num3);
-                        item.Write(num4);
-                        item.Write(num5);
-                        item.Write(num6);
+                        item.Write(azimuth[i]);
+                        item.Write(elevation[i]);
+                        item.Write(range[i]);
+                        item.Write(intensity[i]);
                     }
                 }
             }
@@ -189,21 +171,17 @@ namespace Alrinor.Scanning.P20
                     item.Write(scanLineContainer.BackLine);
                     item.Write(scanLineContainer.FirstPointTimeStamp);
                     item.Write(scanLineContainer.LastPointTimeStamp);
-                    float* vector = (float*) (void*) scanLineContainer.AlignedBuffer.GetVector(AlignedScanLineBuffer.BufferContentType.Azimuth);
-                    float* numPtr2 = (float*) (void*) scanLineContainer.AlignedBuffer.GetVector(AlignedScanLineBuffer.BufferContentType.Elevation);
-                    float* numPtr3 = (float*) (void*) scanLineContainer.AlignedBuffer.GetVector(AlignedScanLineBuffer.BufferContentType.TraceFilteredRange);
-                    float* numPtr4 = (float*) (void*) scanLineContainer.AlignedBuffer.GetVector(AlignedScanLineBuffer.BufferContentType.Intensity);
+                    float* azimuth = (float*) scanLineContainer.AlignedBuffer.GetVector(AlignedScanLineBuffer.BufferContentType.Azimuth);
+                    float* elevation = (float*) scanLineContainer.AlignedBuffer.GetVector(AlignedScanLineBuffer.BufferContentType.Elevation);
+                    float* filteredRange = (float*) scanLineContainer.AlignedBuffer.GetVector(AlignedScanLineBuffer.BufferContentType.TraceFilteredRange);
+                    float* intensity = (float*) scanLineContainer.AlignedBuffer.GetVector(AlignedScanLineBuffer.BufferContentType.Intensity);
                     int numElevations = scanLineContainer.NumElevations;
                     for (int i = 0; i < numElevations; i++)
                     {
-                        float num3 = vector[i];
-                        float num4 = numPtr2[i];
-                        float num5 = numPtr3[i];
-                        float num6 = numPtr4[i];
-                        item.Write(num3);
-                        item.Write(num4);
-                        item.Write(num5);
-                        item.Write(num6);
+                        item.Write(azimuth[i]);
+                        item.Write(elevation[i]);
+                        item.Write(filteredRange[i]);
+                        item.Write(intensity[i]);
                     }
                 }
             }
