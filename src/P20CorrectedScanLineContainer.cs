@@ -85,7 +85,7 @@ namespace Alrinor.Scanning.P20
 
 			RayStreamingKinematic.DecodeSensorStreamBody(this.NumElevations,
 														 this.NumOfReturns,
-														 (byte*)this.UnalignedBuffer.Pointer + 16 + 48,
+														 (byte*)this.UnalignedBuffer.Pointer + SensorStreamFormat.CalculateRawLineHeaderSize(),
 														(float*)cosAzimuth);
 
 			this.AlignedBuffer.UpdateVectorType(cosAzimuth, AlignedScanLineBuffer.BufferContentType.CosAzimuth);

@@ -240,7 +240,7 @@ namespace Alrinor.Scanning.P20
             NumOfReturns = numberOfReturns;
             this.Status = BufferStatuses.Free;
 
-            PPSInTimeStamps = new List<P20PPSTimeStamp>(10);
+            PPSInTimeStamps = new List<P20PPSTimeStamp>(SensorStreamFormat.PPSFooterElements);
 
             InclLenOriAtAz0 = 0;
             InclCroOriAtAz0 = 0;
@@ -299,7 +299,7 @@ namespace Alrinor.Scanning.P20
         public unsafe bool CheckSensorStreamSynchron()
         {
             byte* atHeaderStart = (byte*)UnalignedBuffer.Pointer;
-            for (byte i = 0; i < 16; i++)
+            for (byte i = 0; i < SensorStreamFormat.SyncSize; i++)
             {
                 byte content = (byte)(i * 17);
                 if (content != *atHeaderStart)
@@ -308,8 +308,8 @@ namespace Alrinor.Scanning.P20
                 }
                 atHeaderStart++;
             }
-            byte* atFooterEnd = (byte*)(UnalignedBuffer.Pointer + SensorStreamFormat.CalculateRawLineSize(NumElevations, NumOfReturns) - 16);
-            for (byte i = 0; i < 16; i++)
+            byte* atFooterEnd = (byte*)(UnalignedBuffer.Pointer + SensorStreamFormat.CalculateRawLineSize(NumElevations, NumOfReturns) - SensorStreamFormat.SyncSize);
+            for (byte i = 0; i < SensorStreamFormat.SyncSize; i++)
             {
                 byte content = (byte)(i * 17);
                 if (content != *atFooterEnd)
@@ -327,7 +327,7 @@ namespace Alrinor.Scanning.P20
         /// </summary>
         public unsafe void DecodeSensorStreamHeader()
         {
-            byte* atAfterPeak = (byte*) (UnalignedBuffer.Pointer + 16);
+            byte* atAfterPeak = (byte*) (UnalignedBuffer.Pointer + SensorStreamFormat.SyncSize);
             SensorStreamFormat.P20ScanLineHeader *pHeader = (SensorStreamFormat.P20ScanLineHeader*)atAfterPeak;
 
             this.LineTimeIndex = (int)pHeader->LineIndex; //line id
@@ -415,7 +415,7 @@ namespace Alrinor.Scanning.P20
 
             uint flag = 1 << 0;
             this.PPSInTimeStamps.Clear();
-            for (int i = 0; i < 10; i++)
+            for (int i = 0; i < SensorStreamFormat.PPSFooterElements; i++)
             {
                 bool gotPPSIn = (pFooter->Status & flag) != 0 ? true : false;
                 if (gotPPSIn)
