@@ -405,13 +405,13 @@ namespace Alrinor.Scanning.P20
         /// </summary>
         public unsafe void DecodeSensorStreamFooter()
         {
-            byte* atAfterFooter = (byte*)UnalignedBuffer.Pointer + SensorStreamFormat.CalculateRawLineHeaderSize() + SensorStreamFormat.CalculateRawLineBodySize(NumElevations, NumOfReturns);
-            SensorStreamFormat.P20ScanLineStatusFooter *pFooter = (SensorStreamFormat.P20ScanLineStatusFooter*) atAfterFooter;
+            byte* atFooter = (byte*)UnalignedBuffer.Pointer + SensorStreamFormat.CalculateRawLineHeaderSize() + SensorStreamFormat.CalculateRawLineBodySize(NumElevations, NumOfReturns);
+            SensorStreamFormat.P20ScanLineStatusFooter *pFooter = (SensorStreamFormat.P20ScanLineStatusFooter*) atFooter;
             
             this.LastPointTimeStamp = pFooter->LastPointTimer;
             this.LastLineInTime = (pFooter->Status & 1 << 11) != 0 ? true : false;
             this.LastLineBeforePause = (pFooter->Status & 1 << 10) != 0 ? true : false;
-            SensorStreamFormat.P20ScanLinePPSFooterElement* pPPSFooter = (SensorStreamFormat.P20ScanLinePPSFooterElement*)(atAfterFooter + 12);
+            SensorStreamFormat.P20ScanLinePPSFooterElement* pPPSFooter = (SensorStreamFormat.P20ScanLinePPSFooterElement*)(atFooter + 12);
 
             uint flag = 1 << 0;
             this.PPSInTimeStamps.Clear();
