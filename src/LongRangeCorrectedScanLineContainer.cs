@@ -19,8 +19,8 @@ namespace Alrinor.Scanning.P20
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		protected override unsafe IntPtr CompressLineBody(bool detailedInvalidPoints, IntPtr currentPointer, IntPtr azimuth, IntPtr elevation, IntPtr range, IntPtr intensity, IntPtr status, IntPtr statusExt)
 		{
-			var popularNumElevations = this.NumElevations - this.PointsOffset;
-			currentPointer = (IntPtr)RayStreamingKinematic.CompressLineBodyLongRange(popularNumElevations,
+			var compressedNumElevations = this.NumElevations - this.PointsOffset;
+			currentPointer = (IntPtr)RayStreamingKinematic.CompressLineBodyLongRange(compressedNumElevations,
 																		this.NumOfReturns,
 																		detailedInvalidPoints,
 																		(float*)azimuth,
