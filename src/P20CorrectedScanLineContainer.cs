@@ -262,13 +262,13 @@ namespace Alrinor.Scanning.P20
 			{
 				var ppsOut = PPSOutTimeStamp;
 
-				*(long*)cPointer = (long)ppsOut.TimeStamp; cPointer += sizeof(long);
+				*(long*)cPointer = ppsOut.TimeStamp; cPointer += sizeof(long);
 				*(int*)cPointer = (int)ppsOut.Id; cPointer += sizeof(int);
 			}
 
 			foreach (var ppsIn in PPSInTimeStamps)
 			{
-				*(long*)cPointer = (long)ppsIn.TimeStamp; cPointer += sizeof(long);
+				*(long*)cPointer = ppsIn.TimeStamp; cPointer += sizeof(long);
 				*(int*)cPointer = (int)ppsIn.Id; cPointer += sizeof(int);
 			}
 
