@@ -79,47 +79,47 @@ namespace Alrinor.Scanning.P20
                     case BaseBoardSerialMessageDescriptors.Set:
                     case BaseBoardSerialMessageDescriptors.Get:
                     case BaseBoardSerialMessageDescriptors.Return:
-                        if (!((msgLength == 3) || (msgLength == 8)))
+                        if (!((msgLength == ShortMsgLength) || (msgLength == LongMsgLength)))
                         {
                             throw new BaseBoardMessageException(
                                 string.Format("Message ({0}) has wrong length ({1})!", msg, msgLength));                            
                         }
 
-                        string addressString = msg.Substring(1, 2);
+                        string addressString = msg.Substring(AddressPosition, AddressLength);
                         this.Address = Convert.ToUInt16(addressString, 16);
                         
-                        if (msgLength == 8)
+                        if (msgLength == LongMsgLength)
                         {
-                            if (msg[3] != Separator)
+                            if (msg[SeparatorPosition] != Separator)
                             {
                                 throw new BaseBoardMessageException(
-                                    string.Format("Message ({0}) has wrong Separator ({1})!", msg, msg[3]));
+                                    string.Format("Message ({0}) has wrong Separator ({1})!", msg, msg[SeparatorPosition]));
                             }
 
-                            string dataString = msg.Substring(4, 4);
+                            string dataString = msg.Substring(DataPosition, DataLength);
                             this.Data = Convert.ToUInt16(dataString, 16);
                         }
 
                         break;
                     case BaseBoardSerialMessageDescriptors.Note:
-                        if (msgLength != 4)
+                        if (msgLength != NoteMsgLength)
                         {
                             throw new BaseBoardMessageException(
                                 string.Format("Message ({0}) has wrong length ({1})!", msg, msgLength));                            
                         }
 
-                        string addressNoteString = msg.Substring(1, 3);
+                        string addressNoteString = msg.Substring(AddressPosition, NoteLength);
                         this.Address = Convert.ToUInt16(addressNoteString, 16);
                         
                         break;
                     case BaseBoardSerialMessageDescriptors.Error:
-                        if (msgLength != 4)
+                        if (msgLength != ErrorMsgLength)
                         {
                             throw new BaseBoardMessageException(
                                 string.Format("Message ({0}) has wrong length ({1})!", msg, msgLength));                            
                         }
 
-                        string errorString = msg.Substring(1, 3);
+                        string errorString = msg.Substring(AddressPosition, ErrorLength);
                         this.Data = Convert.ToUInt16(errorString, 16);
                         
                         break;
