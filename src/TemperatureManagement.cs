@@ -9,7 +9,7 @@ namespace Alrinor.Scanning.P20
 {
   public class TemperatureManagement : ITemperatureManagement, IOverrideableParams
   {
-    private readonly IP20BaseBoard               hwFactory;
+    private readonly IP20BaseBoard               baseBoard;
     private readonly ITemperatureSensor          temperatureSensor;
     private readonly IPowerManagement            powerManagement;
     private readonly TraceSource                 tracer = new TraceSource("TemperatureManagement");
@@ -26,7 +26,7 @@ namespace Alrinor.Scanning.P20
     [MethodImpl(MethodImplOptions.NoInlining)]
     public TemperatureManagement(IP20BaseBoard theBaseBoard, ITemperatureSensor temperatureSensor, IPowerManagement powerManagement)
     {
-      this.hwFactory = theBaseBoard;
+      this.baseBoard = theBaseBoard;
       this.temperatureSensor = temperatureSensor;
       this.powerManagement = powerManagement;
 
@@ -93,7 +93,7 @@ namespace Alrinor.Scanning.P20
         ValueVerificationMethod = IsValidFanIntensity,
       };
 
-      FanIntensity.ValueChanged += (previous, intensity) => {hwFactory.FanIntensity = intensity;
+      FanIntensity.ValueChanged += (previous, intensity) => {baseBoard.FanIntensity = intensity;
                                               if(tracer.Switch.ShouldTrace(TraceEventType.Verbose))
                                                 tracer.TraceEvent(TraceEventType.Verbose, 0, "CPU fan intensity set to {0}%", intensity);};
     }
