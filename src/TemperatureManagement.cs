@@ -172,7 +172,7 @@ namespace Alrinor.Scanning.P20
           break;
 
         case OverrideParams.OutOfTemperatureRangeMaxTemp:
-          outOfTemperatureRangeMaxTemp = (double?) value;
+          outOfTemperatureRangeMaxTemp = value;
           OutOfTemperatureRange.ForceRefresh();
           break;
       }
