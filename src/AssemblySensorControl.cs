@@ -49,21 +49,20 @@ namespace Alrinor.Scanning.P20 {
 		
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public virtual double GetTemperature(TemperatureSensorTypes sensorTypesType) {
-			double num = 20.0;
-			TemperatureSensorTypes temperatureSensorTypes = sensorTypesType;
-			switch (temperatureSensorTypes) {
+			double temperature = 20.0;
+			switch (sensorTypesType) {
 				case TemperatureSensorTypes.ScanningBench:
 				case TemperatureSensorTypes.GeodataSensorHead:
 				case TemperatureSensorTypes.PersistentScanningBench:
 				case TemperatureSensorTypes.CameraBench:
 					return sensor.GetTemperature(sensorTypesType);
 				case TemperatureSensorTypes.PLbase:
-					num = baseboard.HeatSinkTemperature;
+					temperature = baseboard.HeatSinkTemperature;
 					break;
 				default:
 					throw new NotImplementedException();
 			}
-			return num;
+			return temperature;
 		}
 		
 		[MethodImpl(MethodImplOptions.NoInlining)]
