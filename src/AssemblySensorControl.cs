@@ -83,17 +83,17 @@ namespace Alrinor.Scanning.P20 {
 		
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public virtual void OverrideParameter(OverrideParams parameter, double value) {
-			Alrinor.Scanning.Control.IOverrideableParams overrideableParams = sensorControl;
-			if (overrideableParams != null) {
-				overrideableParams.OverrideParameter(parameter, value);
+			Alrinor.Scanning.Control.IOverrideableParams overrideableSensorControl = sensorControl;
+			if (overrideableSensorControl != null) {
+				overrideableSensorControl.OverrideParameter(parameter, value);
 			}
-			Alrinor.Scanning.Control.IOverrideableParams overrideableParams2 = sensor as Alrinor.Scanning.Control.IOverrideableParams;
-			if (overrideableParams2 != null) {
-				overrideableParams2.OverrideParameter(parameter, value);
+			Alrinor.Scanning.Control.IOverrideableParams overrideableSensor = sensor as Alrinor.Scanning.Control.IOverrideableParams;
+			if (overrideableSensor != null) {
+				overrideableSensor.OverrideParameter(parameter, value);
 			}
-			Alrinor.Scanning.Control.IOverrideableParams overrideableParams3 = temperatureManagement as Alrinor.Scanning.Control.IOverrideableParams;
-			if (overrideableParams3 != null) {
-				overrideableParams3.OverrideParameter(parameter, value);
+			Alrinor.Scanning.Control.IOverrideableParams overrideableTemperatureManagement = temperatureManagement as Alrinor.Scanning.Control.IOverrideableParams;
+			if (overrideableTemperatureManagement != null) {
+				overrideableTemperatureManagement.OverrideParameter(parameter, value);
 			}
 		}
 		
