@@ -309,7 +309,7 @@ namespace Alrinor.Scanning.P20 {
 			
 			[MethodImpl(MethodImplOptions.NoInlining)]
 			public void DoMonitoring() {
-				int num = 0;
+				int seconds = 0;
 				bool append = false;
 				while (!stopRequested) {
 					lock (this) {
@@ -317,55 +317,55 @@ namespace Alrinor.Scanning.P20 {
 						double temperature = AssemblySensorControl.GetTemperature(TemperatureSensorTypes.CameraBench);
 						using (StreamWriter streamWriter = new StreamWriter(AssemblySensorControl.tempMonitoringFile, append)) {
 							streamWriter.AutoFlush = true;
-							streamWriter.WriteLine("{0} {1}", num, temperature);
+							streamWriter.WriteLine("{0} {1}", seconds, temperature);
 						}
 						isWriting = false;
 						Monitor.Pulse(this);
 					}
 					append = true;
 					Thread.Sleep(TimeInterval * 1000);
-					num += TimeInterval;
+					seconds += TimeInterval;
 				}
 			}
 			
 			[MethodImpl(MethodImplOptions.NoInlining)]
 			public bool TempratureStabel(double deltaTemperature, int time) {
-				List<string> list;
+				List<string> lines;
 				lock (this) {
 					if (isWriting) {
 						try {
 							Monitor.Wait(this);
 						} catch (SynchronizationLockException ex) {
 							Console.WriteLine(ex);
-						} catch (ThreadInterruptedException ex2) {
-							Console.WriteLine(ex2);
+						} catch (ThreadInterruptedException ex) {
+							Console.WriteLine(ex);
 						}
 					}
-					list = new List<string>(File.ReadLines(AssemblySensorControl.tempMonitoringFile));
+					lines = new List<string>(File.ReadLines(AssemblySensorControl.tempMonitoringFile));
 					Monitor.Pulse(this);
 				}
-				string[] array = list.Last().Split(' ');
-				int num = int.Parse(array[0]);
-				int num2 = num - time;
-				if (num2 < 0) {
+				string[] lastFields = lines.Last().Split(' ');
+				int lastSeconds = int.Parse(lastFields[0]);
+				int startSeconds = lastSeconds - time;
+				if (startSeconds < 0) {
 					return false;
 				}
-				double num3 = 1000.0;
-				double num4 = -273.0;
-				foreach (string item in list) {
-					string[] array2 = item.Split(' ');
-					int num5 = int.Parse(array2[0]);
-					double num6 = double.Parse(array2[1]);
-					if (num5 >= num2) {
-						if (num6 < num3) {
-							num3 = num6;
+				double minTemperature = 1000.0;
+				double maxTemperature = -273.0;
+				foreach (string line in lines) {
+					string[] fields = line.Split(' ');
+					int seconds = int.Parse(fields[0]);
+					double temperature = double.Parse(fields[1]);
+					if (seconds >= startSeconds) {
+						if (temperature < minTemperature) {
+							minTemperature = temperature;
 						}
-						if (num6 > num4) {
-							num4 = num6;
+						if (temperature > maxTemperature) {
+							maxTemperature = temperature;
 						}
 					}
 				}
-				return num4 - num3 <= deltaTemperature;
+				return maxTemperature - minTemperature <= deltaTemperature;
 			}
 			
 			[MethodImpl(MethodImplOptions.NoInlining)]
