@@ -20,7 +20,7 @@ namespace Alrinor.Scanning.P20.ExtCam
 		private bool m_initialized;
 		private IntPtr m_camera = IntPtr.Zero;
 		private byte[] m_imageData;
-		private bool m_takePictureSuccess;
+		private bool m_takePictureFailed;
 
 		private readonly List<Delegate> m_handlers = new List<Delegate>();
 
@@ -244,7 +244,7 @@ namespace Alrinor.Scanning.P20.ExtCam
 				{
 					if (stateEvent == ObjectEvent.CaptureError)
 					{
-						m_takePictureSuccess = true;
+						m_takePictureFailed = true;
 					}
 					eventHandler(this, new ExtEventArgs(m_camera, ExtCamEvent.StateEvent, stateEvent, PropId.Undefined, newState, context, IntPtr.Zero));
 				}
@@ -321,7 +321,7 @@ namespace Alrinor.Scanning.P20.ExtCam
 					catch (Exception ex)
 					{
 						m_traceSource.TraceEvent(TraceEventType.Warning, 0, "DownloadImage: failed - exception {0}", ex.Message);
-						m_takePictureSuccess = true;
+						m_takePictureFailed = true;
 					}
 					finally
 					{
@@ -331,7 +331,7 @@ namespace Alrinor.Scanning.P20.ExtCam
 				else
 				{
 					m_traceSource.TraceEvent(TraceEventType.Warning, 0, "DownloadImage: failed - error {0}", err);
-					m_takePictureSuccess = true;
+					m_takePictureFailed = true;
 				}
 			});
 		}
@@ -628,16 +628,16 @@ namespace Alrinor.Scanning.P20.ExtCam
 
 					SetupExposure(camSettings);
 
-					m_takePictureSuccess = false;
+					m_takePictureFailed = false;
 					m_imageData = null;
 					uint err = EDSDK.EdsSendCommand(m_camera, EDSDK.CameraCommand_TakePicture, 0);
 					if (err == EDSDK.EDS_ERR_OK)
 					{
-						if (!m_takePictureSuccess)
+						if (!m_takePictureFailed)
 						{
 							lock (m_takePictureSyncObj)
 							{
-								while(IsReady && !m_takePictureSuccess)
+								while(IsReady && !m_takePictureFailed)
 								{
 									if(m_imageData != null || Monitor.Wait(m_takePictureSyncObj, TimeSpan.FromSeconds(1.0)) && m_imageData != null)
 									{
@@ -646,7 +646,7 @@ namespace Alrinor.Scanning.P20.ExtCam
 										return ret;
 									}
 								}
-								if (m_takePictureSuccess)
+								if (m_takePictureFailed)
 									return null;
 								m_traceSource.TraceEvent(System.Diagnostics.TraceEventType.Warning, 0, "TakePicture: failed - camera disconnected");
 								throw new ExtCamException(193u);
