@@ -606,10 +606,10 @@ namespace Alrinor.Scanning.P20.ExtCam
 		public void TakePicture(CameraSetting camSettings, IImageContainer imageContainer)
 		{
 			DebugHelper.PrintMemInfo(false);
-			P20ExtCamImageContainer p20ImageContaienr = (P20ExtCamImageContainer)imageContainer;
+			P20ExtCamImageContainer p20ImageContainer = (P20ExtCamImageContainer)imageContainer;
 			byte[] rawData = TakePicture(camSettings);
 
-					p20ImageContaienr.ProcessedDataStream =  new MemoryStream(rawData ?? new byte[0]);
+					p20ImageContainer.ProcessedDataStream =  new MemoryStream(rawData ?? new byte[0]);
 				
 			DebugHelper.PrintMemInfo(false);
 		}
