@@ -352,8 +352,8 @@ namespace Alrinor.Scanning.P20.ExtCam
 				}
 				size -= blockSize;
 
-				if (blockSize > 4294967295)
-					blockSize = 4294967295;
+				if (blockSize > uint.MaxValue)
+					blockSize = uint.MaxValue;
 
 				ChkErr(EdsdkTs.EdsDownload(inRef, (uint)blockSize, stream));
 			}
@@ -546,9 +546,9 @@ namespace Alrinor.Scanning.P20.ExtCam
 									{
 										break;
 									}
-									if (imageLength > 4294967295)
+									if (imageLength > uint.MaxValue)
 									{
-										imageLength = 4294967295;
+										imageLength = uint.MaxValue;
 									}
 									MemoryStream bufferStream = GetArrayFromPtr(imagePointer, (uint)imageLength);
 
