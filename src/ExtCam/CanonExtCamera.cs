@@ -671,7 +671,7 @@ namespace Alrinor.Scanning.P20.ExtCam
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private uint GetTvVal(TimeSpan exposureTime)
 		{
-			double termDifference = double.MaxValue;
+			double bestRatio = double.MaxValue;
 			uint bestTv = 0;
 			EDSDK.EdsPropertyDesc tvDesc;
 			EDSDK.EdsGetPropertyDesc(m_camera, EDSDK.PropID_Tv, out tvDesc);
@@ -684,10 +684,10 @@ namespace Alrinor.Scanning.P20.ExtCam
 					double ratio = oneTvVal.Value.Ticks/searchTicks;
 					if (ratio < 1)
 						ratio = 1/ratio;
-					if (ratio < termDifference)
+					if (ratio < bestRatio)
 					{
 						bestTv = oneTvVal.Key;
-						termDifference = ratio;
+						bestRatio = ratio;
 					}
 				}
 			}
