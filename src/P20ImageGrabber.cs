@@ -14,7 +14,7 @@ namespace Alrinor.Scanning.P20
 	public class P20ImageGrabber : IImageGrabber
 	{
 		private readonly IVectorCamera m_VectorCamera;
-		private readonly IPointKinModule m_telekinematicModule;
+		private readonly IPointKinModule m_kinModule;
 		private readonly DebugManager m_debugManager;
 		private readonly IFeatureManager m_featureManager;
 		private readonly TraceSource m_ImageGrabberTraceSource = new TraceSource("IMAGEGRBR");
@@ -34,7 +34,7 @@ namespace Alrinor.Scanning.P20
 		public P20ImageGrabber(IVectorCamera vectorCamera, IPointKinModule kinModule, DebugManager debugManager, IFeatureManager featureManager )
 		{
 			m_VectorCamera = vectorCamera;
-			m_telekinematicModule = kinModule;
+			m_kinModule = kinModule;
 			m_debugManager = debugManager;
 			m_featureManager = featureManager;
 
@@ -88,7 +88,7 @@ namespace Alrinor.Scanning.P20
 		{
 			ImageType imageType = hdrImage ? (compressed ? ImageType.HDR_Compressed : ImageType.HDR) : (compressed ? ImageType.SDR_Compressed : ImageType.SDR);
 			bool simulateCamera = bool.Parse(m_debugManager.GetProperty(DebugManager.DebugProperties.SIMULATECAMERA));
-			return new P20ImageContainer(width, height, imageType, m_telekinematicModule, simulateCamera);
+			return new P20ImageContainer(width, height, imageType, m_kinModule, simulateCamera);
 		}
 
 		/// <summary>
@@ -249,7 +249,7 @@ namespace Alrinor.Scanning.P20
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private CameraGains GetCameraGains(ImageWhiteBalance currentImageWhiteBalance)
 		{
-			var kinemParams = m_telekinematicModule.CorrectionParameters;
+			var kinemParams = m_kinModule.CorrectionParameters;
 			bool v2Filter = m_featureManager.HasCameraFilterV2;
 			bool fiberLaser = m_featureManager.HasFiberLaser;
 
@@ -345,7 +345,7 @@ namespace Alrinor.Scanning.P20
 				WhiteBalance = liveImageContainter.WhiteBalance;
 
 			int retry;
-			var orientation = m_telekinematicModule.GetAllParameters();
+			var orientation = m_kinModule.GetAllParameters();
 			double cameraLaserOrt = orientation.Item5;
 
 			for (retry = 0; retry < 5; retry++)
