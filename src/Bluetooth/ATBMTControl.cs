@@ -71,7 +71,6 @@ namespace Alrinor.Scanning.P20.Bluetooth
     public enum BluetoothMode
     {
         ATMode,
-        LCI_COM = ATMode,   // the AT command line protocol of BluetoothComm
         DataMode,
         ExtendedDataMode
     }

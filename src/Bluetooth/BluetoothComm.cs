@@ -156,7 +156,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
                     //mark that a synchron receive is pending
                     syncReceivePending = true;
 
-                    if (BluetoothMode == BluetoothMode.LCI_COM)
+                    if (BluetoothMode == BluetoothMode.ATMode)
                     {
                         cmdMessage = aTxMessage;
                         m_comPort.Write(aTxMessage + "\r");
@@ -195,7 +195,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
                     }
 
                     //here we can lost the synchronous replay of "OK" response!!
-                    if (BluetoothMode == BluetoothMode.LCI_COM && rxGate.WaitOne(100))
+                    if (BluetoothMode == BluetoothMode.ATMode && rxGate.WaitOne(100))
                     {
                         lock (m_syncMessageQueue)
                         {
@@ -346,7 +346,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 
 
 
-                    if (BluetoothMode != BluetoothMode.LCI_COM)
+                    if (BluetoothMode != BluetoothMode.ATMode)
                     {
                         if (rxBuffer.Length > 0)
                         {
