@@ -305,7 +305,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
         {
             lock (m_syncBuffer)
             {
-                rxBaring += m_comPort.ReadExisting();
+                rxIncoming += m_comPort.ReadExisting();
                 rxTimer.Reset();
             }
         }
@@ -328,8 +328,8 @@ namespace Alrinor.Scanning.P20.Bluetooth
 
                         lock (m_syncBuffer)
                         {
-                            rxBuffer += rxBaring;
-                            rxBaring = "";
+                            rxBuffer += rxIncoming;
+                            rxIncoming = "";
                         }
 
                         if (rxBuffer.Length > MaxRxBuffer)
@@ -394,8 +394,8 @@ namespace Alrinor.Scanning.P20.Bluetooth
                     {
                         lock (m_syncBuffer)
                         {
-                            rxBuffer += rxBaring;
-                            rxBaring = "";
+                            rxBuffer += rxIncoming;
+                            rxIncoming = "";
                         }
 
 
@@ -712,7 +712,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
         private bool isLogging;
 
         private readonly object m_syncBuffer = new object();
-        private string rxBaring = "";
+        private string rxIncoming = "";
         private const int TimeWaitEnd = 200;
         private const int TimeRool = 100;
         private const int MaxRxBuffer = 4096;
