@@ -337,7 +337,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
                             break;
                         }
 
-                        Thread.Sleep(TimeRool);
+                        Thread.Sleep(TimePoll);
                         if (m_comPort.BytesToRead > 0) m_comPort_DataReceived(m_comPort, null);   // Mono never raises DataReceived
 
                         rxTimer.Stop();
@@ -714,7 +714,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
         private readonly object m_syncBuffer = new object();
         private string rxIncoming = "";
         private const int TimeWaitEnd = 200;
-        private const int TimeRool = 100;
+        private const int TimePoll = 100;
         private const int MaxRxBuffer = 4096;
 
         #endregion Private and Protected data members
