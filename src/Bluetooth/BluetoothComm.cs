@@ -401,8 +401,8 @@ namespace Alrinor.Scanning.P20.Bluetooth
 
                         while (rxBuffer.Contains("\r\n"))
                         {
-                            string reply = rxBuffer.ToString().Substring(0, rxBuffer.ToString().IndexOf("\r\n"));
-                            rxBuffer = rxBuffer.Remove(0, rxBuffer.ToString().IndexOf("\n") + 1);
+                            string reply = rxBuffer.Substring(0, rxBuffer.IndexOf("\r\n"));
+                            rxBuffer = rxBuffer.Remove(0, rxBuffer.IndexOf("\n") + 1);
 
 
                             reply = reply.Trim();
