@@ -24,7 +24,7 @@ namespace Alrinor.Scanning.P20
 
         private string _bluetoothBeforeString;
 
-        private readonly ILicenseManager scanMod;
+        private readonly ILicenseManager _licenseManager;
 
         private BluetoothModule _tc65iModule;
 
@@ -64,7 +64,7 @@ namespace Alrinor.Scanning.P20
         [MethodImpl(MethodImplOptions.NoInlining)]
         public PXXBluetoothManager(ILicenseManager licenseManager, IP20BaseBoard theBaseBoard)
         {
-            scanMod = licenseManager;
+            _licenseManager = licenseManager;
             _theBaseBoard = theBaseBoard;
             _bluetoothConnectionBackgroundWorker = new BackgroundWorker();
             _bluetoothConnectionBackgroundWorker.DoWork += DoWorkBluetoothConnectionStatus;
@@ -74,8 +74,8 @@ namespace Alrinor.Scanning.P20
         [MethodImpl(MethodImplOptions.NoInlining)]
         private string BuildDefaultName()
         {
-            var lBtPrefix = Measurement.FeatureTableHelper.Get(scanMod.ScannerType).WifiAndBtDefaultPrefix;
-            return string.Format("{0}_{1}", lBtPrefix, scanMod.SerialNumber);
+            var lBtPrefix = Measurement.FeatureTableHelper.Get(_licenseManager.ScannerType).WifiAndBtDefaultPrefix;
+            return string.Format("{0}_{1}", lBtPrefix, _licenseManager.SerialNumber);
         }
 
         private int _baudRate;
