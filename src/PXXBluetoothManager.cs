@@ -47,7 +47,7 @@ namespace Alrinor.Scanning.P20
             }
         }
 
-        private int _comPortId = 7;
+        private int _comPortId = BluetoothComm.DefaultComPortNr;
 
         protected Control.BluetoothState _state = Control.BluetoothState.NoSuchDevice;
 
