@@ -201,7 +201,7 @@ namespace Alrinor.Scanning.P20
         {
             _tc65iModule.Dispose();
 
-            _baudRate = _baudRate == 57600 ? 115200 : 57600;
+            _baudRate = _baudRate == BluetoothComm.DefaultBaudRate_419 ? BluetoothComm.DefaultBaudRate_421 : BluetoothComm.DefaultBaudRate_419;
 
             DisableModule();
             EnableModule();
@@ -635,7 +635,7 @@ namespace Alrinor.Scanning.P20
                         _bluetoothSwitch = theConfiguration.BluetoothSwitch;
                         _deviceAddress = theConfiguration.DeviceAddress;
                         _name = theConfiguration.Name;
-                        _baudRate = theConfiguration.BaudRate != 0 ? theConfiguration.BaudRate : 115200;
+                        _baudRate = theConfiguration.BaudRate != 0 ? theConfiguration.BaudRate : BluetoothComm.DefaultBaudRate_421;
                         _tracer.TraceEvent(
                             TraceEventType.Information, 
                             1, 
@@ -652,12 +652,12 @@ namespace Alrinor.Scanning.P20
                         "Could not read bluetooth Configuration at {0}", 
                         _bluetoothConfigPath);
                     _tracer.TraceEvent(TraceEventType.Error, 1, e.Message);
-                    _baudRate = 115200;
+                    _baudRate = BluetoothComm.DefaultBaudRate_421;
                 }
             }
             else
             {
-                _baudRate = 115200;
+                _baudRate = BluetoothComm.DefaultBaudRate_421;
             }
         }
 
