@@ -126,7 +126,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
             {   // connect not possible in AT mode
                 return new string[1] { "" };
             }
-			return m_btComm.SendAndReceive(data, 2000);
+			return m_btComm.SendAndReceive(data, BluetoothComm.DefaultReadTimeout);
 		}
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -218,7 +218,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 		{
 			try
 			{
-                string data = m_btComm.SendAndReceive("ATS" + register + "?", 2000)[0];
+                string data = m_btComm.SendAndReceive("ATS" + register + "?", BluetoothComm.DefaultReadTimeout)[0];
 				return Convert.ToInt32(data);
 			}
 			catch (Exception e)
@@ -254,7 +254,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 						int index = 0;
 						int index2 = 0;
 
-						string op = m_btComm.SendAndReceive("AT*AGDM?", 2000)[0];
+						string op = m_btComm.SendAndReceive("AT*AGDM?", BluetoothComm.DefaultReadTimeout)[0];
 						index = op.IndexOf("*AGDM:");
 						index = index + "*AGDM:".Length;
 						index2 = op.Length;
@@ -303,7 +303,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 						int index = 0;
 						int index2 = 0;
 
-						string op = m_btComm.SendAndReceive("AT*AGCM?", 2000)[0];
+						string op = m_btComm.SendAndReceive("AT*AGCM?", BluetoothComm.DefaultReadTimeout)[0];
 						index = op.IndexOf("*AGCM:");
 						index = index + "*AGCM:".Length;
 						index2 = op.Length;
@@ -416,7 +416,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 			{
 				int index = 0;
 				int index2 = 0;
-                string data = m_btComm.SendAndReceive("AT*AGND=" + bdAddr, 2000)[0];
+                string data = m_btComm.SendAndReceive("AT*AGND=" + bdAddr, BluetoothComm.DefaultReadTimeout)[0];
 				index = data.IndexOf("*AGND:");
 				index = index + "*AGND:".Length;
 				index2 = data.Length;
@@ -436,7 +436,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 			{
 				int index = 0;
 				int index2 = 0;
-                string data = m_btComm.SendAndReceive("AT*AGND=" + bdAddr + "," + mode + "," + timeout, 2000)[0];
+                string data = m_btComm.SendAndReceive("AT*AGND=" + bdAddr + "," + mode + "," + timeout, BluetoothComm.DefaultReadTimeout)[0];
 				index = data.IndexOf("*AGND:");
 				index = index + "*AGND:".Length;
 				index2 = data.Length;
@@ -544,7 +544,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 			{
 				int index = 0;
 				int index2 = 0;
-                string data = m_btComm.SendAndReceive("AT*AGI=" + (short)inquiryType + "," + inquiryLength + "," + maxResponses, 2000)[0];
+                string data = m_btComm.SendAndReceive("AT*AGI=" + (short)inquiryType + "," + inquiryLength + "," + maxResponses, BluetoothComm.DefaultReadTimeout)[0];
 				index = data.IndexOf("*AGI:");
 				index = index + "*AGI:".Length;
 				index2 = data.Length;
@@ -564,7 +564,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 			{
 				int index = 0;
 				int index2 = 0;
-                string data = m_btComm.SendAndReceive("AT*AGB=" + bdAddr, 2000)[0];
+                string data = m_btComm.SendAndReceive("AT*AGB=" + bdAddr, BluetoothComm.DefaultReadTimeout)[0];
 				index = data.IndexOf("*AGB:");
 				index = index + "*AGB:".Length;
 				index2 = data.Length;
@@ -589,7 +589,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 			{
 				int index = 0;
 				int index2 = 0;
-                string data = m_btComm.SendAndReceive("AT*AGB=" + bdAddr + "," + mode, 2000)[0];
+                string data = m_btComm.SendAndReceive("AT*AGB=" + bdAddr + "," + mode, BluetoothComm.DefaultReadTimeout)[0];
 				index = data.IndexOf(',');
 				index++;
 				index2 = data.Length;
@@ -621,7 +621,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 		{
 			try
 			{
-				string opCode = m_btComm.SendAndReceive("AT*AGBD?", 2000)[0];
+				string opCode = m_btComm.SendAndReceive("AT*AGBD?", BluetoothComm.DefaultReadTimeout)[0];
 			}
 			catch (Exception e)
 			{
@@ -636,7 +636,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 		{
 			try
 			{
-				string opCode = m_btComm.SendAndReceive("AT*AGBD=" + mode, 2000)[0];
+				string opCode = m_btComm.SendAndReceive("AT*AGBD=" + mode, BluetoothComm.DefaultReadTimeout)[0];
 			}
 			catch (Exception e)
 			{
@@ -656,7 +656,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 			try
 			{
 				string txStr = "AT*AGUC=" + bdAddr + "," + Convert.ToDecimal(accept);
-				string opCode = m_btComm.SendAndReceive(txStr, 2000)[0];
+				string opCode = m_btComm.SendAndReceive(txStr, BluetoothComm.DefaultReadTimeout)[0];
 			}
 			catch (Exception e)
 			{
@@ -671,7 +671,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 			try
 			{
 				string txStr = "AT*AGUPE=" + bdAddr + "," + Convert.ToDecimal(accept) + "," + passkey;
-				string opCode = m_btComm.SendAndReceive(txStr, 2000)[0];
+				string opCode = m_btComm.SendAndReceive(txStr, BluetoothComm.DefaultReadTimeout)[0];
 			}
 			catch (Exception e)
 			{
@@ -868,7 +868,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 			{
 				int index = 0;
 				int index2 = 0;
-                string data = m_btComm.SendAndReceive("AT*AGRSS=" + bdAddr, 2000)[0];
+                string data = m_btComm.SendAndReceive("AT*AGRSS=" + bdAddr, BluetoothComm.DefaultReadTimeout)[0];
 				index = data.IndexOf("*AGRSS:");
 				index = index + "*AGRSS:".Length;
 				index2 = data.Length;
@@ -888,7 +888,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 			{
 				int index = 0;
 				int index2 = 0;
-                string data = m_btComm.SendAndReceive("AT*AGLQ=" + bdAddr, 2000)[0];
+                string data = m_btComm.SendAndReceive("AT*AGLQ=" + bdAddr, BluetoothComm.DefaultReadTimeout)[0];
 				index = data.IndexOf("*AGLQ:");
 				index = index + "*AGLQ:".Length;
 				index2 = data.Length;
@@ -1001,7 +1001,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 			{
 				int index = 0;
 				int index2 = 0;
-                string data = m_btComm.SendAndReceive("AT*ARSS=" + bdAddr + "," + (short)profile + "," + index3, 2000)[0];
+                string data = m_btComm.SendAndReceive("AT*ARSS=" + bdAddr + "," + (short)profile + "," + index3, BluetoothComm.DefaultReadTimeout)[0];
 				index = data.IndexOf("*ARSS:");
 				index = index + "*ARSS:".Length;
 				index2 = data.Length;
@@ -1026,7 +1026,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 						int index = 0;
 						int index2 = 0;
 
-						string op = m_btComm.SendAndReceive("AT*ADDM?", 2000)[0];
+						string op = m_btComm.SendAndReceive("AT*ADDM?", BluetoothComm.DefaultReadTimeout)[0];
 						index = op.IndexOf("*ADDM:");
 						index = index + "*ADDM:".Length;
 						index2 = op.Length;
@@ -1066,7 +1066,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 			int index2 = 0;
 			try
 			{
-                string data = m_btComm.SendAndReceive("AT*ADCP=" + bdAddr + "," + (short)profile + "," + serverChannel + "," + Convert.ToDecimal(flag), 2000)[0];
+                string data = m_btComm.SendAndReceive("AT*ADCP=" + bdAddr + "," + (short)profile + "," + serverChannel + "," + Convert.ToDecimal(flag), BluetoothComm.DefaultReadTimeout)[0];
 				index = data.IndexOf("*ADCP:");
 				index = index + "*ADCP:".Length;
 				index2 = data.Length;
@@ -1102,7 +1102,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 				{
 					int index = 0;
 					int index2 = 0;
-					string data = m_btComm.SendAndReceive("AT*ADDCP?", 2000)[0];
+					string data = m_btComm.SendAndReceive("AT*ADDCP?", BluetoothComm.DefaultReadTimeout)[0];
 					index = data.IndexOf("*ADDCP:");
 					index = index + "*ADDCP:".Length;
 					index2 = data.Length;
@@ -1138,7 +1138,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 				{
 					int index = 0;
 					int index2 = 0;
-                    string data = m_btComm.SendAndReceive("AT*ADDSP?", 2000)[0];
+                    string data = m_btComm.SendAndReceive("AT*ADDSP?", BluetoothComm.DefaultReadTimeout)[0];
 					index = data.IndexOf("*ADDSP:");
 					index = index + "*ADDSP:".Length;
 					index2 = data.Length;
@@ -1176,7 +1176,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 			{
 				int index = 0;
 				int index2 = 0;
-                string data = m_btComm.SendAndReceive("AT*ADRSN=" + (short)profile, 2000)[0];
+                string data = m_btComm.SendAndReceive("AT*ADRSN=" + (short)profile, BluetoothComm.DefaultReadTimeout)[0];
 				index = data.IndexOf("*ADRSN:");
 				index = index + "*ADRSN:".Length;
 				index2 = data.Length;
@@ -1266,7 +1266,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 			{
 				int index = 0;
 				int index2 = 0;
-                string data = m_btComm.SendAndReceive("AT*ADRDRP=" + peerId, 2000)[0];
+                string data = m_btComm.SendAndReceive("AT*ADRDRP=" + peerId, BluetoothComm.DefaultReadTimeout)[0];
 				index = data.IndexOf("*ADRDRP:");
 				index = index + "*ADRDRP:".Length;
 				index2 = data.IndexOf(',', index);
@@ -1335,7 +1335,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 			{
 				int index = 0;
 				int index2 = 0;
-                string data = m_btComm.SendAndReceive("AT*ADWM?", 2000)[0];
+                string data = m_btComm.SendAndReceive("AT*ADWM?", BluetoothComm.DefaultReadTimeout)[0];
 				index = data.IndexOf("*ADWM:");
 				index = index + "*ADWM:".Length;
 				index2 = data.IndexOf(',', index);
@@ -1446,7 +1446,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 
 			int index = 0;
 			int index2 = 0;
-            string data = m_btComm.SendAndReceive(command, 2000)[0];
+            string data = m_btComm.SendAndReceive(command, BluetoothComm.DefaultReadTimeout)[0];
 			index = data.IndexOf(response);
 			index = index + response.Length;
 			index2 = data.Length;
@@ -1500,7 +1500,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 
 			try
 			{
-                string op = m_btComm.SendAndReceive("AT*AILBA?",2000)[0];
+                string op = m_btComm.SendAndReceive("AT*AILBA?",BluetoothComm.DefaultReadTimeout)[0];
 				devAddr = op.Substring(op.IndexOf("*AILBA:") + "*AILBA:".Length, 12);
 			}
 			catch (Exception e)
@@ -1521,7 +1521,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 
 			try
 			{
-                string op = m_btComm.SendAndReceive("AT*AILVI?", 2000)[0];
+                string op = m_btComm.SendAndReceive("AT*AILVI?", BluetoothComm.DefaultReadTimeout)[0];
 				index = op.IndexOf("*AILVI:", index);
 				index = index + "*AILVI:".Length + 1;
 				index2 = op.IndexOf(',', index);
@@ -1562,7 +1562,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 			int index2 = 0;
 			try
 			{
-                string op = m_btComm.SendAndReceive("AT*AILTI?", 2000)[0];
+                string op = m_btComm.SendAndReceive("AT*AILTI?", BluetoothComm.DefaultReadTimeout)[0];
 				index = op.IndexOf("*AILTI:", index);
 				index = index + "*AILTI:".Length;
 				index2 = op.IndexOf(',', index);
@@ -1692,7 +1692,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 				int index2 = 0;
 				try
 				{
-                    string op = m_btComm.SendAndReceive("AT*ACCB?", 2000)[0];
+                    string op = m_btComm.SendAndReceive("AT*ACCB?", BluetoothComm.DefaultReadTimeout)[0];
 					index = op.IndexOf("*ACCB:", index);
 					index = index + "*ACCB:".Length;
 					index2 = op.Length;
@@ -1770,7 +1770,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 					{
 						int index = 0;
 						int index2 = 0;
-                        string data = m_btComm.SendAndReceive("AT*AMMP?", 2000)[0];
+                        string data = m_btComm.SendAndReceive("AT*AMMP?", BluetoothComm.DefaultReadTimeout)[0];
 						index = data.IndexOf("*AMMP:", index);
 						index = index + "*AMMP:".Length;
 						index2 = data.Length;
@@ -1858,7 +1858,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 
 			try
 			{
-				string str = m_btComm.SendAndReceive("AT*AMBOR=" + button, 2000)[0];
+				string str = m_btComm.SendAndReceive("AT*AMBOR=" + button, BluetoothComm.DefaultReadTimeout)[0];
 
 				index = str.IndexOf("*AMBOR:", index);
 				index = index + "*AMBOR:".Length;
@@ -2175,7 +2175,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 			int index2 = 0;
 			try
 			{
-                string op = m_btComm.SendAndReceive("AT*AMRFM=" + featureMaskId, 2000)[0];
+                string op = m_btComm.SendAndReceive("AT*AMRFM=" + featureMaskId, BluetoothComm.DefaultReadTimeout)[0];
 				index = op.IndexOf("*AMRFM:", index);
 				index = index + "*AMRFM:".Length;
 
@@ -2362,7 +2362,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 			int index2 = 0;
 			try
 			{
-                string op = m_btComm.SendAndReceive("AT*AMRIO=" + (short)ioPin, 2000)[0];
+                string op = m_btComm.SendAndReceive("AT*AMRIO=" + (short)ioPin, BluetoothComm.DefaultReadTimeout)[0];
 				index = op.IndexOf("*AMRIO:", index);
 				index = index + "*AMRIO:".Length;
 				index2 = op.Length;
