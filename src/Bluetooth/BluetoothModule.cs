@@ -568,7 +568,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 				index = data.IndexOf("*AGB:");
 				index = index + "*AGB:".Length;
 				index2 = data.Length;
-				return (BondStatus)(int)Convert.ToDecimal(data.Substring(index, index2 - index));
+				return (BondStatus)Convert.ToDecimal(data.Substring(index, index2 - index));
 			}
 			catch (Exception e)
 			{
@@ -593,7 +593,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 				index = data.IndexOf(',');
 				index++;
 				index2 = data.Length;
-				return (BondStatus)(int)Convert.ToDecimal(data.Substring(index, index2 - index));
+				return (BondStatus)Convert.ToDecimal(data.Substring(index, index2 - index));
 			}
 			catch (Exception e)
 			{
@@ -909,7 +909,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 				try
 				{
 					String data = ReadAT("AGLE");
-					return (LowEnergyMode)(int)Convert.ToDecimal(data);
+					return (LowEnergyMode)Convert.ToDecimal(data);
 				}
 				catch (Exception e)
 				{
@@ -1106,7 +1106,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 					index = data.IndexOf("*ADDCP:");
 					index = index + "*ADDCP:".Length;
 					index2 = data.Length;
-					return (ServerClientProfile)(int)Convert.ToDecimal(data.Substring(index, index2 - index));
+					return (ServerClientProfile)Convert.ToDecimal(data.Substring(index, index2 - index));
 				}
 				catch (Exception e)
 				{
@@ -1143,7 +1143,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 					index = index + "*ADDSP:".Length;
 					index2 = data.Length;
 					string result = data.Substring(index, index2 - index);
-					return (ServerClientProfile)(int)Convert.ToDecimal(result);
+					return (ServerClientProfile)Convert.ToDecimal(result);
 				}
 				catch (Exception e)
 				{
@@ -1591,23 +1591,23 @@ namespace Alrinor.Scanning.P20.Bluetooth
 				{
 					string op = ReadAT("AMRS");
 					index2 = op.IndexOf(',', index);
-					ret.baudRate = (BaudRate)(int)Convert.ToDecimal(op.Substring(index, index2 - index));
+					ret.baudRate = (BaudRate)Convert.ToDecimal(op.Substring(index, index2 - index));
 
 					index = index2 = index2 + 1;
 					index2 = op.IndexOf(',', index);
-					ret.dataBits = (DataBits)(int)Convert.ToDecimal(op.Substring(index, index2 - index));
+					ret.dataBits = (DataBits)Convert.ToDecimal(op.Substring(index, index2 - index));
 
 					index = index2 = index2 + 1;
 					index2 = op.IndexOf(',', index);
-					ret.stopBits = (StopBits)(int)Convert.ToDecimal(op.Substring(index, index2 - index));
+					ret.stopBits = (StopBits)Convert.ToDecimal(op.Substring(index, index2 - index));
 
 					index = index2 = index2 + 1;
 					index2 = op.IndexOf(',', index);
-					ret.parity = (Parity)(int)Convert.ToDecimal(op.Substring(index, index2 - index));
+					ret.parity = (Parity)Convert.ToDecimal(op.Substring(index, index2 - index));
 
 					index = index2 = index2 + 1;
 					index2 = op.Length;
-					ret.flowControl = (FlowControl)(int)Convert.ToDecimal(op.Substring(index, index2 - index));
+					ret.flowControl = (FlowControl)Convert.ToDecimal(op.Substring(index, index2 - index));
 				}
 				catch (Exception e)
 				{
@@ -1644,7 +1644,7 @@ namespace Alrinor.Scanning.P20.Bluetooth
 				{
 					string op = ReadAT("AMSIT");
 					index2 = op.IndexOf(',', index);
-					ret.serialInterfaceType = (SerialInterfaceType)(int)Convert.ToDecimal(op.Substring(index, index2 - index));
+					ret.serialInterfaceType = (SerialInterfaceType)Convert.ToDecimal(op.Substring(index, index2 - index));
 				}
 				catch (Exception e)
 				{
